@@ -1,0 +1,9 @@
+namespace ChannelUtilities
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    internal class ChannelHelper
+    {
+    }
+}

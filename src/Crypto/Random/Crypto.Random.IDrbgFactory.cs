@@ -1,0 +1,14 @@
+using System;
+using EnterpriseDT.BouncyCastle.Crypto;
+using EnterpriseDT.BouncyCastle.Crypto.Prng.Drbg;
+
+namespace Crypto.Random
+{
+	/// <summary>
+	/// Builds a generator around the IEntropySource it is given.
+	/// </summary>
+	internal interface IDrbgFactory
+	{
+		ISP80090Drbg Get(IEntropySource p0);
+	}
+}

@@ -1,0 +1,46 @@
+using System.Text;
+using ExtendedMessages;
+using F693NRY1eHMUKTtLrJhH;
+using OzxMISoOEqMR7sYFwMKw;
+
+namespace CustomExtendedRequests
+{
+    /// <summary>
+    /// Sends the id followed by one extension name encoded as UTF-8.
+    /// </summary>
+    class CustomExtendedRequest : ExtendedReply
+    {
+        private string extension;
+
+        [System.Runtime.CompilerServices.SpecialName]
+        internal string GetPayload()
+        {
+            return extension;
+        }
+
+        /// <summary>
+        /// Creates the message.
+        /// </summary>
+        /// <param name="ID">The ID.</param>
+        /// <param name="extension">The extension.</param>
+        public CustomExtendedRequest(int ID, string extension)
+            : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY)
+        {
+            zmFYSI1j8QJ(ID);
+            this.extension = extension;
+        }
+
+        internal override byte[] ToBytes()
+        {
+            PacketWriter m = new PacketWriter();
+            byte[] extension = Encoding.UTF8.GetBytes(this.extension);
+            // Length is the type byte (1), the id (4), and the string's 4-byte length plus its
+            // UTF-8 bytes. For the name "abc" that gives 1 + 4 + 4 + 3 = 12.
+            m.tTGY1dXmKks(1 + 4 + 4 + extension.Length);
+            m.aB8Y140oMQ7(LjyYS38POAL());
+            m.tTGY1dXmKks(M8BYSxnLpcb());
+            m.CWiuxR2XL2g(extension);
+            return m.fU6Y1OuApx8();
+        }
+    }
+}

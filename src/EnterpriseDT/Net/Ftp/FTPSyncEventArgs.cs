@@ -1,0 +1,46 @@
+using System;
+
+namespace EnterpriseDT.Net.Ftp
+{
+	/// <summary>
+	/// Carries the local and remote directory entries for a synchronization event.
+	/// </summary>
+	public class FTPSyncEventArgs : FTPCancelableEventArgs
+	{
+		protected FTPFile remote;
+		protected FTPFile local;
+		/// <summary>
+		/// Never assigned in the constructor, so Results stays null unless a derived class sets it.
+		/// </summary>
+		protected FTPSyncResults theResults;
+
+
+		internal FTPSyncEventArgs(
+			FTPFile local,
+			FTPFile remote,
+			bool canBeCancelled, 
+			bool cancel, 
+			System.Exception ex) : 
+		base(canBeCancelled, cancel, ex)
+		{
+			this.local = local;
+			this.remote = remote;
+		}
+
+		public FTPFile LocalDirectory 
+		{
+			get { return this.local; }
+		}
+
+		public FTPFile RemoteDirectory
+		{
+			get { return this.remote; }
+		}
+
+		public FTPSyncResults Results 
+		{
+			get { return this.theResults; }
+		}
+		
+	}
+}

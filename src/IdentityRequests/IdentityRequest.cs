@@ -1,0 +1,41 @@
+using EnterpriseDT.Net.Ftp.Ssh;
+using VIgk46Yic1oarFgTt9ll;
+
+namespace IdentityRequests
+{
+    /// <summary>
+    /// Sends the software identity, placing IdentityName style prefix text from E01YiZ44OwR ahead
+    /// of the identity fields.
+    /// </summary>
+    class IdentityRequest : OutgoingPacket
+    {
+        internal static string IdentityName = "identity";
+        public static string EditionErrorCode = "EDITION_ERROR";
+        public static string ApiVersionErrorCode = "API_VERSION_ERROR";
+        public static string ClientTypeErrorCode = "CLIENT_TYPE_ERROR";
+
+        private SoftwareIdentity identity;
+
+        [System.Runtime.CompilerServices.SpecialName]
+        internal SoftwareIdentity GetIdentity()
+        {
+            return identity;
+        }
+        [System.Runtime.CompilerServices.SpecialName]
+        internal void SetIdentity(SoftwareIdentity value)
+        {
+            identity = value;
+        }
+
+        internal override byte[] ToBytes()
+        {
+            // Throws if no identity has been set, since GetIdentity returns the field unchecked.
+            return GetIdentity().ToByteArray(E01YiZ44OwR(), LjyYS38POAL(), M8BYSxnLpcb());
+        }
+
+        public override string ToString()
+        {
+            return GetIdentity().ToString();
+        }
+    }
+}

@@ -1,0 +1,27 @@
+namespace KeyedBlockCiphers
+{
+	internal class KeyedBlockCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	{
+        VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine recvARCFOUR;
+		public KeyedBlockCipher(byte[] key,byte[] iv)
+		{
+  			recvARCFOUR	= new VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine();
+            recvARCFOUR.KeyWithIV( iv );
+            recvARCFOUR.Key1(key);
+		}
+
+		public void Encrypt(byte[] inbuf,int inoff,int inLen,byte[] outbuf,int outoff)
+		{
+			recvARCFOUR.EncryptBlock( inbuf, inoff, inLen, outbuf, outoff );
+		}
+		public void Decrypt(byte[] inbuf,int inoff,int inLen,byte[] outbuf,int outoff)
+		{
+			recvARCFOUR.DecryptBlock( inbuf, inoff, inLen, outbuf, outoff );
+		}
+
+		public int BlockSize
+		{
+			get{ return recvARCFOUR.GetBlockSize();}
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System.IO;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using Net.Web.Responses;
+
+namespace Net.Web.Requests
+{
+	/// <summary>
+	/// GetResponse returns the response interface rather than a concrete type.
+	/// </summary>
+	internal interface HttpRequestBase
+	{
+		string GetAddress();
+		void SetAddress(string p0);
+		void SetContentLength(long p0);
+		void SetTimeout(int p0);
+		HttpResponseBase GetResponse();
+		Stream GetRequestStream();
+	}
+}

@@ -1,0 +1,22 @@
+namespace SecureFtpDesignerHost;
+
+using System.ComponentModel.Design;
+using System.Windows.Forms;
+using System.ComponentModel;
+using SecureFtpMenuDesign;
+
+
+internal class SecureFtpMenuDesigner : MenuCommandDesignerBase
+{
+    public SecureFtpMenuDesigner(IComponent component, IContainer container) : base(component, container)
+    {
+
+    }
+
+    protected override System.ComponentModel.Design.IMenuCommandService CreateMenuCommandService(System.ComponentModel.IComponent component)
+    {
+        // Each call builds a new verb designer for the given component; nothing is cached.
+        SecureFtpVerbDesigner retset = new SecureFtpVerbDesigner(component);
+        return retset;
+    }
+}

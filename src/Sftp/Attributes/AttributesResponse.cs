@@ -1,0 +1,65 @@
+using System;
+using System.Text;
+
+namespace Sftp.Attributes
+{
+	/// <summary>
+    /// File attributes returned by the server.
+	/// </summary>
+	internal class AttributesResponse : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage
+	{
+		private dN3naoYZTktU7Fr7clIw.FileAttributes2 attributes; // attributes
+		internal override string Name
+		{
+			get
+			{
+				return "SSH_FXP_ATTRS";
+			}
+		}
+
+		[System.Runtime.CompilerServices.SpecialName]
+        internal dN3naoYZTktU7Fr7clIw.FileAttributes2 GetAttributes()
+		{
+			return attributes;
+		}
+
+		public AttributesResponse(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader reader, int length) : base(SSH_FXP_ATTRS, length)
+		{
+			// The request id comes first in the body, ahead of the attribute block.
+			zmFYSI1j8QJ(reader.ReadInt32());
+			attributes = new dN3naoYZTktU7Fr7clIw.FileAttributes2(reader);
+		}
+
+
+		public AttributesResponse(int id, dN3naoYZTktU7Fr7clIw.FileAttributes2 attrib) : base(SSH_FXP_ATTRS)
+		{
+			zmFYSI1j8QJ(id);
+			attributes = attrib;
+		}
+
+
+		internal override byte[] Encode()
+		{
+			byte[] attr = attributes.ok1YZhusBeT();
+            
+			F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+
+			// This counts the type byte, the 4-byte id and the attribute bytes. The SFTP length
+			// field does not count its own 4 bytes.
+			wtr.tTGY1dXmKks(5 + attr.Length);	// length
+			// 105 is the SSH_FXP_ATTRS code in the SFTP protocol.
+			wtr.aB8Y140oMQ7(105);				// type
+			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
+			wtr.mwrY1Rr7I1k(attr);					// attributes
+
+			return wtr.fU6Y1OuApx8();
+		}
+
+		public override string ToString()
+		{
+			StringBuilder sb = new StringBuilder(base.ToString());
+			sb.Append(Environment.NewLine).Append("attributes=").Append(attributes.ToString());
+			return sb.ToString();
+		}
+	}
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Text;
+
+namespace Sftp.Checksum
+{
+    /// <summary>
+    /// SFTP SSH_FXP_EXTENDED crc request
+    /// </summary>
+	internal class CrcRequest : Sftp.Extended.OutgoingPacket
+	{
+		internal static string ChecksumAlgorithm;
+		private string path;
+		internal string Path
+		{
+			get
+			{
+				return path;
+			}
+				
+		}
+		private long offset;
+
+		[System.Runtime.CompilerServices.SpecialName]
+        internal long GetOffset()
+		{
+			return offset;
+		}
+
+		private int length;
+		/// <summary>
+		/// Returns the requested byte count, not the size of the message, to any code reading
+		/// Length on this request.
+		/// </summary>
+		internal override System.Int32 Length
+		{
+			get
+			{
+				return length;
+			}
+		}
+
+
+		internal override byte[] Encode()
+		{
+            F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+            byte[] temp = System.Text.Encoding.UTF8.GetBytes(GetRequestName());
+            byte[] temp2 = System.Text.Encoding.UTF8.GetBytes(Path);
+
+			// After the name and path with their 4-byte prefixes, this adds 8 for the 64-bit
+			// offset and 4 for the length. A 3-byte name and a 10-byte path give 9+3+4+10+8+4 =
+			// 38.
+			wtr.tTGY1dXmKks(9 + temp.Length + 4 + temp2.Length + 8 + 4);	// length
+			wtr.aB8Y140oMQ7(LjyYS38POAL());				// type
+			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
+			wtr.CWiuxR2XL2g(temp); // request
+			wtr.CWiuxR2XL2g(temp2); // args
+			// The offset is written before the length, matching the 8 + 4 counted above.
+			wtr.lPHY1KR2yyp(offset);
+			wtr.tTGY1dXmKks(length);
+			return wtr.fU6Y1OuApx8();
+		}
+		
+
+		public override string ToString()
+		{
+            StringBuilder sb = new StringBuilder(base.ToString());
+            sb.Append(Environment.NewLine).Append("args=").Append(Path);
+            sb.Append(",offset=").Append(offset).Append(",len=").Append(length);
+			return sb.ToString();
+		}
+
+		static CrcRequest()
+		{
+			ChecksumAlgorithm = "crc";
+		}
+	}
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Text;
+
+namespace Sftp.ExtendedAdmin
+{
+	/// <summary>
+	/// SFTP SSH_FXP_EXTENDED extended operation request
+	/// </summary>
+	internal class SiteRequest : Sftp.Extended.OutgoingPacket
+	{
+		internal static string DefaultUserName;
+		private string arguments; // arguments of the request
+
+		[System.Runtime.CompilerServices.SpecialName]
+        internal string GetArguments()
+		{
+			return arguments;
+		}
+
+		internal override byte[] Encode()
+		{
+            F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+            // Sizes come from the UTF-8 byte counts, not the string lengths, so non-ASCII names
+            // and arguments are sized correctly.
+            byte[] temp = Encoding.UTF8.GetBytes(GetRequestName());
+            byte[] temp2 = Encoding.UTF8.GetBytes(arguments);
+
+			// The name and the arguments each carry a 4-byte length prefix. The 9 covers the type
+			// byte, the id and the name prefix, and the extra 4 is the arguments prefix.
+			wtr.tTGY1dXmKks(9 + temp.Length + 4 + temp2.Length);	// length
+			wtr.aB8Y140oMQ7(LjyYS38POAL());				// type
+			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
+			wtr.CWiuxR2XL2g(temp); // request
+			wtr.CWiuxR2XL2g(temp2); // args
+			
+			return wtr.fU6Y1OuApx8();
+		}
+		
+		public override System.String ToString()
+		{
+			StringBuilder sb = new StringBuilder(base.ToString());
+			sb.Append(Environment.NewLine).Append("args=").Append(arguments);
+			return sb.ToString();
+		}
+
+        static SiteRequest()
+		{
+			DefaultUserName = "admin";
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Sftp.Support {
+	/// <summary>
+	/// Has no members.
+	/// </summary>
+	internal class SftpHelpers {
+	}
+}

@@ -1,0 +1,33 @@
+namespace SingleKeyCiphers
+{
+	internal class SingleKeyCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	{
+		private DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine cbc;
+
+		public SingleKeyCipher(byte[] key)
+		{
+			cbc = new DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine();
+			cbc.setKey(key);
+		}
+
+		public SingleKeyCipher(byte[] key,byte[] iv)
+		{
+			cbc = new DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine();
+			cbc.setIV(iv);
+			cbc.setKey(key);
+		}
+
+		public void Encrypt(byte[] inbuf,int inoff,int inLen,byte[] outbuf,int outoff)
+		{
+			cbc.encrypt(inbuf,inoff,inLen,outbuf,outoff);
+		}
+		public void Decrypt(byte[] inbuf,int inoff,int inLen,byte[] outbuf,int outoff)
+		{
+			cbc.decrypt(inbuf,inoff,inLen,outbuf,outoff);
+		}
+		public int BlockSize
+		{
+			get{ return 8;}
+		}
+	}
+}

@@ -1,0 +1,15 @@
+using Ssh.Channels;
+
+namespace Ssh.Results
+{
+	/// <summary>
+	/// Holds references, so this is a managed result, not a native layout.
+	/// </summary>
+	internal struct ChannelRequestInfo
+	{
+		public bool Succeeded;
+		public ChannelListener Channel;
+		public int ErrorCode;
+		public string Message;
+	}
+}

@@ -1,0 +1,182 @@
+using System;
+
+namespace SshChannels3
+{
+	internal abstract class ChannelContext
+	{
+		private EnterpriseDT.Util.Debug.Logger logger;
+		protected int LocalNumber;
+		protected int RemoteNumber;
+		protected uint RemoteWindow;
+		protected SshChannels2.ChannelDataWindow DataPipe;
+		protected uint LocalWindowSize;
+		protected uint MaxPacketSize;
+		protected int ExitCode;
+		protected bool EofReceived;
+		protected eMR56HYXUJR4ScGIhAV2.SshAuthConfig Options;
+		protected bool CloseSent;
+		protected bool CloseReceived;
+		internal int GetLocalNumber()
+		{
+			return this.LocalNumber;
+		}
+		internal int GetRemoteNumber()
+		{
+			return this.RemoteNumber;
+		}
+		internal uint GetRemoteWindow()
+		{
+			return this.RemoteWindow;
+		}
+		internal uint GetPipeLength()
+		{
+			return this.DataPipe.GetRemoteWindowSize();
+		}
+		internal abstract bool IsClosed
+		{
+			get;
+		}
+		internal int GetExitCode()
+		{
+			return this.ExitCode;
+		}
+		internal void AcknowledgeData(int length)
+		{
+			this.DataPipe.WaitForWindowSpace(length);
+		}
+		internal void SetPipeError(Exception error = null)
+		{
+			this.DataPipe.Stop(error);
+		}
+		internal abstract void SendPacket(byte[] packet);
+		internal abstract void HandleData(byte[] data);
+		internal void SendData(byte[] data, int offset, int length)
+		{
+			using (F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter(length))
+			{
+				writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_DATA);
+				writer.WriteInt32(this.RemoteNumber);
+				writer.WriteAsString(data, offset, length);
+				byte[] buffer = writer.ToByteArray();
+				this.SendPacket(buffer);
+				buffer = null;
+			}
+		}
+		internal abstract void Disconnect(string msg);
+		internal void SendEof()
+		{
+			// No EOF is sent on a channel that is already closed.
+			if (this.IsClosed)
+			{
+				return;
+			}
+			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_EOF);
+			writer.WriteInt32(this.RemoteNumber);
+			this.SendPacket(writer.ToByteArray());
+			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_CHANNEL_EOF");
+		}
+		/// <summary>
+		/// Sends close at most once, then polls every 50 ms until the subclass reports IsClosed. If
+		/// Options.Timeout milliseconds pass first, the connection is dropped instead. For example,
+		/// a timeout of 30000 gives about 600 polls.
+		/// </summary>
+		internal virtual void Close()
+		{
+			if (this.IsClosed)
+			{
+				this.logger.Debug("Channel " + this.LocalNumber + " already closed");
+				return;
+			}
+			if (this.CloseSent)
+			{
+				this.logger.Debug("Closed already sent");
+				return;
+			}
+			// Set before sending so a second call returns early instead of sending another close.
+			this.CloseSent = true;
+			this.SendClose();
+			DateTime now = DateTime.Now;
+			long num = 0L;
+			int num2 = 0;
+			while (!this.IsClosed)
+			{
+				// Logs on the first poll and every tenth after it, about every 500 ms.
+				if (num2++ % 10 == 0)
+				{
+					this.logger.Debug("Waiting for connection to close ...");
+				}
+				System.Threading.Thread.Sleep(50);
+				num = (long)(DateTime.Now - now).TotalMilliseconds;
+				if (num > (long)this.Options.Timeout)
+				{
+					this.logger.Info("Timed out waiting for close reply");
+					this.Disconnect("Timed out");
+					break;
+				}
+			}
+			this.logger.Debug("Channel " + this.LocalNumber + " closed");
+		}
+		internal void SendClose()
+		{
+			this.logger.Debug("Closing channel " + this.LocalNumber);
+			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_CLOSE);
+			writer.WriteInt32(this.RemoteNumber);
+			this.SendPacket(writer.ToByteArray());
+			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_CHANNEL_CLOSE");
+		}
+		internal void SendRequestFailure()
+		{
+			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			// Global reply: unlike the other messages here, no channel number is written.
+			writer.WriteByte(82);
+			this.SendPacket(writer.ToByteArray());
+			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_REQUEST_FAILURE");
+		}
+		internal void SendWindowAdjust(int bytesToAdd)
+		{
+			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST);
+			writer.WriteInt32(this.RemoteNumber);
+			writer.WriteInt32(bytesToAdd);
+			this.SendPacket(writer.ToByteArray());
+			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_CHANNEL_WINDOW_ADJUST");
+		}
+		internal void SendEnvironmentVariable(string name, string value)
+		{
+			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_REQUEST);
+			writer.WriteInt32(this.RemoteNumber);
+			writer.WriteString("env");
+			// want_reply is false, so the peer sends no answer to the env request.
+			writer.WriteBool(false);
+			writer.WriteString(name);
+			writer.WriteString(value);
+			this.SendPacket(writer.ToByteArray());
+			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_CHANNEL_REQUEST (env)");
+		}
+		internal void SendBreak(int breakLength)
+		{
+			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_REQUEST);
+			writer.WriteInt32(this.RemoteNumber);
+			writer.WriteString("break");
+			// Unlike env, this request asks the peer to reply.
+			writer.WriteBool(true);
+			writer.WriteInt32(breakLength);
+			this.SendPacket(writer.ToByteArray());
+			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_CHANNEL_REQUEST (break)");
+		}
+		internal abstract void HandleData(byte[] data, int offset, int length);
+		protected ChannelContext(int localNumber, eMR56HYXUJR4ScGIhAV2.SshAuthConfig options)
+		{
+			this.logger = EnterpriseDT.Util.Debug.Logger.GetLogger("SSHChannel");
+			this.DataPipe = new SshChannels2.ChannelDataWindow();
+			// 131072 bytes, 128 KiB, is the largest packet size.
+			this.MaxPacketSize = 131072u;
+			this.LocalNumber = localNumber;
+			this.Options = options;
+		}
+	}
+}

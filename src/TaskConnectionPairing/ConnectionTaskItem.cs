@@ -1,0 +1,28 @@
+using EnterpriseDT.Net.Ftp;
+
+namespace TaskConnectionPairing
+{
+	/// <summary>
+	/// Small class to hold a task and its connection.
+	/// </summary>
+	internal class ConnectionTaskItem
+	{
+		private FTPTask _task;
+		private ExFTPConnection _connection;
+
+		/// <summary>
+		/// Both values are kept as given, with no null check.
+		/// </summary>
+		public ConnectionTaskItem(FTPTask task, ExFTPConnection connection)
+		{
+			this._task = task;
+			this._connection = connection;
+		}
+
+		public FTPTask Task() { return _task; }
+
+		public ExFTPConnection Connection() { return _connection; }
+
+	}
+
+}
