@@ -4,13 +4,13 @@ using Jk4WfCYkGRu5JxahVOYM;
 
 using A3ExXQYkPMgB79vUe5yk;
 
-using EnterpriseDT.BouncyCastle.Math.EC;
-using EnterpriseDT.BouncyCastle.Math;
-using EnterpriseDT.BouncyCastle.Asn1;
-using EnterpriseDT.BouncyCastle.Asn1.X9;
-using EnterpriseDT.BouncyCastle.Asn1.Sec;
-using EnterpriseDT.BouncyCastle.Asn1.Nist;
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math.EC;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Crypto.Parameters;
 
 
 namespace EcKeyCodec

@@ -225,7 +225,7 @@ namespace PuttyKeyFormat
                 // For ECDSA the private blob holds the private scalar as one string; the curve
                 // comes from the public blob.
                 byte[] kBytes = privateBuf.ReadString();
-                EnterpriseDT.BouncyCastle.Math.BigInteger d = new EnterpriseDT.BouncyCastle.Math.BigInteger(kBytes);
+                Org.BouncyCastle.Math.BigInteger d = new Org.BouncyCastle.Math.BigInteger(kBytes);
 
                 return new ECDSAKeyPair(keyParser.GetCurveName(), publicKeyAlgorithm, d);
             }

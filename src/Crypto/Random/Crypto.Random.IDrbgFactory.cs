@@ -1,6 +1,6 @@
 using System;
-using EnterpriseDT.BouncyCastle.Crypto;
-using EnterpriseDT.BouncyCastle.Crypto.Prng.Drbg;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Prng.Drbg;
 
 namespace Crypto.Random
 {

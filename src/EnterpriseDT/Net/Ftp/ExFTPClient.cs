@@ -4,7 +4,7 @@ using EnterpriseDT.Util.Socks;
 using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Proxy;
 using EnterpriseDT.Util;
-using EnterpriseDT.Net.Zlib;
+using Org.BouncyCastle.Utilities.Zlib;
 using ClientAdapters;
 
 namespace EnterpriseDT.Net.Ftp

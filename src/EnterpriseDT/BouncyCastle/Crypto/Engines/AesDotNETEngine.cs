@@ -1,7 +1,8 @@
 using System;
 using System.Security.Cryptography;
 
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
 
 namespace EnterpriseDT.BouncyCastle.Crypto.Engines {
 

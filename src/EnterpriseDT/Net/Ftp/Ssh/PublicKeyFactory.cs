@@ -6,12 +6,12 @@ using System.IO;
 
 using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Parameters;
 using EnterpriseDT.Net.Ssh.Routrek.PKI;
 using EnterpriseDT.Util;
 using EnterpriseDT.Util.Debug;
-using EnterpriseDT.BouncyCastle.Asn1.X9;
-using EnterpriseDT.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Asn1.Nist;
 using SshPublicKeyFormats;
 using SecshKeyFormat;
 
@@ -143,7 +143,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 				// The point is taken as encoded by the curve, compressed or uncompressed. Bytes
 				// that do not lie on that curve make DecodePoint throw.
-				EnterpriseDT.BouncyCastle.Math.EC.ECPoint q = parameters.Curve.DecodePoint(reader.ReadString());
+				Org.BouncyCastle.Math.EC.ECPoint q = parameters.Curve.DecodePoint(reader.ReadString());
 
 				ECDomainParameters domainParameters = new ECDomainParameters(parameters.Curve, parameters.G,
 					parameters.N, parameters.H, parameters.GetSeed());
