@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 
-namespace Startup
+namespace Launcher
 {
     static class Program
     {
@@ -99,7 +99,7 @@ namespace Startup
                         default: upload = null; break;
                     }
 
-                    if (!ShareService.Share (files, upload))
+                    if (!MenuShare.ShareMenu.StoreFile(files, upload == null ? (ShareType?)null : upload.Value ? ShareType.Share : ShareType.NoShare))
                     {
                         string message = "Failed to share " + String.Join(", ", files.ToArray());
                         log.Error(message);

@@ -6,9 +6,8 @@ using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using App.Settings2;
 
-namespace App.Settings2 {
+namespace EnterpriseDT.Net.ObroVo {
     class CustomSettingsProvider : SettingsProvider {
         static readonly string[] LocalSettingNames = { "StartMinimized", "ManageFilesFormSize", "HaveAskedForShellExt", "LogLevel", "FirstRun", "ManageFilesFormLocation", "ShowAgainTags", "ShellMenuVersion", "ShellMenuVisible" };
 

@@ -421,7 +421,7 @@ namespace EnterpriseDT.Net.ObroVo {
                     Program.MainApplication.RunOnGuiThread(delegate() {
                         Program.MainApplication.DisableInterface("Sign-in error", "ObroVo was unable to log into the server with the user-name and password that you provided.  Please correct them or contact your system administrator if the problem persists.");
 
-                        ServerDetails details = Program.MainApplication.ConfigureServer(Program.GetMainFormIfReady());
+                        ServerDetails details = Program.MainApplication.ConfigureServer(Program.GetActiveMainForm());
                         if (details != null) {
                             Program.MainApplication.SetConnectionInformation(details.ServerAddress, details.UserName, details.Password);
                             Program.MainApplication.Reconnect();
