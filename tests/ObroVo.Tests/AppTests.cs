@@ -78,17 +78,24 @@ namespace ObroVo.Tests
             Settings settings = new Settings();
             Assert.Equal(2592000, settings.DefaultExpirySecs);
             Assert.True(settings.ManageFilesFormSize.IsEmpty);
+            Assert.Equal("INFO", settings.LogLevel);
+            Assert.Equal("", settings.DetailsViewConfiguration);
             settings.ServerAddress = "127.0.0.1";
             settings.RefreshTimeSecsActive = 45;
             settings.LogLevel = "DEBUG";
             settings.ManageFilesFormSize = new Size(640, 480);
             settings.StartMinimized = true;
             settings.Save();
+            // A message box the user asked not to see again is remembered with the local settings.
+            MsgBox.ApplicationSettings = settings;
+            MsgBox.SetShowAgain("stillRunning", false);
+            MsgBox.Show(null, "not shown", "t", System.Windows.Forms.MessageBoxIcon.Information, "stillRunning");
 
             string local = File.ReadAllText(Path.Combine(root, "local", "ObroVo", "config-local.json"));
             string roaming = File.ReadAllText(Path.Combine(root, "roaming", "ObroVo", "config-roaming.json"));
             Assert.Contains("\"LogLevel\": \"DEBUG\"", local);
             Assert.Contains("\"Width\": 640", local);
+            Assert.Contains("\"ShowAgainTags\": \"stillRunning\"", local);
             Assert.DoesNotContain("ServerAddress", local);
             Assert.Contains("\"ServerAddress\": \"127.0.0.1\"", roaming);
             Assert.DoesNotContain("LogLevel", roaming);
@@ -100,6 +107,10 @@ namespace ObroVo.Tests
             Assert.Equal(new Size(640, 480), reread.ManageFilesFormSize);
             Assert.True(reread.StartMinimized);
             Assert.Equal(Point.Empty, reread.ManageFilesFormLocation);
+            Assert.Equal("", reread.DetailsViewConfiguration);
+            MsgBox.ApplicationSettings = reread;
+            Assert.False(MsgBox.GetShowAgain("stillRunning"));
+            Assert.True(MsgBox.GetShowAgain("other"));
         }
 
         [Fact]

@@ -58,8 +58,8 @@ namespace EnterpriseDT.Net.ObroVo {
                     }
                 }
                 else {
+                    propertyValue.SerializedValue = SerializeValue(GetDefaultValue(p), p.PropertyType);
                     propertyValue.PropertyValue = GetDefaultValue(p);
-                    propertyValue.SerializedValue = SerializeValue(propertyValue.PropertyValue, p.PropertyType);
                 }
                 c.Add(propertyValue);
             }
