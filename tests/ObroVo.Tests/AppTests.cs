@@ -114,6 +114,26 @@ namespace ObroVo.Tests
         }
 
         [Fact]
+        public void RegisterWritesTheShellMenuEntriesAndUnregisterRemovesThem()
+        {
+            // Mono keeps the registry under the home folder it found at start; the test removes
+            // what it adds.
+            MainApplication.RegisterShellExtension();
+            using (Microsoft.Win32.RegistryKey command = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MainApplication.ShellKeyPath + "\\ObroVo.Share\\command"))
+                Assert.EndsWith("ObroVo.dll\" /share \"%1\"", (string)command.GetValue(""));
+            Assert.True(MainApplication.IsShellExtensionRegistered);
+            Assert.True(new Settings().ShellMenuVisible);
+
+            MainApplication.UnregisterShellExtension();
+            Assert.False(MainApplication.IsShellExtensionRegistered);
+            Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MainApplication.ShellKeyPath + "\\ObroVo.Store"));
+            Assert.False(new Settings().ShellMenuVisible);
+            foreach (string empty in new[] { MainApplication.ShellKeyPath, @"Software\Classes\*" })
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(empty))
+                    if (key != null && key.SubKeyCount == 0 && key.ValueCount == 0) Microsoft.Win32.Registry.CurrentUser.DeleteSubKey(empty);
+        }
+
+        [Fact]
         public void ResourcesHoldATextForEveryStatusAndKnownErrorCode()
         {
             foreach (SharedFileStatus status in Enum.GetValues(typeof(SharedFileStatus)))
