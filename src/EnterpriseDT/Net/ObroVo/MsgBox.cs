@@ -18,7 +18,6 @@ namespace EnterpriseDT.Net.ObroVo
         private PictureBox iconBox = new PictureBox();
         private Label messageLabel = new Label();
         private CheckBox dontShowAgainBox = new CheckBox();
-        private FlowLayoutPanel buttonPanel = new FlowLayoutPanel();
         private MessageBoxIcon icon = MessageBoxIcon.None;
         private MessageBoxButtons buttons = MessageBoxButtons.OK;
         private string button1Text;
@@ -29,21 +28,12 @@ namespace EnterpriseDT.Net.ObroVo
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(12);
 
             iconBox.Size = new Size(32, 32);
             iconBox.Location = new Point(12, 12);
-            messageLabel.AutoSize = true;
-            messageLabel.MaximumSize = new Size(420, 0);
-            messageLabel.Location = new Point(56, 12);
             dontShowAgainBox.AutoSize = true;
             dontShowAgainBox.Text = "Don't show this message again";
-            dontShowAgainBox.Visible = false;
-            buttonPanel.AutoSize = true;
-            buttonPanel.FlowDirection = FlowDirection.RightToLeft;
-            Controls.AddRange(new Control[] { iconBox, messageLabel, dontShowAgainBox, buttonPanel });
+            Controls.AddRange(new Control[] { iconBox, messageLabel, dontShowAgainBox });
         }
 
         /// <summary>
@@ -123,42 +113,55 @@ namespace EnterpriseDT.Net.ObroVo
         private void ArrangeControls()
         {
             iconBox.Image = GetIconImage(icon);
-            iconBox.Visible = iconBox.Image != null;
-            if (!iconBox.Visible) messageLabel.Left = 12;
-            int y = Math.Max(messageLabel.Bottom, iconBox.Bottom) + 12;
-            dontShowAgainBox.Visible = ShowAgainTag != null;
-            dontShowAgainBox.Location = new Point(messageLabel.Left, y);
-            if (dontShowAgainBox.Visible) y = dontShowAgainBox.Bottom + 8;
+            // Visible reads false until the form shows, so the layout keeps its own flags.
+            bool hasIcon = iconBox.Image != null, hasCheckBox = ShowAgainTag != null;
+            iconBox.Visible = hasIcon;
+            int left = hasIcon ? 56 : 12;
+            Size textSize = messageLabel.GetPreferredSize(new Size(420, 0));
+            messageLabel.Bounds = new Rectangle(left, hasIcon && textSize.Height < 32 ? 12 + (32 - textSize.Height) / 2 : 12, textSize.Width, textSize.Height);
+            int y = Math.Max(messageLabel.Bottom, hasIcon ? iconBox.Bottom : 0) + 16;
+            dontShowAgainBox.Visible = hasCheckBox;
+            dontShowAgainBox.Location = new Point(left, y);
+            if (hasCheckBox) y = dontShowAgainBox.Bottom + 12;
 
-            buttonPanel.Controls.Clear();
+            List<Button> buttonList = new List<Button>();
             switch (buttons)
             {
                 case MessageBoxButtons.YesNoCancel:
-                    AddButton("Cancel", DialogResult.Cancel);
-                    AddButton(button2Text ?? "No", DialogResult.No);
-                    AddButton(button1Text ?? "Yes", DialogResult.Yes);
+                    buttonList.Add(NewButton(button1Text ?? "Yes", DialogResult.Yes));
+                    buttonList.Add(NewButton(button2Text ?? "No", DialogResult.No));
+                    buttonList.Add(NewButton("Cancel", DialogResult.Cancel));
                     break;
                 case MessageBoxButtons.YesNo:
-                    AddButton(button2Text ?? "No", DialogResult.No);
-                    AddButton(button1Text ?? "Yes", DialogResult.Yes);
+                    buttonList.Add(NewButton(button1Text ?? "Yes", DialogResult.Yes));
+                    buttonList.Add(NewButton(button2Text ?? "No", DialogResult.No));
                     break;
                 case MessageBoxButtons.OKCancel:
-                    AddButton(button2Text ?? "Cancel", DialogResult.Cancel);
-                    AddButton(button1Text ?? "OK", DialogResult.OK);
+                    buttonList.Add(NewButton(button1Text ?? "OK", DialogResult.OK));
+                    buttonList.Add(NewButton(button2Text ?? "Cancel", DialogResult.Cancel));
                     break;
                 default:
-                    AddButton(button1Text ?? "OK", DialogResult.OK);
+                    buttonList.Add(NewButton(button1Text ?? "OK", DialogResult.OK));
                     break;
             }
-            buttonPanel.Location = new Point(Math.Max(messageLabel.Right - buttonPanel.PreferredSize.Width, 12), y);
-            AcceptButton = (Button)buttonPanel.Controls[buttonPanel.Controls.Count - 1];
+            int buttonsWidth = buttonList.Count * 81 - 6;
+            int width = Math.Max(Math.Max(messageLabel.Right, hasCheckBox ? dontShowAgainBox.Right : 0), buttonsWidth + 12) + 12;
+            int x = width - 12 - buttonsWidth;
+            foreach (Button button in buttonList)
+            {
+                button.Location = new Point(x, y);
+                x += 81;
+            }
+            AcceptButton = buttonList[0];
+            CancelButton = buttonList[buttonList.Count - 1];
+            ClientSize = new Size(width, y + 23 + 12);
         }
 
-        private void AddButton(string text, DialogResult result)
+        private Button NewButton(string text, DialogResult result)
         {
-            Button button = new Button { Text = text, DialogResult = result, AutoSize = true, MinimumSize = new Size(75, 23) };
-            buttonPanel.Controls.Add(button);
-            if (result == DialogResult.Cancel || buttons == MessageBoxButtons.OK) CancelButton = button;
+            Button button = new Button { Text = text, DialogResult = result, Size = new Size(75, 23) };
+            Controls.Add(button);
+            return button;
         }
 
         private static Image GetIconImage(MessageBoxIcon icon)

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 using EnterpriseDT.Util;
 
@@ -12,8 +13,10 @@ namespace EnterpriseDT.Net.ObroVo.Forms
     {
         private Host host;
         private ShareFileInfo file;
-        private TableLayoutPanel table = new TableLayoutPanel();
         private DateTimePicker expiryPicker = new DateTimePicker();
+        private Button okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
+        private Button cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
+        private int rowTop = 12;
 
         public FilePropertiesForm(Host host)
         {
@@ -22,27 +25,16 @@ namespace EnterpriseDT.Net.ObroVo.Forms
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(12);
-
-            table.AutoSize = true;
-            table.ColumnCount = 2;
-            table.Dock = DockStyle.Top;
             expiryPicker.Format = DateTimePickerFormat.Custom;
-            expiryPicker.CustomFormat = "g";
+            DateTimeFormatInfo format = CultureInfo.CurrentCulture.DateTimeFormat;
+            expiryPicker.CustomFormat = format.ShortDatePattern + " " + format.ShortTimePattern;
             expiryPicker.Width = 200;
-
-            Button okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
-            Button cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
             okButton.Click += HandleOkClicked;
-            FlowLayoutPanel buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Bottom };
-            buttons.Controls.Add(cancelButton);
-            buttons.Controls.Add(okButton);
             AcceptButton = okButton;
             CancelButton = cancelButton;
-            Controls.Add(table);
-            Controls.Add(buttons);
+            Controls.Add(expiryPicker);
+            Controls.Add(okButton);
+            Controls.Add(cancelButton);
         }
 
         /// <summary>
@@ -71,19 +63,25 @@ namespace EnterpriseDT.Net.ObroVo.Forms
             AddRow("Size:", ((ByteSize)file.ActualFileSize).ToString());
             AddRow("Created:", file.ShareCreatedDateUTC > DateTime.MinValue ? host.FormatUtcTimestamp(file.ShareCreatedDateUTC) : "-");
             AddRow("Modified:", file.FileModifiedDateUTC > DateTime.MinValue ? host.FormatUtcTimestamp(file.FileModifiedDateUTC) : "-");
-            table.Controls.Add(new Label { Text = "Link expires:", AutoSize = true, Anchor = AnchorStyles.Left });
-            table.Controls.Add(expiryPicker);
+            Controls.Add(new Label { Text = "Link expires:", AutoSize = true, Location = new Point(12, rowTop + 3) });
+            expiryPicker.Location = new Point(100, rowTop);
             // Expiry dates are in server UTC; the picker shows local time.
             DateTime expiry = file.ExpiryDateUTC > DateTime.MinValue ? host.ConvertServerUtcToLocalUtc(file.ExpiryDateUTC) : host.GetDefaultExpiryTime();
             expiryPicker.Value = DateTime.SpecifyKind(expiry, DateTimeKind.Utc).ToLocalTime();
             expiryPicker.Enabled = file.ShareType != ShareType.NoShare;
+            okButton.Location = new Point(298, expiryPicker.Bottom + 16);
+            cancelButton.Location = new Point(379, okButton.Top);
+            ClientSize = new Size(466, okButton.Bottom + 12);
             base.OnLoad(e);
         }
 
         private void AddRow(string name, string value)
         {
-            table.Controls.Add(new Label { Text = name, AutoSize = true });
-            table.Controls.Add(new Label { Text = value, AutoSize = true, MaximumSize = new Size(360, 0) });
+            Label valueLabel = new Label { Text = value, Location = new Point(100, rowTop) };
+            valueLabel.Size = valueLabel.GetPreferredSize(new Size(354, 0));
+            Controls.Add(new Label { Text = name, AutoSize = true, Location = new Point(12, rowTop) });
+            Controls.Add(valueLabel);
+            rowTop = valueLabel.Bottom + 8;
         }
 
         private void HandleOkClicked(object sender, EventArgs e)
