@@ -18,10 +18,10 @@ dotnet build tests/ObroVo.Tests/ObroVo.Tests.csproj -nologo -v q -clp:NoSummary
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee /tmp/obrovo-tests.log
+mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee tests/ObroVo.Tests/bin/test-run.log
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed.
 awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Errors:") e = $(i+1); if ($i == "Failed:") f = $(i+1); if ($i == "Skipped:") s = $(i+1) } }
-     END { printf "%d passed, %d failed, %d skipped\n", t - f - e - s, f + e, s }' /tmp/obrovo-tests.log
+     END { printf "%d passed, %d failed, %d skipped\n", t - f - e - s, f + e, s }' tests/ObroVo.Tests/bin/test-run.log
 exit $status
