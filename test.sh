@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel"
+DEBS="mono-devel vsftpd xvfb"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -16,9 +16,28 @@ fi
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build tests/ObroVo.Tests/ObroVo.Tests.csproj -nologo -v q -clp:NoSummary
 
+# vsftpd on 127.0.0.1:2121 with its own config, a local user "obrovoftp" and a throw-away
+# home directory (the FTP tests' server root); passive ports 40100-40199.
+ftpdir=$(mktemp -d /tmp/obrovo-ftp.XXXXXX)
+mkdir -p "$ftpdir/home" "$ftpdir/empty"
+chmod 755 "$ftpdir" "$ftpdir/empty"
+id obrovoftp >/dev/null 2>&1 || useradd -M -s /bin/bash obrovoftp
+usermod -d "$ftpdir/home" obrovoftp
+echo 'obrovoftp:ftp-Test-99' | chpasswd
+chown obrovoftp "$ftpdir/home"
+printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=2121 background=NO \
+    anonymous_enable=NO local_enable=YES write_enable=YES local_umask=022 pam_service_name=vsftpd \
+    seccomp_sandbox=NO connect_from_port_20=NO pasv_enable=YES pasv_min_port=40100 pasv_max_port=40199 \
+    port_enable=YES xferlog_enable=NO userlist_enable=NO "secure_chroot_dir=$ftpdir/empty" > "$ftpdir/vsftpd.conf"
+vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
+ftppid=$!
+trap 'kill $ftppid 2>/dev/null; rm -rf "$ftpdir"' EXIT
+for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null && break; sleep 0.1; done
+
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee /tmp/obrovo-tests.log
+# Windows Forms under Mono needs a display: a private Xvfb (no TCP) for the test run.
+xvfb-run -a -s "-nolisten tcp" mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee /tmp/obrovo-tests.log
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed.

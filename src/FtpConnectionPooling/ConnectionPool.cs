@@ -71,7 +71,7 @@ namespace FtpConnectionPooling
 		/// <summary>
 		/// Resets the pool, deciding whether the main connection may be used by it
 		/// </summary>
-		public void Reset()
+		public void Initialize()
 		{
 			// In Automatic mode the main connection goes to the pool only when no form of this
 			// application is active, so it stays free for the user interface.
@@ -126,7 +126,7 @@ namespace FtpConnectionPooling
 			}
 		}
 
-		public bool ShouldUseMainConnection()
+		public bool HasAvailableConnections()
 		{
 			return mainFree;
 		}
@@ -194,7 +194,7 @@ namespace FtpConnectionPooling
 				Monitor.Enter(poolLock);
 				// Retired slaves are counted, and so is main while mainFree is set. Retiring a
 				// slave therefore never frees room for a new one.
-				return activeConnections.Count + busyConnections.Count + deadConnections.Count + (ShouldUseMainConnection() ? 1 : 0);
+				return activeConnections.Count + busyConnections.Count + deadConnections.Count + (HasAvailableConnections() ? 1 : 0);
 			}
 			finally
 			{
@@ -205,7 +205,7 @@ namespace FtpConnectionPooling
 		/// <summary>
 		/// Query the number of connected slave connections
 		/// </summary>
-		internal int GetConnectedCount()
+		internal int GetAvailableCount()
 		{
 			try
 			{
@@ -232,12 +232,12 @@ namespace FtpConnectionPooling
 		/// <summary>
 		/// True if all slave connections have been retired
 		/// </summary>
-		internal bool IsRetiredAtLimit() { return deadConnections.Count == numSlaves; }
+		internal bool AllConnectionsFaulted() { return deadConnections.Count == numSlaves; }
 
 		/// <summary>
 		/// This reads busyConnections without taking poolLock.
 		/// </summary>
-		internal bool HasActiveTransfers()
+		internal bool IsTransferring()
 		{
 			foreach (ExFTPConnection con in busyConnections)
 			{
@@ -258,7 +258,7 @@ namespace FtpConnectionPooling
 		/// are available, null is returned.
 		/// </summary>
 		/// <returns></returns>
-		internal ExFTPConnection AcquireConnection()
+		internal ExFTPConnection ClaimAnyConnection()
 		{
 			try
 			{
@@ -295,7 +295,7 @@ namespace FtpConnectionPooling
 					con = main;
 					log.Log(Level.ALL, "Got master (pool) connection {0} - {1}", con.ConnectionInfo, GetTotalConnectionCount());
 				}
-				else if (!_masterUsed && IsRetiredAtLimit() && FallBackToMainConnection)
+				else if (!_masterUsed && AllConnectionsFaulted() && FallBackToMainConnection)
 				{
 					// Use main connection as a fall back
 					_masterUsed = true;
@@ -328,7 +328,7 @@ namespace FtpConnectionPooling
 		/// already in use.
 		/// </summary>
 		/// <returns></returns>
-		internal ExFTPConnection AcquireMasterConnection()
+		internal ExFTPConnection ClaimMainConnection()
 		{
 			try
 			{
@@ -351,7 +351,7 @@ namespace FtpConnectionPooling
 			}
 		}
 
-		internal FTPTask CancelTask(int taskID)
+		internal FTPTask GetTaskByID(int taskID)
 		{
 			FTPTask task;
 			try
@@ -423,7 +423,7 @@ namespace FtpConnectionPooling
 			}
 		}
 
-		internal void RetireConnection(ExFTPConnection con)
+		internal void DisposeConnection(ExFTPConnection con)
 		{
 			try
 			{
@@ -446,7 +446,7 @@ namespace FtpConnectionPooling
 			}
 		}
 
-		internal void CancelSlaveTransfers()
+		internal void CancelTransfers()
 		{
 			// The loop runs over a copy so that changes to busyConnections during cancellation
 			// don't invalidate the enumerator.

@@ -26,7 +26,7 @@ namespace FtpSync
 					Logger.SetTag(synchronizer.GetLogTag());
 					// Acquires the single-permit semaphore so that only one sync runs on this
 					// synchronizer at a time. FinishTask releases it.
-					synchronizer.semaphore.Acquire(0);
+					synchronizer.semaphore.Wait(0);
 					// An upload that always transfers does not need a remote listing, so it starts
 					// at once with no remote files.
 					if (Rules.Direction == TransferDirection.UPLOAD && Rules.TransferAlways)
@@ -344,7 +344,7 @@ namespace FtpSync
 					// On failure, pending transfers are cancelled, the task is failed, and then it
 					// is completed so that the semaphore is released.
 					Cancel();
-					exFTPConnection.TaskProcessor.FailTask(syncTask, ex);
+					exFTPConnection.TaskProcessor.ReportError(syncTask, ex);
 					FinishTask(syncTask, exFTPConnection);
 				}
 				catch (Exception error)
@@ -383,7 +383,7 @@ namespace FtpSync
 					try
 					{
 						Cancel();
-						exFTPConnection.TaskProcessor.FailTask(syncTask, ex);
+						exFTPConnection.TaskProcessor.ReportError(syncTask, ex);
 						FinishTask(syncTask, exFTPConnection);
 					}
 					catch (Exception error)
@@ -440,7 +440,7 @@ namespace FtpSync
 				try
 				{
 					Cancel();
-					exFTPConnection.TaskProcessor.FailTask(syncTask, ex);
+					exFTPConnection.TaskProcessor.ReportError(syncTask, ex);
 					FinishTask(syncTask, exFTPConnection);
 				}
 				catch (Exception error)

@@ -1,6 +1,9 @@
 using System;
 using System.Collections;
 using System.Threading;
+using ConnectionSettingsCapture;
+using FtpConnectionPooling;
+using TaskConnectionPairing;
 
 using EnterpriseDT.Net;
 using EnterpriseDT.Net.Ftp;

@@ -19,9 +19,9 @@ namespace TaskConnectionPairing
 			this._connection = connection;
 		}
 
-		public FTPTask Task() { return _task; }
+		public FTPTask GetTask() { return _task; }
 
-		public ExFTPConnection Connection() { return _connection; }
+		public ExFTPConnection GetConnection() { return _connection; }
 
 	}
 

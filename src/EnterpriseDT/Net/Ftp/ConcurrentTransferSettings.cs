@@ -1,6 +1,7 @@
 using System.ComponentModel;
 
 using EnterpriseDT.Net;
+using FtpConnectionPooling;
 
 namespace EnterpriseDT.Net.Ftp
 {

@@ -1,5 +1,7 @@
 using EnterpriseDT.Net.Ftp.Http;
 using EnterpriseDT.Util.Debug;
+using ConnectionSettingsCapture;
+using FtpConnectionPooling;
 using FtpSync;
 using FtpTaskProcessing;
 using System;
@@ -105,6 +107,9 @@ namespace EnterpriseDT.Net.Ftp {
 		/// Creates a new connection based on this one
 		/// </summary>
 		/// <param name="ftpClient"></param>
+		public ExFTPConnection() : this(new ExFTPClient()) {
+		}
+
 		protected ExFTPConnection(ExFTPClient ftpClient) : base(ftpClient) { 
 			// logger
 			log =  Logger.GetLogger("ExFTPConnection");
@@ -1266,7 +1271,7 @@ namespace EnterpriseDT.Net.Ftp {
 			}
 
 			// clear the task queue and cancel any current pool transfers
-			taskProcessor.CancelQueuedTasks(null);
+			taskProcessor.TaskFailed(null);
 			pool.CancelTransfers();						
 		}
 

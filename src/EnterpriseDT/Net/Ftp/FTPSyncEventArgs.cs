@@ -27,6 +27,20 @@ namespace EnterpriseDT.Net.Ftp
 			this.remote = remote;
 		}
 
+		internal FTPSyncEventArgs(
+			string localDirectory,
+			string remoteDirectory,
+			bool canBeCancelled,
+			bool cancel,
+			System.Exception ex,
+			FTPSyncResults results) :
+		this(new FTPFile(System.IO.Path.GetFileName(localDirectory), 0, true, DateTime.MinValue, localDirectory),
+			new FTPFile(EnterpriseDT.Util.PathUtil.GetFileName(remoteDirectory), 0, true, DateTime.MinValue, remoteDirectory),
+			canBeCancelled, cancel, ex)
+		{
+			this.theResults = results;
+		}
+
 		public FTPFile LocalDirectory 
 		{
 			get { return this.local; }

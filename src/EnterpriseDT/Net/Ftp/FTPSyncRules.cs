@@ -53,6 +53,9 @@ namespace EnterpriseDT.Net.Ftp
 			get { return includeFilesInFilter; }
 		}
 
+		/// <summary>The compiled file-name filters (null if there is no filter).</summary>
+		internal System.Text.RegularExpressions.Regex[] GetFilterPatterns() { return fileNameFilterRegex; }
+
 		[DefaultValue(FTPFilterType.Wildcard), Category("Synchronization"), Description("Controls whether the FileNameFilter should be interpreted as a wildcard string or a regular expression.")]
 		public FTPFilterType FilterType
 		{

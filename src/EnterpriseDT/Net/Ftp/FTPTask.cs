@@ -4,6 +4,7 @@ namespace EnterpriseDT.Net.Ftp
 	using System.Text;
 	using System.Threading;
 	using System.Reflection;
+	using ConnectionSettingsCapture;
 
 	using EnterpriseDT.Net.Ftp;
 	using EnterpriseDT.Util;

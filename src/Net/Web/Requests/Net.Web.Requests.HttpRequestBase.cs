@@ -10,11 +10,13 @@ namespace Net.Web.Requests
 	/// </summary>
 	internal interface HttpRequestBase
 	{
-		string GetAddress();
+		string GetRequestPath();
 		void SetAddress(string p0);
-		void SetContentLength(long p0);
+		void SetFileSize(long p0);
 		void SetTimeout(int p0);
 		HttpResponseBase GetResponse();
-		Stream GetRequestStream();
+		Stream GetStream();
+		void AddRange(int p0);
+		void SetHttpMethod(string p0);
 	}
 }

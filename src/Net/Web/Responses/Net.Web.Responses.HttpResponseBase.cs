@@ -16,7 +16,7 @@ namespace Net.Web.Responses
 		/// Content length is a long, so bodies beyond int range can be reported.
 		/// </summary>
 		long GetContentLength();
-		Stream GetResponseStream();
+		Stream GetStream();
 		void Close();
 	}
 }

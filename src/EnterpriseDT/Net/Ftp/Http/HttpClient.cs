@@ -6,6 +6,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 using ClientAdapters;
+using Net.Web.Requests;
+using Net.Web.Responses;
 using EnterpriseDT.Net.Proxy;
 using EnterpriseDT.Util;
 using EnterpriseDT.Util.Debug;

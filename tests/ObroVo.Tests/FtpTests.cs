@@ -1,0 +1,219 @@
+using System;
+using System.IO;
+using System.Linq;
+using EnterpriseDT.Net.Ftp;
+using Xunit;
+
+namespace ObroVo.Tests
+{
+    /// <summary>Jobs L1, L2 and L6 against the vsftpd that test.sh starts on 127.0.0.1.</summary>
+    public class FtpTests
+    {
+        static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
+
+        static ExFTPConnection NewConnection(string dir = null)
+        {
+            ExFTPConnection c = new ExFTPConnection();
+            c.ServerAddress = "127.0.0.1";
+            c.ServerPort = int.Parse(Env("FTP_PORT", "2121"));
+            c.UserName = Env("FTP_USER", "obrovoftp");
+            c.Password = Env("FTP_PASS", "ftp-Test-99");
+            c.UseGuiThreadIfAvailable = false;
+            c.ServerDirectory = dir;
+            return c;
+        }
+
+        static string LocalFile(byte[] content)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(path, content);
+            return path;
+        }
+
+        static byte[] Data(int n, int seed = 1)
+        {
+            byte[] b = new byte[n];
+            new Random(seed).NextBytes(b);
+            return b;
+        }
+
+        [Theory]
+        [InlineData(FTPConnectMode.PASV)]
+        [InlineData(FTPConnectMode.ACTIVE)]
+        public void L1_OperationsThroughTheComponent(FTPConnectMode mode)
+        {
+            string dir = "l1" + mode;
+            byte[] data = Data(100000);
+            using (ExFTPConnection c = NewConnection())
+            {
+                c.ConnectMode = mode;
+                c.Connect();
+                Assert.True(c.IsConnected);
+                if (c.DirectoryExists(dir))
+                    foreach (string f in c.GetFiles(dir))
+                        c.DeleteFile(dir + "/" + Path.GetFileName(f));
+                else
+                    c.CreateDirectory(dir);
+                Assert.True(c.ChangeWorkingDirectory(dir));
+                Assert.EndsWith("/" + dir, c.GetWorkingDirectory());
+                Assert.Equal(c.GetWorkingDirectory(), c.ServerDirectory);
+
+                string local = LocalFile(data);
+                c.UploadFile(local, "file.bin");
+                string back = local + ".back";
+                c.DownloadFile(back, "file.bin");
+                Assert.Equal(data, File.ReadAllBytes(back));
+
+                c.UploadStream(new MemoryStream(data), "stream.bin");
+                MemoryStream ms = new MemoryStream();
+                c.DownloadStream(ms, "stream.bin");
+                Assert.Equal(data, ms.ToArray());
+
+                c.UploadByteArray(new byte[] { 1, 2, 3 }, "bytes.bin");
+                c.UploadByteArray(new byte[] { 4, 5 }, "bytes.bin", true);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, c.DownloadByteArray("bytes.bin"));
+
+                // resume an upload and a download that stopped half-way; append a download
+                c.UploadByteArray(data.Take(40000).ToArray(), "resume.bin");
+                c.UploadFile(local, "resume.bin", WriteMode.Resume);
+                Assert.Equal(data, c.DownloadByteArray("resume.bin"));
+                File.WriteAllBytes(back, data.Take(30000).ToArray());
+                c.DownloadFile(back, "resume.bin", WriteMode.Resume);
+                Assert.Equal(data, File.ReadAllBytes(back));
+                c.DownloadFile(back, "bytes.bin", WriteMode.Append);
+                Assert.Equal(data.Length + 5, new FileInfo(back).Length);
+
+                FTPFile[] files = c.GetFileInfos();
+                FTPFile info = files.Single(f => f.Name == "file.bin");
+                Assert.Equal(data.Length, info.Size);
+                Assert.False(info.Dir);
+                Assert.Contains("stream.bin", c.GetFiles().Select(Path.GetFileName));
+                Assert.True(c.Exists("file.bin"));
+                Assert.False(c.Exists("nothing.bin"));
+                Assert.Equal(5, c.GetSize("bytes.bin"));
+                Assert.InRange(c.GetLastWriteTime("file.bin"), DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(5));
+
+                Assert.True(c.RenameFile("file.bin", "renamed.bin"));
+                Assert.False(c.Exists("file.bin"));
+                Assert.True(c.DeleteFile("renamed.bin"));
+                Assert.False(c.Exists("renamed.bin"));
+
+                Assert.Equal("200", c.InvokeSiteCommand("CHMOD", "600", "bytes.bin").ReplyCode);
+                Assert.StartsWith("-rw-------", c.GetFileInfos().Single(f => f.Name == "bytes.bin").Permissions);
+                Assert.Equal("200", c.InvokeFTPCommand("NOOP", "200").ReplyCode);
+                Assert.Contains("SIZE", c.GetFeatures());
+                Assert.StartsWith("UNIX", c.GetSystemType());
+
+                c.CreateDirectory("sub");
+                Assert.Contains(c.GetFileInfos(), f => f.Name == "sub" && f.Dir);
+                c.DeleteDirectory("sub");
+                Assert.True(c.ChangeWorkingDirectoryUp());
+                Assert.False(c.ServerDirectory.EndsWith(dir));
+                c.Close();
+                Assert.False(c.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordAndMissingFileGiveFTPException()
+        {
+            using (ExFTPConnection c = NewConnection())
+            {
+                c.Password = "wrong";
+                FTPException e = Assert.Throws<FTPException>(() => c.Connect());
+                Assert.Equal(530, e.ReplyCode);
+                Assert.False(c.IsConnected);
+            }
+            using (ExFTPConnection c = NewConnection())
+            {
+                c.Connect();
+                Assert.Equal(550, Assert.Throws<FTPException>(() => c.DownloadByteArray("missing.bin")).ReplyCode);
+                string local = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                Assert.Equal(550, Assert.Throws<FTPException>(() => c.DownloadFile(local, "missing.bin")).ReplyCode);
+                Assert.False(File.Exists(local));
+                Assert.Equal(550, Assert.Throws<FTPException>(() => c.GetSize("missing.bin")).ReplyCode);
+                // the connection is still usable afterwards
+                Assert.True(c.TestConnection());
+                c.Close();
+            }
+        }
+
+        [Fact]
+        public void L2_TasksCancelledAndConcurrent()
+        {
+            byte[] data = Data(300000, 2);
+            using (ExFTPConnection c = NewConnection())
+            {
+                c.EndConnect(c.BeginConnect(null, null));
+                if (!c.DirectoryExists("l2"))
+                    c.EndCreateDirectory(c.BeginCreateDirectory("l2", null, null));
+                c.EndChangeWorkingDirectory(c.BeginChangeWorkingDirectory("l2", null, null));
+
+                // a slow upload keeps the connection busy, so the next task waits in the queue
+                c.MaxTransferRate = 200000;
+                IAsyncResult upload = c.BeginUploadByteArray(data, "slow.bin", null, null);
+                IAsyncResult size = c.BeginGetSize("slow.bin", null, null);
+                Assert.True(c.CancelTask(size));
+                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
+                c.EndUploadByteArray(upload);
+                c.MaxTransferRate = -1;
+                Assert.Equal(data, c.EndDownloadByteArray(c.BeginDownloadByteArray("slow.bin", null, null)));
+                Assert.Contains(c.EndGetFileInfos(c.BeginGetFileInfos(null, null)), f => f.Name == "slow.bin");
+                c.EndClose(c.BeginClose(null, null));
+            }
+
+            using (ExFTPConnection c = NewConnection("l2"))
+            {
+                c.ConcurrentTransferSettings.Enabled = true;
+                c.ConcurrentTransferSettings.MaxConnections = 3;
+                c.Connect();
+                string[] locals = Enumerable.Range(0, 6).Select(i => LocalFile(Data(50000, 10 + i))).ToArray();
+                IAsyncResult[] tasks = locals.Select((l, i) => c.BeginUploadFile(l, "pooled" + i + ".bin", WriteMode.Overwrite, null, null)).ToArray();
+                foreach (IAsyncResult t in tasks)
+                    c.EndUploadFile(t);
+                for (int i = 0; i < locals.Length; i++)
+                    Assert.Equal(File.ReadAllBytes(locals[i]), c.DownloadByteArray("pooled" + i + ".bin"));
+                c.Close();
+            }
+        }
+
+        [Fact]
+        public void L6_SaveLoadAndCloneKeepSettings()
+        {
+            ExFTPConnection c = NewConnection("some/dir");
+            c.ConnectMode = FTPConnectMode.ACTIVE;
+            c.TransferType = FTPTransferType.ASCII;
+            c.Timeout = 5000;
+            c.LocalDirectory = "/tmp";
+            c.ActivePortRange.UseOSAssignment = false;
+            c.ActivePortRange.LowPort = 45000;
+            c.ActivePortRange.HighPort = 45100;
+            c.ConcurrentTransferSettings.Enabled = true;
+            c.ConcurrentTransferSettings.MaxConnections = 5;
+            c.CommandEncoding = System.Text.Encoding.UTF8;
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            c.Save(path);
+            ExFTPConnection loaded = new ExFTPConnection();
+            loaded.Load(path);
+            foreach (ExFTPConnection copy in new[] { loaded, (ExFTPConnection)c.Clone() })
+            {
+                Assert.Equal(c.ServerAddress, copy.ServerAddress);
+                Assert.Equal(c.ServerPort, copy.ServerPort);
+                Assert.Equal(c.UserName, copy.UserName);
+                Assert.Equal(c.Password, copy.Password);
+                Assert.Equal("some/dir", copy.ServerDirectory);
+                Assert.Equal(FTPConnectMode.ACTIVE, copy.ConnectMode);
+                Assert.Equal(FTPTransferType.ASCII, copy.TransferType);
+                Assert.Equal(5000, copy.Timeout);
+                Assert.Equal("/tmp", copy.LocalDirectory);
+                Assert.False(copy.ActivePortRange.UseOSAssignment);
+                Assert.Equal(45000, copy.ActivePortRange.LowPort);
+                Assert.Equal(45100, copy.ActivePortRange.HighPort);
+                Assert.True(copy.ConcurrentTransferSettings.Enabled);
+                Assert.Equal(5, copy.ConcurrentTransferSettings.MaxConnections);
+                Assert.Equal("utf-8", copy.CommandEncoding.WebName);
+                Assert.False(copy.UseGuiThreadIfAvailable);
+            }
+        }
+    }
+}
