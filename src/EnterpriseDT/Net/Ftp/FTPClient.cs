@@ -755,10 +755,12 @@ namespace EnterpriseDT.Net.Ftp
             if (TransferStartedEx != null)
                 TransferStartedEx(this, new TransferEventArgs(srcStream, remoteFile, TransferDirection.UPLOAD, transferType));
             bool failed = true;
+            bool started = false;
             long count;
             try
             {
                 InitDataTransfer((append ? "APPE " : "STOR ") + remoteFile, offset);
+                started = true;
                 Stream output = GetOutputStream();
                 count = Copy(srcStream, output, remoteFile, offset, true, true);
                 if (output != data.GetDataStream())
@@ -771,7 +773,7 @@ namespace EnterpriseDT.Net.Ftp
                 resumeMarker = 0;
                 if (closeStreamsAfterTransfer)
                     srcStream.Close();
-                if (control != null)
+                if (started && control != null)
                     EndDataTransfer(failed);
             }
             if (TransferCompleteEx != null)
@@ -836,9 +838,11 @@ namespace EnterpriseDT.Net.Ftp
             if (TransferStartedEx != null)
                 TransferStartedEx(this, new TransferEventArgs(destStream, remoteFile, TransferDirection.DOWNLOAD, transferType));
             bool failed = true;
+            bool started = false;
             try
             {
                 InitDataTransfer("RETR " + remoteFile, offset);
+                started = true;
                 Stream input = GetInputStream();
                 Copy(input, destStream, remoteFile, offset, false, true);
                 if (input != data.GetDataStream())
@@ -851,7 +855,7 @@ namespace EnterpriseDT.Net.Ftp
                 resumeMarker = 0;
                 if (closeStreamsAfterTransfer)
                     destStream.Close();
-                if (control != null)
+                if (started && control != null)
                     EndDataTransfer(failed);
             }
             if (TransferCompleteEx != null)
