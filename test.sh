@@ -21,14 +21,14 @@ dotnet build tests/ObroVo.Tests/ObroVo.Tests.csproj -nologo -v q -clp:NoSummary
 ftpdir=$(mktemp -d /tmp/obrovo-ftp.XXXXXX)
 mkdir -p "$ftpdir/home" "$ftpdir/empty"
 chmod 755 "$ftpdir" "$ftpdir/empty"
-id obrovoftp >/dev/null 2>&1 || useradd -M -s /bin/bash obrovoftp
-usermod -d "$ftpdir/home" obrovoftp
+id obrovoftp >/dev/null 2>&1 || useradd -M -d /tmp -s /bin/bash obrovoftp
+[ "$(getent passwd obrovoftp | cut -d: -f6)" = /tmp ] || usermod -d /tmp obrovoftp
 echo 'obrovoftp:ftp-Test-99' | chpasswd
 chown obrovoftp "$ftpdir/home"
 printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=2121 background=NO \
     anonymous_enable=NO local_enable=YES write_enable=YES local_umask=022 pam_service_name=vsftpd \
     seccomp_sandbox=NO connect_from_port_20=NO pasv_enable=YES pasv_min_port=40100 pasv_max_port=40199 \
-    port_enable=YES xferlog_enable=NO userlist_enable=NO "secure_chroot_dir=$ftpdir/empty" > "$ftpdir/vsftpd.conf"
+    port_enable=YES xferlog_enable=NO userlist_enable=NO "secure_chroot_dir=$ftpdir/empty" "local_root=$ftpdir/home" > "$ftpdir/vsftpd.conf"
 vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
 trap 'kill $ftppid 2>/dev/null; rm -rf "$ftpdir"' EXIT

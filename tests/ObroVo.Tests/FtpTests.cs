@@ -38,15 +38,20 @@ namespace ObroVo.Tests
         }
 
         [Theory]
-        [InlineData(FTPConnectMode.PASV)]
-        [InlineData(FTPConnectMode.ACTIVE)]
-        public void L1_OperationsThroughTheComponent(FTPConnectMode mode)
+        [InlineData(FTPConnectMode.PASV, false, "PASV")]
+        [InlineData(FTPConnectMode.ACTIVE, false, "PORT ")]
+        [InlineData(FTPConnectMode.PASV, true, "EPSV")]
+        [InlineData(FTPConnectMode.ACTIVE, true, "EPRT |1|127.0.0.1|")]
+        public void L1_OperationsThroughTheComponent(FTPConnectMode mode, bool extensions, string dataCommand)
         {
-            string dir = "l1" + mode;
+            string dir = "l1" + mode + extensions;
             byte[] data = Data(100000);
             using (ExFTPConnection c = NewConnection())
             {
                 c.ConnectMode = mode;
+                c.ForceConnectModeExtensions = extensions;
+                int dataCommands = 0;
+                c.CommandSent += (s, e) => { if (e.Message.StartsWith(dataCommand)) dataCommands++; };
                 c.Connect();
                 Assert.True(c.IsConnected);
                 if (c.DirectoryExists(dir))
@@ -83,6 +88,13 @@ namespace ObroVo.Tests
                 c.DownloadFile(back, "bytes.bin", WriteMode.Append);
                 Assert.Equal(data.Length + 5, new FileInfo(back).Length);
 
+                // ASCII mode sends CRLF line ends and gives local ones back
+                c.TransferType = FTPTransferType.ASCII;
+                c.UploadByteArray(new byte[] { (byte)'a', 10, (byte)'b', 10 }, "text.txt");
+                Assert.Equal(new byte[] { (byte)'a', 10, (byte)'b', 10 }, c.DownloadByteArray("text.txt"));
+                c.TransferType = FTPTransferType.BINARY;
+                Assert.Equal(6, c.GetSize("text.txt"));
+
                 FTPFile[] files = c.GetFileInfos();
                 FTPFile info = files.Single(f => f.Name == "file.bin");
                 Assert.Equal(data.Length, info.Size);
@@ -111,6 +123,7 @@ namespace ObroVo.Tests
                 Assert.False(c.ServerDirectory.EndsWith(dir));
                 c.Close();
                 Assert.False(c.IsConnected);
+                Assert.True(dataCommands > 10);
             }
         }
 
@@ -156,6 +169,11 @@ namespace ObroVo.Tests
                 Assert.True(c.CancelTask(size));
                 Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
                 c.EndUploadByteArray(upload);
+                // a running transfer is stopped
+                upload = c.BeginUploadByteArray(data, "cancelled.bin", null, null);
+                System.Threading.Thread.Sleep(300);
+                Assert.True(c.CancelTask(upload));
+                Assert.Throws<FTPTransferCancelledException>(() => c.EndUploadByteArray(upload));
                 c.MaxTransferRate = -1;
                 Assert.Equal(data, c.EndDownloadByteArray(c.BeginDownloadByteArray("slow.bin", null, null)));
                 Assert.Contains(c.EndGetFileInfos(c.BeginGetFileInfos(null, null)), f => f.Name == "slow.bin");
@@ -166,6 +184,8 @@ namespace ObroVo.Tests
             {
                 c.ConcurrentTransferSettings.Enabled = true;
                 c.ConcurrentTransferSettings.MaxConnections = 3;
+                int logins = 0;
+                c.CommandSent += (s, e) => { if (e.Message.StartsWith("USER")) logins++; };
                 c.Connect();
                 string[] locals = Enumerable.Range(0, 6).Select(i => LocalFile(Data(50000, 10 + i))).ToArray();
                 IAsyncResult[] tasks = locals.Select((l, i) => c.BeginUploadFile(l, "pooled" + i + ".bin", WriteMode.Overwrite, null, null)).ToArray();
@@ -173,7 +193,42 @@ namespace ObroVo.Tests
                     c.EndUploadFile(t);
                 for (int i = 0; i < locals.Length; i++)
                     Assert.Equal(File.ReadAllBytes(locals[i]), c.DownloadByteArray("pooled" + i + ".bin"));
+                Assert.True(logins >= 2, "transfers ran on pooled connections");
                 c.Close();
+            }
+        }
+
+        [Fact]
+        public void ListingsOfUnixAndWindowsServersAreParsed()
+        {
+            FTPFile[] unix = new FTPFileFactory("UNIX Type: L8").Parse(new[] {
+                "total 12",
+                "drwxr-xr-x    2 1001     1001         4096 Mar 03  2021 sub dir",
+                "-rw-r--r--    1 ftp      ftp        123456 Jan 05 10:20 a file.txt",
+                "lrwxrwxrwx    1 0        0               7 Feb 29  2020 link -> target",
+                "drwxr-xr-x    2 0        0            4096 Jan 01  2020 .." });
+            Assert.Equal(3, unix.Length);
+            Assert.True(unix[0].Dir);
+            Assert.Equal("sub dir", unix[0].Name);
+            Assert.Equal(new DateTime(2021, 3, 3), unix[0].LastModified);
+            Assert.Equal(123456, unix[1].Size);
+            Assert.Equal(10, unix[1].LastModified.Hour);
+            Assert.True(unix[1].LastModified <= DateTime.Now.AddDays(2));
+            Assert.True(unix[2].Link);
+            Assert.Equal("link", unix[2].Name);
+            Assert.Equal("target", unix[2].LinkedName);
+
+            // a Windows server that answers SYST with UNIX is still recognised from its lines
+            foreach (string system in new[] { "Windows_NT", "UNIX" })
+            {
+                FTPFile[] win = new FTPFileFactory(system).Parse(new[] {
+                    "03-04-21  01:05PM       <DIR>          Some Dir",
+                    "12-31-2020  09:00AM               1024 b.txt" });
+                Assert.True(win[0].Dir);
+                Assert.Equal("Some Dir", win[0].Name);
+                Assert.Equal(new DateTime(2021, 3, 4, 13, 5, 0), win[0].LastModified);
+                Assert.Equal(1024, win[1].Size);
+                Assert.Equal(new DateTime(2020, 12, 31, 9, 0, 0), win[1].LastModified);
             }
         }
 

@@ -136,18 +136,18 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		/// </summary>
 		public override void Connect()
 		{
-			CheckConnectionSettings(false);
+			CheckConnectionProperties(false);
 			
 			if (this.RemoteHost == null)
 			{
 				throw new SSLFTPException("RemoteHost not set.", null, null);
 			}
 			
-			if (ControlPort < 0)
+			if (controlPort < 0)
 			{
 				// A negative port means none was chosen. Implicit FTPS then uses 990 and explicit
 				// uses 21.
-				ControlPort = isImplicitFTPS ? 990 : 21;
+				controlPort = isImplicitFTPS ? 990 : 21;
 			}
 			
 			if (this.logger.DebugEnabled)
@@ -168,9 +168,9 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 				this.sslPolicy.Protocol = EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None;
 			}
 			
-			controlConnection = new SslControlSocket(this.isImplicitFTPS, socks, this.ProxySettings, sslPolicy, RemoteHost, ControlPort, serverTimeoutMillis, serverCompatibilityFlags, ControlEncoding, this.logTag);
-			((SslControlSocket) controlConnection).ForceConnectModeExtensions = ForceConnectModeExtensions;
-			ConnectControlSock();
+			control = new SslControlSocket(this.isImplicitFTPS, socks, this.ProxySettings, sslPolicy, RemoteHost, ControlPort, defaultTimeout, serverCompatibilityFlags, ControlEncoding, this.logTag);
+			((SslControlSocket) control).ForceConnectModeExtensions = ForceConnectModeExtensions;
+			Initialise();
 		}
 
         /// <summary> 
@@ -198,7 +198,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		/// </summary>
 		public void  Auth()
 		{
-			CheckConnectionSettings(true);
+			CheckConnectionProperties(true);
 			
 			if (!isImplicitFTPS)
 			{
@@ -228,15 +228,15 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 				throw new SSLFTPException("This version of Auth() can be used with explicit FTPS only.", null, null);
 			}
 			
-			CheckConnectionSettings(true);
+			CheckConnectionProperties(true);
 			
 		    SetSSLProtocol(this.sslPolicy, minSsl, maxSsl);
 		    
-			FTPReply reply = controlConnection.SendCommand("AUTH " + this.protocol);
+			FTPReply reply = control.SendCommand("AUTH " + this.protocol);
 			
 		    try
 	        {
-	            LastValidReply = controlConnection.ValidateReply(reply, "234", "334", "200");
+	            lastValidReply = control.ValidateReply(reply, "234", "334", "200");
 			}
 			catch (FTPException te)
 			{
@@ -245,11 +245,11 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			    // method.
 			    this.logger.Debug("AUTH " + this.protocol + " failed. Trying SSL ("+te.Message+")");
 				this.protocol = SSLFTPClient.PROT_SSL;
-			    reply = controlConnection.SendCommand("AUTH " + this.protocol);
-			    LastValidReply = controlConnection.ValidateReply(reply, "234", "334", "200");
+			    reply = control.SendCommand("AUTH " + this.protocol);
+			    lastValidReply = control.ValidateReply(reply, "234", "334", "200");
 			}		    
 		    
-		    ((SslControlSocket) controlConnection).StartHandshake();
+		    ((SslControlSocket) control).StartHandshake();
 		    
 			// Configure the encryption state of the directory-listing and upload/download sockets.
 			if (secureDataChannels)
@@ -334,11 +334,11 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		/// <throws>  FTPException If the secure connection was not already configured. </throws>
 		public void  ClearControlChannel()
 		{
-			CheckConnectionSettings(true);
+			CheckConnectionProperties(true);
 			
 			// CCC is only meaningful on an already secured control channel, so the handshake state
 			// is checked first.
-			if (!((SslControlSocket) controlConnection).IsHandshakeComplete())
+			if (!((SslControlSocket) control).IsHandshakeComplete())
 			{
 				throw new FTPException("Must issue \"AUTH\" command before issuing \"CCC\" command.");
 			}
@@ -348,16 +348,16 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 				throw new SSLFTPException("The \"CCC\" command can be used with explicit FTPS only.", null, null);
 			}
 			
-			((SslControlSocket) controlConnection).SetShutdownWait();
+			((SslControlSocket) control).SetShutdownWait();
 			
 			// The secure layer is disconnected before CCC is sent, and the session is cleared only
 			// after the reply validates.
-			FTPReply reply = base.controlConnection.SendCommand("CCC");
+			FTPReply reply = base.control.SendCommand("CCC");
 
 		    String[] requiredCodes = new String[]{"234", "200"};
-			LastValidReply	= controlConnection.ValidateReply(reply, requiredCodes);
+			lastValidReply	= control.ValidateReply(reply, requiredCodes);
 			
-			((SslControlSocket) controlConnection).ClearSecureSession();
+			((SslControlSocket) control).ClearSecureSession();
 		}
 		
 		/// <summary> Configures the protection level of the data channels (RFC-2228)
@@ -367,19 +367,19 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		/// </param>
 		public void  Prot(SSLFTPDataProtectionType protectionType)
 		{
-			CheckConnectionSettings(true);
+			CheckConnectionProperties(true);
 			
-			if (!((SslControlSocket) controlConnection).IsHandshakeComplete())
+			if (!((SslControlSocket) control).IsHandshakeComplete())
 			{
 				throw new FTPException("Must issue \"AUTH\" command or use implicit SSL before issuing \"PBSZ\" command.");
 			}
 			
 			// Only Private maps to 'P'. Every other protection type sends 'C'.
 			char protChar = (protectionType == SSLFTPDataProtectionType.Private) ? CHAR_PRIVATE_PROT : CHAR_CLEAR_PROT; 
-			FTPReply reply = controlConnection.SendCommand("PROT " + protChar);
-			LastValidReply	= controlConnection.ValidateReply(reply, "200");
+			FTPReply reply = control.SendCommand("PROT " + protChar);
+			lastValidReply	= control.ValidateReply(reply, "200");
 			
-			((SslControlSocket) controlConnection).SetDataChannelSecured(protectionType == SSLFTPDataProtectionType.Private);
+			((SslControlSocket) control).SetDataChannelSecured(protectionType == SSLFTPDataProtectionType.Private);
 		}
 
 		/// <summary> Sends the PBSZ (Protection Buffer Size) command.
@@ -393,9 +393,9 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		/// <throws>  FTPException If a buffer size other than 0 was specified. </throws>
 		public void  Pbsz(int bufferSize)
 		{
-			CheckConnectionSettings(true);
+			CheckConnectionProperties(true);
 			
-			if (!((SslControlSocket) controlConnection).IsHandshakeComplete())
+			if (!((SslControlSocket) control).IsHandshakeComplete())
 			{
 				throw new FTPException("Must issue \"AUTH\" command or use implicit SSL before issuing \"PBSZ\" command.");
 			}
@@ -403,8 +403,8 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			// Only 0 is sent to the server. Any other size throws without sending a command.
 			if (bufferSize == 0)
 			{
-				FTPReply reply = base.controlConnection.SendCommand("PBSZ " + bufferSize);
-				LastValidReply = controlConnection.ValidateReply(reply, "200", "235");
+				FTPReply reply = base.control.SendCommand("PBSZ " + bufferSize);
+				lastValidReply = control.ValidateReply(reply, "200", "235");
 			}
 			else
 			{
@@ -421,7 +421,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
         {
 			set
 			{
-				CheckConnectionSettings(false);
+				CheckConnectionProperties(false);
 				this.serverCompatibilityFlags = value;
 			}
 			get
@@ -442,7 +442,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			}
 		    set
 		    {
-				CheckConnectionSettings(false);
+				CheckConnectionProperties(false);
 		        this.clientCertificate = value;
 		        
 		        // Assigning null removes the client certificate from the policy as well as from
@@ -463,7 +463,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			}
 		    set
 		    {
-				CheckConnectionSettings(false);
+				CheckConnectionProperties(false);
 		        this.serverValidationCertificate = value;
 		        
 		        // A null value clears the certificate used to validate the server.
@@ -478,14 +478,14 @@ namespace EnterpriseDT.Net.Ftp.Ssl
         {
             get
             {
-                CheckConnectionSettings(true);
+                CheckConnectionProperties(true);
 
-                if (!((SslControlSocket)controlConnection).IsHandshakeComplete())
+                if (!((SslControlSocket)control).IsHandshakeComplete())
                 {
                     throw new FTPException("Must issue \"AUTH\" command or use implicit SSL before the server certificate may be accessed.");
                 }
 
-                return ((SslControlSocket) controlConnection).GetServerCertificate();
+                return ((SslControlSocket) control).GetServerCertificate();
             }
         }
 
@@ -498,7 +498,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			get
 			{
 				// Both conditions must hold: connected, and the handshake flag set.
-				return ((base.IsConnected && ((SslControlSocket) controlConnection).IsHandshakeComplete()));
+				return ((base.IsConnected && ((SslControlSocket) control).IsHandshakeComplete()));
 			}
 		}
 	
@@ -514,7 +514,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			}
 			set
 			{
-				CheckConnectionSettings(false);
+				CheckConnectionProperties(false);
 				this.isImplicitFTPS = value;
 			}
 		}
@@ -532,7 +532,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
             }
             set
             {
-                CheckConnectionSettings(false);
+                CheckConnectionProperties(false);
 
                 this.useSessionResumption = value;
                 // Resumption is controlled by clearing or setting the disable bit. Other
@@ -562,7 +562,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
             }
             set
             {
-                CheckConnectionSettings(false);
+                CheckConnectionProperties(false);
 
                 this.allowExtendedMasterSecretNegotiation = value;
                 // The disable bit is set when this property is false, and cleared when it is true.
@@ -591,7 +591,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
             }
             set
             {
-                CheckConnectionSettings(false);
+                CheckConnectionProperties(false);
 
                 this.allowClientHelloExtensions = value;
                 // Turning hello extensions off also rules out extended master secret negotiation,
@@ -761,7 +761,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		{
 			get
 			{
-				return (SslControlSocket) controlConnection;
+				return (SslControlSocket) control;
 			}
 		}
 	}
