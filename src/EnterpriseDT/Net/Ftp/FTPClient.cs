@@ -354,11 +354,16 @@ namespace EnterpriseDT.Net.Ftp
             }
         }
 
-        /// <summary>Sends NOOP; false if the connection is broken.</summary>
+        /// <summary>
+        /// Sends NOOP; false if the connection is broken. A client that another thread is using
+        /// (it holds the lock on this object) is busy, not broken, and is left alone.
+        /// </summary>
         public bool TestConnection()
         {
             if (!IsConnected)
                 return false;
+            if (!System.Threading.Monitor.TryEnter(this))
+                return true;
             try
             {
                 control.ValidateReply(control.SendCommand("NOOP"), "200", "250");
@@ -368,6 +373,10 @@ namespace EnterpriseDT.Net.Ftp
             {
                 log.Warn("Connection test failed: " + e.Message);
                 return false;
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
             }
         }
 

@@ -24,8 +24,8 @@ namespace EnterpriseDT.Net.Ftp
         /// <summary>The protocol in use.</summary>
         protected FileTransferProtocol ftpType = FileTransferProtocol.FTP;
 
-        /// <summary>Held while a client operation runs.</summary>
-        protected internal object clientLock = new object();
+        /// <summary>Held while a client operation runs (the FTP client object itself, see FTPClient.TestConnection).</summary>
+        protected internal object clientLock;
 
         /// <summary>If false no events are raised.</summary>
         protected bool areEventsEnabled = true;
@@ -65,6 +65,7 @@ namespace EnterpriseDT.Net.Ftp
             instanceId = System.Threading.Interlocked.Increment(ref instanceCount);
             logTag = new LogTag("C" + instanceId);
             this.ftpClient = ftpClient;
+            clientLock = ftpClient;
             ftpClient.logTag = logTag;
             activeClient = ftpClient;
             ftpClient.CommandSent += new FTPMessageHandler(ftpClient_CommandSent);
@@ -159,14 +160,14 @@ namespace EnterpriseDT.Net.Ftp
         public virtual string UserName
         {
             get { return userName; }
-            set { CheckConnection(false); userName = value; }
+            set { userName = value; }
         }
 
         [DefaultValue(null)]
         public virtual string Password
         {
             get { return password; }
-            set { CheckConnection(false); password = value; }
+            set { password = value; }
         }
 
         /// <summary>Account information sent with ACCT after login (null: none).</summary>
