@@ -50,6 +50,7 @@ namespace EnterpriseDT.Net.Ftp
         private bool synchronizePassiveConnections;
         private TimeSpan timeDifference = TimeSpan.Zero;
         private FTPFileFactory fileFactory;
+        private FTPFileFactory systemFileFactory;
         private CultureInfo parsingCulture = CultureInfo.InvariantCulture;
         private bool resume;
         private long resumeMarker;
@@ -203,8 +204,16 @@ namespace EnterpriseDT.Net.Ftp
         public TimeSpan TimeDifference { get { return timeDifference; } set { timeDifference = value; } }
 
         /// <summary>Whether the listing times give seconds.</summary>
-        public bool TimeIncludesSeconds { get { return fileFactory != null && fileFactory.TimeIncludesSeconds; } }
+        public bool TimeIncludesSeconds
+        {
+            get
+            {
+                FTPFileFactory f = fileFactory ?? systemFileFactory;
+                return f != null && f.TimeIncludesSeconds;
+            }
+        }
 
+        /// <summary>The listing parser set by the user (null: chosen from the server's system type).</summary>
         public FTPFileFactory FTPFileFactory { get { return fileFactory; } set { fileFactory = value; } }
 
         public CultureInfo ParsingCulture
@@ -215,6 +224,8 @@ namespace EnterpriseDT.Net.Ftp
                 parsingCulture = value ?? CultureInfo.InvariantCulture;
                 if (fileFactory != null)
                     fileFactory.ParsingCulture = parsingCulture;
+                if (systemFileFactory != null)
+                    systemFileFactory.ParsingCulture = parsingCulture;
             }
         }
 
@@ -267,7 +278,7 @@ namespace EnterpriseDT.Net.Ftp
             control.ActivePortRange = activePortRange;
             control.timeout = defaultTimeout;
             serverTransferType = null;
-            fileFactory = fileFactory != null && fileFactory.System == null ? fileFactory : null;
+            systemFileFactory = null;
             try
             {
                 FTPReply reply = control.ReadReply();
@@ -1003,7 +1014,8 @@ namespace EnterpriseDT.Net.Ftp
         public virtual FTPFile[] DirDetails(string dirname, FTPFileCallback dirListCallback)
         {
             string[] lines = Dir(dirname, true);
-            if (fileFactory == null)
+            FTPFileFactory factory = fileFactory ?? systemFileFactory;
+            if (factory == null)
             {
                 string system = "UNIX";
                 try
@@ -1014,10 +1026,10 @@ namespace EnterpriseDT.Net.Ftp
                 {
                     log.Debug("SYST failed: " + e.Message);
                 }
-                fileFactory = new FTPFileFactory(system);
-                fileFactory.ParsingCulture = parsingCulture;
+                factory = systemFileFactory = new FTPFileFactory(system);
+                factory.ParsingCulture = parsingCulture;
             }
-            FTPFile[] files = fileFactory.Parse(lines);
+            FTPFile[] files = factory.Parse(lines);
             string dir = string.IsNullOrEmpty(dirname) ? null : dirname;
             foreach (FTPFile f in files)
             {
