@@ -415,6 +415,20 @@ namespace EnterpriseDT.Net.Ftp
 
         internal string GetLogID() { return logTag.ToString(); }
 
+        /// <summary>A number that tells the connection components of this process apart.</summary>
+        public int GetInstanceId() { return instanceId; }
+
+        /// <summary>The component's site (null outside a container).</summary>
+        public ISite GetSite() { return Site; }
+
+        /// <summary>The connection for log messages.</summary>
+        [Browsable(false)]
+        public string ConnectionDescription { get { return ConnectionInfo; } }
+
+        /// <summary>The log tag of this connection, which tells its sessions apart in the log.</summary>
+        [Browsable(false)]
+        public string SessionID { get { return logTag.ToString(); } }
+
         internal void SetTransferringData(bool value) { isTransferringData = value; }
 
         #endregion
