@@ -16,8 +16,8 @@ fi
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build tests/ObroVo.Tests/ObroVo.Tests.csproj -nologo -v q -clp:NoSummary
 
-# vsftpd on 127.0.0.1:2121 with its own config, a local user "obrovoftp" and a throw-away
-# home directory (the FTP tests' server root); passive ports 40100-40199.
+# vsftpd on 127.0.0.1 (the first free port from 2121, passed to the tests as FTP_PORT) with its
+# own config, a local user "obrovoftp" and a throw-away server root; passive ports 40100-40199.
 ftpdir=$(mktemp -d /tmp/obrovo-ftp.XXXXXX)
 mkdir -p "$ftpdir/home" "$ftpdir/empty"
 chmod 755 "$ftpdir" "$ftpdir/empty"
@@ -25,14 +25,19 @@ id obrovoftp >/dev/null 2>&1 || useradd -M -d /tmp -s /bin/bash obrovoftp
 [ "$(getent passwd obrovoftp | cut -d: -f6)" = /tmp ] || usermod -d /tmp obrovoftp
 echo 'obrovoftp:ftp-Test-99' | chpasswd
 chown obrovoftp "$ftpdir/home"
-printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=2121 background=NO \
+export FTP_PORT=2121
+while (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null; do FTP_PORT=$((FTP_PORT + 1)); done
+printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=$FTP_PORT background=NO \
     anonymous_enable=NO local_enable=YES write_enable=YES local_umask=022 pam_service_name=vsftpd \
     seccomp_sandbox=NO connect_from_port_20=NO pasv_enable=YES pasv_min_port=40100 pasv_max_port=40199 \
     port_enable=YES xferlog_enable=NO userlist_enable=NO "secure_chroot_dir=$ftpdir/empty" "local_root=$ftpdir/home" > "$ftpdir/vsftpd.conf"
-vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
+# its own session: on SIGTERM vsftpd signals its whole process group
+setsid vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-trap 'kill $ftppid 2>/dev/null; rm -rf "$ftpdir"' EXIT
-for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null && break; sleep 0.1; done
+stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; exit $st; }
+trap stop_servers EXIT
+for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
+kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
