@@ -199,6 +199,25 @@ namespace ObroVo.Tests
         }
 
         [Fact]
+        public void L1_ExFTPClientOnItsOwn()
+        {
+            ExFTPClient client = new ExFTPClient();
+            client.RemoteHost = "127.0.0.1";
+            client.ControlPort = int.Parse(Env("FTP_PORT", "2121"));
+            client.Connect();
+            client.Login(Env("FTP_USER", "obrovoftp"), Env("FTP_PASS", "ftp-Test-99"));
+            Assert.Throws<FTPException>(() => client.RemoteHost = "localhost");
+            client.Put(new byte[] { 7, 8, 9 }, "client.bin");
+            Assert.Equal(new byte[] { 7, 8, 9 }, client.Get("client.bin"));
+            Assert.Contains(client.DirDetails(""), f => f.Name == "client.bin" && f.Size == 3);
+            Assert.Equal(3, client.Size("client.bin"));
+            client.Delete("client.bin");
+            Assert.False(client.Exists("client.bin"));
+            client.Quit();
+            Assert.False(client.IsConnected);
+        }
+
+        [Fact]
         public void ListingsOfUnixAndWindowsServersAreParsed()
         {
             FTPFile[] unix = new FTPFileFactory("UNIX Type: L8").Parse(new[] {
