@@ -162,13 +162,20 @@ namespace ObroVo.Tests
                     c.EndCreateDirectory(c.BeginCreateDirectory("l2", null, null));
                 c.EndChangeWorkingDirectory(c.BeginChangeWorkingDirectory("l2", null, null));
 
-                // a slow upload keeps the connection busy, so the next task waits in the queue
+                // a slow upload keeps the connection busy, so the next task waits in the queue;
+                // NOOPs sent during it keep the control connection alive and its replies in step
                 c.MaxTransferRate = 200000;
+                c.KeepAlivePeriodSecs = 1;
+                c.KeepAliveTransfer = true;
+                int noops = 0;
+                c.CommandSent += (s, e) => { if (e.Message == "NOOP") noops++; };
                 IAsyncResult upload = c.BeginUploadByteArray(data, "slow.bin", null, null);
                 IAsyncResult size = c.BeginGetSize("slow.bin", null, null);
                 Assert.True(c.CancelTask(size));
                 Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
                 c.EndUploadByteArray(upload);
+                Assert.True(noops > 0);
+                Assert.Equal(data.Length, c.EndGetSize(c.BeginGetSize("slow.bin", null, null)));
                 // a running transfer is stopped
                 upload = c.BeginUploadByteArray(data, "cancelled.bin", null, null);
                 System.Threading.Thread.Sleep(300);

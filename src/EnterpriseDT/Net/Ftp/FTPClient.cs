@@ -55,6 +55,7 @@ namespace EnterpriseDT.Net.Ftp
         private bool resume;
         private long resumeMarker;
         private volatile bool cancelTransfer;
+        private int pendingNoops;
         private long lastBytesTransferred;
         private string lastFileTransferred;
         private string[] welcomeMessage;
@@ -645,6 +646,7 @@ namespace EnterpriseDT.Net.Ftp
         {
             CheckConnectionProperties(true);
             cancelTransfer = false;
+            pendingNoops = 0;
             data = control.CreateDataSocket(connectMode);
             try
             {
@@ -694,6 +696,7 @@ namespace EnterpriseDT.Net.Ftp
                 if (serverWakeupInterval > 0 && (DateTime.Now - lastWakeup).TotalSeconds >= serverWakeupInterval)
                 {
                     control.WriteCommand("NOOP");
+                    pendingNoops++;
                     lastWakeup = DateTime.Now;
                 }
             }
@@ -735,6 +738,30 @@ namespace EnterpriseDT.Net.Ftp
         private void EndDataTransfer(bool failed)
         {
             CloseDataSocket();
+            try
+            {
+                EndDataTransferReply(failed);
+            }
+            finally
+            {
+                // the replies to NOOPs sent during the transfer come before or after its own
+                while (pendingNoops > 0 && control != null)
+                {
+                    pendingNoops--;
+                    try
+                    {
+                        control.ReadReply();
+                    }
+                    catch (Exception e)
+                    {
+                        log.Debug("Reading NOOP reply: " + e.Message);
+                    }
+                }
+            }
+        }
+
+        private void EndDataTransferReply(bool failed)
+        {
             if (failed)
             {
                 // the server answers an interrupted transfer with 426 (or 226 if it had finished)
@@ -749,7 +776,15 @@ namespace EnterpriseDT.Net.Ftp
                 }
             }
             else
-                ValidateTransfer();
+            {
+                FTPReply reply = control.ReadReply();
+                while (pendingNoops > 0 && reply.ReplyCode == "200")
+                {
+                    pendingNoops--;
+                    reply = control.ReadReply();
+                }
+                lastValidReply = control.ValidateReply(reply, "225", "226", "250");
+            }
         }
 
         /// <summary>Uploads a stream; returns the bytes sent.</summary>
