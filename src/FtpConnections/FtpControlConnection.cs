@@ -53,6 +53,7 @@ namespace FtpConnections
         private string activeIPAddress;
         private PortRange activePortRange = new PortRange();
         private Random portRandom = new Random();
+        private int tcpBufferSize;
 
         /// <summary>Raised after a command is sent (PASS is masked).</summary>
         internal FTPMessageHandler CommandSent;
@@ -127,11 +128,29 @@ namespace FtpConnections
 
         internal Encoding DataEncoding { get { return dataEncoding; } set { dataEncoding = value ?? Encoding.ASCII; } }
 
+        /// <summary>Size of the TCP buffers of the sockets (0 or less: the system's).</summary>
+        internal int TCPBufferSize
+        {
+            get { return tcpBufferSize; }
+            set
+            {
+                tcpBufferSize = value;
+                SetBufferSize(controlSock);
+            }
+        }
+
         private static void SetTimeout(BaseSocket sock, int millis)
         {
             StandardSocket s = sock as StandardSocket;
             if (s != null)
                 s.Timeout = millis;
+        }
+
+        private void SetBufferSize(BaseSocket sock)
+        {
+            StandardSocket s = sock as StandardSocket;
+            if (s != null && tcpBufferSize > 0)
+                s.TCPBufferSize = tcpBufferSize;
         }
 
         /// <summary>The server address of the control connection.</summary>
@@ -156,6 +175,7 @@ namespace FtpConnections
                     throw new IOException("Could not resolve " + host);
             }
             log.Debug("Connecting to {0}:{1}", address, port);
+            SetBufferSize(sock);
             sock.Connect(new IPEndPoint(address, port), timeout);
             SetTimeout(sock, timeout);
             OnSocketConnected(sock, host, port);
@@ -165,6 +185,7 @@ namespace FtpConnections
         protected internal void InitListeningSocket(int port, BaseSocket sock)
         {
             IPAddress local = ((IPEndPoint)controlSock.LocalEndPoint).Address;
+            SetBufferSize(sock);
             sock.Bind(new IPEndPoint(local, port));
             sock.Listen(1);
         }

@@ -42,6 +42,7 @@ namespace EnterpriseDT.Net.Ftp
         private bool closeStreamsAfterTransfer = true;
         private bool deleteOnFailure = true;
         private int serverWakeupInterval;
+        private int tcpBufferSize = -1;
         private bool showHiddenFiles;
         private bool strictReturnCodes = true;
         private bool autoPassiveIPSubstitution = true;
@@ -150,6 +151,18 @@ namespace EnterpriseDT.Net.Ftp
 
         /// <summary>Seconds between NOOPs sent during long transfers (0: none).</summary>
         public int ServerWakeupInterval { get { return serverWakeupInterval; } set { serverWakeupInterval = value; } }
+
+        /// <summary>Size of the TCP buffers of the control and data sockets (-1: the system's).</summary>
+        public int TCPBufferSize
+        {
+            get { return tcpBufferSize; }
+            set
+            {
+                tcpBufferSize = value;
+                if (control != null)
+                    control.TCPBufferSize = value;
+            }
+        }
 
         /// <summary>List hidden files (LIST -a).</summary>
         public bool ShowHiddenFiles { get { return showHiddenFiles; } set { showHiddenFiles = value; } }
@@ -278,6 +291,7 @@ namespace EnterpriseDT.Net.Ftp
             control.ActiveIPAddress = activeIPAddress;
             control.ActivePortRange = activePortRange;
             control.timeout = defaultTimeout;
+            control.TCPBufferSize = tcpBufferSize;
             serverTransferType = null;
             systemFileFactory = null;
             try

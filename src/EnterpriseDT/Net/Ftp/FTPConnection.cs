@@ -53,7 +53,6 @@ namespace EnterpriseDT.Net.Ftp
         private string initialServerDir;
         private string[] features;
         private bool isLoggedIn;
-        private int tcpBufferSize = -1;
         private string name;
 
         public FTPConnection() : this(new ExFTPClient())
@@ -263,8 +262,8 @@ namespace EnterpriseDT.Net.Ftp
         [DefaultValue(-1)]
         public int TCPBufferSize
         {
-            get { return tcpBufferSize; }
-            set { bool changed = tcpBufferSize != value; tcpBufferSize = value; if (changed) OnPropertyChanged("TCPBufferSize"); }
+            get { return ftpClient.TCPBufferSize; }
+            set { bool changed = TCPBufferSize != value; ftpClient.TCPBufferSize = value; if (changed) OnPropertyChanged("TCPBufferSize"); }
         }
 
         /// <summary>Server time minus local time.</summary>
