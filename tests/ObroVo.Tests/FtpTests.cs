@@ -184,6 +184,30 @@ namespace ObroVo.Tests
                 c.MaxTransferRate = -1;
                 Assert.Equal(data, c.EndDownloadByteArray(c.BeginDownloadByteArray("slow.bin", null, null)));
                 Assert.Contains(c.EndGetFileInfos(c.BeginGetFileInfos(null, null)), f => f.Name == "slow.bin");
+
+                // the other operations of L1 as tasks
+                c.EndUploadStream(c.BeginUploadStream(new MemoryStream(data), "s.bin", null, null));
+                MemoryStream ms = new MemoryStream();
+                c.EndDownloadStream(c.BeginDownloadStream(ms, "s.bin", null, null));
+                Assert.Equal(data, ms.ToArray());
+                string local = LocalFile(data);
+                c.EndUploadFile(c.BeginUploadFile(local, "f.bin", WriteMode.Overwrite, null, null));
+                c.EndDownloadFile(c.BeginDownloadFile(local + ".back", "f.bin", null, null));
+                Assert.Equal(data, File.ReadAllBytes(local + ".back"));
+                Assert.Contains("f.bin", c.EndGetFiles(c.BeginGetFiles(null, null)).Select(Path.GetFileName));
+                Assert.True(c.EndExists(c.BeginExists("f.bin", null, null)));
+                Assert.InRange(c.EndGetLastWriteTime(c.BeginGetLastWriteTime("f.bin", null, null)), DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(5));
+                Assert.True(c.EndRenameFile(c.BeginRenameFile("f.bin", "g.bin", null, null)));
+                Assert.True(c.EndDeleteFile(c.BeginDeleteFile("g.bin", null, null)));
+                Assert.Equal("200", c.EndInvokeFTPCommand(c.BeginInvokeFTPCommand("NOOP", new[] { "200" }, null, null)).ReplyCode);
+                Assert.Equal("200", c.EndInvokeSiteCommand(c.BeginInvokeSiteCommand("CHMOD", new[] { "600", "s.bin" }, null, null)).ReplyCode);
+                Assert.Contains("MDTM", c.EndGetFeatures(c.BeginGetFeatures(null, null)));
+                Assert.StartsWith("UNIX", c.EndGetSystemType(c.BeginGetSystemType(null, null)));
+                c.EndCreateDirectory(c.BeginCreateDirectory("sub", null, null));
+                Assert.True(c.EndDirectoryExists(c.BeginDirectoryExists("sub", null, null)));
+                c.EndDeleteDirectory(c.BeginDeleteDirectory("sub", null, null));
+                Assert.True(c.EndChangeWorkingDirectoryUp(c.BeginChangeWorkingDirectoryUp(null, null)));
+                Assert.False(c.EndGetWorkingDirectory(c.BeginGetWorkingDirectory(null, null)).EndsWith("/l2"));
                 c.EndClose(c.BeginClose(null, null));
             }
 
