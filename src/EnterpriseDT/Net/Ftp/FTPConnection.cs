@@ -469,6 +469,7 @@ namespace EnterpriseDT.Net.Ftp
             return remoteFile == null || PathUtil.IsAbsolute(remoteFile) || remoteDir == null ? remoteFile : PathUtil.Combine(remoteDir, remoteFile);
         }
 
+        /// <summary>Components link themselves to a connection; the connection needs nothing from them.</summary>
         public void LinkComponent(IFTPComponent component)
         {
         }
