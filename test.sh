@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel"
+DEBS="mono-devel openssh-server openssh-client putty-tools"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -15,6 +15,45 @@ fi
 
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build tests/ObroVo.Tests/ObroVo.Tests.csproj -nologo -v q -clp:NoSummary
+
+# SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1:2222 with its own config and host keys, a
+# local test user with a password and authorized keys, and key files in each supported format.
+export SSH_TEST_DIR=$(mktemp -d /tmp/obrovo-ssh.XXXXXX)
+SSH_TEST_USER=obrovossh
+id "$SSH_TEST_USER" >/dev/null 2>&1 || useradd -m -d /home/$SSH_TEST_USER -s /bin/sh "$SSH_TEST_USER"
+echo "$SSH_TEST_USER:Sftp-Test-9" | chpasswd
+mkdir -p /run/sshd /home/$SSH_TEST_USER/.ssh
+for t in rsa ecdsa ed25519; do ssh-keygen -q -t $t -N "" -f "$SSH_TEST_DIR/host_$t"; done
+k="$SSH_TEST_DIR"
+ssh-keygen -q -t ed25519 -N "" -C new-format -f "$k/id_ed25519"
+ssh-keygen -q -t rsa -b 2048 -m PEM -N "pem-pass" -f "$k/id_rsa_pem"
+ssh-keygen -q -t ecdsa -m PEM -N "" -f "$k/id_ecdsa_pem"
+ssh-keygen -e -f "$k/id_ecdsa_pem.pub" > "$k/id_ecdsa_rfc4716.pub"
+echo "ppk-pass" > "$k/ppk-pass"
+puttygen -q -t rsa -b 2048 --ppk-param version=2 --new-passphrase "$k/ppk-pass" -o "$k/key.ppk"
+puttygen -q "$k/key.ppk" --old-passphrase "$k/ppk-pass" -L > "$k/key.ppk.pub"
+puttygen -q -t rsa -b 2048 -O private-sshcom --new-passphrase "$k/ppk-pass" -o "$k/key.sshcom"
+puttygen -q "$k/key.sshcom" --old-passphrase "$k/ppk-pass" -L > "$k/key.sshcom.pub"
+cat "$k"/id_ed25519.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > /home/$SSH_TEST_USER/.ssh/authorized_keys
+chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 700 /home/$SSH_TEST_USER/.ssh
+cat > "$k/sshd_config" <<CONF
+Port 2222
+ListenAddress 127.0.0.1
+HostKey $k/host_ecdsa
+HostKey $k/host_rsa
+HostKey $k/host_ed25519
+PidFile $k/sshd.pid
+AllowUsers $SSH_TEST_USER
+PasswordAuthentication yes
+KbdInteractiveAuthentication yes
+PubkeyAuthentication yes
+UsePAM yes
+Subsystem sftp internal-sftp
+Ciphers +aes128-cbc,aes256-cbc,3des-cbc
+CONF
+chmod 600 "$k"/*
+/usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
+trap 'kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null; rm -rf "$SSH_TEST_DIR"' EXIT
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e

@@ -1,6 +1,6 @@
 namespace AlternateKeyedBlockCiphers
 {
-	internal class AlternateKeyedBlockCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	internal class AlternateKeyedBlockCipher : Crypto.Ciphers.BlockCipher
 	{
         VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine recvChaCha;
 		public AlternateKeyedBlockCipher(byte[] key,byte[] iv)

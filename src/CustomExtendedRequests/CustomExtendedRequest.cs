@@ -26,7 +26,7 @@ namespace CustomExtendedRequests
         public CustomExtendedRequest(int ID, string extension)
             : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.extension = extension;
         }
 
@@ -36,11 +36,11 @@ namespace CustomExtendedRequests
             byte[] extension = Encoding.UTF8.GetBytes(this.extension);
             // Length is the type byte (1), the id (4), and the string's 4-byte length plus its
             // UTF-8 bytes. For the name "abc" that gives 1 + 4 + 4 + 3 = 12.
-            m.tTGY1dXmKks(1 + 4 + 4 + extension.Length);
-            m.aB8Y140oMQ7(LjyYS38POAL());
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.CWiuxR2XL2g(extension);
-            return m.fU6Y1OuApx8();
+            m.WriteUInt32(1 + 4 + 4 + extension.Length);
+            m.WriteByte(Type);
+            m.WriteUInt32(getRequestId());
+            m.WriteString(extension);
+            return m.ToByteArray();
         }
     }
 }

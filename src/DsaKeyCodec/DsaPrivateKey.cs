@@ -1,6 +1,6 @@
 using EnterpriseDT.Util;
-using Jk4WfCYkGRu5JxahVOYM;
-using A3ExXQYkPMgB79vUe5yk;
+using Ber.Decoding;
+using Ber.Encoding;
 
 namespace DsaKeyCodec
 {
@@ -74,30 +74,30 @@ namespace DsaKeyCodec
 		{
 			// The value 8*6 is 48, the same tag value RsaPrivateKey passes, and it must match what
 			// WriteTo writes at the start of the blob.
-			dis.qVfYk0PGQ1b(8*6);
+			dis.ExpectByte(8*6);
 			// The key type is read and discarded; the caller has already chosen the DSA decoder.
-			dis.BudYkh6jbfL(); //keytype first
+			dis.ReadLength(); //keytype first
 
-			dis.qVfYk0PGQ1b(2);
+			dis.ExpectByte(2);
 			// This first value is the one-byte placeholder that WriteTo emits and is discarded.
-			dis.KAdYkJkNedS();
+			dis.ReadPrefixedBytes();
 			
 			// The order p, q, g, y, x must match WriteTo exactly, because values are read by
 			// position, not by name.
-			dis.qVfYk0PGQ1b(2);
-			byte[] p = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] p = dis.ReadPrefixedBytes();
 
-			dis.qVfYk0PGQ1b(2);
-			byte[] q = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] q = dis.ReadPrefixedBytes();
 		
-			dis.qVfYk0PGQ1b(2);
-			byte[] g = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] g = dis.ReadPrefixedBytes();
 
-			dis.qVfYk0PGQ1b(2);
-			byte[] y = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] y = dis.ReadPrefixedBytes();
 	
-			dis.qVfYk0PGQ1b(2);
-			byte[] x = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] x = dis.ReadPrefixedBytes();
 						
 			return new DsaPrivateKey(new BigInteger(p), new BigInteger(q), new BigInteger(g), new BigInteger(x), new BigInteger(y));			
 		}
@@ -113,33 +113,33 @@ namespace DsaKeyCodec
 
 			// A one-byte zero value fills the slot that ReadFrom skips, keeping the field count
 			// the same on both sides.
-			buf.oTVYk2GDP0C(2); //empty KeyType field
+			buf.WriteByte(2); //empty KeyType field
 			byte[] array = new byte[1];
-			buf.oavYkDUx2cf(array);
+			buf.WriteBlock(array);
 
-			buf.oTVYk2GDP0C(2);
+			buf.WriteByte(2);
 			// Signed bytes keep a leading zero when the top bit is set, so a positive value is not
 			// read back as negative.
-			buf.oavYkDUx2cf(dss.GetPrime().getBytes(/* Need the sign! */true));
+			buf.WriteBlock(dss.GetPrime().getBytes(/* Need the sign! */true));
 			
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(dss.GetSubprime().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(dss.GetSubprime().getBytes(true));
 			
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(dss.GetGenerator().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(dss.GetGenerator().getBytes(true));
 			
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(dss.PublicValue.getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(dss.PublicValue.getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(dss.PrivateValue.getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(dss.PrivateValue.getBytes(true));
 
 			// The inner fields are built in a separate writer first so the outer value can be
 			// written in one piece with its full length.
-			byte[] raw = buf.yWTYiLNZjZV();
+			byte[] raw = buf.GetBytes();
 
-			dos.oTVYk2GDP0C(8*6);
-			dos.oavYkDUx2cf(raw);
+			dos.WriteByte(8*6);
+			dos.WriteBlock(raw);
 		}
 	} // end of class
 } // end of namespace

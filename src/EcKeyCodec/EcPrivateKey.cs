@@ -1,8 +1,8 @@
 using System.Text;
 
-using Jk4WfCYkGRu5JxahVOYM;
+using Ber.Decoding;
 
-using A3ExXQYkPMgB79vUe5yk;
+using Ber.Encoding;
 
 using Org.BouncyCastle.Math.EC;
 using Org.BouncyCastle.Math;
@@ -76,7 +76,7 @@ namespace EcKeyCodec
 		public static EcPrivateKey ReadFrom( DerReader dis)
 		{
 			// Create the ASN.1 object
-			Asn1Sequence sa = Asn1Sequence.GetInstance(dis.VtgYktUT0Kb());
+			Asn1Sequence sa = Asn1Sequence.GetInstance(dis.ReadRemaining());
 			// The structure must hold a named-curve identifier and a public key; the cast and the
 			// point decoding below depend on both being present.
 			ECPrivateKeyStructure k = ECPrivateKeyStructure.GetInstance(sa);
@@ -120,7 +120,7 @@ namespace EcKeyCodec
 			
 			// Unlike the DSA and RSA writers, this writes the DER sequence directly with no outer
 			// tag.
-			dos.vGuYkVxOuBP(seq.GetEncoded());
+			dos.WriteRaw(seq.GetEncoded());
 		}
 	} // end of class
 } // end of namespace

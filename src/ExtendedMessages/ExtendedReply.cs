@@ -27,7 +27,7 @@ namespace ExtendedMessages
         /// </summary>
         /// <param name="ID">The ID.</param>
         public ExtendedReply(int ID)
-            : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY) { zmFYSI1j8QJ(ID); }
+            : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY) { addRequestId(ID); }
 
         /// <summary>
         /// Creates the SSH_FXP_EXTENDED_REPLY message from the received data.
@@ -37,7 +37,7 @@ namespace ExtendedMessages
         public ExtendedReply(SSHDataReader reader, int len)
             : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY, len)
         {
-            zmFYSI1j8QJ(reader.ReadInt32());
+            addRequestId(reader.ReadInt32());
             // The reader is kept positioned just after the id, and the rest of the message is left
             // unread for the caller.
             this.reader = reader;

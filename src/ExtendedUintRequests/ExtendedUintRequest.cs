@@ -25,7 +25,7 @@ namespace ExtendedUintRequests
         public ExtendedUintRequest(int ID, uint value)
             : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.value = value;
         }
 
@@ -33,11 +33,11 @@ namespace ExtendedUintRequests
         {
             PacketWriter m = new PacketWriter();
             // Fixed length: type byte (1), id (4) and the uint value (4), for 9 bytes in total.
-            m.tTGY1dXmKks(1 + 4 + 4);
-            m.aB8Y140oMQ7(LjyYS38POAL());
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.hivY1Q7YWHC(this.value);
-            return m.fU6Y1OuApx8();
+            m.WriteUInt32(1 + 4 + 4);
+            m.WriteByte(Type);
+            m.WriteUInt32(getRequestId());
+            m.WriteUInt32(this.value);
+            return m.ToByteArray();
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using F693NRY1eHMUKTtLrJhH;
-using DNenFaYqUSjLGWY4OMpG;
+using HexConversion;
 using dN3naoYZTktU7Fr7clIw;
 using OzxMISoOEqMR7sYFwMKw;
 
@@ -40,7 +40,7 @@ namespace FsetstatMessages
         public FsetstatRequest(int ID, byte[] handle, FileAttributes2 attrs)
             : base(SSH2_FXP.SSH_FXP_FSETSTAT)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.handle = handle;
             this.attributes = attrs;
         }
@@ -53,7 +53,7 @@ namespace FsetstatMessages
         internal FsetstatRequest(SSHDataReader reader, int len)
             : base(SSH2_FXP.SSH_FXP_FSETSTAT, len)
         {
-            zmFYSI1j8QJ(reader.ReadInt32());
+            addRequestId(reader.ReadInt32());
             handle = reader.ReadString();
             // The attributes follow the handle directly, so they must be read after it.
             attributes = new FileAttributes2(reader);
@@ -67,17 +67,17 @@ namespace FsetstatMessages
         internal override byte[] ToBytes()
         {
             PacketWriter m = new PacketWriter();
-            byte[] attrsData = this.attributes.ok1YZhusBeT();
+            byte[] attrsData = this.attributes.ToByteArray();
             // Length is 1 + 4 + (4 + handle bytes) + attribute bytes. For example, an 8-byte
             // handle with 12 attribute bytes gives 29. A null handle or null attributes throws.
-            m.tTGY1dXmKks(1 + 4 + 4 + this.handle.Length + attrsData.Length);
-            m.aB8Y140oMQ7(LjyYS38POAL());
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.CWiuxR2XL2g(handle);
+            m.WriteUInt32(1 + 4 + 4 + this.handle.Length + attrsData.Length);
+            m.WriteByte(Type);
+            m.WriteUInt32(getRequestId());
+            m.WriteString(handle);
             // Raw attribute bytes with no length prefix, the same layout as Mkdir.
-            m.mwrY1Rr7I1k(attrsData);
+            m.WriteBytes(attrsData);
 
-            return m.fU6Y1OuApx8();
+            return m.ToByteArray();
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace FsetstatMessages
         public override string ToString()
         {
             StringBuilder builder = new StringBuilder(base.ToString());
-            builder.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.i5TYqFWAypW(handle));
+            builder.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.ToHexString(handle));
             builder.Append(Environment.NewLine).Append("attributes=").Append(attributes.ToString());
 
             return builder.ToString();

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using F693NRY1eHMUKTtLrJhH;
-using DNenFaYqUSjLGWY4OMpG;
+using HexConversion;
 using OzxMISoOEqMR7sYFwMKw;
 
 namespace FstatMessages
@@ -33,7 +33,7 @@ namespace FstatMessages
         public FstatRequest(int ID, byte[] handle)
             : base(SSH2_FXP.SSH_FXP_FSTAT)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.handle = handle;
         }
 
@@ -45,7 +45,7 @@ namespace FstatMessages
         public FstatRequest(SSHDataReader reader, int len)
             : base(SSH2_FXP.SSH_FXP_FSTAT, len)
         {
-            zmFYSI1j8QJ(reader.ReadInt32());
+            addRequestId(reader.ReadInt32());
             // The handle is kept as raw bytes and never decoded, since it is opaque to the client.
             handle = reader.ReadString();
         }
@@ -60,12 +60,12 @@ namespace FstatMessages
             PacketWriter m = new PacketWriter();
             // The handle is written as a string: its 4-byte length plus its bytes. A 4-byte handle
             // makes a 13-byte body, and a null handle throws.
-            m.tTGY1dXmKks(1 + 4 + 4 + this.handle.Length);
-            m.aB8Y140oMQ7(LjyYS38POAL());
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.CWiuxR2XL2g(this.handle);
+            m.WriteUInt32(1 + 4 + 4 + this.handle.Length);
+            m.WriteByte(Type);
+            m.WriteUInt32(getRequestId());
+            m.WriteString(this.handle);
 
-            return m.fU6Y1OuApx8();
+            return m.ToByteArray();
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace FstatMessages
             StringBuilder buffer = new StringBuilder(base.ToString());
             // The handle is formatted for display because it is raw bytes that may not be
             // printable text.
-            buffer.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.i5TYqFWAypW(handle));
+            buffer.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.ToHexString(handle));
             return buffer.ToString();
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using F693NRY1eHMUKTtLrJhH;
-using DNenFaYqUSjLGWY4OMpG;
+using HexConversion;
 using OzxMISoOEqMR7sYFwMKw;
 using SFTPMessage = EnterpriseDT.Net.Ftp.Ssh.SFTPMessage;
 
@@ -43,7 +43,7 @@ namespace HandleMessages
         public HandleReply(SSHDataReader reader, int len)
             : base(SSH2_FXP.SSH_FXP_HANDLE, len)
         {
-            zmFYSI1j8QJ(reader.ReadInt32());
+            addRequestId(reader.ReadInt32());
             // The handle bytes are copied through as they are, with no decoding.
             handle = reader.ReadString();
         }
@@ -56,7 +56,7 @@ namespace HandleMessages
         public HandleReply(int ID, byte[] handle)
             : base(SSH2_FXP.SSH_FXP_HANDLE)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.handle = handle;
         }
 
@@ -69,13 +69,13 @@ namespace HandleMessages
         {
             PacketWriter m = new PacketWriter();
             // Length is type (1) + id (4) + handle (4 + n). A 4-byte handle gives 13.
-            m.tTGY1dXmKks(1 + 4 + 4 + this.handle.Length);
+            m.WriteUInt32(1 + 4 + 4 + this.handle.Length);
             // The type byte is the literal 102 rather than taken from the message.
-            m.aB8Y140oMQ7(102);
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.CWiuxR2XL2g(this.handle);
+            m.WriteByte(102);
+            m.WriteUInt32(getRequestId());
+            m.WriteString(this.handle);
 
-            return m.fU6Y1OuApx8();
+            return m.ToByteArray();
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace HandleMessages
         public override string ToString()
         {
             StringBuilder buffer = new StringBuilder(base.ToString());
-            buffer.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.i5TYqFWAypW(handle));
+            buffer.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.ToHexString(handle));
             return buffer.ToString();
         }
     }

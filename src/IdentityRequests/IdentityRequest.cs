@@ -1,5 +1,5 @@
 using EnterpriseDT.Net.Ftp.Ssh;
-using VIgk46Yic1oarFgTt9ll;
+using Sftp.Extended;
 
 namespace IdentityRequests
 {
@@ -27,10 +27,15 @@ namespace IdentityRequests
             identity = value;
         }
 
+        public IdentityRequest(int id, SoftwareIdentity identity) : base(id, IdentityName)
+        {
+            SetIdentity(identity);
+        }
+
         internal override byte[] ToBytes()
         {
             // Throws if no identity has been set, since GetIdentity returns the field unchecked.
-            return GetIdentity().ToByteArray(E01YiZ44OwR(), LjyYS38POAL(), M8BYSxnLpcb());
+            return GetIdentity().ToByteArray(GetRequestName(), Type, getRequestId());
         }
 
         public override string ToString()

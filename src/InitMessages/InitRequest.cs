@@ -31,12 +31,12 @@ namespace InitMessages
         {
             PacketWriter m = new PacketWriter();
             // Fixed length of 5: the type byte plus the 4-byte version, with no id field.
-            m.tTGY1dXmKks(5);
+            m.WriteUInt32(5);
             // The type is written as the literal 1 rather than read from the message, so changing
             // the message type here has no effect.
-            m.aB8Y140oMQ7(1);
-            m.tTGY1dXmKks(this.version);
-            return m.fU6Y1OuApx8();
+            m.WriteByte(1);
+            m.WriteUInt32(this.version);
+            return m.ToByteArray();
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 namespace KeyedBlockCiphers
 {
-	internal class KeyedBlockCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	internal class KeyedBlockCipher : Crypto.Ciphers.BlockCipher
 	{
         VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine recvARCFOUR;
 		public KeyedBlockCipher(byte[] key,byte[] iv)

@@ -32,7 +32,7 @@ namespace LstatMessages
         internal LstatRequest(int ID, string path)
             : base(SSH2_FXP.SSH_FXP_LSTAT)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.path = path;
         }
 
@@ -44,7 +44,7 @@ namespace LstatMessages
         internal LstatRequest(SSHDataReader reader, int len)
             : base(SSH2_FXP.SSH_FXP_LSTAT, len)
         {
-            zmFYSI1j8QJ(reader.ReadInt32());
+            addRequestId(reader.ReadInt32());
             // Decodes as UTF-8 to match ToBytes. Any other encoding would garble paths that are
             // not ASCII.
             path = Encoding.UTF8.GetString(reader.ReadString());
@@ -56,11 +56,11 @@ namespace LstatMessages
             byte[] path = Encoding.UTF8.GetBytes(this.path);
             // The length counts encoded bytes, not characters. The path "é" is 2 UTF-8 bytes,
             // giving 1 + 4 + 4 + 2 = 11.
-            m.tTGY1dXmKks(1 + 4 + 4 + path.Length);
-            m.aB8Y140oMQ7(LjyYS38POAL());
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.CWiuxR2XL2g(path);
-            return m.fU6Y1OuApx8();
+            m.WriteUInt32(1 + 4 + 4 + path.Length);
+            m.WriteByte(Type);
+            m.WriteUInt32(getRequestId());
+            m.WriteString(path);
+            return m.ToByteArray();
         }
 
         /// <summary>

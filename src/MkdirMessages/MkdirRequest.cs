@@ -41,7 +41,7 @@ namespace MkdirMessages
         public MkdirRequest(int ID, string path, FileAttributes2 attrs, Encoding encoding)
             : base(SSH2_FXP.SSH_FXP_MKDIR)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             this.path = path;
             this.attributes = attrs;
             this.encoding = encoding;
@@ -56,7 +56,7 @@ namespace MkdirMessages
         internal MkdirRequest(SSHDataReader reader, int len, Encoding encoding)
             : base(SSH2_FXP.SSH_FXP_MKDIR, len)
         {
-            zmFYSI1j8QJ(reader.ReadInt32());
+            addRequestId(reader.ReadInt32());
             this.encoding = encoding;
             // The encoding has to be set before the path is decoded, and the attributes are read
             // after the path because they follow it on the wire.
@@ -75,18 +75,18 @@ namespace MkdirMessages
             byte[] path = encoding.GetBytes(this.path);
             // The attributes are serialized first so their size can be counted in the length field
             // before anything is written.
-            byte[] attrsData = this.attributes.ok1YZhusBeT();
+            byte[] attrsData = this.attributes.ToByteArray();
             // The path gets a 4-byte length prefix. The attribute bytes are written raw, so only
             // their own size is added.
-            m.tTGY1dXmKks(1 + 4 + 4 + path.Length + attrsData.Length);
-            m.aB8Y140oMQ7(LjyYS38POAL());
-            m.tTGY1dXmKks(M8BYSxnLpcb());
-            m.CWiuxR2XL2g(path);
+            m.WriteUInt32(1 + 4 + 4 + path.Length + attrsData.Length);
+            m.WriteByte(Type);
+            m.WriteUInt32(getRequestId());
+            m.WriteString(path);
             // Appended without a length prefix. The reader knows where the attributes end from
             // their own structure.
-            m.mwrY1Rr7I1k(attrsData);
+            m.WriteBytes(attrsData);
 
-            return m.fU6Y1OuApx8();
+            return m.ToByteArray();
         }
 
         /// <summary>

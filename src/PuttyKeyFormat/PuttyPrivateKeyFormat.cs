@@ -11,6 +11,10 @@ namespace PuttyKeyFormat
     using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
     using EnterpriseDT.Util;
     using EnterpriseDT.Util.Debug;
+    using Crypto.Ciphers;
+    using Crypto.KeyPairs;
+    using F693NRY1eHMUKTtLrJhH;
+    using PiL7ZJYH8ZUHCuIHaZeK;
 
     /// <summary>
     /// Reads a PuTTY version 2 private key file, checks its Private-MAC and, for an aes256-cbc
@@ -145,7 +149,7 @@ namespace PuttyKeyFormat
                 // CBC decryption keeps the length, so the output buffer matches the input, which
                 // must be a whole number of blocks.
                 decryptedPrivateKeyBlob = new byte[privateKeyBlob.Length];
-                cipher.Crypt(privateKeyBlob, 0, privateKeyBlob.Length, decryptedPrivateKeyBlob, 0);
+                cipher.Decrypt(privateKeyBlob, 0, privateKeyBlob.Length, decryptedPrivateKeyBlob, 0);
             }
             else
                 decryptedPrivateKeyBlob = privateKeyBlob;
@@ -198,7 +202,7 @@ namespace PuttyKeyFormat
             cs3.FlushFinalBlock();
             cs3.Close();
             byte[] pubKeyHash = csp3.Hash;
-            String mac = HandleFormatter.GetHexBytes(pubKeyHash);
+            String mac = HexConversion.HandleFormatter.ToHexString(pubKeyHash);
 
             string keyMac = (String)header[PRIVATE_MAC];
 

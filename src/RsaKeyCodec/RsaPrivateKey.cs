@@ -1,6 +1,6 @@
 using EnterpriseDT.Util;
-using Jk4WfCYkGRu5JxahVOYM;
-using A3ExXQYkPMgB79vUe5yk;
+using Ber.Decoding;
+using Ber.Encoding;
 
 namespace RsaKeyCodec
 {
@@ -100,36 +100,36 @@ namespace RsaKeyCodec
 		public static RsaPrivateKey ReadFrom( DerReader dis)
 		{
 			// This tag must match the one WriteTo writes at the start of the RSA blob.
-			dis.qVfYk0PGQ1b(48);
-			dis.BudYkh6jbfL(); //keytype first
+			dis.ExpectByte(48);
+			dis.ReadLength(); //keytype first
 
-			dis.qVfYk0PGQ1b(2);
+			dis.ExpectByte(2);
 			// The first value is the one-byte placeholder from WriteTo and is discarded.
-			dis.KAdYkJkNedS();
+			dis.ReadPrefixedBytes();
 			
-			dis.qVfYk0PGQ1b(2);
-			byte[] n = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] n = dis.ReadPrefixedBytes();
 
-			dis.qVfYk0PGQ1b(2);
-			byte[] e = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] e = dis.ReadPrefixedBytes();
 		
-			dis.qVfYk0PGQ1b(2);
-			byte[] d = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] d = dis.ReadPrefixedBytes();
 
-			dis.qVfYk0PGQ1b(2);
-			byte[] p = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] p = dis.ReadPrefixedBytes();
 	
-			dis.qVfYk0PGQ1b(2);
-			byte[] q = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] q = dis.ReadPrefixedBytes();
 						
-			dis.qVfYk0PGQ1b(2);
-			byte[] dmp1 = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] dmp1 = dis.ReadPrefixedBytes();
 						
-			dis.qVfYk0PGQ1b(2);
-			byte[] dmq1 = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] dmq1 = dis.ReadPrefixedBytes();
 						
-			dis.qVfYk0PGQ1b(2);
-			byte[] iqmp = dis.KAdYkJkNedS();
+			dis.ExpectByte(2);
+			byte[] iqmp = dis.ReadPrefixedBytes();
 						
 			// p and q, and dmp1 and dmq1, are passed in swapped positions on purpose: GetPrime1
 			// returns primeQ and GetExponent2 returns exponent1, so WriteTo emits them in the same
@@ -148,44 +148,44 @@ namespace RsaKeyCodec
 		{
 			AsnWriter buf = new AsnWriter();
 
-			buf.oTVYk2GDP0C(2);
+			buf.WriteByte(2);
 			byte[] array = new byte[1];
-			buf.oavYkDUx2cf(array);
+			buf.WriteBlock(array);
 
-			buf.oTVYk2GDP0C(2);
+			buf.WriteByte(2);
 			// Signed bytes keep a leading zero when the top bit is set, so a large modulus is not
 			// read back as negative.
-			buf.oavYkDUx2cf(rsa.GetModulus().getBytes(/* Need sign! */true));
+			buf.WriteBlock(rsa.GetModulus().getBytes(/* Need sign! */true));
 
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(rsa.GetPublicExponent().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(rsa.GetPublicExponent().getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(rsa.GetPrivateExponent().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(rsa.GetPrivateExponent().getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
+			buf.WriteByte(2);
 			// GetPrime1 returns the field filled from the fifth stored value, so this writes back
 			// the same value in the same position.
-			buf.oavYkDUx2cf(rsa.GetPrime1().getBytes(true));
+			buf.WriteBlock(rsa.GetPrime1().getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(rsa.GetPrime2().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(rsa.GetPrime2().getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
+			buf.WriteByte(2);
 			// GetExponent2 returns the field filled from the seventh stored value, keeping the
 			// written order equal to the read order.
-			buf.oavYkDUx2cf(rsa.GetExponent2().getBytes(true));
+			buf.WriteBlock(rsa.GetExponent2().getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(rsa.GetExponent1().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(rsa.GetExponent1().getBytes(true));
 
-			buf.oTVYk2GDP0C(2);
-			buf.oavYkDUx2cf(rsa.GetCoefficient().getBytes(true));
+			buf.WriteByte(2);
+			buf.WriteBlock(rsa.GetCoefficient().getBytes(true));
 
-			byte[] raw = buf.yWTYiLNZjZV();
+			byte[] raw = buf.GetBytes();
 
-			dos.oTVYk2GDP0C(48);
-			dos.oavYkDUx2cf(raw);
+			dos.WriteByte(48);
+			dos.WriteBlock(raw);
 		}
 	} // end of class
 } // end of namespace

@@ -2,6 +2,8 @@ namespace ScpReceiving
 {
     using System;
     using Ssh.Receivers;
+    using Ssh.Channels;
+    using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
     using EnterpriseDT.Util.Debug;
 
     /// <summary>
@@ -35,7 +37,7 @@ namespace ScpReceiving
             return "SCP";
         }
 
-        public void OnData2(byte[] data, int offset, int length)
+        public void OnData(byte[] data, int offset, int length)
         {
             log.Debug("OnData(len=" + length + ")");
 
@@ -84,7 +86,7 @@ namespace ScpReceiving
         }
 
 
-        public void MarkEof()
+        public void MarkClosed()
         {
             lock (this)
                 closed = true;

@@ -1,6 +1,8 @@
 namespace SecshKeyFormat
 {
     using System.IO;
+    using Crypto.Hashing;
+    using PiL7ZJYH8ZUHCuIHaZeK;
     using System.Text;
     using EnterpriseDT.Util.Debug;
 
@@ -12,7 +14,7 @@ namespace SecshKeyFormat
         /// <summary>
         /// Only looks for both marker lines anywhere in the text.
         /// </summary>
-        public bool IsSECSHKeyFile(byte[] keyFile)
+        public bool IsFormatted(byte[] keyFile)
         {
             string keyFileString = Encoding.ASCII.GetString(keyFile);
 
@@ -24,7 +26,7 @@ namespace SecshKeyFormat
             return false;
         }
 
-        public byte[] ParsePublicKey(byte[] keyFile)
+        public byte[] DecodeKey(byte[] keyFile)
         {
             using (StreamReader reader = new StreamReader(new MemoryStream(keyFile)))
             {

@@ -4,6 +4,8 @@ namespace SftpNameMessages
 	using System.Text;
 	using Ftp.Files;
 	using SftpSubsystem;
+	using F693NRY1eHMUKTtLrJhH;
+	using dN3naoYZTktU7Fr7clIw;
 
 	/// <summary>
 	/// Reply carrying one or more path entries, each written as full path, listing line, then the

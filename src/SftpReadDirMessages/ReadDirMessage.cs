@@ -2,6 +2,8 @@ namespace SftpReadDirMessages
 {
 	using System;
 	using System.Text;
+	using F693NRY1eHMUKTtLrJhH;
+	using HexConversion;
 
 	/// <summary>
 	/// Request for the next batch of entries from a directory handle. Type byte 12.

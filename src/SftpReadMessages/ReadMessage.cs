@@ -2,6 +2,8 @@ namespace SftpReadMessages
 {
 	using System;
 	using System.Text;
+	using F693NRY1eHMUKTtLrJhH;
+	using HexConversion;
 
 	/// <summary>
 	/// Request for a block of file data. Type byte 5; carries the handle, a 64-bit offset and the

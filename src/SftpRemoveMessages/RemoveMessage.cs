@@ -2,6 +2,7 @@ namespace SftpRemoveMessages
 {
 	using System;
 	using System.Text;
+	using F693NRY1eHMUKTtLrJhH;
 
 	/// <summary>
 	/// Request to delete a remote file. Type byte 13.

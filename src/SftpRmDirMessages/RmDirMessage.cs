@@ -2,6 +2,7 @@ namespace SftpRmDirMessages
 {
 	using System;
 	using System.Text;
+	using F693NRY1eHMUKTtLrJhH;
 
 	/// <summary>
 	/// Request to remove a remote directory. Type byte 15.

@@ -13,15 +13,12 @@ using StatRequests;
 using VersionMessages;
 using WriteRequests;
 using SymlinkRequests;
-using eTXmsxYFYPOcOoouQ66W;
-using fGW6bfYrqn2jWvmTnENv;
-using gOlxwkYScdO1wrN5c2Go;
+using Sftp.Attributes;
+using Sftp.Data;
+using Sftp.Close;
 using dN3naoYZTktU7Fr7clIw;
-using DZjWBhYiyWIq4sqlZiGY;
-using SGrVcbYipOoC7NoYZ0yv;
-using STMLISYirMILxuWou0ZD;
-using iVYBQnYiE8j7AC3uKbNm;
-using jYacs1Yie4T1wnJY5HmE;
+using Sftp.Checksum;
+using Sftp.ExtendedAdmin;
 
 namespace SftpSubsystem
 {

@@ -1,6 +1,6 @@
 namespace SingleKeyCiphers
 {
-	internal class SingleKeyCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	internal class SingleKeyCipher : Crypto.Ciphers.BlockCipher
 	{
 		private DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine cbc;
 

@@ -31,7 +31,7 @@ namespace SoftwareIdentityRequests
         public SoftwareIdentityRequest(int ID, SoftwareIdentity identity)
             : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY)
         {
-            zmFYSI1j8QJ(ID);
+            addRequestId(ID);
             SetIdentity(identity);
         }
 
@@ -40,7 +40,7 @@ namespace SoftwareIdentityRequests
         {
             // Passing null leaves out the prefix section. An identity that was never set throws
             // here.
-            return GetIdentity().ToByteArray(null, LjyYS38POAL(), M8BYSxnLpcb());
+            return GetIdentity().ToByteArray(null, Type, getRequestId());
         }
     }
 }

@@ -3,9 +3,9 @@ using System.IO;
 using System.Text;
 using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp.Ssh;
-using hH7x2OYFZjSt7OG2L7OP;
-using eN1SGFYTCCQ0vRLh78sc;
-using Q8Brb2YUk0edwU7gTfV7;
+using Ssh.Channels;
+using Ssh.Results;
+using SshChannels3;
 
 namespace SshChannels
 {
@@ -82,7 +82,7 @@ namespace SshChannels
 		/// <summary>
 		/// Returns the type name of the receiver.
 		/// </summary>
-		public string ChannelType()
+		public string GetChannelName()
 		{
 			return "SSH";
 		}
@@ -90,7 +90,7 @@ namespace SshChannels
 		/// <summary>
 		/// Called when data has been received for this exec session
 		/// </summary>
-		public void AppendData( byte[] buffer, int offset, int length )
+		public void OnData( byte[] buffer, int offset, int length )
 		{
 			// Standard output is appended in arrival order into the same buffer that extended data
 			// goes to, so the two streams are interleaved and cannot be separated afterwards.
@@ -214,7 +214,7 @@ namespace SshChannels
 		/// <summary>
 		/// Called when the stdout stream has indicated that it has no more data.
 		/// </summary>
-		public void OnEof()
+		public void OnChannelEof()
 		{
 			// Written outside the lock, unlike isClosed; IsFinished reads it under the lock.
 			isEof = true;
@@ -266,7 +266,7 @@ namespace SshChannels
 		/// <summary>
 		/// Marks the channel as started.
 		/// </summary>
-		public void OnExitReceived()
+		public void MarkClosed()
 		{
 			lock (this)
 			{
@@ -296,7 +296,7 @@ namespace SshChannels
 		/// <param name="buffer">The buffer containing the data</param>
 		/// <param name="offset">The offset in the buffer that the data commences</param>
 		/// <param name="length">The length of data</param>
-		public void OnRawData(byte type, byte[] buffer, int offset, int length)
+		public void OnUnknownMessage(byte type, byte[] buffer, int offset, int length)
 		{
 		}
 
@@ -312,10 +312,10 @@ namespace SshChannels
 		{
 			ChannelRequestInfo result = new ChannelRequestInfo();
 			// Every field is cleared so the returned request carries no address, port or payload.
-			result.UcyYTPV6uBc = false;
-			result.rjPYT2YbbVf = null;
-			result.xLrYTDNvEk7 = 0;
-			result.FBmYTVXkyFj = null;
+			result.Reject = false;
+			result.MainReceiver = null;
+			result.TcpWindowSize = 0;
+			result.Factory = null;
 			return result;
 		}
 

@@ -54,11 +54,11 @@ namespace StatRequests
 			using(F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter())
 			{
 				byte[] pathBytes = _encoding.GetBytes(path);
-				io.SetInt( 9 + pathBytes.Length );
-				io.SetByte( Code );
-				io.SetInt( RequestId );
-				io.SetBytes( pathBytes );
-				return io.Extract();
+				io.WriteUInt32( 9 + pathBytes.Length );
+				io.WriteByte( Code );
+				io.WriteUInt32( RequestId );
+				io.WriteString( pathBytes );
+				return io.ToByteArray();
 			}
 		}
 

@@ -57,13 +57,13 @@ namespace SymlinkRequests
 			F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter();
 			byte[] linkBytes = _encoding.GetBytes(linkpath);
 			byte[] targetBytes = _encoding.GetBytes(targetpath);
-			io.SetInt( 9 + linkBytes.Length + NumBytes4Int + targetBytes.Length );
-			io.SetByte( Code );
-			io.SetInt( RequestId );
-			io.SetBytes( linkBytes );
-			io.SetBytes( targetBytes );
+			io.WriteUInt32( 9 + linkBytes.Length + NumBytes4Int + targetBytes.Length );
+			io.WriteByte( Code );
+			io.WriteUInt32( RequestId );
+			io.WriteString( linkBytes );
+			io.WriteString( targetBytes );
 
-			return io.Extract();
+			return io.ToByteArray();
 		}
 
 		public override string ToString()

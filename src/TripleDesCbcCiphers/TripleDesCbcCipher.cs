@@ -1,6 +1,6 @@
 namespace TripleDesCbcCiphers
 {
-	internal class TripleDesCbcCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	internal class TripleDesCbcCipher : Crypto.Ciphers.BlockCipher
 	{
 		private IoTOZ1YwreW8BHecYPhW.DesEngine des1, des2, des3;
 		public TripleDesCbcCipher(byte[] key)

@@ -1,6 +1,6 @@
 namespace TripleDesCiphers
 {
-	internal class TripleDesCipher : kqOVNTYb877PltR9O6P5.BlockCipher
+	internal class TripleDesCipher : Crypto.Ciphers.BlockCipher
 	{
 		private IoTOZ1YwreW8BHecYPhW.DesEngine cbc, bstoSender, bstoRecver;
 		public TripleDesCipher(byte[] key)

@@ -66,11 +66,11 @@ namespace VersionMessages
 		internal override byte[] BuildPayload()
 		{	
 			F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter();
-			io.SetInt(5); // no version extensions present
-			io.SetByte(SSH_FXP_VERSION);
-			io.SetInt(version);
+			io.WriteUInt32(5); // no version extensions present
+			io.WriteByte(SSH_FXP_VERSION);
+			io.WriteUInt32(version);
 
-			return io.Extract();
+			return io.ToByteArray();
 		}
 		
 		public override string ToString()

@@ -64,21 +64,21 @@ namespace WriteRequests
 		{							
 			using(F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter(data.Length + 100))
 			{
-				io.SetInt(9 + handle.Length + 8 + NumBytes4Int + data.Length);
-				io.SetByte(Code);
-				io.SetInt(RequestId);
-				io.SetBytes(handle);
-				io.SetLong(offset);
-				io.SetBytes(data);
+				io.WriteUInt32(9 + handle.Length + 8 + NumBytes4Int + data.Length);
+				io.WriteByte(Code);
+				io.WriteUInt32(RequestId);
+				io.WriteString(handle);
+				io.WriteUInt64(offset);
+				io.WriteString(data);
 
-				return io.Extract();
+				return io.ToByteArray();
 			}
 		}
 
 		public override string ToString()
 		{
 			StringBuilder s = new StringBuilder(base.ToString());
-			s.Append(Environment.NewLine).Append("handle=").Append(DNenFaYqUSjLGWY4OMpG.HandleFormatter.ToHexString(handle));
+			s.Append(Environment.NewLine).Append("handle=").Append(HexConversion.HandleFormatter.ToHexString(handle));
 			s.Append(",offset=").Append(offset).Append(",datalen=").Append(data.Length);
 			
 			return s.ToString();

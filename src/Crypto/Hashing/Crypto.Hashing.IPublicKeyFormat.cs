@@ -5,7 +5,7 @@ namespace Crypto.Hashing
 		/// <summary>
 		/// Lets a caller test input before passing it to Process.
 		/// </summary>
-		bool IsSupported(byte[] p0);
-		byte[] Process(byte[] p0);
+		bool IsFormatted(byte[] p0);
+		byte[] DecodeKey(byte[] p0);
 	}
 }

@@ -26,33 +26,33 @@ namespace Sftp.Attributes
 		public AttributesResponse(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader reader, int length) : base(SSH_FXP_ATTRS, length)
 		{
 			// The request id comes first in the body, ahead of the attribute block.
-			zmFYSI1j8QJ(reader.ReadInt32());
+			addRequestId(reader.ReadInt32());
 			attributes = new dN3naoYZTktU7Fr7clIw.FileAttributes2(reader);
 		}
 
 
 		public AttributesResponse(int id, dN3naoYZTktU7Fr7clIw.FileAttributes2 attrib) : base(SSH_FXP_ATTRS)
 		{
-			zmFYSI1j8QJ(id);
+			addRequestId(id);
 			attributes = attrib;
 		}
 
 
 		internal override byte[] Encode()
 		{
-			byte[] attr = attributes.ok1YZhusBeT();
+			byte[] attr = attributes.ToByteArray();
             
 			F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
 
 			// This counts the type byte, the 4-byte id and the attribute bytes. The SFTP length
 			// field does not count its own 4 bytes.
-			wtr.tTGY1dXmKks(5 + attr.Length);	// length
+			wtr.WriteUInt32(5 + attr.Length);	// length
 			// 105 is the SSH_FXP_ATTRS code in the SFTP protocol.
-			wtr.aB8Y140oMQ7(105);				// type
-			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
-			wtr.mwrY1Rr7I1k(attr);					// attributes
+			wtr.WriteByte(105);				// type
+			wtr.WriteUInt32(getRequestId());				// msg id
+			wtr.WriteBytes(attr);					// attributes
 
-			return wtr.fU6Y1OuApx8();
+			return wtr.ToByteArray();
 		}
 
 		public override string ToString()

@@ -49,15 +49,15 @@ namespace Sftp.Checksum
 			// After the name and path with their 4-byte prefixes, this adds 8 for the 64-bit
 			// offset and 4 for the length. A 3-byte name and a 10-byte path give 9+3+4+10+8+4 =
 			// 38.
-			wtr.tTGY1dXmKks(9 + temp.Length + 4 + temp2.Length + 8 + 4);	// length
-			wtr.aB8Y140oMQ7(LjyYS38POAL());				// type
-			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
-			wtr.CWiuxR2XL2g(temp); // request
-			wtr.CWiuxR2XL2g(temp2); // args
+			wtr.WriteUInt32(9 + temp.Length + 4 + temp2.Length + 8 + 4);	// length
+			wtr.WriteByte(Type);				// type
+			wtr.WriteUInt32(getRequestId());				// msg id
+			wtr.WriteString(temp); // request
+			wtr.WriteString(temp2); // args
 			// The offset is written before the length, matching the 8 + 4 counted above.
-			wtr.lPHY1KR2yyp(offset);
-			wtr.tTGY1dXmKks(length);
-			return wtr.fU6Y1OuApx8();
+			wtr.WriteUInt64(offset);
+			wtr.WriteUInt32(length);
+			return wtr.ToByteArray();
 		}
 		
 
@@ -67,6 +67,13 @@ namespace Sftp.Checksum
             sb.Append(Environment.NewLine).Append("args=").Append(Path);
             sb.Append(",offset=").Append(offset).Append(",len=").Append(length);
 			return sb.ToString();
+		}
+
+		public CrcRequest(int id, string path, long offset, int length) : base(id, ChecksumAlgorithm)
+		{
+			this.path = path;
+			this.offset = offset;
+			this.length = length;
 		}
 
 		static CrcRequest()

@@ -26,13 +26,13 @@ namespace Sftp.Close
 
 		public CloseHandleRequest(int id, byte[] handle) : base(SSH_FXP_CLOSE)
 		{
-			zmFYSI1j8QJ(id);
+			addRequestId(id);
 			this.handle = handle;
 		}
 
 		public CloseHandleRequest(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader reader, int length) : base(SSH_FXP_CLOSE, length)
 		{
-			zmFYSI1j8QJ(reader.ReadInt32());
+			addRequestId(reader.ReadInt32());
 			// The handle is kept as opaque bytes, not as text.
 			handle = reader.ReadString();
 		}
@@ -43,12 +43,12 @@ namespace Sftp.Close
 
 			// 9 covers the type byte, the 4-byte id and the 4-byte length prefix of the handle
 			// string. The length field does not count itself.
-			wtr.tTGY1dXmKks(9 + handle.Length);	// length
-			wtr.aB8Y140oMQ7(LjyYS38POAL());				// type
-			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
-			wtr.CWiuxR2XL2g(handle);		// handle
+			wtr.WriteUInt32(9 + handle.Length);	// length
+			wtr.WriteByte(Type);				// type
+			wtr.WriteUInt32(getRequestId());				// msg id
+			wtr.WriteString(handle);		// handle
 
-			return wtr.fU6Y1OuApx8();
+			return wtr.ToByteArray();
 		}
 
 

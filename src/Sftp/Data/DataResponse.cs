@@ -37,14 +37,14 @@ namespace Sftp.Data
 
 		public DataResponse(int id, byte[] data, int length) : base(SSH_FXP_DATA)
 		{
-			zmFYSI1j8QJ(id);
+			addRequestId(id);
 			this.data = data;
 			this.dataLength = length;
 		}
 
 		public DataResponse(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader reader, int length) : base(SSH_FXP_DATA, length)
 		{
-			zmFYSI1j8QJ(reader.ReadInt32());
+			addRequestId(reader.ReadInt32());
 			data = reader.ReadString();
 			// When the message is read from the wire, the whole string is data, so the two values
 			// match.
@@ -60,12 +60,12 @@ namespace Sftp.Data
 
             // This leaves out the 4-byte length field itself: 13 + dataLength - 4. With 100 data
             // bytes the message is 113 bytes and this field holds 109.
-            riMxDoY0hBbin2BnvbOb.BigEndianWriter.AwYY0C7W953(msg, msgOff, 9 + dataLength);
+            riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(msg, msgOff, 9 + dataLength);
 			msgOff += 4;	// length
-			msg[msgOff++] = LjyYS38POAL();	// type
-            riMxDoY0hBbin2BnvbOb.BigEndianWriter.AwYY0C7W953(msg, msgOff, M8BYSxnLpcb());	// msg id
+			msg[msgOff++] = Type;	// type
+            riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(msg, msgOff, getRequestId());	// msg id
 			msgOff += 4;
-            riMxDoY0hBbin2BnvbOb.BigEndianWriter.AwYY0C7W953(msg, msgOff, dataLength);
+            riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(msg, msgOff, dataLength);
 			msgOff += 4;
 			// BlockCopy throws if dataLength is larger than data.Length.
 			System.Buffer.BlockCopy(data, 0, msg, msgOff, dataLength);

@@ -33,7 +33,7 @@ namespace Sftp.Extended
 		/// </summary>
 		public OutgoingPacket(int msgId, string request) : base(SSH_FXP_EXTENDED)
 		{
-			zmFYSI1j8QJ(msgId);
+			addRequestId(msgId);
 			requestName = request;
 		}
 

@@ -27,13 +27,13 @@ namespace Sftp.ExtendedAdmin
 
 			// The name and the arguments each carry a 4-byte length prefix. The 9 covers the type
 			// byte, the id and the name prefix, and the extra 4 is the arguments prefix.
-			wtr.tTGY1dXmKks(9 + temp.Length + 4 + temp2.Length);	// length
-			wtr.aB8Y140oMQ7(LjyYS38POAL());				// type
-			wtr.tTGY1dXmKks(M8BYSxnLpcb());				// msg id
-			wtr.CWiuxR2XL2g(temp); // request
-			wtr.CWiuxR2XL2g(temp2); // args
+			wtr.WriteUInt32(9 + temp.Length + 4 + temp2.Length);	// length
+			wtr.WriteByte(Type);				// type
+			wtr.WriteUInt32(getRequestId());				// msg id
+			wtr.WriteString(temp); // request
+			wtr.WriteString(temp2); // args
 			
-			return wtr.fU6Y1OuApx8();
+			return wtr.ToByteArray();
 		}
 		
 		public override System.String ToString()
@@ -41,6 +41,11 @@ namespace Sftp.ExtendedAdmin
 			StringBuilder sb = new StringBuilder(base.ToString());
 			sb.Append(Environment.NewLine).Append("args=").Append(arguments);
 			return sb.ToString();
+		}
+
+		public SiteRequest(int id, string arguments) : base(id, "site")
+		{
+			this.arguments = arguments;
 		}
 
         static SiteRequest()

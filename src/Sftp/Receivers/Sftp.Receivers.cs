@@ -4,6 +4,7 @@ using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp.Ssh;
 using Ssh.Receivers;
 using SftpSubsystem;
+using Ssh.Channels;
 
 namespace Sftp.Receivers {
 	/// <summary>
@@ -28,7 +29,7 @@ namespace Sftp.Receivers {
 			this.connection = connection;
 		}
 
-		public string ProtocolName() { return "SFTP"; }
+		public string GetChannelName() { return "SFTP"; }
 
 		/// <summary>
 		/// A closed connection counts as an error rather than a normal close, so callers get an
@@ -132,7 +133,7 @@ namespace Sftp.Receivers {
 			log.Error("Received channel error: " + msg);
 		}
 
-		public void OnChannelRequest(byte request, byte[] data, int off, int len) {
+		public void OnUnknownMessage(byte request, byte[] data, int off, int len) {
 
 			// Never ask for replys => nothing todo here
 		}

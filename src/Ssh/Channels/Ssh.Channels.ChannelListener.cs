@@ -8,12 +8,12 @@ namespace Ssh.Channels
 	internal interface ChannelListener
 	{
 		string GetChannelName();
-		void WriteChunk(byte[] p0, int p1, int p2);
-		void SendPacket(int p0, byte[] p1);
-		void Flush();
-		void Close();
-		void ReportError(Exception p0, string p1);
-		void Reset();
-		void WriteFrame(byte p0, byte[] p1, int p2, int p3);
+		void OnData(byte[] p0, int p1, int p2);
+		void OnExtendedData(int p0, byte[] p1);
+		void OnChannelEof();
+		void OnChannelClosed();
+		void OnChannelError(Exception p0, string p1);
+		void MarkClosed();
+		void OnUnknownMessage(byte p0, byte[] p1, int p2, int p3);
 	}
 }

@@ -4,6 +4,10 @@ using System.Text;
 
 using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp.Ssh;
+using Net.Protocols;
+using Ssh.Channels;
+using Ssh.Results;
+using SshChannels3;
 
 namespace Ssh.Receivers {
 	/// <summary>
@@ -21,7 +25,7 @@ namespace Ssh.Receivers {
 
 		internal bool IsConnectionClosed() { return closed; }
 		internal SSHAuthPrompt[] GetAuthPrompts() { return authPrompts; }
-		internal void SetAuthPrompts(SSHAuthPrompt[] value) { authPrompts = value; }
+		internal void SetPrompts(SSHAuthPrompt[] value) { authPrompts = value; }
 
 		// ----------------------------------------------------------------------
 		// SSH Connection Listener Methods

@@ -7,9 +7,9 @@ namespace Ssh.Results
 	/// </summary>
 	internal struct ChannelRequestInfo
 	{
-		public bool Succeeded;
-		public ChannelListener Channel;
-		public int ErrorCode;
-		public string Message;
+		public bool Reject;
+		public ChannelListener MainReceiver;
+		public int TcpWindowSize;
+		public string Factory;
 	}
 }

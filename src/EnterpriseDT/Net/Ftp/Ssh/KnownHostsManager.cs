@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Drawing.Design;
 
 using EnterpriseDT.Util;
-using EnterpriseDT.Net.Ssh.Tallelio.PKI;
+using EnterpriseDT.Net.Ssh.Routrek.PKI;
 using EnterpriseDT.Util.Debug;
 
 
@@ -76,9 +76,9 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 									// The type name is written into the blob ahead of the key
 									// itself, so the Base64 text starts with the encoded type
 									// name.
-									buf.owYY1UV9gQ0(type);
-									key.XqhuxYRCvZp(buf); 
-									string hostKey = Encoding.ASCII.GetString(PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.lxcYHxHRa5x(buf.fU6Y1OuApx8()));
+									buf.WriteString(type);
+									key.WriteTo(buf); 
+									string hostKey = Encoding.ASCII.GetString(PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.Encode(buf.ToByteArray()));
 							
 									sw.Write(aHost);
 									sw.Write(" ");
@@ -270,7 +270,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// <exception cref="SFTPException">if the line is not of the correct format</exception>
 		private void ParseKnownHostLine (string line)
 		{		
-			string[] items = kJG5mMYPiHBHutG6XaiU.KnownHostsParser.lW8YPedPtAZ(line);
+			string[] items = kJG5mMYPiHBHutG6XaiU.KnownHostsParser.Split(line);
 			
 			// Any fields after the key, such as a trailing comment, are ignored.
 			if (items.Length < 3)
@@ -278,7 +278,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 			string hosts = items[0];
 			string type = items[1];
-			byte[] keyBits = PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.tvSYHIkUNK9(Encoding.ASCII.GetBytes(items[2])); 
+			byte[] keyBits = PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.Decode(Encoding.ASCII.GetBytes(items[2])); 
 			
 			// The type comes from the file line, but the key is stored under the name
 			// AlgorithmResolver derives from the parsed key, so the two can differ.
@@ -319,7 +319,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 			// The key's algorithm is mapped to the same type name AddHostKey stores under, so the
 			// lookup matches how the key was added.
-			string type = TQDDY5YtuU6yYhbt9pua.AlgorithmResolver.uF3Ytxusnvv(key.Algorithm);		
+			string type = AlgorithmResolver.GetAlgorithmName(key.Algorithm);		
 					
 			PublicKey ourkey = (PublicKey) type2key[type];
 			if(ourkey == null)
@@ -343,7 +343,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				type2key = new Hashtable();
 				knownHosts[host] = type2key;
 			}
-			string type = TQDDY5YtuU6yYhbt9pua.AlgorithmResolver.uF3Ytxusnvv(key.Algorithm);		
+			string type = AlgorithmResolver.GetAlgorithmName(key.Algorithm);		
 			// A second key of the same type for a host replaces the first; a host keeps at most
 			// one key per type.
 			type2key[type] = key;

@@ -7,6 +7,7 @@ using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 using EnterpriseDT.Util.Debug;
 using System.Collections.Generic;
 using PuttyKeyFormat;
+using Crypto.KeyPairs;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {

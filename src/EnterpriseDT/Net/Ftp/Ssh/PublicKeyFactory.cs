@@ -14,6 +14,7 @@ using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Asn1.Nist;
 using SshPublicKeyFormats;
 using SecshKeyFormat;
+using Crypto.Hashing;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {

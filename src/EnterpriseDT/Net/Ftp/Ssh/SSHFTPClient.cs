@@ -3,6 +3,8 @@ using SshChannels;
 using Sftp.Receivers;
 using Ftp.Files;
 using ClientAdapters;
+using Net.Protocols;
+using dN3naoYZTktU7Fr7clIw;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {
@@ -326,7 +328,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				OnCommandSent(new FTPMessageEventArgs("OPEN SFTP"));
 
 				this.sftpv3subsystem = Connection.OpenSftpChannel(channelReceiver);
-				sftpv3subsystem.AddMessageListener(new FTPMessageHandler(RaiseReplyReceived));
+				sftpv3subsystem.AddMessage(new FTPMessageHandler(RaiseReplyReceived));
 				sftpv3subsystem.SetConnection(channelListener);
 				sftpv3subsystem.SetTextEncoding(encoding);
 
@@ -1198,7 +1200,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		private SftpFileEntry GetFileEntry(string path)
 		{
 			string npath = ResolveRemotePath(path);
-			string canonicalPath = sftpv3subsystem.GetCanonicalPath(npath);
+			string canonicalPath = sftpv3subsystem.GetAbsolutePath(npath);
 			FileAttributes2 attributes = sftpv3subsystem.GetAttributes2(canonicalPath);
 			return new SftpFileEntry(canonicalPath, attributes, sftpv3subsystem);
 		}
@@ -1227,7 +1229,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		private ArrayList FilesPath(string path, FTPFileCallback dirListCallback) 
 		{
 			string npath = ResolveRemotePath(path);							
-			string canonicalPath = sftpv3subsystem.GetCanonicalPath(npath);
+			string canonicalPath = sftpv3subsystem.GetAbsolutePath(npath);
 			SftpFileEntry dir = new SftpFileEntry(canonicalPath, (FileAttributes2)null, sftpv3subsystem);
 			return ListFilesFromHandle(dir, dirListCallback);
 		}

@@ -17,6 +17,10 @@ using Ssh.Receivers;
 using SshChannels;
 using ScpChannels;
 using ScpReceiving;
+using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
+using eMR56HYXUJR4ScGIhAV2;
+using Net.Callbacks.Filters;
+using Net.Protocols;
 
 namespace EnterpriseDT.Net.Ftp.Ssh 
 {

@@ -62,8 +62,8 @@ namespace EnterpriseDT.Net.Ftp.Ssh
             // order of the list is the order on the wire.
             List<Tuple<int, Action>> actions = new List<Tuple<int, Action>>();
             PacketWriter buffer = new PacketWriter();
-            actions.Add(new Tuple<int, Action>(1, () => buffer.aB8Y140oMQ7(messageType)));
-            actions.Add(new Tuple<int, Action>(4, () => buffer.tTGY1dXmKks(messageId)));
+            actions.Add(new Tuple<int, Action>(1, () => buffer.WriteByte(messageType)));
+            actions.Add(new Tuple<int, Action>(4, () => buffer.WriteUInt32(messageId)));
             // A null prefix is left out entirely, not written as an empty string, so the length
             // and layout change with it.
             if (prefix != null)
@@ -78,13 +78,13 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
             // The length field is the sum of the queued sizes: for example 1 + 4 for type and id,
             // plus 4 + n for each string. It must be written before the queued writes run.
-            buffer.tTGY1dXmKks(actions.Sum(t => t.Item1));
+            buffer.WriteUInt32(actions.Sum(t => t.Item1));
             foreach (Tuple<int, Action> tuple in actions)
             {
                 tuple.Item2();
             }
 
-            return buffer.fU6Y1OuApx8();
+            return buffer.ToByteArray();
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         private static void AppendSectionToBuffer(string data, List<Tuple<int, Action>> actions, PacketWriter buffer)
         {
             byte[] tdata = Encoding.UTF8.GetBytes(data);
-            actions.Add(new Tuple<int, Action>(4 + tdata.Length, () => buffer.CWiuxR2XL2g(tdata)));
+            actions.Add(new Tuple<int, Action>(4 + tdata.Length, () => buffer.WriteString(tdata)));
         }
 
         /// <summary>
