@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel openssh-server openssh-client putty-tools"
+DEBS="mono-devel vsftpd xvfb openssh-server openssh-client putty-tools"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -15,6 +15,24 @@ fi
 
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build tests/ObroVo.Tests/ObroVo.Tests.csproj -nologo -v q -clp:NoSummary
+
+# vsftpd on 127.0.0.1:2121 with its own config, a local user "obrovoftp" and a throw-away
+# home directory (the FTP tests' server root); passive ports 40100-40199.
+ftpdir=$(mktemp -d /tmp/obrovo-ftp.XXXXXX)
+mkdir -p "$ftpdir/home" "$ftpdir/empty"
+chmod 755 "$ftpdir" "$ftpdir/empty"
+id obrovoftp >/dev/null 2>&1 || useradd -M -s /bin/bash obrovoftp
+usermod -d "$ftpdir/home" obrovoftp
+echo 'obrovoftp:ftp-Test-99' | chpasswd
+chown obrovoftp "$ftpdir/home"
+printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=2121 background=NO \
+    anonymous_enable=NO local_enable=YES write_enable=YES local_umask=022 pam_service_name=vsftpd \
+    seccomp_sandbox=NO connect_from_port_20=NO pasv_enable=YES pasv_min_port=40100 pasv_max_port=40199 \
+    port_enable=YES xferlog_enable=NO userlist_enable=NO "secure_chroot_dir=$ftpdir/empty" > "$ftpdir/vsftpd.conf"
+vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
+ftppid=$!
+trap 'kill $ftppid 2>/dev/null; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null; rm -rf "$SSH_TEST_DIR"; }' EXIT
+for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null && break; sleep 0.1; done
 
 # SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1:2222 with its own config and host keys, a
 # local test user with a password and authorized keys, and key files in each supported format.
@@ -53,11 +71,11 @@ Ciphers +aes128-cbc,aes256-cbc,3des-cbc
 CONF
 chmod 600 "$k"/*
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
-trap 'kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null; rm -rf "$SSH_TEST_DIR"' EXIT
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee /tmp/obrovo-tests.log
+# Windows Forms under Mono needs a display: a private Xvfb (no TCP) for the test run.
+xvfb-run -a -s "-nolisten tcp" mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee /tmp/obrovo-tests.log
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed.
