@@ -68,6 +68,7 @@ PubkeyAuthentication yes
 UsePAM yes
 Subsystem sftp internal-sftp
 Ciphers +aes128-cbc,aes256-cbc,3des-cbc
+RekeyLimit 256K
 CONF
 chmod 600 "$k"/*
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"

@@ -38,7 +38,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		private volatile bool closed;
 		private bool debugging;
 		private string welcome = "";
-		private ManualResetEvent kexDone = new ManualResetEvent(true);
+		private object kexLock = new object();
 
 		private ChannelOpenArgs(SshAuthConfig config, IInteractiveAuthenticator receiver, Socket socket)
 		{
@@ -105,8 +105,10 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		{
 			if (closed)
 				throw new SSHException("SSH connection is closed");
-			kexDone.WaitOne();
-			stream.Send(payload);
+			lock (kexLock)
+			{
+				stream.Send(payload);
+			}
 		}
 
 		/// <summary>Receives a packet, answering IGNORE/DEBUG/UNIMPLEMENTED and DISCONNECT.</summary>
@@ -288,19 +290,15 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			SendPayload(w.ToByteArray());
 		}
 
-		/// <summary>A key exchange the server started; other senders wait meanwhile.</summary>
+		/// <summary>A key exchange the server started; other senders wait until it is done.</summary>
 		private void Rekey(byte[] serverInit)
 		{
-			kexDone.Reset();
-			try
+			lock (kexLock)
 			{
 				kex.SendKexInit();
 				kex.Run(serverInit, ReceiveSkippingNoise);
 			}
-			finally
-			{
-				kexDone.Set();
-			}
+			log.Debug("Re-keyed: " + kex.Description);
 		}
 
 		/// <summary>Sends SSH_MSG_DISCONNECT and closes the connection.</summary>

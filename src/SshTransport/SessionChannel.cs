@@ -61,7 +61,10 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			{
 				if (closed)
 					throw new IOException("Channel " + LocalNumber + " is closed");
-				int n = (int)Math.Min((uint)length, Math.Min(remoteMaxPacket, 32768u));
+				// Before the open is confirmed the peer's packet size is unknown; the window (still
+				// 0) holds the data back until then.
+				uint max = remoteMaxPacket == 0 ? 32768u : Math.Min(remoteMaxPacket, 32768u);
+				int n = (int)Math.Min((uint)length, max);
 				DataPipe.ConsumeWindowSpace(n);
 				SendData(data, offset, n);
 				offset += n;

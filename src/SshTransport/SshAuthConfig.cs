@@ -12,7 +12,7 @@ namespace eMR56HYXUJR4ScGIhAV2
 	{
 		private AuthenticationType authentication = AuthenticationType.Password;
 		private HostKeyValidatorCallback hostKeyValidator;
-		private int retryAuth = 1;
+		private bool retryAuth;
 		private string publicKeys = PublicKeyAlgorithmMapper.ToString(SSHPublicKeyAlgorithm.All);
 		private string cipher = CipherAlgorithmMapper.ToString(SSHCipherAlgorithm.All);
 		private string digest = MacAlgorithmMapper.ToString(SSHMACAlgorithm.All);
@@ -35,8 +35,9 @@ namespace eMR56HYXUJR4ScGIhAV2
 		public void SetAuthentication(AuthenticationType t) { authentication = t; }
 		public HostKeyValidatorCallback GetHostKeyValidator() { return hostKeyValidator; }
 		public void SetHostKeyValidator(HostKeyValidatorCallback v) { hostKeyValidator = v; }
-		public int GetRetryAuth() { return retryAuth; }
-		public void SetRetryAuth(int n) { retryAuth = n; }
+		/// <summary>After a partial success, go on with the other methods the server lists.</summary>
+		public bool GetRetryAuth() { return retryAuth; }
+		public void SetRetryAuth(bool retry) { retryAuth = retry; }
 		public string GetPreferredPublicKeys() { return publicKeys; }
 		public void SetPreferredPublicKeys(string s) { publicKeys = s; }
 		public string GetPreferredCipher() { return cipher; }

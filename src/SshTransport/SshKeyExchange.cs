@@ -202,12 +202,8 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			return r;
 		}
 
-		/// <summary>Host key blobs: the key factory's kinds, and Ed25519 (RFC 8709).</summary>
-		internal static PublicKey ParseHostKey(byte[] blob)
+		private static PublicKey ParseHostKey(byte[] blob)
 		{
-			SSHDataReader r = new SSHDataReader(blob);
-			if (Encoding.ASCII.GetString(r.ReadString()) == "ssh-ed25519")
-				return new Ed25519PublicKey(r.ReadString());
 			PublicKey key = new EnterpriseDT.Net.Ftp.Ssh.PublicKeyFactory().ParsePublicKey(blob, null);
 			if (key == null)
 				throw new SshTransportException("Unsupported host key", "HOST_KEY_NOT_VERIFIABLE");

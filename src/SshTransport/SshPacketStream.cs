@@ -29,6 +29,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		private int sendBlock = 8, recvBlock = 8;
 		private Compression.Codecs.ICompressor sendCompressor, recvCompressor;
 		private string sendCompression = "none", recvCompression = "none";
+		private bool authenticated;
 
 		internal SshPacketStream(Socket socket)
 		{
@@ -84,10 +85,9 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		/// <summary>Switches the outgoing direction to new keys (after our NEWKEYS).</summary>
 		internal void SetSendKeys(BlockCipher cipher, HMAC mac, string compression)
 		{
-			// Re-keying keeps a running compression stream.
-			if (compression != sendCompression || sendCompressor == null)
-				sendCompressor = compression == "zlib" ? NewCompressor() : null;
+			// New keys start a new compression stream, as OpenSSH does.
 			sendCompression = compression;
+			sendCompressor = CompressionActive(compression) ? NewCompressor() : null;
 			sendCipher = cipher;
 			sendMac = mac;
 			sendBlock = Math.Max(8, cipher.BlockSize);
@@ -96,10 +96,9 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		/// <summary>Switches the incoming direction to new keys (after the server's NEWKEYS).</summary>
 		internal void SetReceiveKeys(BlockCipher cipher, HMAC mac, string compression)
 		{
-			// Re-keying keeps a running compression stream.
-			if (compression != recvCompression || recvCompressor == null)
-				recvCompressor = compression == "zlib" ? NewCompressor() : null;
+			// New keys start a new compression stream, as OpenSSH does.
 			recvCompression = compression;
+			recvCompressor = CompressionActive(compression) ? NewCompressor() : null;
 			recvCipher = cipher;
 			recvMac = mac;
 			recvBlock = Math.Max(8, cipher.BlockSize);
@@ -112,9 +111,15 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			return c;
 		}
 
+		private bool CompressionActive(string compression)
+		{
+			return compression == "zlib" || (compression == "zlib@openssh.com" && authenticated);
+		}
+
 		/// <summary>Starts "zlib@openssh.com" compression, which waits for authentication to succeed.</summary>
 		internal void StartDelayedCompression()
 		{
+			authenticated = true;
 			lock (sendLock)
 			{
 				if (sendCompression == "zlib@openssh.com" && sendCompressor == null)

@@ -22,6 +22,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		private SshAuthConfig config;
 		private IInteractiveAuthenticator receiver;
 		private string lastMethods = "";
+		private bool partial;
 
 		internal SshUserAuth(ChannelOpenArgs connection, SshAuthConfig config, IInteractiveAuthenticator receiver)
 		{
@@ -43,24 +44,30 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 				throw new SshTransportException("ssh-userauth service refused", "SERVICE_NOT_AVAILABLE");
 
 			bool ok = false;
-			int tries = Math.Max(1, config.GetRetryAuth());
-			for (int i = 0; i < tries && !ok; i++)
+			switch (config.GetAuthentication())
 			{
-				switch (config.GetAuthentication())
-				{
-					case AuthenticationType.Password:
-						ok = TryPassword() || (HasMethod("keyboard-interactive") && TryKeyboardInteractive());
-						break;
-					case AuthenticationType.PublicKey:
-						ok = TryPublicKey();
-						break;
-					case AuthenticationType.PublicKeyAndPassword:
-						ok = TryPublicKey() || TryPassword();
-						break;
-					case AuthenticationType.KeyboardInteractive:
-						ok = TryKeyboardInteractive();
-						break;
-				}
+				case AuthenticationType.Password:
+					ok = TryPassword() || (HasMethod("keyboard-interactive") && TryKeyboardInteractive());
+					break;
+				case AuthenticationType.PublicKey:
+					ok = TryPublicKey();
+					break;
+				case AuthenticationType.PublicKeyAndPassword:
+					ok = TryPublicKey() || TryPassword();
+					break;
+				case AuthenticationType.KeyboardInteractive:
+					ok = TryKeyboardInteractive();
+					break;
+			}
+			// Partial success: the server wants more; go on with what it lists, each once.
+			if (!ok && partial && config.GetRetryAuth())
+			{
+				if (!ok && HasMethod("publickey") && (config.GetPrivateKeyFile() != null || config.GetPrivateKeyData() != null))
+					ok = TryPublicKey();
+				if (!ok && HasMethod("password") && config.Password != null)
+					ok = TryPassword();
+				if (!ok && HasMethod("keyboard-interactive"))
+					ok = TryKeyboardInteractive();
 			}
 			if (!ok)
 				throw new SSHAuthenticationException("Authentication failed for user '" + config.UserName
@@ -166,7 +173,8 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 						return AuthResult.Success;
 					case PacketType.SSH_MSG_USERAUTH_FAILURE:
 						lastMethods = r.ReadUTF8String();
-						return r.ReadBool() ? AuthResult.Partial : AuthResult.Failure;
+						partial = r.ReadBool();
+						return partial ? AuthResult.Partial : AuthResult.Failure;
 					case PacketType.SSH_MSG_USERAUTH_BANNER:
 						connection.AppendWelcome(r.ReadUTF8String());
 						break;

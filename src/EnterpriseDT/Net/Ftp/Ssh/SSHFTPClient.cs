@@ -5,6 +5,7 @@ using Ftp.Files;
 using ClientAdapters;
 using Net.Protocols;
 using dN3naoYZTktU7Fr7clIw;
+using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {
