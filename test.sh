@@ -31,10 +31,10 @@ printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=212
     port_enable=YES xferlog_enable=NO userlist_enable=NO "secure_chroot_dir=$ftpdir/empty" > "$ftpdir/vsftpd.conf"
 vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-trap 'kill $ftppid 2>/dev/null; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null; rm -rf "$SSH_TEST_DIR"; }' EXIT
+trap 'kill $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }' EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null && break; sleep 0.1; done
 
-# SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1:2222 with its own config and host keys, a
+# SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1:2222 (and 2223) with its own config and host keys, a
 # local test user with a password and authorized keys, and key files in each supported format.
 export SSH_TEST_DIR=$(mktemp -d /tmp/obrovo-ssh.XXXXXX)
 SSH_TEST_USER=obrovossh
@@ -56,6 +56,7 @@ cat "$k"/id_ed25519.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.p
 chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 700 /home/$SSH_TEST_USER/.ssh
 cat > "$k/sshd_config" <<CONF
 Port 2222
+Port 2223
 ListenAddress 127.0.0.1
 HostKey $k/host_ecdsa
 HostKey $k/host_rsa
@@ -69,6 +70,9 @@ UsePAM yes
 Subsystem sftp internal-sftp
 Ciphers +aes128-cbc,aes256-cbc,3des-cbc
 RekeyLimit 256K
+# Port 2223 asks for a key and then the password (partial success).
+Match LocalPort 2223
+    AuthenticationMethods publickey,password
 CONF
 chmod 600 "$k"/*
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"

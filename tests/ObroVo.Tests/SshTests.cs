@@ -36,10 +36,10 @@ namespace ObroVo.Tests
             return c;
         }
 
-        static ChannelOpenArgs Connect(SshAuthConfig c, SshConnectionReceiver receiver)
+        static ChannelOpenArgs Connect(SshAuthConfig c, SshConnectionReceiver receiver, int port = 2222)
         {
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Connect("127.0.0.1", 2222);
+            s.Connect("127.0.0.1", port);
             return ChannelOpenArgs.Connect(c, receiver, s, new LogTag("test"));
         }
 
@@ -108,14 +108,28 @@ namespace ObroVo.Tests
 
             SFTPException missing = Assert.Throws<SFTPException>(() => sftp.OpenFile(home + "/no-such-file", 1, null));
             Assert.Equal(SshFxpStatus.SSH_FX_NO_SUCH_FILE, missing.ReplyCode);
-            sftp.RemoveFile(home + "/up.bin");
+
+            // Directory, rename, chmod, stat and readlink requests.
+            sftp.MakeDirectory(home + "/d");
+            sftp.RenameFile(home + "/up.bin", home + "/d/moved.bin");
+            sftp.ChangePermissions2(home + "/d/moved.bin", Convert.ToInt32("640", 8));
+            Assert.Equal("-rw-r-----", sftp.GetAttributes2(home + "/d/moved.bin").GetPermissionString());
+            Assert.True(sftp.GetAttributes2(home + "/d").IsDirectory());
+            int status;
+            bool stderr;
+            Exec(conn, "ln -s moved.bin d/link", out status, out stderr);
+            Assert.Equal("moved.bin", sftp.ReadLink(home + "/d/link"));
+            Assert.Throws<SFTPException>(() => sftp.RemoveDirectory(home + "/d"));
+            sftp.RemoveFile(home + "/d/link");
+            sftp.RemoveFile(home + "/d/moved.bin");
+            sftp.RemoveDirectory(home + "/d");
             sftp.Close();
             conn.Disconnect("bye");
             Assert.True(conn.IsClosed());
         }
 
         [Fact]
-        public void WrongPasswordIsRefusedAndKeyboardInteractiveAnswersThePrompt()
+        public void PasswordKeyboardInteractiveAndPartialAuthentication()
         {
             Assert.Throws<SSHAuthenticationException>(() => Connect(Config(password: "wrong"), new SshConnectionReceiver()));
 
@@ -126,6 +140,16 @@ namespace ObroVo.Tests
             bool stderr;
             Assert.Equal(User + "\n", Exec(conn, "whoami", out status, out stderr));
             conn.Close();
+
+            // Port 2223 wants a key and then the password: the key alone is a partial success.
+            SshAuthConfig both = Config(AuthenticationType.PublicKeyAndPassword);
+            both.SetPrivateKeyFile(Path.Combine(Dir, "id_ed25519"));
+            Connect(both, new SshConnectionReceiver(), 2223).Disconnect("");
+            SshAuthConfig keyOnly = Config(AuthenticationType.PublicKey);
+            keyOnly.SetPrivateKeyFile(Path.Combine(Dir, "id_ed25519"));
+            Assert.Throws<SSHAuthenticationException>(() => Connect(keyOnly, new SshConnectionReceiver(), 2223));
+            keyOnly.SetRetryAuth(true);
+            Connect(keyOnly, new SshConnectionReceiver(), 2223).Disconnect("");
         }
 
         [Fact]
