@@ -44,6 +44,7 @@ mkdir -p /run/sshd /home/$SSH_TEST_USER/.ssh
 for t in rsa ecdsa ed25519; do ssh-keygen -q -t $t -N "" -f "$SSH_TEST_DIR/host_$t"; done
 k="$SSH_TEST_DIR"
 ssh-keygen -q -t ed25519 -N "" -C new-format -f "$k/id_ed25519"
+ssh-keygen -q -t ecdsa -N "new-pass" -f "$k/id_ecdsa_new"
 ssh-keygen -q -t rsa -b 2048 -m PEM -N "pem-pass" -f "$k/id_rsa_pem"
 ssh-keygen -q -t ecdsa -m PEM -N "" -f "$k/id_ecdsa_pem"
 ssh-keygen -e -f "$k/id_ecdsa_pem.pub" > "$k/id_ecdsa_rfc4716.pub"
@@ -52,7 +53,7 @@ puttygen -q -t rsa -b 2048 --ppk-param version=2 --new-passphrase "$k/ppk-pass" 
 puttygen -q "$k/key.ppk" --old-passphrase "$k/ppk-pass" -L > "$k/key.ppk.pub"
 puttygen -q -t rsa -b 2048 -O private-sshcom --new-passphrase "$k/ppk-pass" -o "$k/key.sshcom"
 puttygen -q "$k/key.sshcom" --old-passphrase "$k/ppk-pass" -L > "$k/key.sshcom.pub"
-cat "$k"/id_ed25519.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > /home/$SSH_TEST_USER/.ssh/authorized_keys
+cat "$k"/id_ed25519.pub "$k"/id_ecdsa_new.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > /home/$SSH_TEST_USER/.ssh/authorized_keys
 chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 700 /home/$SSH_TEST_USER/.ssh
 cat > "$k/sshd_config" <<CONF
 Port 2222

@@ -207,17 +207,33 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 				if (closed)
 					return;
 				closed = true;
+				stream.Close();
 				SshTransportException te = ex as SshTransportException;
 				foreach (SessionChannel c in AllChannels())
-					c.Fail(ex);
+					Notify(delegate { c.Fail(ex); });
 				if (te != null && te.GetErrorCode() == "CONNECTION_LOST")
-					receiver.OnDisconnected(7, ex.Message);
+					Notify(delegate { receiver.OnDisconnected(7, ex.Message); });
 				else
 				{
-					receiver.OnError(ex, ex.Message);
-					receiver.OnDisconnected(2, ex.Message);
+					Notify(delegate { receiver.OnError(ex, ex.Message); });
+					Notify(delegate { receiver.OnDisconnected(2, ex.Message); });
 				}
-				stream.Close();
+			}
+		}
+
+		/// <summary>
+		/// Runs a listener callback on the reader thread after a failure; an exception escaping
+		/// there would end the process.
+		/// </summary>
+		private static void Notify(ThreadStart callback)
+		{
+			try
+			{
+				callback();
+			}
+			catch (Exception ex)
+			{
+				log.Error("Listener failed while closing", ex);
 			}
 		}
 
@@ -239,10 +255,10 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 					int code = r.ReadInt32();
 					string reason = r.ReadUTF8String();
 					closed = true;
-					foreach (SessionChannel c in AllChannels())
-						c.Fail(new SSHException("Disconnected: " + reason));
-					receiver.OnDisconnected(code, reason);
 					stream.Close();
+					foreach (SessionChannel c in AllChannels())
+						Notify(delegate { c.Fail(new SSHException("Disconnected: " + reason)); });
+					Notify(delegate { receiver.OnDisconnected(code, reason); });
 					return;
 				case PacketType.SSH_MSG_IGNORE:
 					receiver.OnIgnoreMessage(r.ReadString());
@@ -325,9 +341,9 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		internal void Close()
 		{
 			closed = true;
-			foreach (SessionChannel c in AllChannels())
-				c.Fail(null);
 			stream.Close();
+			foreach (SessionChannel c in AllChannels())
+				Notify(delegate { c.Fail(null); });
 		}
 	}
 

@@ -225,6 +225,7 @@ namespace ObroVo.Tests
         {
             string[][] keys = {
                 new[] { "id_ed25519", null },          // OpenSSH new format
+                new[] { "id_ecdsa_new", "new-pass" },  // OpenSSH new format, bcrypt + aes256-ctr
                 new[] { "id_rsa_pem", "pem-pass" },    // PEM, AES-128-CBC encrypted
                 new[] { "id_ecdsa_pem", null },        // PEM EC key
                 new[] { "key.ppk", "ppk-pass" },       // PuTTY v2, aes256-cbc
@@ -241,6 +242,7 @@ namespace ObroVo.Tests
             }
             Assert.Throws<SFTPException>(() => new PrivateKeyFactory().GetKeyPair(Path.Combine(Dir, "key.ppk"), "wrong"));
             Assert.Throws<SFTPException>(() => new PrivateKeyFactory().GetKeyPair(Path.Combine(Dir, "id_rsa_pem"), "wrong"));
+            Assert.Throws<SFTPException>(() => new PrivateKeyFactory().GetKeyPair(Path.Combine(Dir, "id_ecdsa_new"), "wrong"));
 
             // The same public key read from the one-line and the RFC 4716 format.
             PublicKeyFactory pkf = new PublicKeyFactory();
