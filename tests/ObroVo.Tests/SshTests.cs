@@ -123,9 +123,12 @@ namespace ObroVo.Tests
             sftp.RemoveFile(home + "/d/link");
             sftp.RemoveFile(home + "/d/moved.bin");
             sftp.RemoveDirectory(home + "/d");
-            sftp.Close();
-            conn.Disconnect("bye");
-            Assert.True(conn.IsClosed());
+
+            // The server's session process dies: the connection reports closed and the next
+            // request fails instead of waiting.
+            Exec(conn, "kill -9 $PPID", out status, out stderr);
+            WaitFor(conn.IsClosed);
+            Assert.ThrowsAny<Exception>(() => sftp.GetCurrentDirectory());
         }
 
         [Fact]
