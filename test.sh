@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel gcc vsftpd xvfb"
+DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -34,10 +34,54 @@ printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=$FT
 # its own session: on SIGTERM vsftpd signals its whole process group
 setsid vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; exit $st; }
+stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; exit $st; }
 trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
+
+# SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1:2222 (and 2223) with its own config and host keys, a
+# local test user with a password and authorized keys, and key files in each supported format.
+export SSH_TEST_DIR=$(mktemp -d /tmp/obrovo-ssh.XXXXXX)
+SSH_TEST_USER=obrovossh
+id "$SSH_TEST_USER" >/dev/null 2>&1 || useradd -m -d /home/$SSH_TEST_USER -s /bin/sh "$SSH_TEST_USER"
+echo "$SSH_TEST_USER:Sftp-Test-9" | chpasswd
+mkdir -p /run/sshd /home/$SSH_TEST_USER/.ssh
+for t in rsa ecdsa ed25519; do ssh-keygen -q -t $t -N "" -f "$SSH_TEST_DIR/host_$t"; done
+k="$SSH_TEST_DIR"
+ssh-keygen -q -t ed25519 -N "" -C new-format -f "$k/id_ed25519"
+ssh-keygen -q -t ecdsa -N "new-pass" -f "$k/id_ecdsa_new"
+ssh-keygen -q -t rsa -b 2048 -m PEM -N "pem-pass" -f "$k/id_rsa_pem"
+ssh-keygen -q -t ecdsa -m PEM -N "" -f "$k/id_ecdsa_pem"
+ssh-keygen -e -f "$k/id_ecdsa_pem.pub" > "$k/id_ecdsa_rfc4716.pub"
+echo "ppk-pass" > "$k/ppk-pass"
+puttygen -q -t rsa -b 2048 --ppk-param version=2 --new-passphrase "$k/ppk-pass" -o "$k/key.ppk"
+puttygen -q "$k/key.ppk" --old-passphrase "$k/ppk-pass" -L > "$k/key.ppk.pub"
+puttygen -q -t rsa -b 2048 -O private-sshcom --new-passphrase "$k/ppk-pass" -o "$k/key.sshcom"
+puttygen -q "$k/key.sshcom" --old-passphrase "$k/ppk-pass" -L > "$k/key.sshcom.pub"
+cat "$k"/id_ed25519.pub "$k"/id_ecdsa_new.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > /home/$SSH_TEST_USER/.ssh/authorized_keys
+chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 700 /home/$SSH_TEST_USER/.ssh
+cat > "$k/sshd_config" <<CONF
+Port 2222
+Port 2223
+ListenAddress 127.0.0.1
+HostKey $k/host_ecdsa
+HostKey $k/host_rsa
+HostKey $k/host_ed25519
+PidFile $k/sshd.pid
+AllowUsers $SSH_TEST_USER
+PasswordAuthentication yes
+KbdInteractiveAuthentication yes
+PubkeyAuthentication yes
+UsePAM yes
+Subsystem sftp internal-sftp
+Ciphers +aes128-cbc,aes256-cbc,3des-cbc
+RekeyLimit 256K
+# Port 2223 asks for a key and then the password (partial success).
+Match LocalPort 2223
+    AuthenticationMethods publickey,password
+CONF
+chmod 600 "$k"/*
+/usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e

@@ -14,6 +14,7 @@ using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Asn1.Nist;
 using SshPublicKeyFormats;
 using SecshKeyFormat;
+using Crypto.Hashing;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {
@@ -151,6 +152,10 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				ECPublicKeyParameters pubKey = new ECPublicKeyParameters(q, domainParameters);
 				key = new EcdsaPublicKey(pubKey, algorithm);
 
+			}
+			else if(algorithm == PublicKeyAlgorithm.ED25519)
+			{
+				key = new Ed25519PublicKey(reader.ReadString());
 			}
 
 			return key;
