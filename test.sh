@@ -39,7 +39,8 @@ trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
 
-# SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1:2222 (and 2223) with its own config and host keys, a
+# SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1, the first two free ports from 2222 (SSH_PORT
+# and SSH_PORT + 1, passed to the tests), with its own config and host keys, a
 # local test user with a password and authorized keys, and key files in each supported format.
 export SSH_TEST_DIR=$(mktemp -d /tmp/obrovo-ssh.XXXXXX)
 SSH_TEST_USER=obrovossh
@@ -58,11 +59,15 @@ puttygen -q -t rsa -b 2048 --ppk-param version=2 --new-passphrase "$k/ppk-pass" 
 puttygen -q "$k/key.ppk" --old-passphrase "$k/ppk-pass" -L > "$k/key.ppk.pub"
 puttygen -q -t rsa -b 2048 -O private-sshcom --new-passphrase "$k/ppk-pass" -o "$k/key.sshcom"
 puttygen -q "$k/key.sshcom" --old-passphrase "$k/ppk-pass" -L > "$k/key.sshcom.pub"
-cat "$k"/id_ed25519.pub "$k"/id_ecdsa_new.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > /home/$SSH_TEST_USER/.ssh/authorized_keys
-chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 700 /home/$SSH_TEST_USER/.ssh
+cat "$k"/id_ed25519.pub "$k"/id_ecdsa_new.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > "$k/authorized_keys"
+chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 755 "$k"
+export SSH_PORT=2222
+while (exec 3<>/dev/tcp/127.0.0.1/$SSH_PORT) 2>/dev/null || (exec 3<>/dev/tcp/127.0.0.1/$((SSH_PORT + 1))) 2>/dev/null; do SSH_PORT=$((SSH_PORT + 2)); done
 cat > "$k/sshd_config" <<CONF
-Port 2222
-Port 2223
+Port $SSH_PORT
+Port $((SSH_PORT + 1))
+AuthorizedKeysFile $k/authorized_keys
+StrictModes no
 ListenAddress 127.0.0.1
 HostKey $k/host_ecdsa
 HostKey $k/host_rsa
@@ -76,11 +81,11 @@ UsePAM yes
 Subsystem sftp internal-sftp
 Ciphers +aes128-cbc,aes256-cbc,3des-cbc
 RekeyLimit 256K
-# Port 2223 asks for a key and then the password (partial success).
-Match LocalPort 2223
+# The second port asks for a key and then the password (partial success).
+Match LocalPort $((SSH_PORT + 1))
     AuthenticationMethods publickey,password
 CONF
-chmod 600 "$k"/*
+chmod 600 "$k"/*; chmod 644 "$k/authorized_keys"
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)

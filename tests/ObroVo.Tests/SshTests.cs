@@ -21,7 +21,7 @@ using Xunit;
 namespace ObroVo.Tests
 {
     /// <summary>
-    /// SSH jobs L9-L11 against the sshd test.sh starts on 127.0.0.1:2222 (user obrovossh, keys in
+    /// SSH jobs L9-L11 against the sshd test.sh starts on 127.0.0.1:SSH_PORT (user obrovossh, keys in
     /// SSH_TEST_DIR).
     /// </summary>
     public class SshTests
@@ -36,10 +36,12 @@ namespace ObroVo.Tests
             return c;
         }
 
-        static ChannelOpenArgs Connect(SshAuthConfig c, SshConnectionReceiver receiver, int port = 2222)
+        static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("SSH_PORT") ?? "2222");
+
+        static ChannelOpenArgs Connect(SshAuthConfig c, SshConnectionReceiver receiver, int port = 0)
         {
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Connect("127.0.0.1", port);
+            s.Connect("127.0.0.1", port == 0 ? Port : port);
             return ChannelOpenArgs.Connect(c, receiver, s, new LogTag("test"));
         }
 
@@ -144,15 +146,15 @@ namespace ObroVo.Tests
             Assert.Equal(User + "\n", Exec(conn, "whoami", out status, out stderr));
             conn.Close();
 
-            // Port 2223 wants a key and then the password: the key alone is a partial success.
+            // The second port wants a key and then the password: the key alone is a partial success.
             SshAuthConfig both = Config(AuthenticationType.PublicKeyAndPassword);
             both.SetPrivateKeyFile(Path.Combine(Dir, "id_ed25519"));
-            Connect(both, new SshConnectionReceiver(), 2223).Disconnect("");
+            Connect(both, new SshConnectionReceiver(), Port + 1).Disconnect("");
             SshAuthConfig keyOnly = Config(AuthenticationType.PublicKey);
             keyOnly.SetPrivateKeyFile(Path.Combine(Dir, "id_ed25519"));
-            Assert.Throws<SSHAuthenticationException>(() => Connect(keyOnly, new SshConnectionReceiver(), 2223));
+            Assert.Throws<SSHAuthenticationException>(() => Connect(keyOnly, new SshConnectionReceiver(), Port + 1));
             keyOnly.SetRetryAuth(true);
-            Connect(keyOnly, new SshConnectionReceiver(), 2223).Disconnect("");
+            Connect(keyOnly, new SshConnectionReceiver(), Port + 1).Disconnect("");
         }
 
         [Fact]
