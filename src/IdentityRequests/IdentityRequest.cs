@@ -27,7 +27,7 @@ namespace IdentityRequests
             identity = value;
         }
 
-        public IdentityRequest(int id, SoftwareIdentity identity) : base(id, IdentityName)
+        public IdentityRequest(int id, SoftwareIdentity identity) : base(id, IdentityName + ExtensionDomain)
         {
             SetIdentity(identity);
         }

@@ -69,7 +69,7 @@ namespace Sftp.Checksum
 			return sb.ToString();
 		}
 
-		public CrcRequest(int id, string path, long offset, int length) : base(id, ChecksumAlgorithm)
+		public CrcRequest(int id, string path, long offset, int length) : base(id, ChecksumAlgorithm + ExtensionDomain)
 		{
 			this.path = path;
 			this.offset = offset;

@@ -43,7 +43,7 @@ namespace Sftp.ExtendedAdmin
 			return sb.ToString();
 		}
 
-		public SiteRequest(int id, string arguments) : base(id, "site")
+		public SiteRequest(int id, string arguments) : base(id, "site" + ExtensionDomain)
 		{
 			this.arguments = arguments;
 		}
