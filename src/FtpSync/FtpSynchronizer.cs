@@ -87,7 +87,7 @@ namespace FtpSync
 
 			public FTPSyncResults Results;
 
-			public Hashtable RemoteListingState;
+			public Hashtable RemoteListingState = new Hashtable();
 
 			internal override object GetResult()
 			{
@@ -513,9 +513,9 @@ namespace FtpSync
 			ArrayList localDirs = new ArrayList();
 			// The local base must end with "\\" before prefix stripping, otherwise the stripped
 			// relative paths would start with a separator.
-			if (!localDir.EndsWith("\\"))
+			if (!localDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				localDir += "\\";
+				localDir += Path.DirectorySeparatorChar;
 			}
 			AddFiles(localDir, localFiles, localMap, localDirs);
 			Hashtable remoteMap = new Hashtable();
@@ -585,7 +585,7 @@ namespace FtpSync
 						string path = pair.RelativePath;
 						try
 						{
-							path = GetLocalPath(syncTask.LocalDirectory, pair.RelativePath.Replace("/", "\\"));
+							path = GetLocalPath(syncTask.LocalDirectory, pair.RelativePath.Replace('/', Path.DirectorySeparatorChar));
 							CreateLocalDirectory(Path.GetDirectoryName(path));
 						}
 						catch (Exception ex2)

@@ -11,7 +11,7 @@ namespace FtpSync
 			/// <summary>A synchronization task of the given connection; it is run by the synchronizer, not the task processor.</summary>
 			internal SyncTask(FtpSynchronizer synchronizer, ExFTPConnection connection, AsyncCallback callback, object state,
 				MethodIdentifier methodIdentifier, object[] arguments)
-				: base(connection, connection.NextTaskID(), false, new AsyncTaskContext(connection), callback, state, methodIdentifier, arguments)
+				: base(synchronizer, connection.NextTaskID(), false, new AsyncTaskContext(connection), callback, state, methodIdentifier, arguments)
 			{
 				this.conn = connection;
 			}

@@ -38,7 +38,11 @@ namespace EnterpriseDT.Net.Ftp
             log.Debug("ClientDirDetails(" + directory + ")"); 
 			// Called with an empty string for a full listing, or with a filter or path the server
 			// applies.
-			return conn.GetFileInfos(directory);
+			FTPFile[] files = conn.GetFileInfos(directory);
+			// The synchronizer pairs and transfers remote entries by their full paths.
+			foreach (FTPFile file in files)
+				file.Path = EnterpriseDT.Util.PathUtil.Combine(conn.ServerDirectory, file.Path);
+			return files;
         }
 
         internal override System.String[] GetDirectoryListing()

@@ -24,7 +24,7 @@ namespace EnterpriseDT.Net.Ftp
         private string owner;
         private string group;
         private int linkCount = 1;
-        private FTPFile[] children = new FTPFile[0];
+        private FTPFile[] children;
 
         public FTPFile(string name, long size, bool isDir, DateTime lastModified)
         {
@@ -60,7 +60,7 @@ namespace EnterpriseDT.Net.Ftp
         public string Owner { get { return owner; } set { owner = value; } }
         public string Group { get { return group; } set { group = value; } }
         public int LinkCount { get { return linkCount; } set { linkCount = value; } }
-        public FTPFile[] Children { get { return children; } set { children = value ?? new FTPFile[0]; } }
+        public FTPFile[] Children { get { return children; } set { children = value; } }
 
         public override string ToString()
         {

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using EnterpriseDT.Net.Ftp;
+using Xunit;
+
+namespace ObroVo.Tests
+{
+    /// <summary>Jobs L3, L4 and L5 against the vsftpd that test.sh starts on 127.0.0.1.</summary>
+    public class MultiTests
+    {
+        static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
+
+        static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT")
+        {
+            ExFTPConnection c = new ExFTPConnection();
+            c.ServerAddress = "127.0.0.1";
+            c.ServerPort = int.Parse(Env(portVar, "2121"));
+            c.UserName = Env("FTP_USER", "obrovoftp");
+            c.Password = Env("FTP_PASS", "ftp-Test-99");
+            c.UseGuiThreadIfAvailable = false;
+            c.Connect();
+            if (c.DirectoryExists(dir))
+                c.DeleteDirectoryTree(dir);
+            c.CreateDirectory(dir);
+            c.ChangeWorkingDirectory(dir);
+            return c;
+        }
+
+        /// <summary>A fresh local directory holding the given files (relative path, content).</summary>
+        static string Tree(params string[] files)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "multi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            foreach (string f in files)
+            {
+                string path = Path.Combine(root, f);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, "content of " + f);
+            }
+            return root;
+        }
+
+        /// <summary>Relative paths of all files under a local directory.</summary>
+        static string[] Files(string root)
+        {
+            return Directory.GetFiles(root, "*", SearchOption.AllDirectories)
+                .Select(f => f.Substring(root.Length + 1)).OrderBy(f => f).ToArray();
+        }
+
+        /// <summary>Names of the plain files in the remote working directory.</summary>
+        static string[] Names(ExFTPConnection c)
+        {
+            return c.GetFileInfos().Where(f => !f.Dir).Select(f => f.Name).OrderBy(f => f).ToArray();
+        }
+
+        [Fact]
+        public void L3_DirectoryTreesAndMultipleFiles()
+        {
+            string[] tree = { "a.txt", "b.log", "sub/c.txt", "sub/deep/d.txt", "sub/deep/e.log" };
+            string local = Tree(tree);
+            using (ExFTPConnection c = Connect("l3"))
+            {
+                c.UploadDirectory(local, "up");
+                Assert.True(c.DirectoryExists("up/sub/deep"));
+                Assert.Equal("content of sub/deep/d.txt", System.Text.Encoding.ASCII.GetString(c.DownloadByteArray("up/sub/deep/d.txt")));
+                string down = Tree();
+                c.DownloadDirectory(down, "up");
+                Assert.Equal(tree.OrderBy(f => f), Files(down));
+                Assert.Equal(File.ReadAllText(Path.Combine(local, "sub/c.txt")), File.ReadAllText(Path.Combine(down, "sub/c.txt")));
+                c.DeleteDirectoryTree("up");
+                Assert.False(c.DirectoryExists("up"));
+
+                // a wildcard and a filter, in the working directory and in a tree
+                c.UploadMultiple(local, "*.txt");
+                Assert.Equal(new[] { "a.txt" }, Names(c));
+                c.UploadMultiple(local, f => f.Name.EndsWith(".log"));
+                Assert.Equal(new[] { "a.txt", "b.log" }, Names(c));
+                // the wildcard applies to folder names too
+                c.UploadMultiple(local, "tree", "*.log", true);
+                Assert.True(c.Exists("tree/b.log"));
+                Assert.False(c.DirectoryExists("tree/sub"));
+                c.UploadMultiple(local, "tree", f => f.Dir || f.Name.EndsWith(".log"), true);
+                Assert.True(c.Exists("tree/sub/deep/e.log"));
+                Assert.False(c.Exists("tree/sub/deep/d.txt"));
+
+                string got = Tree();
+                c.DownloadMultiple(got, "*.log");
+                Assert.Equal(new[] { "b.log" }, Files(got));
+                c.DownloadMultiple(got, f => f.Name == "a.txt");
+                Assert.Equal(new[] { "a.txt", "b.log" }, Files(got));
+                string gotTree = Tree();
+                c.DownloadMultiple(gotTree, "tree", f => f.Dir || f.Name.StartsWith("e"), true);
+                Assert.Equal(new[] { "sub/deep/e.log" }, Files(gotTree));
+
+                c.DeleteMultipleFiles("*.txt");
+                Assert.Equal(new[] { "b.log" }, Names(c));
+                c.DeleteMultipleFiles(f => true);
+                Assert.Empty(Names(c));
+                c.DeleteMultipleFiles("tree", "e*", true);
+                Assert.False(c.Exists("tree/sub/deep/e.log"));
+                Assert.True(c.Exists("tree/b.log"));
+                c.Close();
+            }
+        }
+
+        [Fact]
+        public void L3_SynchronizeBothWays()
+        {
+            string local = Tree("a.txt", "b.log", "sub/c.txt");
+            using (ExFTPConnection c = Connect("l3sync"))
+            {
+                List<string> events = new List<string>();
+                c.Synchronizing += (s, e) => events.Add("start " + e.LocalDirectory.Path);
+                c.Synchronized += (s, e) => events.Add("done " + (e.Results == null ? -1 : e.Results.SuccessCount));
+                c.SynchronizingFile += (s, e) => events.Add(e.Action + " " + (e.LocalFile ?? e.RemoteFile).Name);
+
+                FTPSyncRules rules = new FTPSyncRules();
+                rules.Direction = TransferDirection.UPLOAD;
+                rules.FileNameFilter = "*.txt";
+                FTPSyncResults r = c.Synchronize(local, "mirror", rules);
+                Assert.Equal(2, r.SuccessCount);
+                Assert.Equal(0, r.FailureCount);
+                Assert.Contains("start " + local, events);
+                Assert.Contains("Upload a.txt", events);
+                Assert.Contains("None b.log", events);
+                Assert.Equal("done 2", events.Last());
+                Assert.True(c.Exists("mirror/sub/c.txt"));
+                Assert.False(c.Exists("mirror/b.log"));
+                Assert.Equal(FTPSyncFileAction.Upload, r.GetFileAction(r.FilePairs.Single(p => p.Name == "c.txt")));
+
+                // nothing changed: nothing is transferred
+                Assert.Equal(0, c.Synchronize(local, "mirror", rules).TotalCount);
+
+                // the source lost a file: with DeleteIfSourceAbsent it goes on the target too
+                File.Delete(Path.Combine(local, "a.txt"));
+                rules.DeleteIfSourceAbsent = true;
+                r = c.Synchronize(local, "mirror", rules);
+                Assert.Equal(FTPSyncFileAction.DeleteRemote, r.GetFileAction(r.FilePairs.Single(p => p.Name == "a.txt")));
+                Assert.False(c.Exists("mirror/a.txt"));
+
+                // download: a new remote file comes down, as a task, listing past errors
+                c.UploadByteArray(new byte[] { 1, 2, 3 }, "mirror/sub/new.txt");
+                rules.Direction = TransferDirection.DOWNLOAD;
+                rules.DeleteIfSourceAbsent = false;
+                rules.StopOnError = false;
+                string back = Tree();
+                r = c.EndSynchronize(c.BeginSynchronize(rules, back, "mirror", null, null));
+                Assert.Equal(2, r.SuccessCount);
+                Assert.Equal(new[] { "sub/c.txt", "sub/new.txt" }, Files(back));
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(back, "sub/new.txt")));
+                c.Close();
+            }
+        }
+    }
+}
