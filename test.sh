@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools"
+DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools libhiredis0.14 libmemcached11 libmemcachedutil2 libpcre2-posix3"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -38,6 +38,60 @@ stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || tr
 trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
+
+# MultiTests (L3-L5): a second vsftpd (the first free port from 2161, FXP_PORT) for FXP, with
+# pasv_promiscuous/port_promiscuous, and ProFTPD (the first free port from 2141, PROFTPD_PORT;
+# passive ports 40200-40299) for XCRC (mod_digest) and MODE Z (mod_deflate), which vsftpd lacks.
+# Debian's proftpd-core conflicts with vsftpd, so its package is only unpacked, into $ftpdir.
+free_port() { p=$1; while (exec 3<>/dev/tcp/127.0.0.1/$p) 2>/dev/null; do p=$((p + 1)); done; echo $p; }
+export FXP_PORT=$(free_port 2161) PROFTPD_PORT=$(free_port 2141)
+fxppid= proftpdpid=
+stop_multi() { for p in $fxppid $proftpdpid; do kill $p 2>/dev/null; wait $p 2>/dev/null || true; done; }
+trap 'st=$?; stop_multi; (exit $st); stop_servers' EXIT
+mkdir -p "$ftpdir/home2" "$ftpdir/phome"; chown obrovoftp "$ftpdir/home2" "$ftpdir/phome"
+sed -e "s/^listen_port=.*/listen_port=$FXP_PORT/" -e "s|^local_root=.*|local_root=$ftpdir/home2|" "$ftpdir/vsftpd.conf" > "$ftpdir/vsftpd2.conf"
+printf '%s\n' pasv_promiscuous=YES port_promiscuous=YES >> "$ftpdir/vsftpd2.conf"
+setsid vsftpd "$ftpdir/vsftpd2.conf" >"$ftpdir/vsftpd2.log" 2>&1 &
+fxppid=$!
+deb=$(ls /var/cache/apt/archives/proftpd-core_*.deb 2>/dev/null | tail -1 || true)
+[ -n "$deb" ] || { (cd /var/cache/apt/archives && apt-get download -qq proftpd-core 2>/dev/null); deb=$(ls /var/cache/apt/archives/proftpd-core_*.deb | tail -1); }
+dpkg -x "$deb" "$ftpdir/proftpd"
+cat > "$ftpdir/proftpd.conf" <<CONF
+ModulePath $ftpdir/proftpd/usr/lib/proftpd
+LoadModule mod_digest.c
+LoadModule mod_deflate.c
+ServerType standalone
+DefaultAddress 127.0.0.1
+SocketBindTight on
+Port $PROFTPD_PORT
+UseIPv6 off
+User nobody
+Group nogroup
+PidFile $ftpdir/proftpd.pid
+ScoreboardFile $ftpdir/proftpd.scoreboard
+SystemLog $ftpdir/proftpd.log
+TransferLog none
+WtmpLog off
+DelayTable none
+UseReverseDNS off
+RequireValidShell off
+AuthOrder mod_auth_unix.c
+PassivePorts 40200 40299
+DefaultRoot $ftpdir/phome
+DefaultChdir $ftpdir/phome
+Umask 022
+AllowOverwrite on
+AllowStoreRestart on
+DigestEngine on
+DeflateEngine on
+CONF
+setsid "$ftpdir/proftpd/usr/sbin/proftpd" -n -c "$ftpdir/proftpd.conf" >"$ftpdir/proftpd.out" 2>&1 &
+proftpdpid=$!
+for port in $FXP_PORT $PROFTPD_PORT; do
+    for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
+done
+kill -0 $fxppid 2>/dev/null || { cat "$ftpdir/vsftpd2.log"; echo "second vsftpd did not start"; exit 1; }
+kill -0 $proftpdpid 2>/dev/null || { cat "$ftpdir/proftpd.out"; echo "proftpd did not start"; exit 1; }
 
 # SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1, the first two free ports from 2222 (SSH_PORT
 # and SSH_PORT + 1, passed to the tests), with its own config and host keys, a

@@ -55,6 +55,92 @@ namespace ObroVo.Tests
             return c.GetFileInfos().Where(f => !f.Dir).Select(f => f.Name).OrderBy(f => f).ToArray();
         }
 
+        static byte[] Data(int n, int seed)
+        {
+            byte[] b = new byte[n];
+            new Random(seed).NextBytes(b);
+            return b;
+        }
+
+        static string LocalFile(byte[] content)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(path, content);
+            return path;
+        }
+
+        /// <summary>
+        /// A resumed upload keeps what the server already holds, so a remote start that differs
+        /// from the local file gives a corrupt copy of the same size, and a longer one a copy of
+        /// another size; the integrity check must catch what it can see.
+        /// </summary>
+        static void CorruptByResume(ExFTPConnection c, byte[] data, string local, byte[] remoteStart)
+        {
+            c.IntegrityCheckTransfers = false;
+            c.UploadByteArray(remoteStart, "bad.bin");
+            c.IntegrityCheckTransfers = true;
+            c.EndUploadFile(c.BeginUploadFile(local, "bad.bin", WriteMode.Resume, null, null));
+        }
+
+        [Fact]
+        public void L4_IntegrityCheckBySizeOnVsftpd()
+        {
+            byte[] data = Data(50000, 3);
+            string local = LocalFile(data);
+            using (ExFTPConnection c = Connect("l4size"))
+            {
+                int xcrc = 0;
+                c.CommandSent += (s, e) => { if (e.Message.StartsWith("XCRC")) xcrc++; };
+                c.IntegrityCheckTransfers = true;
+                c.UploadFile(local, "good.bin");
+                c.DownloadFile(local + ".back", "good.bin");
+                Assert.Equal(data, File.ReadAllBytes(local + ".back"));
+                Assert.Equal(1, xcrc);  // tried once, then the size is used
+
+                // a different start of the same size passes the size check; a longer one fails
+                CorruptByResume(c, data, local, new byte[20000]);
+                Assert.NotEqual(data, c.DownloadByteArray("bad.bin"));
+                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, data, local, new byte[60000]));
+                c.Close();
+            }
+        }
+
+        [Fact]
+        public void L4_IntegrityCheckByCrcAndModeZOnProftpd()
+        {
+            byte[] data = Data(50000, 4);
+            string local = LocalFile(data);
+            byte[] text;
+            using (ExFTPConnection c = Connect("l4crc", "PROFTPD_PORT"))
+            {
+                int xcrc = 0;
+                c.CommandSent += (s, e) => { if (e.Message.StartsWith("XCRC")) xcrc++; };
+                c.IntegrityCheckTransfers = true;
+                c.UploadFile(local, "good.bin");
+                c.DownloadFile(local + ".back", "good.bin");
+                Assert.Equal(2, xcrc);
+                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, data, local, new byte[20000]));
+
+                // MODE Z both ways: what the server stores and sends back is the plain data
+                // (hex digits: proftpd's mod_deflate is slow on uploads and loses some that shrink
+                // much more)
+                text = System.Text.Encoding.ASCII.GetBytes(BitConverter.ToString(Data(20000, 5)).Replace("-", ""));
+                string modeZ = null;
+                c.ReplyReceived += (s, e) => { if (modeZ == "") modeZ = e.Message; };
+                c.CommandSent += (s, e) => { if (e.Message == "MODE Z") modeZ = ""; };
+                c.CompressionPreferred = true;
+                Assert.StartsWith("200", modeZ);
+                c.UploadByteArray(text, "z.txt");
+                Assert.Equal(text, c.DownloadByteArray("z.txt"));
+                c.Close();
+            }
+            using (ExFTPConnection plain = Connect("l4plain", "PROFTPD_PORT"))
+            {
+                Assert.Equal(text.Length, plain.GetSize("../l4crc/z.txt"));
+                plain.Close();
+            }
+        }
+
         [Fact]
         public void L3_DirectoryTreesAndMultipleFiles()
         {

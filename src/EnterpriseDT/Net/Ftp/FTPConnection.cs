@@ -727,7 +727,8 @@ namespace EnterpriseDT.Net.Ftp
 
         public virtual void UploadFile(string localPath, string remoteFile)
         {
-            UploadFile(localPath, remoteFile, WriteMode.Overwrite);
+            // through the overridable overload, so that ExFTPConnection retries and checks it
+            UploadFile(localPath, remoteFile, false);
         }
 
         [Obsolete("Use UploadFile(string, string, WriteMode)")]
