@@ -12,7 +12,8 @@ namespace ObroVo.Tests
     {
         static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
 
-        static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT")
+        /// <summary>A connection in the given remote directory, emptied first unless it is kept.</summary>
+        static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT", bool keep = false)
         {
             ExFTPConnection c = new ExFTPConnection();
             c.ServerAddress = "127.0.0.1";
@@ -21,9 +22,10 @@ namespace ObroVo.Tests
             c.Password = Env("FTP_PASS", "ftp-Test-99");
             c.UseGuiThreadIfAvailable = false;
             c.Connect();
-            if (c.DirectoryExists(dir))
+            if (!keep && c.DirectoryExists(dir))
                 c.DeleteDirectoryTree(dir);
-            c.CreateDirectory(dir);
+            if (!keep)
+                c.CreateDirectory(dir);
             c.ChangeWorkingDirectory(dir);
             return c;
         }
@@ -138,6 +140,87 @@ namespace ObroVo.Tests
             {
                 Assert.Equal(text.Length, plain.GetSize("../l4crc/z.txt"));
                 plain.Close();
+            }
+        }
+
+        [Fact]
+        public void L4_RateLimitAndFXP()
+        {
+            byte[] data = Data(150000, 6);
+            using (ExFTPConnection src = Connect("l4fxp"))
+            using (ExFTPConnection dst = Connect("l4fxp", "FXP_PORT"))
+            {
+                System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+                src.UploadByteArray(data, "fast.bin");
+                long fast = watch.ElapsedMilliseconds;
+                src.MaxTransferRate = 100000;
+                watch.Restart();
+                src.UploadByteArray(data, "src.bin");
+                Assert.InRange(watch.ElapsedMilliseconds, 1000, 5000);
+                Assert.True(fast < 1000);
+                src.MaxTransferRate = -1;
+
+                src.TransferFileFXP(dst, "src.bin", "copy.bin");
+                Assert.Equal(data, dst.DownloadByteArray("copy.bin"));
+                Assert.Equal(data, src.DownloadByteArray("src.bin"));
+                src.Close();
+                dst.Close();
+            }
+        }
+
+        /// <summary>Runs the Windows Forms messages until the condition holds (or 20 s pass).</summary>
+        static void Pump(Func<bool> until)
+        {
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!until() && watch.ElapsedMilliseconds < 20000)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.True(until());
+        }
+
+        [Fact]
+        public void L5_WatcherReportsRemoteChanges()
+        {
+            using (System.Windows.Forms.Form gui = new System.Windows.Forms.Form())
+            using (ExFTPConnection watched = Connect("l5"))
+            using (ExFTPConnection other = Connect("l5", keep: true))
+            using (FTPFileSystemWatcher watcher = new FTPFileSystemWatcher())
+            {
+                // the watcher polls with a Forms timer, so its connection reports to this thread
+                IntPtr handle = gui.Handle;
+                watched.UseGuiThreadIfAvailable = true;
+                watched.ParentControl = gui;
+                List<string> events = new List<string>();
+                watcher.Created += (s, e) => events.Add("created " + e.File.Name);
+                watcher.Changed += (s, e) => events.Add("changed " + e.File.Name);
+                watcher.Deleted += (s, e) => events.Add("deleted " + e.File.Name);
+                watcher.PollingPeriodSecs = 1;
+                watcher.Connection = watched;
+                int listings = 0;
+                watched.DirectoryListed += (s, e) => listings++;
+                watched.BeginGetFileInfos(null, null);
+                Pump(() => listings > 0);
+
+                other.UploadByteArray(new byte[] { 1, 2, 3 }, "a.bin");
+                Pump(() => events.Count == 1);
+                other.UploadByteArray(new byte[] { 4, 5 }, "a.bin", true);
+                Pump(() => events.Count == 2);
+                watcher.PollingPeriodSecs = 600;  // the listing that finds this is the last
+                other.DeleteFile("a.bin");
+                Pump(() => events.Count == 3);
+                // the watched connection's own upload and delete are reported without a listing
+                watched.BeginUploadByteArray(new byte[] { 6 }, "b.bin", null, null);
+                Pump(() => events.Count == 4);
+                watched.BeginDeleteFile("b.bin", null, null);
+                Pump(() => events.Count == 5);
+                Assert.Equal(new[] { "created a.bin", "changed a.bin", "deleted a.bin", "created b.bin", "deleted b.bin" }, events);
+                // a listing still running waits for this thread, so the close must not block it
+                watcher.EnableRaisingEvents = false;
+                IAsyncResult closed = watched.BeginClose(null, null);
+                Pump(() => closed.IsCompleted);
+                other.Close();
             }
         }
 
