@@ -829,9 +829,18 @@ namespace FtpSync
 						CancelTransfers();
 						OnTransfersCompleted(state.Task);
 					}
+					else if (!(ex2 is FTPTaskCancelledException))
+					{
+						// Without StopOnError the other transfers go on, so this one counts as done.
+						lock (ActiveTransfers.SyncRoot)
+						{
+							ActiveTransfers.Remove(result);
+						}
+						state.Task.Counter.Decrement();
+					}
 					// With StopOnError, completion is forced here because the counter is never
-					// decremented for this item. In every failure case, return skips the removal
-					// and the decrement, so the counter stays above zero.
+					// decremented for this item. In the other failure cases, return skips the
+					// removal and the decrement, so the counter stays above zero.
 					return;
 				}
 				try

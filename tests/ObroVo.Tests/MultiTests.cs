@@ -13,7 +13,7 @@ namespace ObroVo.Tests
         static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
 
         /// <summary>A connection in the given remote directory, emptied first unless it is kept.</summary>
-        static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT", bool keep = false)
+        static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT", bool keep = false, int pooled = 0)
         {
             ExFTPConnection c = new ExFTPConnection();
             c.ServerAddress = "127.0.0.1";
@@ -21,6 +21,8 @@ namespace ObroVo.Tests
             c.UserName = Env("FTP_USER", "obrovoftp");
             c.Password = Env("FTP_PASS", "ftp-Test-99");
             c.UseGuiThreadIfAvailable = false;
+            c.ConcurrentTransferSettings.Enabled = pooled > 0;
+            c.ConcurrentTransferSettings.MaxConnections = Math.Max(pooled, 1);
             c.Connect();
             if (!keep && c.DirectoryExists(dir))
                 c.DeleteDirectoryTree(dir);
@@ -270,6 +272,33 @@ namespace ObroVo.Tests
                 c.DeleteMultipleFiles("tree", "e*", true);
                 Assert.False(c.Exists("tree/sub/deep/e.log"));
                 Assert.True(c.Exists("tree/b.log"));
+                c.Close();
+            }
+        }
+
+        [Fact]
+        public void L3_PooledTreesGoThroughTheSynchronizer()
+        {
+            string[] tree = { "a.txt", "b.log", "sub/c.txt", "sub/deep/d.txt" };
+            string local = Tree(tree);
+            using (ExFTPConnection c = Connect("l3pool", pooled: 3))
+            {
+                c.UploadDirectory(local, "up");
+                c.UploadMultiple(local, "*.log");
+                Assert.Equal(new[] { "b.log" }, Names(c));
+                string down = Tree();
+                c.DownloadDirectory(down, "up");
+                Assert.Equal(tree.OrderBy(f => f), Files(down));
+
+                // without StopOnError a failed download is recorded and the others still come
+                Assert.Equal("200", c.InvokeSiteCommand("CHMOD", "000", "up/sub/c.txt").ReplyCode);
+                FTPSyncRules rules = new FTPSyncRules();
+                rules.Direction = TransferDirection.DOWNLOAD;
+                rules.StopOnError = false;
+                FTPSyncException e = Assert.Throws<FTPSyncException>(() => c.Synchronize(Tree(), "up", rules));
+                Assert.Equal(1, e.Results.FailureCount);
+                Assert.Equal(3, e.Results.SuccessCount);
+                Assert.False(e.Results.GetActionSucceeded(e.Results.FilePairs.Single(p => p.Name == "c.txt")));
                 c.Close();
             }
         }
