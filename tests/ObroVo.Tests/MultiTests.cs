@@ -304,14 +304,39 @@ namespace ObroVo.Tests
         }
 
         [Fact]
+        public void L3_ExFTPClientTrees()
+        {
+            string[] tree = { "a.txt", "sub/b.txt", "sub/deep/c.log" };
+            string local = Tree(tree);
+            Connect("l3client").Close();
+            ExFTPClient client = new ExFTPClient();
+            client.RemoteHost = "127.0.0.1";
+            client.ControlPort = int.Parse(Env("FTP_PORT", "2121"));
+            client.Connect();
+            client.Login(Env("FTP_USER", "obrovoftp"), Env("FTP_PASS", "ftp-Test-99"));
+            client.ChDir("l3client");
+            client.MultiplePut(local, "up", "*", true);
+            Assert.Contains(client.DirDetails("up", true), f => f.Name == "sub" && f.Children.Any(g => g.Name == "deep"));
+            string down = Tree();
+            client.MultipleGet(down, "up", "*", true);
+            Assert.Equal(tree.OrderBy(f => f), Files(down));
+            client.MultipleDelete("up", "*.log", true);
+            Assert.False(client.Exists("up/sub/deep/c.log"));
+            client.MultipleDeleteDirectories("up");
+            Assert.DoesNotContain("up", client.Dir());
+            client.Quit();
+        }
+
+        [Fact]
         public void L3_SynchronizeBothWays()
         {
             string local = Tree("a.txt", "b.log", "sub/c.txt");
             using (ExFTPConnection c = Connect("l3sync"))
             {
                 List<string> events = new List<string>();
-                c.Synchronizing += (s, e) => events.Add("start " + e.LocalDirectory.Path);
-                c.Synchronized += (s, e) => events.Add("done " + (e.Results == null ? -1 : e.Results.SuccessCount));
+                bool cancel = false;
+                c.Synchronizing += (s, e) => { events.Add("start " + e.LocalDirectory.Path); e.Cancel = cancel; };
+                c.Synchronized += (s, e) => events.Add("done " + (e.Cancel ? "cancelled" : e.Results.SuccessCount.ToString()));
                 c.SynchronizingFile += (s, e) => events.Add(e.Action + " " + (e.LocalFile ?? e.RemoteFile).Name);
 
                 FTPSyncRules rules = new FTPSyncRules();
@@ -330,6 +355,14 @@ namespace ObroVo.Tests
 
                 // nothing changed: nothing is transferred
                 Assert.Equal(0, c.Synchronize(local, "mirror", rules).TotalCount);
+                // a new file, but the Synchronizing handler cancels
+                File.WriteAllText(Path.Combine(local, "new.txt"), "new");
+                cancel = true;
+                Assert.Equal(0, c.Synchronize(local, "mirror", rules).TotalCount);
+                Assert.Equal("done cancelled", events.Last());
+                Assert.False(c.Exists("mirror/new.txt"));
+                File.Delete(Path.Combine(local, "new.txt"));
+                cancel = false;
 
                 // the source lost a file: with DeleteIfSourceAbsent it goes on the target too
                 File.Delete(Path.Combine(local, "a.txt"));
