@@ -15,6 +15,7 @@ using EnterpriseDT.Net.Proxy;
 using EnterpriseDT.Mentalis.Security.Ssl;
 using EnterpriseDT.Mentalis.Security.Ssl.Shared;
 using FtpConnections;
+using SslFtpPassive;
 
 namespace SslControl
 {
@@ -114,7 +115,7 @@ namespace SslControl
 			{
                 // The server chain from the failed handshake is copied into the exception so
                 // callers can inspect the rejected certificates.
-                SslCertificate[] list = ex.CertificateChain.ToArray();
+                EnterpriseDT.Mentalis.Security.Certificates.NativeCertificate[] list = ex.CertificateChain.ToArray();
 
                 SSLFTPCertificate[] chain = new SSLFTPCertificate[list.Length];
                 for (int i = 0; i < chain.Length; i++)
@@ -186,7 +187,7 @@ namespace SslControl
 
 		    InitConnectingSocket(host, port, aSocket);
 			
-			return new PassiveSslDataSocket((this.IsDataChannelSecured()) ? this.sslPolicy.Protocol : SecureProtocol.None, dataEncoding, aSocket, this.compatibilityFlags);
+			return new PassiveSslDataSocket((this.IsDataChannelSecured()) ? this.sslPolicy.Protocol : SecureProtocol.None, null, aSocket, this.compatibilityFlags);
 		}		
 	
 		/// <returns> True if this control connection is secured (via AUTH) or uses implicit SSL. False otherwise.

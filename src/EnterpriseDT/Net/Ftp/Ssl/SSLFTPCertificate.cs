@@ -217,7 +217,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl {
 			  X509Certificate2 cert = new X509Certificate2(pkcs12Buffer,
 			    pkcs12Password);
 			  // CertFilePassword holds the PKCS#12 password even though no file is involved.
-			  return new SSLFTPCertificate(new NativeCertificate(cert.Handle, true),
+			  return new SSLFTPCertificate(new NativeCertificate(cert, true),
 			    null, pkcs12Password, null, null);
 			}
 
@@ -428,11 +428,18 @@ namespace EnterpriseDT.Net.Ftp.Ssl {
 			public static SSLFTPCertificate Generate(string commonName, string organizationName, 
 				string organizationUnitName, string street, string locality, string state, string country,
 				DateTime startTime, DateTime endTime, int keySize) {
-				X509Certificate2 cert = CertificateGenerator.Create(commonName, organizationName, organizationUnitName,
-					street, locality, state, country, startTime, endTime, keySize);
+				string[] rdn = { "CN", commonName, "O", organizationName, "OU", organizationUnitName, "STREET", street, "L", locality, "S", state, "C", country };
+				StringBuilder issuer = new StringBuilder();
+				for (int i = 0; i < rdn.Length; i += 2)
+					if (!string.IsNullOrEmpty(rdn[i + 1]))
+						issuer.Append(issuer.Length > 0 ? ", " : "").Append(rdn[i]).Append("=\"").Append(rdn[i + 1].Replace("\"", "\"\"")).Append('"');
+				CertificateSettings settings = new CertificateSettings();
+				settings.StartDate = startTime;
+				settings.EndDate = endTime;
+				X509Certificate2 cert = X509CertificateGenerator.Create(keySize, issuer.ToString(), settings);
 				// The generated X509Certificate2 is wrapped by handle, so the wrapper relies on
 				// that handle while cert is not referenced further.
-				return new SSLFTPCertificate(new NativeCertificate(cert.Handle));
+				return new SSLFTPCertificate(new NativeCertificate(cert));
 			}
 			
 			#endregion Key generation

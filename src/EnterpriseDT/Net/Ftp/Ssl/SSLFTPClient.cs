@@ -10,6 +10,7 @@ using EnterpriseDT.Util.Socks;
 using EnterpriseDT.Mentalis.Security.Ssl;
 using EnterpriseDT.Mentalis.Security.Certificates;
 using SslControl;
+using Net.Callbacks.Certificates;
 
 namespace EnterpriseDT.Net.Ftp.Ssl
 {
@@ -83,7 +84,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		 /// Passes the server certificate chain to the ValidatingServer listeners and
 		 /// reports their decision back to the validation responder.
 		 /// </summary>
-		private void HandleValidateCertificate(SslCertificateSource source, SslCertificate certificate, CertificateChain chain, ValidationResponder responder, CertificateStatus status)
+		private void HandleValidateCertificate(SslCertificateSource source, NativeCertificate certificate, CertificateChain chain, ValidationResponder responder, CertificateStatus status)
 		{
 		    // With no listener the responder is left untouched, and the library's own verification
 		    // result stands.
@@ -745,7 +746,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 	            // The system ROOT store is read fresh on every get, so each call returns new
 	            // wrappers.
 	            CertificateStore store = new CertificateStore("ROOT");
-	            SslCertificate[] roots = store.Certificates;
+	            NativeCertificate[] roots = store.Certificates;
 	            
 	            SSLFTPCertificate[] list = new SSLFTPCertificate[roots.Length];
 	            for (int i = 0; i < list.Length; i++)

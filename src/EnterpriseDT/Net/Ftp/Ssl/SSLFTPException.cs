@@ -25,6 +25,10 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		{
 			this.certificateChain = certificateChain;
 		}
+
+		internal SSLFTPException(System.String message) : this(message, null, null)
+		{
+		}
 		
 		public SSLFTPCertificate[] CertificateChain
 		{
