@@ -34,10 +34,42 @@ printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=$FT
 # its own session: on SIGTERM vsftpd signals its whole process group
 setsid vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; exit $st; }
+stop_servers() { st=$?; for p in $ftppid ${ftpspids:-}; do kill $p 2>/dev/null; wait $p 2>/dev/null || true; done; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; exit $st; }
 trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
+
+# FTPS tests: three more vsftpd instances with TLS on the first free ports from 2421 (FTPS_PORT:
+# explicit, AUTH TLS; FTPS_IMPLICIT_PORT: implicit; FTPS_CERT_PORT: explicit, asking for a client
+# certificate), a server certificate made by openssl for CN=localhost, a client certificate, and
+# the certificate files the tests load (FTPS_CERT_DIR). Data connections must be protected.
+export FTPS_CERT_DIR="$ftpdir/certs"
+mkdir -p "$FTPS_CERT_DIR"
+c="$FTPS_CERT_DIR"
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=localhost/O=ObroVo Test/OU=FTPS/L=Testtown/ST=Teststate/C=DE" \
+    -addext "keyUsage=critical,digitalSignature,keyEncipherment" -keyout "$c/server.key" -out "$c/server.pem" 2>/dev/null
+openssl x509 -in "$c/server.pem" -outform DER -out "$c/server.cer"
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=obrovo client" -keyout "$c/client.key" -out "$c/client.pem" 2>/dev/null
+openssl pkcs12 -export -in "$c/client.pem" -inkey "$c/client.key" -passout pass:pfx-pass -out "$c/client.pfx"
+openssl rsa -in "$c/client.key" -outform PVK -provider legacy -provider default -passout pass:pvk-pass -out "$c/client.pvk" 2>/dev/null
+chmod 644 "$c"/*
+next_free() { p=$1; while (exec 3<>/dev/tcp/127.0.0.1/$p) 2>/dev/null; do p=$((p + 1)); done; echo $p; }
+export FTPS_PORT=$(next_free 2421)
+export FTPS_IMPLICIT_PORT=$(next_free $((FTPS_PORT + 1)))
+export FTPS_CERT_PORT=$(next_free $((FTPS_IMPLICIT_PORT + 1)))
+ftpspids=""
+for port in $FTPS_PORT $FTPS_IMPLICIT_PORT $FTPS_CERT_PORT; do
+    sed -e "s/^listen_port=.*/listen_port=$port/" -e "s/^pasv_min_port=.*/pasv_min_port=40200/" -e "s/^pasv_max_port=.*/pasv_max_port=40299/" "$ftpdir/vsftpd.conf" > "$ftpdir/vsftpd-$port.conf"
+    printf '%s\n' ssl_enable=YES "rsa_cert_file=$c/server.pem" "rsa_private_key_file=$c/server.key" force_local_logins_ssl=YES \
+        force_local_data_ssl=YES require_ssl_reuse=NO ssl_ciphers=HIGH >> "$ftpdir/vsftpd-$port.conf"
+    [ $port != $FTPS_IMPLICIT_PORT ] || echo implicit_ssl=YES >> "$ftpdir/vsftpd-$port.conf"
+    [ $port != $FTPS_CERT_PORT ] || printf '%s\n' require_cert=YES validate_cert=YES "ca_certs_file=$c/client.pem" >> "$ftpdir/vsftpd-$port.conf"
+    setsid vsftpd "$ftpdir/vsftpd-$port.conf" >"$ftpdir/vsftpd-$port.log" 2>&1 &
+    ftpspids="$ftpspids $!"
+done
+for port in $FTPS_PORT $FTPS_IMPLICIT_PORT $FTPS_CERT_PORT; do
+    for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
+done
 
 # SSH/SFTP/SCP tests: a separate sshd on 127.0.0.1, the first two free ports from 2222 (SSH_PORT
 # and SSH_PORT + 1, passed to the tests), with its own config and host keys, a

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Security;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
@@ -113,6 +114,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
             remoteCertificate = null;
             remoteChain = null;
             SslStream s = new SslStream(socket.PlainStream, true, ValidateServer);
+            SendCloseNotify(s);
             X509CertificateCollection own = null;
             if (context.Certificate != null)
                 own = new X509CertificateCollection(new X509Certificate[] { context.Certificate.ToX509() });
@@ -206,6 +208,27 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
             catch (Exception e)
             {
                 log.Debug("TLS closure: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Mono's TLS (btls) sends no closure alert on shutdown unless its settings say so, and
+        /// FTPS servers refuse uploads that end without one; those settings are internal.
+        /// </summary>
+        private static void SendCloseNotify(SslStream s)
+        {
+            if (Type.GetType("Mono.Runtime") == null)
+                return;
+            try
+            {
+                BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+                object impl = typeof(SslStream).GetProperty("Impl", all).GetValue(s, null);
+                object settings = impl.GetType().GetProperty("Settings", all).GetValue(impl, null);
+                settings.GetType().GetProperty("SendCloseNotify", all).SetValue(settings, true, null);
+            }
+            catch (Exception e)
+            {
+                log.Debug("Can't make Mono's TLS send closure alerts: " + e.Message);
             }
         }
 
