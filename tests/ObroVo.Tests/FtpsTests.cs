@@ -30,6 +30,106 @@ namespace ObroVo.Tests
             c.Login(Env("FTP_USER", "obrovoftp"), Env("FTP_PASS", "ftp-Test-99"));
         }
 
+        [Fact]
+        public void L7_ServerValidation()
+        {
+            // automatic: the test's self-signed certificate is refused, and the chain comes with the error
+            SSLFTPClient c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Automatic);
+            c.Connect();
+            SSLFTPException e = Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.DETECT));
+            Assert.Equal("localhost", e.CertificateChain[0].Name);
+            c.QuitImmediately();
+
+            // the callback sees why and accepts it; it is asked again for each protected data connection
+            c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Callback);
+            int calls = 0;
+            c.ValidatingServer += (s, a) =>
+            {
+                calls++;
+                Assert.Equal(SSLFTPValidationStatus.UntrustedRoot, a.SSLValidationStatus);
+                Assert.Equal("localhost", a.SSLServerCertificateChain[0].Name);
+                a.IsValid = true;
+            };
+            c.Connect();
+            c.Auth(SSLFTPSSLVersion.DETECT);
+            Login(c);
+            c.Dir();
+            Assert.Equal(2, calls);
+            c.Quit();
+
+            // a callback that says no ends the handshake
+            c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Callback);
+            c.ValidatingServer += (s, a) => a.IsValid = false;
+            c.Connect();
+            Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.DETECT));
+            c.QuitImmediately();
+
+            // trusting the server's own certificate: the name is checked unless told not to
+            SSLFTPCertificate trusted = SSLFTPCertificate.CreateFromCER(CertFile("server.cer"));
+            foreach (var v in new[] { SecureFTPServerValidationType.Automatic, SecureFTPServerValidationType.AutomaticNoNameCheck })
+            {
+                c = NewClient("FTPS_PORT", false, v);
+                c.ServerValidationCertificate = trusted;
+                c.Connect();
+                if (v == SecureFTPServerValidationType.Automatic)
+                    Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.DETECT));
+                else
+                    c.Auth(SSLFTPSSLVersion.DETECT);
+                c.QuitImmediately();
+            }
+            c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Automatic);
+            c.ServerCommonName = "localhost";
+            c.ServerValidationCertificate = trusted;
+            c.Connect();
+            c.Auth(SSLFTPSSLVersion.DETECT);
+            Login(c);
+            c.Quit();
+        }
+
+        [Fact]
+        public void L7_ClientCertificateVersionsAndDataProtection()
+        {
+            // the server asks for a certificate: without one it turns us away
+            SSLFTPClient c = NewClient("FTPS_CERT_PORT", false);
+            c.Connect();
+            Assert.ThrowsAny<Exception>(() => { c.Auth(SSLFTPSSLVersion.DETECT); Login(c); });
+            c.QuitImmediately();
+            // from a PKCS#12 file, and from a certificate with a PVK key
+            SSLFTPCertificate fromCer = SSLFTPCertificate.CreateFromCER(CertFile("server.cer"));
+            SSLFTPCertificate clientCer = SSLFTPCertificate.CreateFromPEM(CertFile("client.pem"));
+            clientCer.AssociatePrivateKey(CertFile("client.pvk"), "pvk-pass");
+            foreach (SSLFTPCertificate own in new[] { SSLFTPCertificate.CreateFromPFX(CertFile("client.pfx"), "pfx-pass"), clientCer })
+            {
+                c = NewClient("FTPS_CERT_PORT", false);
+                c.ClientCertificate = own;
+                c.Connect();
+                c.Auth(SSLFTPSSLVersion.DETECT);
+                Login(c);
+                c.Put(new byte[] { 1, 2, 3 }, "cert.bin");
+                Assert.Equal(new byte[] { 1, 2, 3 }, c.Get("cert.bin"));
+                c.Quit();
+            }
+
+            // the server speaks TLS 1.2 only
+            c = NewClient("FTPS_PORT", false);
+            c.MaxSSLVersion = SSLFTPSSLVersion.TLS11;
+            c.Connect();
+            Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.TLS1, SSLFTPSSLVersion.TLS11, true));
+            c.QuitImmediately();
+            c = NewClient("FTPS_PORT", false);
+            c.Connect();
+            Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS11, true));
+            c.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS12, false);
+            Login(c);
+
+            // without PROT P the server refuses data connections; with it they are encrypted
+            Assert.Throws<FTPException>(() => c.Dir());
+            c.Pbsz(0);
+            c.Prot(SSLFTPDataProtectionType.Private);
+            c.Dir();
+            c.Quit();
+        }
+
         [Theory]
         [InlineData(false, FTPConnectMode.PASV)]
         [InlineData(false, FTPConnectMode.ACTIVE)]

@@ -104,7 +104,7 @@ namespace EnterpriseDT.Mentalis.Security.Certificates
             byte[] pvk = File.ReadAllBytes(pvkFile);
             if (pvk.Length < 24 || BitConverter.ToUInt32(pvk, 0) != 0xb0b5f11e)
                 throw new CryptographicException(pvkFile + " is not a PVK file");
-            int keyType = BitConverter.ToInt32(pvk, 8), encrypted = BitConverter.ToInt32(pvk, 12);
+            int encrypted = BitConverter.ToInt32(pvk, 12);
             int saltLen = BitConverter.ToInt32(pvk, 16), keyLen = BitConverter.ToInt32(pvk, 20);
             byte[] blob = new byte[keyLen];
             Array.Copy(pvk, 24 + saltLen, blob, 0, keyLen);
@@ -123,14 +123,17 @@ namespace EnterpriseDT.Mentalis.Security.Certificates
             }
             if (!IsRsaBlob(blob))
                 throw new CryptographicException("Wrong password or unsupported key in " + pvkFile);
-            CspParameters csp = new CspParameters();
-            csp.KeyNumber = keyType == 2 ? 2 : 1;
-            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp);
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.PersistKeyInCsp = false;
             rsa.ImportCspBlob(blob);
-            X509Certificate2 withKey = new X509Certificate2(cert.RawData);
-            withKey.PrivateKey = rsa;
-            cert = withKey;
+            // The certificate and key go together through PKCS#12, which Mono can import (it
+            // can't set X509Certificate2.PrivateKey).
+            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("key", new AsymmetricKeyEntry(DotNetUtilities.GetRsaKeyPair(rsa).Private),
+                new X509CertificateEntry[] { new X509CertificateEntry(DotNetUtilities.FromX509Certificate(cert)) });
+            MemoryStream pfx = new MemoryStream();
+            store.Save(pfx, new char[0], new SecureRandom());
+            cert = new X509Certificate2(pfx.ToArray(), "", X509KeyStorageFlags.Exportable);
         }
 
         private static byte[] Concat(byte[] a, int offset, int count, byte[] b)

@@ -257,7 +257,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
             if (!context.AllowChainValidation)
                 status = CertificateStatus.ValidCertificate;
             if (status == CertificateStatus.ValidCertificate && context.Verification != CredentialVerification.AutoWithoutCName
-                && (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                && ((errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0 || !NameMatches(remoteCertificate.Certificate, context.CommonName)))
                 status = CertificateStatus.CNNotMatch;
             bool valid = status == CertificateStatus.ValidCertificate;
             if (context.Verification == CredentialVerification.Manual)
@@ -269,6 +269,28 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
             if (!valid)
                 log.Debug("Server certificate refused: " + status);
             return valid;
+        }
+
+        /// <summary>
+        /// Whether the certificate is made out for <paramref name="host"/>: its common name or DNS
+        /// alternative name, where "*." stands for one label (Mono's TLS doesn't report a mismatch).
+        /// </summary>
+        private static bool NameMatches(X509Certificate2 cert, string host)
+        {
+            if (string.IsNullOrEmpty(host))
+                return true;
+            foreach (X509NameType type in new X509NameType[] { X509NameType.DnsName, X509NameType.DnsFromAlternativeName })
+            {
+                string name = cert.GetNameInfo(type, false);
+                if (string.IsNullOrEmpty(name))
+                    continue;
+                if (string.Equals(name, host, StringComparison.OrdinalIgnoreCase))
+                    return true;
+                int dot = host.IndexOf('.');
+                if (name.StartsWith("*.") && dot > 0 && string.Equals(name.Substring(1), host.Substring(dot), StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>The TLS stream as the FTP code sees it: closing it leaves the TLS session and the socket open.</summary>
