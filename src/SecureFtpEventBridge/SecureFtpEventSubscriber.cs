@@ -1,3 +1,4 @@
+using EnterpriseDT.Net.Ftp;
 namespace SecureFtpEventBridge;
 
 

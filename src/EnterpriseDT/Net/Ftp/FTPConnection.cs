@@ -528,7 +528,7 @@ namespace EnterpriseDT.Net.Ftp
             if (ftpType == FileTransferProtocol.HTTP)
                 return;
             isLoggedIn = true;
-            if (autoFeatures)
+            if (autoFeatures && activeClient == ftpClient)
             {
                 try
                 {
@@ -541,8 +541,8 @@ namespace EnterpriseDT.Net.Ftp
             }
             ftpClient.TransferType = ftpClient.TransferType;
             if (initialServerDir != null)
-                ftpClient.ChDir(initialServerDir);
-            remoteDir = ftpClient.Pwd();
+                activeClient.ChDir(initialServerDir);
+            remoteDir = activeClient.Pwd();
         }
 
         /// <summary>Logs in when AutoLogin is off.</summary>

@@ -45,7 +45,7 @@ namespace EnterpriseDT.Net.Ftp
         Synchronize, InvokeSiteCommand, InvokeFTPCommand, GetFeatures, GetSystemType, GetCommandHelp,
         GetFileInfos, GetFiles, CreateDirectory, GetWorkingDirectory, ChangeWorkingDirectory,
         ChangeWorkingDirectoryUp, RenameFile, GetSize, Exists, DirectoryExists, GetLastWriteTime,
-        SetLastWriteTime, TransferFileFXP, GetLocalCrc, GetRemoteCrc
+        SetLastWriteTime, TransferFileFXP, GetLocalCrc, GetRemoteCrc, InvokeAdminCommand
     }
 
     /// <summary>Marks the method a task with the given identifier and argument types runs.</summary>
@@ -392,6 +392,7 @@ namespace EnterpriseDT.Net.Ftp
         private int threshold;
         private DateTime start;
         private long startCount;
+        private volatile bool cancelled;
 
         public BandwidthThrottler(int threshold)
         {
@@ -407,6 +408,15 @@ namespace EnterpriseDT.Net.Ftp
         {
             start = DateTime.Now;
             startCount = 0;
+            cancelled = false;
+        }
+
+        /// <summary>Ends a wait in ThrottleTransfer, and any later one until the next Reset.</summary>
+        public void Cancel()
+        {
+            cancelled = true;
+            lock (this)
+                System.Threading.Monitor.PulseAll(this);
         }
 
         /// <summary>Sleeps as long as the transfer of <paramref name="count"/> bytes so far is ahead of the limit.</summary>
@@ -417,7 +427,9 @@ namespace EnterpriseDT.Net.Ftp
             double due = (count - startCount) * 1000.0 / threshold;
             double elapsed = (DateTime.Now - start).TotalMilliseconds;
             if (due > elapsed)
-                System.Threading.Thread.Sleep((int)(due - elapsed));
+                lock (this)
+                    if (!cancelled)
+                        System.Threading.Monitor.Wait(this, (int)(due - elapsed));
         }
     }
 

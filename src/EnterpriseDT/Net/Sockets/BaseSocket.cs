@@ -160,6 +160,9 @@ namespace EnterpriseDT.Net
         /// <summary>The proxy's own address.</summary>
         internal abstract IPEndPoint GetIPEndPoint();
 
+        /// <summary>Sets the proxy's own address.</summary>
+        internal abstract void SetIPEndPoint(IPEndPoint endPoint);
+
         /// <summary>Asks the proxy, over the connected socket, for a connection to host:port.</summary>
         internal abstract void Connect(BaseSocket socket, string host, int port);
     }

@@ -1265,7 +1265,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 					FTPFile file = BuildFtpFile(h.GetFullPath(), record);
 					fileList.Add(file);
 					if (dirListCallback != null)
-						dirListCallback(file);
+						dirListCallback(this, file);
 				}
 
 				files.Clear();
@@ -1483,15 +1483,15 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		}
 
 		/// <summary>
-		/// Returns the real path of the specified path as reported by the server.
+		/// Sends an admin command line to the server in the site extended request.
 		/// </summary>
-		/// <param name="path">The path to look up</param>
+		/// <param name="command">The command line</param>
 		/// <returns>The result from the SSH server</returns>
-		internal string GetRealPath(string path)
+		internal string InvokeAdminCommand(string command)
 		{
 			CheckConnection(true);			
 
-			return sftpv3subsystem.Site2(path);
+			return sftpv3subsystem.Site2(command);
 		}
 
 		/// <summary>
@@ -1650,7 +1650,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// The number of small files to transfer before emitting
         /// the sleep time.
         /// </summary>
-        public int CountBeforeSleep
+        public override int CountBeforeSleep
         {
             set { recursiveOperations.CountBeforeSleep = value; }
             get { return recursiveOperations.CountBeforeSleep; }
@@ -1660,7 +1660,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// Controls if a the process should sleep for a small
         /// time period after every small file is transferred.
         /// </summary>
-        public bool SleepEnabled
+        public override bool SleepEnabled
         {
             set { recursiveOperations.SleepEnabled = value; }
             get { return recursiveOperations.SleepEnabled; }
@@ -1669,7 +1669,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// <summary>
         /// The sleep period in ms after every small file is transferred.
         /// </summary>
-        public int SleepTime
+        public override int SleepTime
         {
             set { recursiveOperations.SleepTime = value; }
             get { return recursiveOperations.SleepTime; }
