@@ -34,7 +34,7 @@ printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=$FT
 # its own session: on SIGTERM vsftpd signals its whole process group
 setsid vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; exit $st; }
+stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; [ -z "${SHARE_STATE:-}" ] || { bash stubs/share-server/start.sh stop; rm -rf "$SHARE_STATE"; }; exit $st; }
 trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
@@ -87,6 +87,14 @@ Match LocalPort $((SSH_PORT + 1))
 CONF
 chmod 600 "$k"/*; chmod 644 "$k/authorized_keys"
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
+
+# The share server stand-in (stubs/share-server) for the admin-command test: the first free port
+# from 2322 (SHARE_PORT), its own state directory and a local user "obrovoshare".
+export SHARE_STATE=$(mktemp -d /tmp/obrovo-share.XXXXXX) SHARE_USER=obrovoshare SHARE_PASSWORD=Share-Test-7
+export SHARE_PORT=2322
+while (exec 3<>/dev/tcp/127.0.0.1/$SHARE_PORT) 2>/dev/null; do SHARE_PORT=$((SHARE_PORT + 1)); done
+chmod 755 "$SHARE_STATE"
+bash stubs/share-server/start.sh
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e

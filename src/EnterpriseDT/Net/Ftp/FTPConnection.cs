@@ -1002,7 +1002,7 @@ namespace EnterpriseDT.Net.Ftp
                 {
                     activeClient.ChDir(remoteDirectory);
                 }
-                catch (FTPException)
+                catch (FileTransferException)
                 {
                     return false;
                 }
