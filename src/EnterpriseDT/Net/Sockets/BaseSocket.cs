@@ -76,11 +76,11 @@ namespace EnterpriseDT.Net
             set { socket.ReceiveTimeout = value; socket.SendTimeout = value; }
         }
 
-        /// <summary>Size of the TCP send and receive buffers.</summary>
+        /// <summary>Size of the TCP send and receive buffers (0 or less: the system's).</summary>
         public int TCPBufferSize
         {
             get { return socket.ReceiveBufferSize; }
-            set { socket.ReceiveBufferSize = value; socket.SendBufferSize = value; }
+            set { if (value > 0) { socket.ReceiveBufferSize = value; socket.SendBufferSize = value; } }
         }
 
         public bool NoDelay { get { return socket.NoDelay; } set { socket.NoDelay = value; } }
@@ -159,6 +159,9 @@ namespace EnterpriseDT.Net
     {
         /// <summary>The proxy's own address.</summary>
         internal abstract IPEndPoint GetIPEndPoint();
+
+        /// <summary>Sets the proxy's own address.</summary>
+        internal abstract void SetIPEndPoint(IPEndPoint endPoint);
 
         /// <summary>Asks the proxy, over the connected socket, for a connection to host:port.</summary>
         internal abstract void Connect(BaseSocket socket, string host, int port);

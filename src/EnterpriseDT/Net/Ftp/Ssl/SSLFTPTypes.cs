@@ -42,3 +42,21 @@ namespace EnterpriseDT.Net.Ftp.Ssl
     /// <summary>Before and after a connection is secured.</summary>
     public delegate void SSLFTPSecureEventHandler(object sender, SSLFTPSecureEventArgs e);
 }
+
+namespace EnterpriseDT.Net.Ftp
+{
+    using EnterpriseDT.Net.Ftp.Ssl;
+
+    /// <summary>The TLS side of a server validation: the certificate chain and the automatic check's result.</summary>
+    public partial class ServerValidationEventArgs
+    {
+        private SSLFTPValidationStatus sslValidationStatus;
+        private SSLFTPCertificate[] sslServerCertificateChain;
+
+        /// <summary>FTPS: the result of the automatic check of the server's certificate.</summary>
+        public SSLFTPValidationStatus SSLValidationStatus { get { return sslValidationStatus; } set { sslValidationStatus = value; } }
+
+        /// <summary>FTPS: the server's certificate chain, the server's certificate first.</summary>
+        public SSLFTPCertificate[] SSLServerCertificateChain { get { return sslServerCertificateChain; } set { sslServerCertificateChain = value; } }
+    }
+}
