@@ -7,161 +7,156 @@ using Xunit;
 
 namespace ObroVo.Tests
 {
-    /// <summary>Job L7: FTPS against the vsftpd instances with TLS that test.sh starts on 127.0.0.1.</summary>
+    /// <summary>
+    /// Job L7 through SecureFTPConnection: FTPS against the vsftpd instances with TLS that test.sh
+    /// starts on 127.0.0.1 (explicit FTPS_PORT, implicit FTPS_IMPLICIT_PORT, client certificate
+    /// required on FTPS_CERT_PORT; the server's certificate is self-signed for CN=localhost).
+    /// </summary>
     public class FtpsTests
     {
         static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
 
         internal static string CertFile(string name) { return Path.Combine(Env("FTPS_CERT_DIR", "/tmp"), name); }
 
-        static SSLFTPClient NewClient(string portVariable, bool implicitFtps, SecureFTPServerValidationType validation = SecureFTPServerValidationType.None)
+        static SecureFTPConnection NewConnection(FileTransferProtocol protocol, string portVariable, SecureFTPServerValidationType validation = SecureFTPServerValidationType.None)
         {
-            SSLFTPClient c = new SSLFTPClient();
-            c.RemoteHost = "127.0.0.1";
-            c.ControlPort = int.Parse(Env(portVariable, "2421"));
-            c.IsImplicitFTPS = implicitFtps;
+            SecureFTPConnection c = new SecureFTPConnection();
+            c.Protocol = protocol;
+            Assert.Equal(protocol == FileTransferProtocol.FTPSImplicit ? 990 : 21, c.ServerPort);
+            c.ServerAddress = "127.0.0.1";
+            c.ServerPort = int.Parse(Env(portVariable, "2421"));
+            c.UserName = Env("FTP_USER", "obrovoftp");
+            c.Password = Env("FTP_PASS", "ftp-Test-99");
             c.ServerValidation = validation;
-            c.Timeout = 20000;
+            c.UseGuiThreadIfAvailable = false;
             return c;
         }
 
-        static void Login(SSLFTPClient c)
+        [Theory]
+        [InlineData(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", FTPConnectMode.PASV)]
+        [InlineData(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", FTPConnectMode.ACTIVE)]
+        [InlineData(FileTransferProtocol.FTPSImplicit, "FTPS_IMPLICIT_PORT", FTPConnectMode.PASV)]
+        public void L7_OperationsOverFtps(FileTransferProtocol protocol, string portVariable, FTPConnectMode mode)
         {
-            c.Login(Env("FTP_USER", "obrovoftp"), Env("FTP_PASS", "ftp-Test-99"));
+            string dir = "l7-" + Guid.NewGuid().ToString("N");
+            byte[] data = new byte[200000];
+            new Random(7).NextBytes(data);
+            using (SecureFTPConnection c = NewConnection(protocol, portVariable))
+            {
+                c.ConnectMode = mode;
+                string events = "";
+                c.SecuringConnection += (s, e) => events += "securing ";
+                c.SecuredConnection += (s, e) => events += "secured ";
+                c.Connect();
+                Assert.Equal("securing secured ", events);
+                Assert.Equal("localhost", c.ServerCertificate.Name);
+                c.CreateDirectory(dir);
+                Assert.True(c.ChangeWorkingDirectory(dir));
+                c.UploadByteArray(data, "f.bin");
+                Assert.Equal(data, c.DownloadByteArray("f.bin"));
+                Assert.Equal(data.Length, c.GetSize("f.bin"));
+                Assert.True(c.RenameFile("f.bin", "g.bin"));
+                Assert.Contains(c.GetFileInfos(), f => f.Name == "g.bin" && f.Size == data.Length);
+                Assert.True(c.DeleteFile("g.bin"));
+                Assert.False(c.Exists("g.bin"));
+                Assert.True(c.ChangeWorkingDirectoryUp());
+                c.DeleteDirectory(dir);
+                c.Close();
+            }
         }
 
         [Fact]
         public void L7_ServerValidation()
         {
             // automatic: the test's self-signed certificate is refused, and the chain comes with the error
-            SSLFTPClient c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Automatic);
-            c.Connect();
-            SSLFTPException e = Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.DETECT));
-            Assert.Equal("localhost", e.CertificateChain[0].Name);
-            c.QuitImmediately();
-
-            // the callback sees why and accepts it; it is asked again for each protected data connection
-            c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Callback);
-            int calls = 0;
-            c.ValidatingServer += (s, a) =>
+            using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", SecureFTPServerValidationType.Automatic))
             {
-                calls++;
-                Assert.Equal(SSLFTPValidationStatus.UntrustedRoot, a.SSLValidationStatus);
-                Assert.Equal("localhost", a.SSLServerCertificateChain[0].Name);
-                a.IsValid = true;
-            };
-            c.Connect();
-            c.Auth(SSLFTPSSLVersion.DETECT);
-            Login(c);
-            c.Dir();
-            Assert.Equal(2, calls);
-            c.Quit();
+                SSLFTPException e = Assert.Throws<SSLFTPException>(() => c.Connect());
+                Assert.Equal("localhost", e.CertificateChain[0].Name);
+                Assert.False(c.IsConnected);
+            }
+
+            // the ValidatingServer callback sees why and accepts it; it is asked again for each protected data connection
+            using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", SecureFTPServerValidationType.Callback))
+            {
+                int calls = 0;
+                c.ValidatingServer += (s, a) =>
+                {
+                    calls++;
+                    Assert.Equal(SSLFTPValidationStatus.UntrustedRoot, a.SSLValidationStatus);
+                    Assert.Equal("localhost", a.SSLServerCertificateChain[0].Name);
+                    a.IsValid = true;
+                };
+                c.Connect();
+                c.GetFiles();
+                Assert.Equal(2, calls);
+                c.Close();
+            }
 
             // a callback that says no ends the handshake
-            c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Callback);
-            c.ValidatingServer += (s, a) => a.IsValid = false;
-            c.Connect();
-            Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.DETECT));
-            c.QuitImmediately();
+            using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSImplicit, "FTPS_IMPLICIT_PORT", SecureFTPServerValidationType.Callback))
+            {
+                c.ValidatingServer += (s, a) => a.IsValid = false;
+                Assert.Throws<SSLFTPException>(() => c.Connect());
+            }
 
-            // trusting the server's own certificate: the name is checked unless told not to
+            // trusting the server's own certificate: the name (the address 127.0.0.1) is checked unless told not to
             SSLFTPCertificate trusted = SSLFTPCertificate.CreateFromCER(CertFile("server.cer"));
             foreach (var v in new[] { SecureFTPServerValidationType.Automatic, SecureFTPServerValidationType.AutomaticNoNameCheck })
+                using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", v))
+                {
+                    c.ServerValidationCertificate = trusted;
+                    if (v == SecureFTPServerValidationType.Automatic)
+                        Assert.Throws<SSLFTPException>(() => c.Connect());
+                    else
+                        c.Connect();
+                }
+            using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", SecureFTPServerValidationType.Automatic))
             {
-                c = NewClient("FTPS_PORT", false, v);
+                c.ServerCommonName = "localhost";
                 c.ServerValidationCertificate = trusted;
                 c.Connect();
-                if (v == SecureFTPServerValidationType.Automatic)
-                    Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.DETECT));
-                else
-                    c.Auth(SSLFTPSSLVersion.DETECT);
-                c.QuitImmediately();
+                Assert.NotNull(c.GetWorkingDirectory());
             }
-            c = NewClient("FTPS_PORT", false, SecureFTPServerValidationType.Automatic);
-            c.ServerCommonName = "localhost";
-            c.ServerValidationCertificate = trusted;
-            c.Connect();
-            c.Auth(SSLFTPSSLVersion.DETECT);
-            Login(c);
-            c.Quit();
         }
 
         [Fact]
         public void L7_ClientCertificateVersionsAndDataProtection()
         {
             // the server asks for a certificate: without one it turns us away
-            SSLFTPClient c = NewClient("FTPS_CERT_PORT", false);
-            c.Connect();
-            Assert.ThrowsAny<Exception>(() => { c.Auth(SSLFTPSSLVersion.DETECT); Login(c); });
-            c.QuitImmediately();
-            // from a PKCS#12 file, and from a certificate with a PVK key
-            SSLFTPCertificate fromCer = SSLFTPCertificate.CreateFromCER(CertFile("server.cer"));
-            SSLFTPCertificate clientCer = SSLFTPCertificate.CreateFromPEM(CertFile("client.pem"));
-            clientCer.AssociatePrivateKey(CertFile("client.pvk"), "pvk-pass");
-            foreach (SSLFTPCertificate own in new[] { SSLFTPCertificate.CreateFromPFX(CertFile("client.pfx"), "pfx-pass"), clientCer })
+            using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_CERT_PORT"))
+                Assert.ThrowsAny<Exception>(() => c.Connect());
+            // from a PKCS#12 file, and from a PEM certificate with a PVK key
+            SSLFTPCertificate withPvk = SSLFTPCertificate.CreateFromPEM(CertFile("client.pem"));
+            withPvk.AssociatePrivateKey(CertFile("client.pvk"), "pvk-pass");
+            foreach (SSLFTPCertificate own in new[] { SSLFTPCertificate.CreateFromPFX(CertFile("client.pfx"), "pfx-pass"), withPvk })
+                using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_CERT_PORT"))
+                {
+                    c.ClientCertificate = own;
+                    c.Connect();
+                    string name = Guid.NewGuid().ToString("N");
+                    c.UploadByteArray(new byte[] { 1, 2, 3 }, name);
+                    Assert.Equal(new byte[] { 1, 2, 3 }, c.DownloadByteArray(name));
+                    c.DeleteFile(name);
+                }
+
+            // the server speaks TLS 1.2 only; a minimum above the maximum is refused before any handshake
+            foreach (var range in new[] { new[] { SSLFTPSSLVersion.TLS1, SSLFTPSSLVersion.TLS11 }, new[] { SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS11 } })
+                using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT"))
+                {
+                    c.MinSSLVersion = range[0];
+                    c.MaxSSLVersion = range[1];
+                    Assert.Throws<SSLFTPException>(() => c.Connect());
+                }
+
+            // with clear data connections the server refuses to list; TLS 1.2 exactly is accepted
+            using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT"))
             {
-                c = NewClient("FTPS_CERT_PORT", false);
-                c.ClientCertificate = own;
+                c.MinSSLVersion = c.MaxSSLVersion = SSLFTPSSLVersion.TLS12;
+                c.DataProtection = SSLFTPDataProtectionType.Clear;
                 c.Connect();
-                c.Auth(SSLFTPSSLVersion.DETECT);
-                Login(c);
-                c.Put(new byte[] { 1, 2, 3 }, "cert.bin");
-                Assert.Equal(new byte[] { 1, 2, 3 }, c.Get("cert.bin"));
-                c.Quit();
+                Assert.Throws<FTPException>(() => c.GetFiles());
             }
-
-            // the server speaks TLS 1.2 only
-            c = NewClient("FTPS_PORT", false);
-            c.MaxSSLVersion = SSLFTPSSLVersion.TLS11;
-            c.Connect();
-            Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.TLS1, SSLFTPSSLVersion.TLS11, true));
-            c.QuitImmediately();
-            c = NewClient("FTPS_PORT", false);
-            c.Connect();
-            Assert.Throws<SSLFTPException>(() => c.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS11, true));
-            c.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS12, false);
-            Login(c);
-
-            // without PROT P the server refuses data connections; with it they are encrypted
-            Assert.Throws<FTPException>(() => c.Dir());
-            c.Pbsz(0);
-            c.Prot(SSLFTPDataProtectionType.Private);
-            c.Dir();
-            c.Quit();
-        }
-
-        [Theory]
-        [InlineData(false, FTPConnectMode.PASV)]
-        [InlineData(false, FTPConnectMode.ACTIVE)]
-        [InlineData(true, FTPConnectMode.PASV)]
-        public void L7_OperationsOverFtps(bool implicitFtps, FTPConnectMode mode)
-        {
-            SSLFTPClient c = NewClient(implicitFtps ? "FTPS_IMPLICIT_PORT" : "FTPS_PORT", implicitFtps);
-            c.ConnectMode = mode;
-            c.Connect();
-            if (implicitFtps)
-                c.Auth();
-            else
-                c.Auth(SSLFTPSSLVersion.DETECT);
-            Assert.True(c.IsControlChannelSecure);
-            Assert.Equal("localhost", c.ServerCertificate.Name);
-            Login(c);
-            string dir = "l7" + implicitFtps + mode;
-            if (!c.Exists(dir + "/x"))
-            {
-                try { c.MkDir(dir); } catch (FTPException) { }
-            }
-            c.ChDir(dir);
-            byte[] data = new byte[200000];
-            new Random(7).NextBytes(data);
-            c.Put(data, "f.bin");
-            Assert.Equal(data, c.Get("f.bin"));
-            Assert.Equal(data.Length, c.Size("f.bin"));
-            c.Rename("f.bin", "g.bin");
-            Assert.Contains(c.DirDetails(), f => f.Name == "g.bin" && f.Size == data.Length);
-            c.Delete("g.bin");
-            Assert.False(c.Exists("g.bin"));
-            c.Quit();
         }
     }
 }
