@@ -76,20 +76,30 @@ namespace ObroVo.Tests
                 Assert.False(c.IsConnected);
             }
 
-            // the ValidatingServer callback sees why and accepts it; it is asked again for each protected data connection
+            // the ValidatingServer callback sees why and accepts it; it is asked again for each
+            // protected data connection, and for the pooled connections' ones
             using (SecureFTPConnection c = NewConnection(FileTransferProtocol.FTPSExplicit, "FTPS_PORT", SecureFTPServerValidationType.Callback))
             {
                 int calls = 0;
                 c.ValidatingServer += (s, a) =>
                 {
-                    calls++;
+                    System.Threading.Interlocked.Increment(ref calls);
                     Assert.Equal(SSLFTPValidationStatus.UntrustedRoot, a.SSLValidationStatus);
                     Assert.Equal("localhost", a.SSLServerCertificateChain[0].Name);
                     a.IsValid = true;
                 };
+                c.ConcurrentTransferSettings.Enabled = true;
+                c.ConcurrentTransferSettings.MaxConnections = 3;
                 c.Connect();
                 c.GetFiles();
                 Assert.Equal(2, calls);
+                int secured = 0;
+                c.SecuredConnection += (s, e) => System.Threading.Interlocked.Increment(ref secured);
+                IAsyncResult[] tasks = Enumerable.Range(0, 4).Select(i => c.BeginUploadByteArray(new byte[] { (byte)i }, "pooled" + i + ".bin", null, null)).ToArray();
+                foreach (IAsyncResult t in tasks)
+                    c.EndUploadByteArray(t);
+                Assert.True(secured >= 1, "pooled connections were secured");
+                Assert.True(calls >= 2 + 4 + secured);
                 c.Close();
             }
 

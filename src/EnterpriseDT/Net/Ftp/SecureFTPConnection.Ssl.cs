@@ -131,6 +131,12 @@ namespace EnterpriseDT.Net.Ftp
                 InvokeEventHandler(SecuredConnection, this, e);
         }
 
+        /// <summary>Pooled connections' SecuringConnection, SecuredConnection and ValidatingServer are raised on this one too.</summary>
+        internal override ConnectionEventBinderBase NewEventAggregator()
+        {
+            return new SecureFtpEventBridge.SecureFtpEventSubscriber(this);
+        }
+
         /// <summary>
         /// Secures a freshly connected FTPS control connection (AUTH TLS unless implicit) and
         /// sets the data connections' protection (PBSZ 0, PROT P or C).
