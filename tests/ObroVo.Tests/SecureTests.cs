@@ -159,6 +159,9 @@ namespace ObroVo.Tests
             using (SecureFTPConnection c = NewConnection(FileTransferProtocol.SFTP, "SHARE_PORT", "obrovoshare", "Share-Test-7"))
             {
                 c.IntegrityCheckTransfers = true;
+                c.ConcurrentTransferSettings.Enabled = true;
+                c.ConcurrentTransferSettings.MaxConnections = 4;
+                c.ConcurrentTransferSettings.FallBackToMainConnection = false;
                 c.Connect();
                 IAsyncResult r = c.BeginInvokeAdminCommand("ShareApiVersion", new[] { "1.2.0" }, null, null);
                 Assert.Equal("{\"result\": \"1.2.0\"}", c.EndInvokeAdminCommand(r));
@@ -167,7 +170,8 @@ namespace ObroVo.Tests
                 string shares = "/home/obrovoshare/shares/";
                 Assert.Contains("\"userShareDirectoryPath\": \"" + shares + "\"", paths);
 
-                // Uploaded with the integrity check (the stand-in's CRC request), then stored.
+                // Uploaded on a pooled connection (a copy of this one) with the integrity check
+                // (the stand-in's CRC request), then stored.
                 c.EndUploadFile(c.BeginUploadFile(local, shares + name, WriteMode.Overwrite, null, null));
                 Assert.Equal(new CRC32().CalculateCRC(local, 10, -1), c.GetRemoteCrc(shares + name, 10, -1));
                 string quoted = "\"" + name + "\"";
