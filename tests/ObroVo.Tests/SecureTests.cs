@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh;
@@ -166,9 +167,8 @@ namespace ObroVo.Tests
                 IAsyncResult r = c.BeginInvokeAdminCommand("ShareApiVersion", new[] { "1.2.0" }, null, null);
                 Assert.Equal("{\"result\": \"1.2.0\"}", c.EndInvokeAdminCommand(r));
                 Assert.StartsWith("{\"result\": [", c.InvokeAdminCommand("ListShares"));
-                string paths = c.InvokeAdminCommand("GetShareDirectoryPaths");
-                string shares = "/home/obrovoshare/shares/";
-                Assert.Contains("\"userShareDirectoryPath\": \"" + shares + "\"", paths);
+                string shares = Regex.Match(c.InvokeAdminCommand("GetShareDirectoryPaths"), "\"userShareDirectoryPath\": \"(/[^\"]*/)\"").Groups[1].Value;
+                Assert.True(c.DirectoryExists(shares));
 
                 // Uploaded on a pooled connection (a copy of this one) with the integrity check
                 // (the stand-in's CRC request), then stored.
