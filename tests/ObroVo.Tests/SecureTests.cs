@@ -61,9 +61,11 @@ namespace ObroVo.Tests
                 c.CreateDirectory(dir);
                 Assert.True(c.ChangeWorkingDirectory(dir));
 
-                // Upload resumed from half of the file, download resumed from a local part.
+                // Upload resumed from half of the file, download resumed from a local part. The
+                // integrity check falls back to the size: OpenSSH's sftp-server has no CRC request.
+                c.IntegrityCheckTransfers = true;
                 c.UploadByteArray(data.Take(100000).ToArray(), "f.bin");
-                c.UploadFile(local, "f.bin", WriteMode.Resume);
+                c.EndUploadFile(c.BeginUploadFile(local, "f.bin", WriteMode.Resume, null, null));
                 Assert.Equal(data.Length, c.GetSize("f.bin"));
                 Assert.InRange(c.GetLastWriteTime("f.bin"), DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(2));
                 File.WriteAllBytes(back, data.Take(5000).ToArray());
@@ -75,7 +77,6 @@ namespace ObroVo.Tests
                 Assert.True(c.RenameFile("f.bin", "g.bin"));
                 Assert.True(c.Exists("g.bin"));
                 Assert.False(c.Exists("f.bin"));
-                // OpenSSH's sftp-server offers no CRC request: the server's error comes back.
                 Assert.Throws<SFTPException>(() => c.GetRemoteCrc("g.bin", 0, -1));
                 Assert.Throws<FTPException>(() => c.InvokeFTPCommand("NOOP"));
                 c.DeleteFile("g.bin");

@@ -30,7 +30,7 @@ namespace EnterpriseDT.Util
 
         /// <summary>
         /// The CRC of length bytes from offset on, or of all bytes from offset on when length is
-        /// negative (a negative offset is the start).
+        /// negative; a negative offset starts at the beginning.
         /// </summary>
         public uint CalculateCRC(string path, long offset, long length)
         {

@@ -1842,7 +1842,7 @@ namespace EnterpriseDT.Net.Ftp {
 							// rethrow problems with integrity
 							throw;
 						}
-						catch(FTPException e) {
+						catch(FileTransferException e) {
 							// problem with XCRC command - likely not supported
 							crcSupported = false;
 							log.Debug("CRC checking not supported. Using size (" + e.Message + ")");
