@@ -21,6 +21,7 @@ namespace EnterpriseDT.Net.Ftp
         /// <summary>The client of Protocol SCP.</summary>
         private SSHSCPClient scpClient;
 
+        /// <summary>A connection for Protocol FTP, to be changed before connecting.</summary>
         public SecureFTPConnection()
         {
             sftpClient = new SSHFTPClient();
@@ -36,6 +37,7 @@ namespace EnterpriseDT.Net.Ftp
             }
         }
 
+        /// <summary>Designer-induced constructor: the connection is added to the container.</summary>
         public SecureFTPConnection(IContainer container) : this()
         {
             container.Add(this);
@@ -115,6 +117,7 @@ namespace EnterpriseDT.Net.Ftp
                 OnPropertyChanged(name);
         }
 
+        /// <summary>The domain-name or IP address of the server (given to every client).</summary>
         [Category("Connection"), DefaultValue(null), Description("The domain-name or IP address of the server.")]
         public override string ServerAddress
         {
@@ -122,6 +125,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("ServerAddress", ServerAddress != value, c => c.RemoteHost = value, () => base.ServerAddress = value); }
         }
 
+        /// <summary>Port on the server to which to connect (given to every client).</summary>
         [DefaultValue(21), Category("Connection"), Description("Port on the server to which to connect.")]
         public override int ServerPort
         {
@@ -129,6 +133,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("ServerPort", ServerPort != value, c => c.ControlPort = value, () => base.ServerPort = value); }
         }
 
+        /// <summary>User-name of account on the server (given to every client).</summary>
         [DefaultValue(null), Category("Connection"), Description("User-name of account on the server."), PropertyOrder(3)]
         public override string UserName
         {
@@ -136,6 +141,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("UserName", false, c => c.UserName = value, () => base.UserName = value); }
         }
 
+        /// <summary>Password of account on the server (given to every client).</summary>
         [DefaultValue(null), Category("Connection"), Editor(typeof(PasswordEditor), typeof(System.Drawing.Design.UITypeEditor)),
         TypeConverter(typeof(PasswordConverter)), PasswordPropertyText(true),
         Description("Password of account on the server."), PropertyOrder(4)]
@@ -145,6 +151,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("Password", false, c => c.Password = value, () => base.Password = value); }
         }
 
+        /// <summary>TCP timeout (in milliseconds) on the underlying sockets (given to every client).</summary>
         [Category("Transfer"), DefaultValue(120000), Description("TCP timeout (in milliseconds) on the underlying sockets (0 means none).")]
         public override int Timeout
         {
@@ -152,6 +159,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("Timeout", Timeout != value, c => c.Timeout = value, () => base.Timeout = value); }
         }
 
+        /// <summary>The size of the buffers used in reading and writing data (given to every client).</summary>
         [Category("Transfer"), DefaultValue(32700), Description("The size of the application buffers used in reading and writing data.")]
         public override int TransferBufferSize
         {
@@ -159,6 +167,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("TransferBufferSize", TransferBufferSize != value, c => c.TransferBufferSize = value, () => base.TransferBufferSize = value); }
         }
 
+        /// <summary>Whether streams are closed after a transfer (given to every client).</summary>
         [Category("Transfer"), DefaultValue(true), Description("Controls whether or not streams are closed after a transfer has completed.")]
         public override bool CloseStreamsAfterTransfer
         {
@@ -166,6 +175,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("CloseStreamsAfterTransfer", CloseStreamsAfterTransfer != value, c => c.CloseStreamsAfterTransfer = value, () => base.CloseStreamsAfterTransfer = value); }
         }
 
+        /// <summary>The frequency of transfer notifications in bytes (given to every client).</summary>
         [Category("Transfer"), DefaultValue(4096L), Description("The frequency of transfer notifications in bytes.")]
         public override long TransferNotifyInterval
         {
@@ -173,6 +183,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("TransferNotifyInterval", TransferNotifyInterval != value, c => c.TransferNotifyInterval = value, () => base.TransferNotifyInterval = value); }
         }
 
+        /// <summary>Whether BytesTransferred is raised during listings (given to every client).</summary>
         [Category("Transfer"), DefaultValue(false), Description("Controls if BytesTransferred is triggered during directory listings.")]
         public override bool TransferNotifyListings
         {
@@ -180,6 +191,7 @@ namespace EnterpriseDT.Net.Ftp
             set { SetOnAll("TransferNotifyListings", TransferNotifyListings != value, c => c.TransferNotifyListings = value, () => base.TransferNotifyListings = value); }
         }
 
+        /// <summary>Whether a file is deleted when its transfer fails (given to every client).</summary>
         [DefaultValue(true), Category("Transfer"), Description("Controls whether or not a file is deleted when a failure occurs while it is transferred.")]
         public override bool DeleteOnFailure
         {
