@@ -21,7 +21,6 @@ namespace EnterpriseDT.Net.Ftp
         /// <summary>The client of Protocol SCP.</summary>
         private SSHSCPClient scpClient;
 
-        /// <summary>A connection for Protocol FTP, to be changed before connecting.</summary>
         public SecureFTPConnection()
         {
             sftpClient = new SSHFTPClient();
