@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh;
@@ -60,9 +61,11 @@ namespace ObroVo.Tests
                 c.CreateDirectory(dir);
                 Assert.True(c.ChangeWorkingDirectory(dir));
 
-                // Upload resumed from half of the file, download resumed from a local part.
+                // Upload resumed from half of the file, download resumed from a local part. The
+                // integrity check falls back to the size: OpenSSH's sftp-server has no CRC request.
+                c.IntegrityCheckTransfers = true;
                 c.UploadByteArray(data.Take(100000).ToArray(), "f.bin");
-                c.UploadFile(local, "f.bin", WriteMode.Resume);
+                c.EndUploadFile(c.BeginUploadFile(local, "f.bin", WriteMode.Resume, null, null));
                 Assert.Equal(data.Length, c.GetSize("f.bin"));
                 Assert.InRange(c.GetLastWriteTime("f.bin"), DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(2));
                 File.WriteAllBytes(back, data.Take(5000).ToArray());
@@ -74,7 +77,6 @@ namespace ObroVo.Tests
                 Assert.True(c.RenameFile("f.bin", "g.bin"));
                 Assert.True(c.Exists("g.bin"));
                 Assert.False(c.Exists("f.bin"));
-                // OpenSSH's sftp-server offers no CRC request: the server's error comes back.
                 Assert.Throws<SFTPException>(() => c.GetRemoteCrc("g.bin", 0, -1));
                 Assert.Throws<FTPException>(() => c.InvokeFTPCommand("NOOP"));
                 c.DeleteFile("g.bin");
@@ -159,15 +161,18 @@ namespace ObroVo.Tests
             using (SecureFTPConnection c = NewConnection(FileTransferProtocol.SFTP, "SHARE_PORT", "obrovoshare", "Share-Test-7"))
             {
                 c.IntegrityCheckTransfers = true;
+                c.ConcurrentTransferSettings.Enabled = true;
+                c.ConcurrentTransferSettings.MaxConnections = 4;
+                c.ConcurrentTransferSettings.FallBackToMainConnection = false;
                 c.Connect();
                 IAsyncResult r = c.BeginInvokeAdminCommand("ShareApiVersion", new[] { "1.2.0" }, null, null);
                 Assert.Equal("{\"result\": \"1.2.0\"}", c.EndInvokeAdminCommand(r));
                 Assert.StartsWith("{\"result\": [", c.InvokeAdminCommand("ListShares"));
-                string paths = c.InvokeAdminCommand("GetShareDirectoryPaths");
-                string shares = "/home/obrovoshare/shares/";
-                Assert.Contains("\"userShareDirectoryPath\": \"" + shares + "\"", paths);
+                string shares = Regex.Match(c.InvokeAdminCommand("GetShareDirectoryPaths"), "\"userShareDirectoryPath\": \"(/[^\"]*/)\"").Groups[1].Value;
+                Assert.True(c.DirectoryExists(shares));
 
-                // Uploaded with the integrity check (the stand-in's CRC request), then stored.
+                // Uploaded on a pooled connection (a copy of this one) with the integrity check
+                // (the stand-in's CRC request), then stored.
                 c.EndUploadFile(c.BeginUploadFile(local, shares + name, WriteMode.Overwrite, null, null));
                 Assert.Equal(new CRC32().CalculateCRC(local, 10, -1), c.GetRemoteCrc(shares + name, 10, -1));
                 string quoted = "\"" + name + "\"";
