@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools"
+DEBS="mono-devel gcc vsftpd openssl xvfb openssh-server openssh-client putty-tools"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
