@@ -102,8 +102,6 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
         /// <summary>Raised with the peer's certificate when Verification is Manual.</summary>
         internal event ServerValidationCallback ValidateCertificate;
 
-        internal bool HasValidationListeners { get { return ValidateCertificate != null; } }
-
         internal void OnValidateCertificate(SslCertificateSource source, NativeCertificate remote, CertificateChain chain, ValidationResponder responder, CertificateStatus status)
         {
             if (ValidateCertificate != null)
