@@ -4,6 +4,7 @@ using System.ComponentModel.Design;
 using System.Windows.Forms;
 using System.ComponentModel;
 using SecureFtpMenuDesign;
+using EnterpriseDT.Net.Ftp;
 
 
 internal class SecureFtpMenuDesigner : MenuCommandDesignerBase

@@ -203,7 +203,24 @@ namespace EnterpriseDT.Net.Ftp
     {
         protected DesignerActionListCollection actionLists = new DesignerActionListCollection();
 
+        private VerbProviderBase verbs;
+
         public override DesignerActionListCollection ActionLists { get { return actionLists; } }
+
+        /// <summary>The verbs of the component's context menu.</summary>
+        public override DesignerVerbCollection Verbs { get { return verbs.ContextMenu; } }
+
+        public override void Initialize(IComponent component)
+        {
+            base.Initialize(component);
+            actionLists.Add(new Design.ExFTPConnectionActionList(component, this));
+            verbs = NewVerbs(component);
+        }
+
+        internal virtual VerbProviderBase NewVerbs(IComponent component)
+        {
+            return new VerbProviderBase(component);
+        }
     }
 
     /// <summary>Code serializer of the connection components: the default component serialization.</summary>
@@ -225,12 +242,13 @@ namespace EnterpriseDT.Net.Ftp
         }
     }
 
-    /// <summary>A site for a component outside a designer.</summary>
+    /// <summary>A site for a component outside a designer; it serves the component's menu commands.</summary>
     public class MenuCommandDesignerBase : ISite
     {
         private IComponent component;
         private IContainer container;
         private string name;
+        private IMenuCommandService menuCommands;
 
         public MenuCommandDesignerBase(IComponent component, IContainer container)
         {
@@ -242,7 +260,19 @@ namespace EnterpriseDT.Net.Ftp
         public IContainer Container { get { return container; } }
         public bool DesignMode { get { return false; } }
         public string Name { get { return name; } set { name = value; } }
-        public object GetService(Type serviceType) { return null; }
+        public object GetService(Type serviceType)
+        {
+            if (serviceType != typeof(IMenuCommandService))
+                return null;
+            if (menuCommands == null)
+                menuCommands = CreateMenuCommandService(component);
+            return menuCommands;
+        }
+
+        protected virtual IMenuCommandService CreateMenuCommandService(IComponent component)
+        {
+            return new ComponentMenuDesignerBase(component);
+        }
     }
 
     /// <summary>Edits a password as text.</summary>
@@ -261,39 +291,6 @@ namespace EnterpriseDT.Net.Ftp
         {
             if (destinationType == typeof(string) && value is string)
                 return new string('*', ((string)value).Length);
-            return base.ConvertTo(context, culture, value, destinationType);
-        }
-    }
-
-    /// <summary>Picks a command encoding.</summary>
-    public class CommandEncodingEditor : UITypeEditor
-    {
-        public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
-        {
-            return UITypeEditorEditStyle.None;
-        }
-    }
-
-    /// <summary>Converts an encoding to and from its web name.</summary>
-    public class CommandEncodingConverter : TypeConverter
-    {
-        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
-        {
-            return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
-        }
-
-        public override object ConvertFrom(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
-        {
-            string s = value as string;
-            if (s != null)
-                return s.Length == 0 ? null : Encoding.GetEncoding(s);
-            return base.ConvertFrom(context, culture, value);
-        }
-
-        public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
-        {
-            if (destinationType == typeof(string))
-                return value == null ? "" : ((Encoding)value).WebName;
             return base.ConvertTo(context, culture, value, destinationType);
         }
     }

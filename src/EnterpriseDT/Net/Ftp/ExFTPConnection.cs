@@ -589,9 +589,9 @@ namespace EnterpriseDT.Net.Ftp {
 		/// The character-encoding to use for FTP control commands (defaults to platform default)
 		/// </summary>
 		[DefaultValue(null), Category("FTP/FTPS"), 
-		TypeConverter(typeof(CommandEncodingConverter)),
+		TypeConverter(typeof(tDWoGXS2BG3HxHcoTx.EncodingConverter)),
 		Description("The character-encoding to use for FTP control commands."),
-		Editor(typeof(CommandEncodingEditor), typeof(System.Drawing.Design.UITypeEditor))]
+		Editor(typeof(EncodingEditing.EncodingPickerEditor), typeof(System.Drawing.Design.UITypeEditor))]
 		public override System.Text.Encoding CommandEncoding {
 			get { return base.CommandEncoding; }
 			set { base.CommandEncoding = value; }

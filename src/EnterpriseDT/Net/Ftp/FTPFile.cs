@@ -62,6 +62,18 @@ namespace EnterpriseDT.Net.Ftp
         public int LinkCount { get { return linkCount; } set { linkCount = value; } }
         public FTPFile[] Children { get { return children; } set { children = value ?? new FTPFile[0]; } }
 
+        /// <summary>The name the server knows the file by where it differs from Name; null if none.</summary>
+        public string Identifier { get; set; }
+
+        /// <summary>
+        /// Sets the modification time to one read from the server (GetLastWriteTime), which
+        /// already includes the connection's time difference, as the listing's times do.
+        /// </summary>
+        public void SetLastWriteTime(DateTime lastWriteTime, TimeSpan timeDifference)
+        {
+            lastModified = lastWriteTime;
+        }
+
         public override string ToString()
         {
             return raw ?? string.Format("{0} {1} {2} {3}", isDir ? "d" : "-", size, lastModified, name);

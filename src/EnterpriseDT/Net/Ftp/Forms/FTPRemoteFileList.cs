@@ -11,7 +11,6 @@ namespace EnterpriseDT.Net.Ftp.Forms
 	using EnterpriseDT.Util;
 	using EnterpriseDT.Util.Debug;
 	using EnterpriseDT.Net.Ftp;
-	using EnterpriseDT.Util.StringManagement;
 
 	/// <summary>
 	/// FTPRemoteFileList is a user control that presents a graphical view of the directory 
