@@ -77,3 +77,23 @@ void *WindowFromPoint(int x, int y)
     }
     return window == root ? 0 : (void *)(uintptr_t)window;
 }
+
+/*
+ * FTPStatusBar switches its progress bar to marquee through the window style and a message. Mono's
+ * progress bar has no native window style, so there is nothing to change: no style bits are
+ * set, and the message is not handled.
+ */
+int GetWindowLong(void *hwnd, int index)
+{
+    return 0;
+}
+
+int SetWindowLong(void *hwnd, int index, int newLong)
+{
+    return 0;
+}
+
+int SendMessage(void *hwnd, int msg, int wParam, int lParam)
+{
+    return 0;
+}

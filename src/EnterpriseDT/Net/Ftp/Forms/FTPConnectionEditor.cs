@@ -765,7 +765,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 					// DeclaredOnly with NonPublic.
 					MethodInfo method = child.GetType().GetMethod("MoveSplitterTo", BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Instance);
 					PropertyInfo pi = child.GetType().GetProperty("Width");
-					method.Invoke(child, new object[] { position } );
+					method?.Invoke(child, new object[] { position } );
 					break;
 				}
 			}
