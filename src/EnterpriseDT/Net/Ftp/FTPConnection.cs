@@ -543,6 +543,7 @@ namespace EnterpriseDT.Net.Ftp
             if (initialServerDir != null)
                 ftpClient.ChDir(initialServerDir);
             remoteDir = ftpClient.Pwd();
+            OnDirectoryChanged(ServerDirectoryChanged, null, remoteDir, null);
         }
 
         /// <summary>Logs in when AutoLogin is off.</summary>
