@@ -36,7 +36,7 @@ return list;}}
 /// <summary>
 /// Text is the selected line. Assigning it selects a matching item instead of adding one.
 /// </summary>
-[Browsable(false)][DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)][EditorBrowsable(EditorBrowsableState.Advanced)][Bindable(false)]public override string Text{get{return SelectedMessage;}set{SelectedMessage=value;}}
+[Browsable(false)][DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)][EditorBrowsable(EditorBrowsableState.Advanced)][Bindable(false)]public override string Text{get{return SelectedMessage??"";}set{SelectedMessage=value;}}
 [Description("")][DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)][Browsable(false)]public int TopIndex{get{return messageListBox.TopIndex;}set{messageListBox.TopIndex=value;}}
 [Category("Components")][Description("Context menu shown on right-click.")][DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)][Browsable(false)]
 public ContextMenu Menu
