@@ -10,7 +10,12 @@ using Xunit;
 
 namespace ObroVo.Tests
 {
+    /// <summary>FTPLogView sets the level of the global logger, so the Forms test runs alone.</summary>
+    [CollectionDefinition("Forms", DisableParallelization = true)]
+    public class FormsCollection { }
+
     /// <summary>Job L15: the Forms controls of examples/FormsExample.cs against vsftpd, through their own methods and events.</summary>
+    [Collection("Forms")]
     public class FormsTests
     {
         static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
