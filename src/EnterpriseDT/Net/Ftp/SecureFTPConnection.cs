@@ -21,7 +21,7 @@ namespace EnterpriseDT.Net.Ftp
         /// <summary>The client of Protocol SCP.</summary>
         private SSHSCPClient scpClient;
 
-        public SecureFTPConnection()
+        public SecureFTPConnection() : base(new FtpsClient())
         {
             sftpClient = new SSHFTPClient();
             scpClient = new SSHSCPClient();
@@ -71,6 +71,10 @@ namespace EnterpriseDT.Net.Ftp
                     case FileTransferProtocol.SCP:
                         ActiveClient = value == FileTransferProtocol.SFTP ? (IFileTransferClient)sftpClient : scpClient;
                         ftpType = value;
+                        break;
+                    case FileTransferProtocol.FTPSExplicit:
+                    case FileTransferProtocol.FTPSImplicit:
+                        SetFtpsProtocol(value);
                         break;
                     default:
                         if (wasSsh && (value == FileTransferProtocol.FTP || value == FileTransferProtocol.HTTP))
@@ -261,6 +265,7 @@ namespace EnterpriseDT.Net.Ftp
             ServerValidation = s.ServerValidation;
             KnownHosts = s.KnownHosts;
             ServerCompatibility = s.ServerCompatibility;
+            CopySslProperties(s);
         }
 
         #endregion
