@@ -13,11 +13,9 @@ namespace EnterpriseDT.Net.Ftp.Design
     public class ExFTPConnectionActionList : DesignerActionList
     {
         protected DesignerActionItemCollection actions = new DesignerActionItemCollection();
-        protected ComponentDesignerBase designer;
 
         internal ExFTPConnectionActionList(IComponent component, ComponentDesignerBase designer) : base(component)
         {
-            this.designer = designer;
             actions.Add(new DesignerActionPropertyItem("ServerAddress", "Server address", null, "Address of the server."));
             actions.Add(new DesignerActionPropertyItem("ServerPort", "Server port", null, "Port of the server."));
             actions.Add(new DesignerActionPropertyItem("UserName", "User name", null, "User name of the account on the server."));
