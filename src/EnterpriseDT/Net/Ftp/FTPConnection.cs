@@ -543,6 +543,7 @@ namespace EnterpriseDT.Net.Ftp
             if (initialServerDir != null)
                 activeClient.ChDir(initialServerDir);
             remoteDir = activeClient.Pwd();
+            OnDirectoryChanged(ServerDirectoryChanged, null, remoteDir, null);
         }
 
         /// <summary>Logs in when AutoLogin is off.</summary>
