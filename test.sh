@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools"
+DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools nginx dante-server tinyproxy"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -34,7 +34,7 @@ printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=$FT
 # its own session: on SIGTERM vsftpd signals its whole process group
 setsid vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; exit $st; }
+stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; [ -z "${NET_TEST_DIR:-}" ] || { kill $netpids 2>/dev/null || true; wait $netpids 2>/dev/null || true; rm -rf "$NET_TEST_DIR"; }; exit $st; }
 trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
@@ -87,6 +87,68 @@ Match LocalPort $((SSH_PORT + 1))
 CONF
 chmod 600 "$k"/*; chmod 644 "$k/authorized_keys"
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
+
+# HTTP and proxy tests (jobs L13, L14), everything on 127.0.0.1 with its own files in NET_TEST_DIR.
+# nginx (HTTP_PORT, first free from 2521): autoindex listings, WebDAV PUT, /secure/ behind basic
+# authentication, /echo answering "get=<query> post=<body>". dante: SOCKS4/5 without authentication
+# on SOCKS_PORT (first free from 2621) and SOCKS5 user/password (system user obrovoproxy) on
+# SOCKS_AUTH_PORT. tinyproxy: HTTP CONNECT on HTTPPROXY_PORT (first free from 2721).
+free_port() { p=$1; while (exec 3<>/dev/tcp/127.0.0.1/$p) 2>/dev/null; do p=$((p + 1)); done; echo $p; }
+export NET_TEST_DIR=$(mktemp -d /tmp/obrovo-net.XXXXXX)
+n="$NET_TEST_DIR"; netpids=""
+chmod 755 "$n"; mkdir -p "$n/www/secure" "$n/www/dir/sub" "$n/www/upload" "$n/tmp"
+printf 'hello over http\n' > "$n/www/hello.txt"; printf 'secret\n' > "$n/www/secure/s.txt"
+printf 'one' > "$n/www/dir/a.txt"; printf 'two2' > "$n/www/dir/b.bin"
+touch "$n/tinyproxy.log"; chown -R nobody "$n/www" "$n/tmp" "$n/tinyproxy.log"
+printf 'obrovohttp:%s\n' "$(openssl passwd -apr1 Http-Test-5)" > "$n/htpasswd"
+export HTTP_PORT=$(free_port 2521)
+cat > "$n/nginx.conf" <<CONF
+daemon off;
+user nobody nogroup;
+pid $n/nginx.pid;
+error_log $n/nginx.log;
+events { worker_connections 64; }
+http {
+    access_log off;
+    client_body_temp_path $n/tmp/body; proxy_temp_path $n/tmp/proxy; fastcgi_temp_path $n/tmp/fcgi;
+    uwsgi_temp_path $n/tmp/uwsgi; scgi_temp_path $n/tmp/scgi;
+    server {
+        listen 127.0.0.1:$HTTP_PORT;
+        root $n/www;
+        location / { autoindex on; dav_methods PUT; create_full_put_path on; }
+        location /secure/ { autoindex on; auth_basic "obrovo"; auth_basic_user_file $n/htpasswd; }
+        location = /echo { proxy_pass http://127.0.0.1:$HTTP_PORT/show; proxy_set_header X-Get \$args; proxy_set_header X-Post \$request_body; }
+        location = /show { default_type text/plain; return 200 "get=\$http_x_get post=\$http_x_post"; }
+    }
+}
+CONF
+nginx -c "$n/nginx.conf" -p "$n" & netpids="$netpids $!"
+id obrovoproxy >/dev/null 2>&1 || useradd -M -d /tmp -s /usr/sbin/nologin obrovoproxy
+echo 'obrovoproxy:Proxy-Test-7' | chpasswd
+export SOCKS_PORT=$(free_port 2621)
+export SOCKS_AUTH_PORT=$(free_port $((SOCKS_PORT + 1)))
+for v in plain:$SOCKS_PORT:none auth:$SOCKS_AUTH_PORT:username; do IFS=: read name port method <<<"$v"
+cat > "$n/danted-$name.conf" <<CONF
+logoutput: $n/danted-$name.log
+internal: 127.0.0.1 port = $port
+external: 127.0.0.1
+clientmethod: none
+socksmethod: $method
+user.privileged: root
+user.unprivileged: nobody
+client pass { from: 127.0.0.1/32 to: 0.0.0.0/0 }
+socks pass { from: 127.0.0.1/32 to: 0.0.0.0/0 command: connect bind bindreply }
+CONF
+danted -f "$n/danted-$name.conf" -p "$n/danted-$name.pid" -N 1 & netpids="$netpids $!"
+done
+export HTTPPROXY_PORT=$(free_port 2721)
+{ printf '%s\n' "Port $HTTPPROXY_PORT" "Listen 127.0.0.1" "Allow 127.0.0.1" "User nobody" "Group nogroup" "Timeout 60" \
+    "MaxClients 20" "LogFile \"$n/tinyproxy.log\"" "ConnectPort $FTP_PORT" "ConnectPort $SSH_PORT"
+  for p in $(seq 40100 40199); do echo "ConnectPort $p"; done; } > "$n/tinyproxy.conf"
+tinyproxy -d -c "$n/tinyproxy.conf" & netpids="$netpids $!"
+for p in $HTTP_PORT $SOCKS_PORT $SOCKS_AUTH_PORT $HTTPPROXY_PORT; do
+    for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$p) 2>/dev/null && break; sleep 0.1; done
+done
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e

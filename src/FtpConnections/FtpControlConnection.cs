@@ -44,6 +44,11 @@ namespace FtpConnections
 
         protected internal ProxySettings proxySettings;
 
+        /// <summary>The proxy the sockets connect through (null: direct).</summary>
+        internal ProxyConfiguration proxyConfiguration;
+
+        private IPEndPoint proxyBindEndPoint;
+
         private Stream stream;
         private byte[] lineBuf = new byte[0];
         private int lineLen;
@@ -88,14 +93,8 @@ namespace FtpConnections
             this.timeout = timeoutMillis;
             this.controlEncoding = encoding ?? Encoding.UTF8;
             this.dataEncoding = Encoding.ASCII;
-            CheckNoProxy();
+            proxyConfiguration = ProxyConnectorFactory.Create(socks, proxySettings);
             InitConnectingSocket(remoteHost, controlPort, sock);
-        }
-
-        private void CheckNoProxy()
-        {
-            if (socksContext != null || (proxySettings != null && proxySettings.ProxyType != ProxyType.NoProxy))
-                throw new NotSupportedException("Proxies are not supported by this control connection");
         }
 
         /// <summary>Use EPSV/EPRT even for IPv4.</summary>
@@ -159,6 +158,16 @@ namespace FtpConnections
         /// <summary>Connects a socket to host:port and calls OnSocketConnected.</summary>
         protected internal void InitConnectingSocket(string host, int port, BaseSocket sock)
         {
+            if (proxyConfiguration != null)
+            {
+                log.Debug("Connecting to {0}:{1} through proxy {2}", host, port, proxyConfiguration.GetIPEndPoint());
+                SetBufferSize(sock);
+                sock.Connect(proxyConfiguration.GetIPEndPoint(), timeout);
+                SetTimeout(sock, timeout);
+                proxyConfiguration.Connect(sock, host, port);
+                OnSocketConnected(sock, host, port);
+                return;
+            }
             IPAddress address;
             if (!IPAddress.TryParse(host, out address))
             {
@@ -199,6 +208,16 @@ namespace FtpConnections
         internal virtual FTPDataSocket CreateActiveDataSocket(int port)
         {
             BaseSocket sock = new StandardSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, logTag);
+            ProxyConnector socks = proxyConfiguration as ProxyConnector;
+            if (socks != null)
+            {
+                // SOCKS BIND: the proxy listens for the server and relays onto this socket
+                sock.Connect(socks.GetIPEndPoint(), timeout);
+                SetTimeout(sock, timeout);
+                proxyBindEndPoint = socks.Bind(sock, remoteHost, controlPort);
+                return new ActiveDataSockets.ProxiedActiveDataSocket(socks, sock);
+            }
+            proxyBindEndPoint = null;
             InitListeningSocket(port, sock);
             return new FTPActiveDataSocket(sock);
         }
@@ -208,7 +227,7 @@ namespace FtpConnections
         {
             BaseSocket sock = new StandardSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, logTag);
             InitConnectingSocket(host, port, sock);
-            return new DataSocketBase(null, sock);
+            return new DataSocketBase(proxyConfiguration, sock);
         }
 
         /// <summary>Negotiates a data connection with the server.</summary>
@@ -243,8 +262,9 @@ namespace FtpConnections
             }
             try
             {
-                int port = dataSock.LocalPort;
-                string ip = activeIPAddress ?? ((IPEndPoint)controlSock.LocalEndPoint).Address.ToString();
+                int port = proxyBindEndPoint != null ? proxyBindEndPoint.Port : dataSock.LocalPort;
+                string ip = activeIPAddress ?? (proxyBindEndPoint != null ? ((ProxyConnector)proxyConfiguration).PublicAddress ?? proxyBindEndPoint.Address.ToString()
+                    : ((IPEndPoint)controlSock.LocalEndPoint).Address.ToString());
                 FTPReply reply;
                 IPAddress parsed;
                 bool ipv6 = IPAddress.TryParse(ip, out parsed) && parsed.AddressFamily == AddressFamily.InterNetworkV6;
@@ -264,7 +284,7 @@ namespace FtpConnections
 
         private FTPDataSocket NewPassiveDataSocket()
         {
-            IPAddress server = RemoteAddress;
+            IPAddress server = proxyConfiguration == null ? RemoteAddress : AddressResolver.GetAddress(remoteHost);
             if (forceConnectModeExtensions || server.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 FTPReply reply = ValidateReply(SendCommand("EPSV"), "229");

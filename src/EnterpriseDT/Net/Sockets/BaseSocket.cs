@@ -157,8 +157,12 @@ namespace EnterpriseDT.Net
     /// <summary>A way through a proxy: where to connect and how to ask for the real destination.</summary>
     internal abstract class ProxyConfiguration
     {
+        private IPEndPoint endPoint;
+
         /// <summary>The proxy's own address.</summary>
-        internal abstract IPEndPoint GetIPEndPoint();
+        internal IPEndPoint GetIPEndPoint() { return endPoint; }
+
+        internal void SetIPEndPoint(IPEndPoint endPoint) { this.endPoint = endPoint; }
 
         /// <summary>Asks the proxy, over the connected socket, for a connection to host:port.</summary>
         internal abstract void Connect(BaseSocket socket, string host, int port);

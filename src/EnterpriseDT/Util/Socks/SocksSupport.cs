@@ -123,7 +123,6 @@ namespace EnterpriseDT.Util.Socks
             req[5 + addr.Length] = LowByte(port);
             LogBytes(log, "Request: ", req);
             socket.Send(req);
-            ReceiveResponse(socket);
         }
 
         internal override void ReceiveResponse(BaseSocket socket)

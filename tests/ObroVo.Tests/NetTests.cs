@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using EnterpriseDT.Net.Ftp;
+using EnterpriseDT.Net.Ftp.Http;
+using EnterpriseDT.Net.Proxy;
+using Xunit;
+
+namespace ObroVo.Tests
+{
+    /// <summary>Jobs L13 (HTTP against nginx) and L14 (FTP through dante and tinyproxy), servers from test.sh.</summary>
+    public class NetTests
+    {
+        static int Port(string name, int def) { string v = Environment.GetEnvironmentVariable(name); return v == null ? def : int.Parse(v); }
+
+        /// <summary>Reaches the HttpClient the component hands its HTTP work to.</summary>
+        class HttpConnection : ExFTPConnection
+        {
+            public HttpClient Http { get { return httpClient; } }
+        }
+
+        static HttpConnection NewHttp(string user, string password)
+        {
+            HttpConnection c = new HttpConnection();
+            c.UseGuiThreadIfAvailable = false;
+            c.Protocol = FileTransferProtocol.HTTP;
+            c.ServerAddress = "127.0.0.1";
+            c.ServerPort = Port("HTTP_PORT", 2521);
+            c.UserName = user;
+            c.Password = password;
+            return c;
+        }
+
+        static string Temp() { return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); }
+
+        [Fact]
+        public void L13_HttpThroughTheComponent()
+        {
+            string local = Temp();
+            using (HttpConnection c = NewHttp(null, null))
+            {
+                c.Connect();
+                Assert.True(c.IsConnected);
+                c.DownloadFile(local, "hello.txt");
+                Assert.Equal("hello over http\n", File.ReadAllText(local));
+                MemoryStream ms = new MemoryStream();
+                c.DownloadStream(ms, "dir/b.bin");
+                Assert.Equal("two2", Encoding.ASCII.GetString(ms.ToArray()));
+
+                List<string> texts = new List<string>();
+                c.Http.ParseHtmlLink += (s, e) => texts.Add(e.Href + "=" + e.Text);
+                FTPFile[] files = c.GetFileInfos("/dir/");
+                Assert.Equal(new[] { "../", "a.txt", "b.bin", "sub/" }, files.Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.True(files.Single(f => f.Name == "sub/").Dir);
+                Assert.False(files.Single(f => f.Name == "a.txt").Dir);
+                Assert.Contains("a.txt=a.txt", texts);
+
+                File.WriteAllText(local, "uploaded by L13");
+                c.UploadFile(local, "upload/u.txt");
+                ms = new MemoryStream();
+                c.DownloadStream(ms, "upload/u.txt");
+                Assert.Equal("uploaded by L13", Encoding.ASCII.GetString(ms.ToArray()));
+
+                TransferParameters p = new TransferParameters();
+                p.HttpParameters.Add("a", "1");
+                p.HttpParameters.Add("b", "two");
+                c.DownloadFile(local, "echo", p);
+                Assert.Equal("get=a=1&b=two post=", File.ReadAllText(local));
+                p.HttpMethod = HttpMethod.POST;
+                c.DownloadFile(local, "echo", p);
+                Assert.Equal("get= post=a=1&b=two", File.ReadAllText(local));
+                // the parameters were for that transfer only
+                c.DownloadFile(local, "echo");
+                Assert.Equal("get= post=", File.ReadAllText(local));
+
+                FTPException missing = Assert.Throws<FTPException>(() => c.DownloadFile(local + ".missing", "missing.txt"));
+                Assert.Contains("404", missing.Message);
+                Assert.False(File.Exists(local + ".missing"));
+                Assert.Contains("401", Assert.Throws<FTPException>(() => c.DownloadFile(local + ".401", "secure/s.txt")).Message);
+            }
+            using (HttpConnection c = NewHttp("obrovohttp", "Http-Test-5"))
+            {
+                c.Connect();
+                c.DownloadFile(local, "secure/s.txt");
+                Assert.Equal("secret\n", File.ReadAllText(local));
+            }
+        }
+
+        static ExFTPConnection NewFtpThrough(ProxyType type, int proxyPort, string user, string password)
+        {
+            ExFTPConnection c = new ExFTPConnection();
+            c.UseGuiThreadIfAvailable = false;
+            c.ServerAddress = "127.0.0.1";
+            c.ServerPort = Port("FTP_PORT", 2121);
+            c.UserName = "obrovoftp";
+            c.Password = "ftp-Test-99";
+            c.ProxySettings.ProxyType = type;
+            c.ProxySettings.ProxyAddress = "127.0.0.1";
+            c.ProxySettings.ProxyPort = proxyPort;
+            if (user != null)
+            {
+                c.ProxySettings.UserName = user;
+                c.ProxySettings.Password = password;
+                c.ProxySettings.PasswordAuthenticationEnabled = true;
+            }
+            return c;
+        }
+
+        [Theory]
+        [InlineData(ProxyType.SOCKS4, "SOCKS_PORT", false)]
+        [InlineData(ProxyType.SOCKS4A, "SOCKS_PORT", false)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_PORT", false)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_AUTH_PORT", true)]
+        [InlineData(ProxyType.HttpConnect, "HTTPPROXY_PORT", false)]
+        public void L14_FtpThroughProxy(ProxyType type, string portVariable, bool auth)
+        {
+            int proxyPort = Port(portVariable, 0);
+            string dir = "l14" + type + auth;
+            byte[] data = new byte[70000];
+            new Random(14).NextBytes(data);
+            using (ExFTPConnection c = NewFtpThrough(type, proxyPort, auth ? "obrovoproxy" : null, "Proxy-Test-7"))
+            {
+                c.ConnectMode = FTPConnectMode.PASV;
+                c.Connect();
+                if (!c.DirectoryExists(dir))
+                    c.CreateDirectory(dir);
+                c.ChangeWorkingDirectory(dir);
+                c.UploadStream(new MemoryStream(data), "p.bin");
+                MemoryStream ms = new MemoryStream();
+                c.DownloadStream(ms, "p.bin");
+                Assert.Equal(data, ms.ToArray());
+                Assert.Contains("p.bin", c.GetFiles());
+                c.Close();
+            }
+            if (auth)
+            {
+                using (ExFTPConnection c = NewFtpThrough(type, proxyPort, "obrovoproxy", "wrong"))
+                    Assert.ThrowsAny<Exception>(() => c.Connect());
+            }
+        }
+    }
+}
