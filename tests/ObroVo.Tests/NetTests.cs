@@ -88,14 +88,26 @@ namespace ObroVo.Tests
             }
         }
 
-        static ExFTPConnection NewFtpThrough(ProxyType type, int proxyPort, string user, string password)
+        static ExFTPConnection NewThrough(FileTransferProtocol protocol, ProxyType type, int proxyPort, string user, string password)
         {
-            ExFTPConnection c = new ExFTPConnection();
+            ExFTPConnection c;
+            if (protocol == FileTransferProtocol.FTP)
+            {
+                c = new ExFTPConnection();
+                c.ServerPort = Port("FTP_PORT", 2121);
+                c.UserName = "obrovoftp";
+                c.Password = "ftp-Test-99";
+            }
+            else
+            {
+                c = new SecureFTPConnection();
+                c.Protocol = protocol;
+                c.ServerPort = Port("SSH_PORT", 2222);
+                c.UserName = "obrovossh";
+                c.Password = "Sftp-Test-9";
+            }
             c.UseGuiThreadIfAvailable = false;
             c.ServerAddress = "127.0.0.1";
-            c.ServerPort = Port("FTP_PORT", 2121);
-            c.UserName = "obrovoftp";
-            c.Password = "ftp-Test-99";
             c.ProxySettings.ProxyType = type;
             c.ProxySettings.ProxyAddress = "127.0.0.1";
             c.ProxySettings.ProxyPort = proxyPort;
@@ -109,20 +121,25 @@ namespace ObroVo.Tests
         }
 
         [Theory]
-        [InlineData(ProxyType.SOCKS4, "SOCKS_PORT", false)]
-        [InlineData(ProxyType.SOCKS4A, "SOCKS_PORT", false)]
-        [InlineData(ProxyType.SOCKS5, "SOCKS_PORT", false)]
-        [InlineData(ProxyType.SOCKS5, "SOCKS_AUTH_PORT", true)]
-        [InlineData(ProxyType.HttpConnect, "HTTPPROXY_PORT", false)]
-        public void L14_FtpThroughProxy(ProxyType type, string portVariable, bool auth)
+        [InlineData(ProxyType.SOCKS4, "SOCKS_PORT", false, FileTransferProtocol.FTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.SOCKS4A, "SOCKS_PORT", false, FileTransferProtocol.FTP, FTPConnectMode.ACTIVE)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_PORT", false, FileTransferProtocol.FTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_AUTH_PORT", true, FileTransferProtocol.FTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_AUTH_PORT", true, FileTransferProtocol.FTP, FTPConnectMode.ACTIVE)]
+        [InlineData(ProxyType.HttpConnect, "HTTPPROXY_PORT", false, FileTransferProtocol.FTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.SOCKS4, "SOCKS_PORT", false, FileTransferProtocol.SFTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_PORT", false, FileTransferProtocol.SFTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.SOCKS5, "SOCKS_AUTH_PORT", true, FileTransferProtocol.SFTP, FTPConnectMode.PASV)]
+        [InlineData(ProxyType.HttpConnect, "HTTPPROXY_PORT", false, FileTransferProtocol.SFTP, FTPConnectMode.PASV)]
+        public void L14_ThroughProxy(ProxyType type, string portVariable, bool auth, FileTransferProtocol protocol, FTPConnectMode mode)
         {
             int proxyPort = Port(portVariable, 0);
-            string dir = "l14" + type + auth;
+            string dir = "l14" + type + auth + protocol + mode;
             byte[] data = new byte[70000];
             new Random(14).NextBytes(data);
-            using (ExFTPConnection c = NewFtpThrough(type, proxyPort, auth ? "obrovoproxy" : null, "Proxy-Test-7"))
+            using (ExFTPConnection c = NewThrough(protocol, type, proxyPort, auth ? "obrovoproxy" : null, "Proxy-Test-7"))
             {
-                c.ConnectMode = FTPConnectMode.PASV;
+                c.ConnectMode = mode;
                 c.Connect();
                 if (!c.DirectoryExists(dir))
                     c.CreateDirectory(dir);
@@ -136,8 +153,8 @@ namespace ObroVo.Tests
             }
             if (auth)
             {
-                using (ExFTPConnection c = NewFtpThrough(type, proxyPort, "obrovoproxy", "wrong"))
-                    Assert.ThrowsAny<Exception>(() => c.Connect());
+                using (ExFTPConnection c = NewThrough(protocol, type, proxyPort, "obrovoproxy", "wrong"))
+                    Assert.Contains("Authentication failure", Assert.ThrowsAny<Exception>(() => c.Connect()).ToString());
             }
         }
     }
