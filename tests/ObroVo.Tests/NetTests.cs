@@ -157,5 +157,22 @@ namespace ObroVo.Tests
                     Assert.Contains("Authentication failure", Assert.ThrowsAny<Exception>(() => c.Connect()).ToString());
             }
         }
+
+        [Fact]
+        public void L14_ProxyRefusesTheDestination()
+        {
+            // Nothing listens on port 1; tinyproxy allows CONNECT only to the test ports.
+            foreach (object[] c in new[] {
+                new object[] { ProxyType.SOCKS4, "SOCKS_PORT", "Socks request rejected or failed" },
+                new object[] { ProxyType.SOCKS5, "SOCKS_PORT", "SOCKS5 request failed with code 5" },
+                new object[] { ProxyType.HttpConnect, "HTTPPROXY_PORT", "HTTP proxy refused CONNECT to 127.0.0.1:1: HTTP/1.1 403" } })
+            {
+                using (ExFTPConnection conn = NewThrough(FileTransferProtocol.FTP, (ProxyType)c[0], Port((string)c[1], 0), null, null))
+                {
+                    conn.ServerPort = 1;
+                    Assert.Contains((string)c[2], Assert.ThrowsAny<Exception>(() => conn.Connect()).Message);
+                }
+            }
+        }
     }
 }
