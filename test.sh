@@ -9,6 +9,8 @@ DEBS="mono-devel gcc vsftpd openssl xvfb openssh-server openssh-client putty-too
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     export DEBIAN_FRONTEND=noninteractive
+    # The servers are started by test.sh on 127.0.0.1 only: keep the packages' own services from starting.
+    [ -e /usr/sbin/policy-rc.d ] || printf '#!/bin/sh\nexit 101\n' > /usr/sbin/policy-rc.d && chmod +x /usr/sbin/policy-rc.d
     apt-get update -qq
     apt-get install -y -qq $missing
 fi
