@@ -13,6 +13,7 @@ using Xunit;
 namespace ObroVo.Tests
 {
     /// <summary>Issue 6: the program's JSON, settings storage (job P7), resources and scheduler.</summary>
+    [Collection("AppData")]
     public class AppTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "obrovo-app-" + Guid.NewGuid().ToString("N"));

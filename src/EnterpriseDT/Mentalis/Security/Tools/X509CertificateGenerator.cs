@@ -5,6 +5,7 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;
 	using zFMq2cYMjhHVKHINKTa3;
+	using static zFMq2cYMjhHVKHINKTa3.CryptoApi;
 
 
 	/// <summary>
@@ -23,7 +24,7 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 		/// Mirrors the Win32 SYSTEMTIME: eight 16-bit fields, 16 bytes; the field order must not
 		/// change.
 		/// </summary>
-		struct SystemTime {
+		internal struct SystemTime {
 			[MarshalAs(UnmanagedType.U2)]
 			public short Year;
 			[MarshalAs(UnmanagedType.U2)]
@@ -47,7 +48,7 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 		/// as UTF-16.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-		struct CryptKeyProviderInfo {
+		internal struct CryptKeyProviderInfo {
 			[MarshalAs(UnmanagedType.LPWStr)]
 			public string KeyContainerName;
 			[MarshalAs(UnmanagedType.LPWStr)]
@@ -75,7 +76,7 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 			public IntPtr Entries;
 		}
 
-		struct DataBlob {
+		internal struct DataBlob {
 			public int Size;
 			public IntPtr Data;
 		}
@@ -98,12 +99,6 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 			}
 		}
 
-		[DllImport("crypt32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-		private static extern IntPtr CertCreateSelfSignCertificate(IntPtr hProv, ref DataBlob pNameBlob, uint dwFlags, ref CryptKeyProviderInfo pKeyProvInfo, CRYPT_ALGORITHM_IDENTIFIER pSignAlgId, ref SystemTime pStartTime, ref SystemTime pEndTime, IntPtr pExtensions);
-		[DllImport("crypt32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-		private static extern IntPtr CertCreateSelfSignCertificate(IntPtr hProv, ref DataBlob pNameBlob, uint dwFlags, ref CryptKeyProviderInfo pKeyProvInfo, IntPtr defaultAlgoID, ref SystemTime pStartTime, ref SystemTime pEndTime, IntPtr pExtensions);
-		[DllImport("crypt32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-		private static extern bool CertStrToName(uint dwCertEncodingType, string pszX500, uint dwStrType, IntPtr pvReserved, [Out, In]byte[] pbEncoded, ref uint pcbEncoded, IntPtr ppszError);
 
 
 		public static X509Certificate Create(RSACryptoServiceProvider key, string issuerName) {
@@ -193,7 +188,7 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 						throw new CryptographicException("Couldn't create self-signed certificate");
 				}
 
-				return new X509Certificate2(certPtr);
+				return new X509Certificate2(CryptoApi.TakeCertificate(certPtr), "", X509KeyStorageFlags.Exportable);
 			} finally {
 				if(blob.Data != IntPtr.Zero)
 					Marshal.FreeHGlobal(blob.Data);
@@ -271,7 +266,7 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 						throw new CryptographicException("Couldn't create self-signed certificate");
 				}
 
-				return new X509Certificate2(certPtr);
+				return new X509Certificate2(CryptoApi.TakeCertificate(certPtr), "", X509KeyStorageFlags.Exportable);
 			} finally {
 				if (blob.Data != IntPtr.Zero)
 					Marshal.FreeHGlobal(blob.Data);
