@@ -12,6 +12,7 @@ namespace ObroVo.Tests
     /// starts on 127.0.0.1 (explicit FTPS_PORT, implicit FTPS_IMPLICIT_PORT, client certificate
     /// required on FTPS_CERT_PORT; the server's certificate is self-signed for CN=localhost).
     /// </summary>
+    [Collection("AppData")]
     public class FtpsTests
     {
         static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
