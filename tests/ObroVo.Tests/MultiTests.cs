@@ -328,6 +328,36 @@ namespace ObroVo.Tests
         }
 
         [Fact]
+        public void L3_TreesAndSynchronizeOverSftp()
+        {
+            string[] tree = { "a.txt", "sub/b.txt", "sub/deep/c.log" };
+            string local = Tree(tree);
+            using (SecureFTPConnection c = new SecureFTPConnection())
+            {
+                c.Protocol = FileTransferProtocol.SFTP;
+                c.ServerAddress = "127.0.0.1";
+                c.ServerPort = int.Parse(Env("SSH_PORT", "2222"));
+                c.UserName = "obrovossh";
+                c.Password = "Sftp-Test-9";
+                c.UseGuiThreadIfAvailable = false;
+                c.Connect();
+                string dir = "l3-" + Guid.NewGuid().ToString("N");
+                c.UploadDirectory(local, dir);
+                string down = Tree();
+                c.DownloadDirectory(down, dir);
+                Assert.Equal(tree.OrderBy(f => f), Files(down));
+                File.WriteAllText(Path.Combine(local, "sub/new.txt"), "new");
+                FTPSyncRules rules = new FTPSyncRules();
+                FTPSyncResults r = c.Synchronize(local, dir, rules);
+                Assert.Equal(new[] { "new.txt" }, r.FilePairs.Select(p => p.Name).ToArray());
+                Assert.True(c.Exists(dir + "/sub/new.txt"));
+                c.DeleteDirectoryTree(dir);
+                Assert.False(c.DirectoryExists(dir));
+                c.Close();
+            }
+        }
+
+        [Fact]
         public void L3_SynchronizeBothWays()
         {
             string local = Tree("a.txt", "b.log", "sub/c.txt");
