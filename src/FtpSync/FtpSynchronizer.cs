@@ -511,8 +511,8 @@ namespace FtpSync
 		{
 			Hashtable localMap = new Hashtable();
 			ArrayList localDirs = new ArrayList();
-			// The local base must end with "\\" before prefix stripping, otherwise the stripped
-			// relative paths would start with a separator.
+			// The local base must end with a separator before prefix stripping, otherwise the
+			// stripped relative paths would start with a separator.
 			if (!localDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
 				localDir += Path.DirectorySeparatorChar;
