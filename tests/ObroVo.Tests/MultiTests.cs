@@ -7,13 +7,16 @@ using Xunit;
 
 namespace ObroVo.Tests
 {
-    /// <summary>Jobs L3, L4 and L5 against the vsftpd that test.sh starts on 127.0.0.1.</summary>
+    /// <summary>
+    /// Jobs L3 and L4 against the servers test.sh starts on 127.0.0.1: vsftpd (FTP_PORT), a second
+    /// vsftpd for FXP (FXP_PORT), ProFTPD for XCRC and MODE Z (PROFTPD_PORT), sshd (SSH_PORT).
+    /// </summary>
     public class MultiTests
     {
         static string Env(string name, string def) { return Environment.GetEnvironmentVariable(name) ?? def; }
 
         /// <summary>A connection in the given remote directory, emptied first unless it is kept.</summary>
-        static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT", bool keep = false, int pooled = 0)
+        internal static ExFTPConnection Connect(string dir, string portVar = "FTP_PORT", bool keep = false, int pooled = 0)
         {
             ExFTPConnection c = new ExFTPConnection();
             c.ServerAddress = "127.0.0.1";
@@ -78,7 +81,7 @@ namespace ObroVo.Tests
         /// from the local file gives a corrupt copy of the same size, and a longer one a copy of
         /// another size; the integrity check must catch what it can see.
         /// </summary>
-        static void CorruptByResume(ExFTPConnection c, byte[] data, string local, byte[] remoteStart)
+        static void CorruptByResume(ExFTPConnection c, string local, byte[] remoteStart)
         {
             c.IntegrityCheckTransfers = false;
             c.UploadByteArray(remoteStart, "bad.bin");
@@ -102,9 +105,9 @@ namespace ObroVo.Tests
                 Assert.Equal(1, xcrc);  // tried once, then the size is used
 
                 // a different start of the same size passes the size check; a longer one fails
-                CorruptByResume(c, data, local, new byte[20000]);
+                CorruptByResume(c, local, new byte[20000]);
                 Assert.NotEqual(data, c.DownloadByteArray("bad.bin"));
-                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, data, local, new byte[60000]));
+                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, local, new byte[60000]));
                 c.Close();
             }
         }
@@ -123,7 +126,7 @@ namespace ObroVo.Tests
                 c.UploadFile(local, "good.bin");
                 c.DownloadFile(local + ".back", "good.bin");
                 Assert.Equal(2, xcrc);
-                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, data, local, new byte[20000]));
+                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, local, new byte[20000]));
 
                 // MODE Z both ways: what the server stores and sends back is the plain data
                 // (hex digits: proftpd's mod_deflate is slow on uploads and loses some that shrink
@@ -167,62 +170,6 @@ namespace ObroVo.Tests
                 Assert.Equal(data, src.DownloadByteArray("src.bin"));
                 src.Close();
                 dst.Close();
-            }
-        }
-
-        /// <summary>Runs the Windows Forms messages until the condition holds (or 20 s pass).</summary>
-        static void Pump(Func<bool> until)
-        {
-            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!until() && watch.ElapsedMilliseconds < 20000)
-            {
-                System.Windows.Forms.Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-            }
-            Assert.True(until());
-        }
-
-        [Fact]
-        public void L5_WatcherReportsRemoteChanges()
-        {
-            using (System.Windows.Forms.Form gui = new System.Windows.Forms.Form())
-            using (ExFTPConnection watched = Connect("l5"))
-            using (ExFTPConnection other = Connect("l5", keep: true))
-            using (FTPFileSystemWatcher watcher = new FTPFileSystemWatcher())
-            {
-                // the watcher polls with a Forms timer, so its connection reports to this thread
-                IntPtr handle = gui.Handle;
-                watched.UseGuiThreadIfAvailable = true;
-                watched.ParentControl = gui;
-                List<string> events = new List<string>();
-                watcher.Created += (s, e) => events.Add("created " + e.File.Name);
-                watcher.Changed += (s, e) => events.Add("changed " + e.File.Name);
-                watcher.Deleted += (s, e) => events.Add("deleted " + e.File.Name);
-                watcher.PollingPeriodSecs = 1;
-                watcher.Connection = watched;
-                int listings = 0;
-                watched.DirectoryListed += (s, e) => listings++;
-                watched.BeginGetFileInfos(null, null);
-                Pump(() => listings > 0);
-
-                other.UploadByteArray(new byte[] { 1, 2, 3 }, "a.bin");
-                Pump(() => events.Count == 1);
-                other.UploadByteArray(new byte[] { 4, 5 }, "a.bin", true);
-                Pump(() => events.Count == 2);
-                watcher.PollingPeriodSecs = 600;  // the listing that finds this is the last
-                other.DeleteFile("a.bin");
-                Pump(() => events.Count == 3);
-                // the watched connection's own upload and delete are reported without a listing
-                watched.BeginUploadByteArray(new byte[] { 6 }, "b.bin", null, null);
-                Pump(() => events.Count == 4);
-                watched.BeginDeleteFile("b.bin", null, null);
-                Pump(() => events.Count == 5);
-                Assert.Equal(new[] { "created a.bin", "changed a.bin", "deleted a.bin", "created b.bin", "deleted b.bin" }, events);
-                // a listing still running waits for this thread, so the close must not block it
-                watcher.EnableRaisingEvents = false;
-                IAsyncResult closed = watched.BeginClose(null, null);
-                Pump(() => closed.IsCompleted);
-                other.Close();
             }
         }
 
@@ -412,6 +359,67 @@ namespace ObroVo.Tests
                 Assert.Equal(new[] { "sub/c.txt", "sub/new.txt" }, Files(back));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(back, "sub/new.txt")));
                 c.Close();
+            }
+        }
+    }
+
+    /// <summary>Job L5: the watcher polls with a Forms timer, so it runs alone, as the Forms tests do.</summary>
+    [Collection("Forms")]
+    public class WatcherTests
+    {
+        /// <summary>Runs the Windows Forms messages until the condition holds (or 20 s pass).</summary>
+        static void Pump(Func<bool> until)
+        {
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!until() && watch.ElapsedMilliseconds < 20000)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.True(until());
+        }
+
+        [Fact]
+        public void L5_WatcherReportsRemoteChanges()
+        {
+            using (System.Windows.Forms.Form gui = new System.Windows.Forms.Form())
+            using (ExFTPConnection watched = MultiTests.Connect("l5"))
+            using (ExFTPConnection other = MultiTests.Connect("l5", keep: true))
+            using (FTPFileSystemWatcher watcher = new FTPFileSystemWatcher())
+            {
+                // the watcher polls with a Forms timer, so its connection reports to this thread
+                IntPtr handle = gui.Handle;
+                watched.UseGuiThreadIfAvailable = true;
+                watched.ParentControl = gui;
+                List<string> events = new List<string>();
+                watcher.Created += (s, e) => events.Add("created " + e.File.Name);
+                watcher.Changed += (s, e) => events.Add("changed " + e.File.Name);
+                watcher.Deleted += (s, e) => events.Add("deleted " + e.File.Name);
+                watcher.PollingPeriodSecs = 1;
+                watcher.Connection = watched;
+                int listings = 0;
+                watched.DirectoryListed += (s, e) => listings++;
+                watched.BeginGetFileInfos(null, null);
+                Pump(() => listings > 0);
+
+                other.UploadByteArray(new byte[] { 1, 2, 3 }, "a.bin");
+                Pump(() => events.Count == 1);
+                other.UploadByteArray(new byte[] { 4, 5 }, "a.bin", true);
+                Pump(() => events.Count == 2);
+                watcher.PollingPeriodSecs = 600;  // the listing that finds this is the last
+                other.DeleteFile("a.bin");
+                Pump(() => events.Count == 3);
+                // the watched connection's own upload and delete are reported without a listing
+                watched.BeginUploadByteArray(new byte[] { 6 }, "b.bin", null, null);
+                Pump(() => events.Count == 4);
+                watched.BeginDeleteFile("b.bin", null, null);
+                Pump(() => events.Count == 5);
+                Assert.Equal(new[] { "created a.bin", "changed a.bin", "deleted a.bin", "created b.bin", "deleted b.bin" }, events);
+                // a listing still running waits for this thread, so the close must not block it
+                watcher.EnableRaisingEvents = false;
+                IAsyncResult closed = watched.BeginClose(null, null);
+                Pump(() => closed.IsCompleted);
+                other.Close();
             }
         }
     }
