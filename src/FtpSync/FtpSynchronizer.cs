@@ -707,6 +707,9 @@ namespace FtpSync
 		private void SynchronizeFiles(SyncTask syncTask, ArrayList pairs, Hashtable actions, Hashtable failedDirs)
 		{
 			log.Debug("SynchronizeFiles() - entry");
+			// Held while the transfers are started, so that one finishing early can't complete the
+			// task before the others have begun.
+			syncTask.Counter.Increment();
 			foreach (FTPFileSyncPair item in pairs)
 			{
 				FTPSyncFileAction action = (FTPSyncFileAction)actions[item];
@@ -759,13 +762,9 @@ namespace FtpSync
 					}
 				}
 			}
-			// The counter fires its callback only when it decrements back to zero. If no transfer
-			// was started, nothing would ever complete the task, so completion is raised here
-			// instead.
-			if (syncTask.Counter.GetTotal() == 0)
-			{
-				OnTransfersCompleted(syncTask);
-			}
+			// The counter fires its callback only when it decrements back to zero, so releasing
+			// the hold completes the task here if no transfer was started or all have finished.
+			syncTask.Counter.Decrement();
 			log.Debug("SynchronizeFiles() - exit");
 		}
 
