@@ -6,6 +6,7 @@ using Xunit;
 
 namespace ObroVo.Tests
 {
+    [Collection("Forms")]
     public class UtilTests
     {
         class ListAppender : CustomLogLevelAppender
