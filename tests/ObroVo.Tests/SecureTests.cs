@@ -98,6 +98,28 @@ namespace ObroVo.Tests
         }
 
         [Fact]
+        public void L9_OwnerGroupAndModificationTimeThroughTheClient()
+        {
+            SSHFTPClient client = new SSHFTPClient { RemoteHost = "127.0.0.1", ControlPort = int.Parse(Environment.GetEnvironmentVariable("SSH_PORT")), UserName = "obrovossh", Password = "Sftp-Test-9" };
+            client.Connect();
+            string name = "own-" + Guid.NewGuid().ToString("N");
+            client.Put(new byte[] { 1, 2, 3 }, name);
+            string onDisk = "/home/obrovossh/" + name;
+            string[] account = File.ReadAllLines("/etc/passwd").Single(l => l.StartsWith("obrovossh:")).Split(':');
+            client.ChangeOwner(int.Parse(account[2]), name);
+            client.ChangeGroup(int.Parse(account[3]), name);
+            // Only root may give a file away: the server's refusal comes back as its status.
+            Assert.Equal(3, Assert.Throws<SFTPException>(() => client.ChangeOwner(0, name)).ReplyCode);
+
+            DateTime when = new DateTime(2020, 2, 3, 4, 5, 6, DateTimeKind.Local);
+            client.SetModTime(name, when);
+            Assert.Equal(when, client.ModTime(name));
+            Assert.Equal(when.ToUniversalTime(), File.GetLastWriteTimeUtc(onDisk));
+            client.Delete(name);
+            client.Quit();
+        }
+
+        [Fact]
         public void L10_ScpThroughTheComponentAndACommand()
         {
             byte[] data = Data(70000);
