@@ -7,14 +7,16 @@ sftp-server; this program answers the two extended requests that the program sen
                          (JSON-RPC for the share commands, raw text for ENCRYPTENABLED, ENCRYPTED
                          and xcrc);
   crc@enterprisedt.com   the CRC-32 of a part of a file, computed from the file on disk.
-The share index is kept in ~/shares/index.json beside the shared files; sizes and dates come from
-the files themselves.
+The share index is kept in index.json in the share directory (the first argument, else ~/shares)
+beside the shared files; sizes and dates come from the files themselves. The requests it answers
+are logged to the file named by the second argument, if given.
 """
 import datetime, fcntl, hashlib, json, os, secrets, struct, subprocess, sys, threading, zlib
 
 SITE, CRC = 'site@enterprisedt.com', 'crc@enterprisedt.com'
-SHARE_DIR = os.path.join(os.path.expanduser('~'), 'shares') + '/'
+SHARE_DIR = os.path.join(sys.argv[1] if len(sys.argv) > 1 else os.path.expanduser('~/shares'), '')
 INDEX = SHARE_DIR + 'index.json'
+LOG = sys.argv[2] if len(sys.argv) > 2 else None
 DATE = '%Y-%m-%d %H:%M:%S'
 FXP_STATUS, FXP_EXTENDED, FXP_EXTENDED_REPLY = 101, 200, 201
 FX_NO_SUCH_FILE, FX_FAILURE, FX_OP_UNSUPPORTED = 2, 4, 8
@@ -28,6 +30,12 @@ class ApiError(Exception):
 
 def now():
     return datetime.datetime.utcnow().replace(microsecond=0)
+
+
+def log(text):
+    if LOG:
+        with open(LOG, 'a') as f:
+            f.write('%s %s\n' % (now().strftime(DATE), text))
 
 
 def split_command(line):
@@ -247,6 +255,7 @@ def main():
             if request == SITE.encode():
                 line, _ = sftp_string(body, pos)
                 text, status = site(line.decode('utf-8'))
+                log('site %s -> %s' % (line.decode('utf-8'), text if text is not None else status))
                 if text is not None:
                     send(bytes([FXP_EXTENDED_REPLY]) + struct.pack('>I', req_id) + pack_string(text.encode('utf-8')))
             elif request == CRC.encode():
@@ -254,6 +263,7 @@ def main():
                 offset, length = struct.unpack_from('>qi', body, pos)
                 try:
                     crc = crc_of(path.decode('utf-8'), offset, length)
+                    log('crc %s %d %d -> %d' % (path.decode('utf-8'), offset, length, crc))
                     send(bytes([FXP_EXTENDED_REPLY]) + struct.pack('>II', req_id, crc))
                 except OSError as e:
                     status = (FX_NO_SUCH_FILE, str(e))

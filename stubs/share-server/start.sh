@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Starts the share server stand-in (stubs/share-server): OpenSSH's sshd on 127.0.0.1, port
 # SHARE_PORT (22), with its own config and host keys, the local user SHARE_USER whose password is
-# SHARE_PASSWORD, and sftp-share.py as its sftp subsystem. `start.sh stop` stops it.
+# SHARE_PASSWORD, and sftp-share.py as its sftp subsystem; the shared files and the share index
+# are in SHARE_STATE/shares, the requests it answered in SHARE_STATE/shares/.requests.log.
+# `start.sh stop` stops it.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 state=${SHARE_STATE:-/tmp/obrovo-share-server}
@@ -14,8 +16,9 @@ if [ "${1:-}" = stop ]; then
     exit 0
 fi
 
-mkdir -p "$state" /run/sshd
+mkdir -p "$state/shares" /run/sshd
 id "$user" >/dev/null 2>&1 || useradd -m -s /bin/sh "$user"
+chmod 755 "$state"; chown "$user" "$state/shares"
 echo "$user:$password" | chpasswd
 for t in rsa ecdsa ed25519; do
     [ -f "$state/host_$t" ] || ssh-keygen -q -t $t -N '' -f "$state/host_$t"
@@ -32,7 +35,7 @@ UsePAM no
 PasswordAuthentication yes
 KbdInteractiveAuthentication yes
 AllowUsers $user
-Subsystem sftp $state/sftp-share.py
+Subsystem sftp $state/sftp-share.py $state/shares $state/shares/.requests.log
 CONF
 "$here/start.sh" stop
 /usr/sbin/sshd -f "$state/sshd_config" -E "$state/sshd.log"

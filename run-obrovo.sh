@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Starts the share server stand-in (stubs/share-server/start.sh: sshd on 127.0.0.1:SHARE_PORT, 22
+# unless set) and ObroVo on the display ($DISPLAY, else a private Xvfb), with the program's server
+# settings pointing at 127.0.0.1 and the stand-in's user. Arguments go to the program
+# (/share FILES, /store FILES, /add FILES, /register, ...).
+set -euo pipefail
+cd "$(dirname "$0")"
+export SHARE_USER=${SHARE_USER:-obrovo} SHARE_PASSWORD=${SHARE_PASSWORD:-obrovo-share}
+exe=bin/Debug/net48/ObroVo.exe
+[ -f "$exe" ] || dotnet build ObroVo.csproj -nologo -v q -clp:NoSummary
+bash stubs/share-server/start.sh
+# The roaming settings (the program's config-roaming.json) name the stand-in; other settings stay.
+python3 - "${XDG_CONFIG_HOME:-$HOME/.config}/ObroVo/config-roaming.json" <<'PY'
+import json, os, sys
+path = sys.argv[1]
+os.makedirs(os.path.dirname(path), exist_ok=True)
+settings = json.load(open(path)) if os.path.exists(path) else {}
+settings.update(ServerAddress='127.0.0.1', UserName=os.environ['SHARE_USER'], Password=os.environ['SHARE_PASSWORD'])
+json.dump(settings, open(path, 'w'), indent=2)
+PY
+if [ -n "${DISPLAY:-}" ]; then
+    exec mono "$exe" "$@"
+else
+    exec xvfb-run -a -s "-nolisten tcp -screen 0 1280x800x24" mono "$exe" "$@"
+fi
