@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools"
+DEBS="mono-devel gcc vsftpd xvfb openssh-server openssh-client putty-tools python3 iproute2 util-linux"
 
 missing=$(for p in $DEBS; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
@@ -91,10 +91,18 @@ chmod 600 "$k"/*; chmod 644 "$k/authorized_keys"
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
 # Windows Forms under Mono needs a display: a private Xvfb (no TCP) for the test run.
-xvfb-run -a -s "-nolisten tcp" mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow 2>&1 | tee tests/ObroVo.Tests/bin/test-run.log
+xvfb-run -a -s "-nolisten tcp" mono "$runner" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow -noclass ObroVo.Tests.ProgramTests 2>&1 | tee tests/ObroVo.Tests/bin/test-run.log
 status=${PIPESTATUS[0]}
+# The program's jobs (ProgramTests, P1-P15) against the share server stand-in (stubs/share-server).
+# The program connects to the default SFTP port, so the stand-in listens on 127.0.0.1:22 of a private
+# network namespace that the test run shares and runs in other checkouts don't see; its state
+# (host keys, shares, index) is in a mktemp directory (SHARE_STATE) and it is stopped at the end.
+export SHARE_STATE=$(mktemp -d /tmp/obrovo-share.XXXXXX) SHARE_PORT=22 SHARE_USER=obrovo SHARE_PASSWORD=obrovo-share
+unshare -n bash -c 'ip link set lo up && bash stubs/share-server/start.sh && xvfb-run -a -n 400 -s "-nolisten tcp" mono "$0" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow -class ObroVo.Tests.ProgramTests; st=$?; bash stubs/share-server/start.sh stop; exit $st' "$runner" 2>&1 | tee -a tests/ObroVo.Tests/bin/test-run.log
+[ "${PIPESTATUS[0]}" = 0 ] || status=1
+rm -rf "$SHARE_STATE"
 set -e
 # The plain closing line: N passed, N failed.
-awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Errors:") e = $(i+1); if ($i == "Failed:") f = $(i+1); if ($i == "Skipped:") s = $(i+1) } }
+awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t += $(i+1); if ($i == "Errors:") e += $(i+1); if ($i == "Failed:") f += $(i+1); if ($i == "Skipped:") s += $(i+1) } }
      END { printf "%d passed, %d failed, %d skipped\n", t - f - e - s, f + e, s }' tests/ObroVo.Tests/bin/test-run.log
 exit $status

@@ -12,7 +12,13 @@ user=${SHARE_USER:-obrovo}
 password=${SHARE_PASSWORD:-obrovo-share}
 
 if [ "${1:-}" = stop ]; then
-    [ -f "$state/sshd.pid" ] && kill "$(cat "$state/sshd.pid")" 2>/dev/null || true
+    # the listener and its sessions (a restarted server drops its clients)
+    if [ -f "$state/sshd.pid" ]; then
+        pid=$(cat "$state/sshd.pid")
+        pkill -P "$pid" 2>/dev/null || true
+        kill "$pid" 2>/dev/null || true
+        rm -f "$state/sshd.pid"
+    fi
     exit 0
 fi
 

@@ -120,7 +120,7 @@ namespace ObroVo.Tests
             // what it adds.
             MainApplication.RegisterShellExtension();
             using (Microsoft.Win32.RegistryKey command = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(MainApplication.ShellKeyPath + "\\ObroVo.Share\\command"))
-                Assert.EndsWith("ObroVo.dll\" /share \"%1\"", (string)command.GetValue(""));
+                Assert.EndsWith("ObroVo.exe\" /share \"%1\"", (string)command.GetValue(""));
             Assert.True(MainApplication.IsShellExtensionRegistered);
             Assert.True(new Settings().ShellMenuVisible);
 

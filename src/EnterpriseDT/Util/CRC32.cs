@@ -30,7 +30,7 @@ namespace EnterpriseDT.Util
 
         /// <summary>
         /// The CRC of length bytes from offset on, or of all bytes from offset on when length is
-        /// negative.
+        /// negative (a negative offset is the start).
         /// </summary>
         public uint CalculateCRC(string path, long offset, long length)
         {
@@ -38,7 +38,8 @@ namespace EnterpriseDT.Util
             byte[] buffer = new byte[65536];
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                stream.Seek(offset, SeekOrigin.Begin);
+                if (offset > 0)
+                    stream.Seek(offset, SeekOrigin.Begin);
                 long remaining = length < 0 ? long.MaxValue : length;
                 int count;
                 while (remaining > 0 && (count = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining))) > 0)

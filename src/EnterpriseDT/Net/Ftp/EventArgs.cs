@@ -47,9 +47,9 @@ namespace EnterpriseDT.Net.Ftp
 	}
 
 	[Serializable]
-	public class FTPTaskCancelledException : FTPException
+	public class FTPTaskCancelledException : FTPTransferCancelledException
 	{
-		public FTPTaskCancelledException(string message) : base(message)
+		public FTPTaskCancelledException(string message) : base(message, 0)
 		{
 		}
 	}

@@ -76,11 +76,11 @@ namespace EnterpriseDT.Net
             set { socket.ReceiveTimeout = value; socket.SendTimeout = value; }
         }
 
-        /// <summary>Size of the TCP send and receive buffers.</summary>
+        /// <summary>Size of the TCP send and receive buffers (0 or less: the system's).</summary>
         public int TCPBufferSize
         {
             get { return socket.ReceiveBufferSize; }
-            set { socket.ReceiveBufferSize = value; socket.SendBufferSize = value; }
+            set { if (value > 0) { socket.ReceiveBufferSize = value; socket.SendBufferSize = value; } }
         }
 
         public bool NoDelay { get { return socket.NoDelay; } set { socket.NoDelay = value; } }
