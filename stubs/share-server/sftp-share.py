@@ -173,8 +173,11 @@ def share_command(name, args):
             entry['modified'] = now().strftime(DATE)
             return index.describe(args[0])
         if name == 'RemoveFile':
+            # the file goes with its share, or the next scan would list it again
             index.get(args[0])
             del index.data['files'][args[0]]
+            if os.path.isfile(SHARE_DIR + args[0]):
+                os.remove(SHARE_DIR + args[0])
             return True
     raise ApiError(1000, 'Unknown command: ' + name)
 
