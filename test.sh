@@ -34,7 +34,7 @@ printf '%s\n' listen=YES listen_ipv6=NO listen_address=127.0.0.1 listen_port=$FT
 # its own session: on SIGTERM vsftpd signals its whole process group
 setsid vsftpd "$ftpdir/vsftpd.conf" >"$ftpdir/vsftpd.log" 2>&1 &
 ftppid=$!
-stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; exit $st; }
+stop_servers() { st=$?; kill $ftppid 2>/dev/null; wait $ftppid 2>/dev/null || true; rm -rf "$ftpdir"; [ -z "${SSH_TEST_DIR:-}" ] || { kill $(cat "$SSH_TEST_DIR/sshd.pid") 2>/dev/null || true; rm -rf "$SSH_TEST_DIR"; }; [ -z "${SHARE_STATE:-}" ] || { bash stubs/share-server/start.sh stop; rm -rf "$SHARE_STATE"; }; exit $st; }
 trap stop_servers EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null && break; sleep 0.1; done
 kill -0 $ftppid 2>/dev/null || { cat "$ftpdir/vsftpd.log"; echo "vsftpd did not start"; exit 1; }
@@ -88,6 +88,14 @@ CONF
 chmod 600 "$k"/*; chmod 644 "$k/authorized_keys"
 /usr/sbin/sshd -f "$k/sshd_config" -E "$k/sshd.log"
 
+# The share server stand-in (stubs/share-server) for the admin-command test: the first free port
+# from 2322 (SHARE_PORT), its own state directory and a local user "obrovoshare".
+export SHARE_STATE=$(mktemp -d /tmp/obrovo-share.XXXXXX) SHARE_USER=obrovoshare SHARE_PASSWORD=Share-Test-7
+export SHARE_PORT=2322
+while (exec 3<>/dev/tcp/127.0.0.1/$SHARE_PORT) 2>/dev/null; do SHARE_PORT=$((SHARE_PORT + 1)); done
+chmod 755 "$SHARE_STATE"
+bash stubs/share-server/start.sh
+
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
 # Windows Forms under Mono needs a display: a private Xvfb (no TCP) for the test run.
@@ -97,10 +105,10 @@ status=${PIPESTATUS[0]}
 # The program connects to the default SFTP port, so the stand-in listens on 127.0.0.1:22 of a private
 # network namespace that the test run shares and runs in other checkouts don't see; its state
 # (host keys, shares, index) is in a mktemp directory (SHARE_STATE) and it is stopped at the end.
-export SHARE_STATE=$(mktemp -d /tmp/obrovo-share.XXXXXX) SHARE_PORT=22 SHARE_USER=obrovo SHARE_PASSWORD=obrovo-share
-unshare -n bash -c 'ip link set lo up && bash stubs/share-server/start.sh && xvfb-run -a -n 400 -s "-nolisten tcp" mono "$0" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow -class ObroVo.Tests.ProgramTests; st=$?; bash stubs/share-server/start.sh stop; exit $st' "$runner" 2>&1 | tee -a tests/ObroVo.Tests/bin/test-run.log
+prog_share=$(mktemp -d /tmp/obrovo-share.XXXXXX)
+SHARE_STATE=$prog_share SHARE_PORT=22 SHARE_USER=obrovo SHARE_PASSWORD=obrovo-share unshare -n bash -c 'ip link set lo up && bash stubs/share-server/start.sh && xvfb-run -a -n 400 -s "-nolisten tcp" mono "$0" tests/ObroVo.Tests/bin/Debug/net48/ObroVo.Tests.dll -noshadow -class ObroVo.Tests.ProgramTests; st=$?; bash stubs/share-server/start.sh stop; exit $st' "$runner" 2>&1 | tee -a tests/ObroVo.Tests/bin/test-run.log
 [ "${PIPESTATUS[0]}" = 0 ] || status=1
-rm -rf "$SHARE_STATE"
+rm -rf "$prog_share"
 set -e
 # The plain closing line: N passed, N failed.
 awk '/Total:/ { gsub(",", ""); for (i = 1; i <= NF; i++) { if ($i == "Total:") t += $(i+1); if ($i == "Errors:") e += $(i+1); if ($i == "Failed:") f += $(i+1); if ($i == "Skipped:") s += $(i+1) } }

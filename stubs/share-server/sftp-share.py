@@ -63,7 +63,7 @@ def split_command(line):
 def crc_of(path, offset=0, length=-1):
     crc = 0
     with open(path, 'rb') as f:
-        f.seek(offset)
+        f.seek(max(offset, 0))     # a negative offset is the start, as in the client's CRC32
         left = length if length >= 0 else None
         while left is None or left > 0:
             data = f.read(65536 if left is None else min(65536, left))
@@ -101,12 +101,16 @@ class Index:
 
     def scan(self):
         """Files put into the share directory on the server side become stored files."""
+        removed = [n for n in self.data.get('removed', []) if os.path.isfile(SHARE_DIR + n)]
+        self.data['removed'] = removed
         for name in sorted(os.listdir(SHARE_DIR)):
-            if name.lower() != 'index.json' and not name.startswith('.') \
+            if name.lower() != 'index.json' and not name.startswith('.') and name not in removed \
                     and os.path.isfile(SHARE_DIR + name) and name not in self.data['files']:
                 self.add(name, os.path.getsize(SHARE_DIR + name))
 
     def add(self, name, size):
+        if name in self.data.get('removed', []):
+            self.data['removed'].remove(name)
         entry = self.data['files'].get(name)
         stamp = now().strftime(DATE)
         if entry is None:
@@ -173,11 +177,10 @@ def share_command(name, args):
             entry['modified'] = now().strftime(DATE)
             return index.describe(args[0])
         if name == 'RemoveFile':
-            # the file goes with its share, or the next scan would list it again
             index.get(args[0])
             del index.data['files'][args[0]]
-            if os.path.isfile(SHARE_DIR + args[0]):
-                os.remove(SHARE_DIR + args[0])
+            # the client deletes the file next; until then the scan must not list it again
+            index.data.setdefault('removed', []).append(args[0])
             return True
     raise ApiError(1000, 'Unknown command: ' + name)
 
