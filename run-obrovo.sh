@@ -8,7 +8,9 @@ cd "$(dirname "$0")"
 export SHARE_USER=${SHARE_USER:-obrovo} SHARE_PASSWORD=${SHARE_PASSWORD:-obrovo-share}
 exe=bin/Debug/net48/ObroVo.exe
 [ -f "$exe" ] || dotnet build ObroVo.csproj -nologo -v q -clp:NoSummary
-bash stubs/share-server/start.sh
+# (left running when it already runs: a restart would drop the sessions of a running program)
+state=${SHARE_STATE:-/tmp/obrovo-share-server}
+[ -f "$state/sshd.pid" ] && kill -0 "$(cat "$state/sshd.pid")" 2>/dev/null || bash stubs/share-server/start.sh
 # The roaming settings (the program's config-roaming.json) name the stand-in; other settings stay.
 python3 - "${XDG_CONFIG_HOME:-$HOME/.config}/ObroVo/config-roaming.json" <<'PY'
 import json, os, sys
