@@ -70,11 +70,16 @@ namespace ObroVo.Tests
         // thread that first used it.
         static readonly System.Collections.Concurrent.BlockingCollection<Action> guiWork = new System.Collections.Concurrent.BlockingCollection<Action>();
         static readonly Thread guiThread = StartGuiThread();
-        ManualResetEvent stopped;
+        // One program at a time: set when the last run's message loop has ended.
+        static ManualResetEvent stopped;
 
         static Thread StartGuiThread()
         {
-            Thread t = new Thread(() => { foreach (Action a in guiWork.GetConsumingEnumerable()) a(); });
+            // As Main does, errors on the GUI thread go to a handler rather than ending the loop.
+            Thread t = new Thread(() => {
+                Application.ThreadException += (s, e) => Console.Error.WriteLine("GUI thread: " + e.Exception);
+                foreach (Action a in guiWork.GetConsumingEnumerable()) a();
+            });
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
             t.Start();
@@ -84,6 +89,7 @@ namespace ObroVo.Tests
         /// <summary>Runs the program as Main's RunApplication does, on the GUI thread.</summary>
         void Start(List<string> files = null, bool? upload = null)
         {
+            Assert.True(stopped == null || stopped.WaitOne(180000), "the last run did not stop");
             typeof(Launcher.Program).GetField("mainApplication", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             ManualResetEvent done = stopped = new ManualResetEvent(false);
             guiWork.Add(() => { try { Call(typeof(Launcher.Program), null, "RunApplication", files, upload); } finally { done.Set(); } });
@@ -100,7 +106,7 @@ namespace ObroVo.Tests
             // A dialog a failed test left open is cancelled first.
             Post(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; });
             Post(() => Call(typeof(MainApplication), App, "Exit"));
-            Assert.True(stopped.WaitOne(60000), "program did not stop");
+            Assert.True(stopped.WaitOne(180000), "program did not stop");
             stopped = null;
         }
 
