@@ -96,6 +96,15 @@ namespace EnterpriseDT.Net.Ftp
 
         /// <summary>Whether the listing gives seconds in its times.</summary>
         public virtual bool TimeIncludesSeconds { get { return false; } }
+
+        /// <summary>Whether any line of the listing has the parser's line format.</summary>
+        protected static bool AnyLineMatches(Regex line, string[] listing)
+        {
+            foreach (string s in listing)
+                if (line.IsMatch(s))
+                    return true;
+            return false;
+        }
     }
 
     /// <summary>Unix "ls -l" listings.</summary>
@@ -106,10 +115,7 @@ namespace EnterpriseDT.Net.Ftp
 
         public override bool IsValidFormat(string[] listing)
         {
-            foreach (string s in listing)
-                if (line.IsMatch(s))
-                    return true;
-            return false;
+            return AnyLineMatches(line, listing);
         }
 
         public override FTPFile Parse(string raw)
@@ -164,10 +170,7 @@ namespace EnterpriseDT.Net.Ftp
 
         public override bool IsValidFormat(string[] listing)
         {
-            foreach (string s in listing)
-                if (line.IsMatch(s))
-                    return true;
-            return false;
+            return AnyLineMatches(line, listing);
         }
 
         public override FTPFile Parse(string raw)
