@@ -520,9 +520,6 @@ namespace EnterpriseDT.Net.Ftp
         EnterpriseDT.Net.Proxy.ProxySettings ProxySettings { get; set; }
         uint GetLocalCRC(string path, long offset = 0, int length = -1);
         uint GetRemoteCRC(string path, long offset = 0, int length = -1);
-        int CountBeforeSleep { get; set; }
-        bool SleepEnabled { get; set; }
-        int SleepTime { get; set; }
         bool DetectTransferMode { get; set; }
         FTPFile[] DirDetails(string directory, bool includeSubdirectories);
         void MultipleDelete(string wildcard);

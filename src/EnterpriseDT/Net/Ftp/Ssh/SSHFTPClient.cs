@@ -1650,7 +1650,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// The number of small files to transfer before emitting
         /// the sleep time.
         /// </summary>
-        public override int CountBeforeSleep
+        public int CountBeforeSleep
         {
             set { recursiveOperations.CountBeforeSleep = value; }
             get { return recursiveOperations.CountBeforeSleep; }
@@ -1660,7 +1660,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// Controls if a the process should sleep for a small
         /// time period after every small file is transferred.
         /// </summary>
-        public override bool SleepEnabled
+        public bool SleepEnabled
         {
             set { recursiveOperations.SleepEnabled = value; }
             get { return recursiveOperations.SleepEnabled; }
@@ -1669,7 +1669,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// <summary>
         /// The sleep period in ms after every small file is transferred.
         /// </summary>
-        public override int SleepTime
+        public int SleepTime
         {
             set { recursiveOperations.SleepTime = value; }
             get { return recursiveOperations.SleepTime; }

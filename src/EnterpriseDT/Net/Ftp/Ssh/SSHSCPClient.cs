@@ -181,9 +181,6 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// </summary>
 		protected BandwidthThrottler throttler = null;
 
-		private int countBeforeSleep = 100;
-		private bool sleepEnabled;
-		private int sleepTime = 60;
 		private Encoding dataEncoding;
 
 		/// <summary>
@@ -1588,33 +1585,6 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// </summary>
 		public virtual void ResumeDownload(long offset) {
 			throw new NotSupportedException("Resume not supported for SCP transfers");
-		}
-
-		/// <summary>
-		/// The number of files transferred by the multiple-file operations before a pause
-		/// (those operations are not supported for SCP transfers).
-		/// </summary>
-		public virtual int CountBeforeSleep {
-			get { return countBeforeSleep; }
-			set { countBeforeSleep = value; }
-		}
-
-		/// <summary>
-		/// Whether the multiple-file operations pause now and then (they are not supported for
-		/// SCP transfers).
-		/// </summary>
-		public virtual bool SleepEnabled {
-			get { return sleepEnabled; }
-			set { sleepEnabled = value; }
-		}
-
-		/// <summary>
-		/// The length in ms of the pauses of the multiple-file operations (they are not supported
-		/// for SCP transfers).
-		/// </summary>
-		public virtual int SleepTime {
-			get { return sleepTime; }
-			set { sleepTime = value; }
 		}
 
 		/// <summary>
