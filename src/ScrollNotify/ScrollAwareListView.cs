@@ -18,11 +18,6 @@ namespace ScrollNotify
             scrollHandlers += handler;
         }
 
-        public void RemoveScrollHandler(ScrollEventHandler handler)
-        {
-            scrollHandlers -= handler;
-        }
-
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);

@@ -424,17 +424,6 @@ namespace EnterpriseDT.Net.Ftp
             return lastValidReply;
         }
 
-        /// <summary>Sends a command and checks the reply (no check if no codes are given); returns the reply text.</summary>
-        public string Quote(string command, string[] validCodes)
-        {
-            FTPReply reply = InvokeFTPCommand(command);
-            if (validCodes != null && validCodes.Length > 0)
-                ValidateReply(reply, validCodes);
-            else
-                lastValidReply = reply;
-            return reply.ReplyText;
-        }
-
         /// <summary>Sends SITE; true if the server accepted it (200), false if it doesn't support it (202).</summary>
         public bool Site(string command)
         {

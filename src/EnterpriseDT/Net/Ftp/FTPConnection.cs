@@ -398,10 +398,6 @@ namespace EnterpriseDT.Net.Ftp
         /// <summary>The version of this library.</summary>
         public string Version { get { return GetType().Assembly.GetName().Version.ToString(); } }
 
-        /// <summary>The features the server gave after login (FEAT), if asked for.</summary>
-        [Browsable(false)]
-        public string[] ServerFeatures { get { return features; } }
-
         [Browsable(false)]
         public FTPReply LastValidReply { get { return ftpClient.LastValidReply; } }
 

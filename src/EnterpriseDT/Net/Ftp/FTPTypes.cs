@@ -205,16 +205,12 @@ namespace EnterpriseDT.Net.Ftp
     /// <summary>Start or end of a transfer in a client.</summary>
     public class TransferEventArgs : FTPEventArgs
     {
-        private Stream dataStream;
         private string localFilePath;
-        private string remoteFilename;
         private TransferDirection direction;
         private FTPTransferType transferType;
 
         public TransferEventArgs(Stream dataStream, string remoteFilename, TransferDirection direction, FTPTransferType transferType)
         {
-            this.dataStream = dataStream;
-            this.remoteFilename = remoteFilename;
             this.direction = direction;
             this.transferType = transferType;
         }
@@ -222,14 +218,11 @@ namespace EnterpriseDT.Net.Ftp
         public TransferEventArgs(string localFilePath, string remoteFilename, TransferDirection direction, FTPTransferType transferType)
         {
             this.localFilePath = localFilePath;
-            this.remoteFilename = remoteFilename;
             this.direction = direction;
             this.transferType = transferType;
         }
 
-        public Stream DataStream { get { return dataStream; } }
         public string LocalFilePath { get { return localFilePath; } }
-        public string RemoteFilename { get { return remoteFilename; } }
         public TransferDirection Direction { get { return direction; } }
         public FTPTransferType TransferType { get { return transferType; } }
     }
@@ -308,8 +301,6 @@ namespace EnterpriseDT.Net.Ftp
             this.newFilePath = newFilePath;
         }
 
-        public string OldFilePath { get { return oldFilePath; } }
-        public string NewFilePath { get { return newFilePath; } }
         public string OldFileName { get { return PathUtil.GetFileName(oldFilePath); } }
         public string NewFileName { get { return PathUtil.GetFileName(newFilePath); } }
         public string OldDirectory { get { return directory; } }
@@ -337,7 +328,6 @@ namespace EnterpriseDT.Net.Ftp
         public string OldDirectory { get { return oldDirectory; } }
         public string NewDirectory { get { return newDirectory; } }
         public string NewDirectoryPath { get { return newDirectory; } }
-        public string NewDirectoryName { get { return PathUtil.GetFileName(newDirectory); } }
         public DateTime LastWriteTime { get { return lastWriteTime; } }
     }
 
