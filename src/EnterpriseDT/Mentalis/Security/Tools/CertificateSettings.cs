@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Security.Cryptography.X509Certificates;
 
 namespace EnterpriseDT.Mentalis.Security.Tools
@@ -23,6 +24,24 @@ namespace EnterpriseDT.Mentalis.Security.Tools
         public int GetFlags()
         {
             return 0;
+        }
+    }
+
+    /// <summary>Creates a self-signed certificate whose name holds the given parts (empty ones left out).</summary>
+    internal static class CertificateGenerator
+    {
+        public static X509Certificate2 Create(string commonName, string organizationName, string organizationUnitName,
+            string street, string locality, string state, string country, DateTime startTime, DateTime endTime, int keySize)
+        {
+            string[] rdn = { "CN", commonName, "O", organizationName, "OU", organizationUnitName, "STREET", street, "L", locality, "S", state, "C", country };
+            StringBuilder issuer = new StringBuilder();
+            for (int i = 0; i < rdn.Length; i += 2)
+                if (!string.IsNullOrEmpty(rdn[i + 1]))
+                    issuer.Append(issuer.Length > 0 ? ", " : "").Append(rdn[i]).Append("=\"").Append(rdn[i + 1].Replace("\"", "\"\"")).Append('"');
+            CertificateSettings settings = new CertificateSettings();
+            settings.StartDate = startTime;
+            settings.EndDate = endTime;
+            return X509CertificateGenerator.Create(keySize, issuer.ToString(), settings);
         }
     }
 }

@@ -211,7 +211,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl {
 			/// <returns>A new <see cref="SSLFTPCertificate"/></returns>
 			public static SSLFTPCertificate CreateFromPKCS12(byte[] pkcs12Buffer,
 			  string pkcs12Password) {
-			  // The certificate is parsed by the framework class and only its handle is handed to
+			  // The certificate is parsed by the framework class and handed whole to
 			  // NativeCertificate; the true flag is passed to that constructor here but not in
 			  // Generate.
 			  X509Certificate2 cert = new X509Certificate2(pkcs12Buffer,
@@ -428,17 +428,9 @@ namespace EnterpriseDT.Net.Ftp.Ssl {
 			public static SSLFTPCertificate Generate(string commonName, string organizationName, 
 				string organizationUnitName, string street, string locality, string state, string country,
 				DateTime startTime, DateTime endTime, int keySize) {
-				string[] rdn = { "CN", commonName, "O", organizationName, "OU", organizationUnitName, "STREET", street, "L", locality, "S", state, "C", country };
-				StringBuilder issuer = new StringBuilder();
-				for (int i = 0; i < rdn.Length; i += 2)
-					if (!string.IsNullOrEmpty(rdn[i + 1]))
-						issuer.Append(issuer.Length > 0 ? ", " : "").Append(rdn[i]).Append("=\"").Append(rdn[i + 1].Replace("\"", "\"\"")).Append('"');
-				CertificateSettings settings = new CertificateSettings();
-				settings.StartDate = startTime;
-				settings.EndDate = endTime;
-				X509Certificate2 cert = X509CertificateGenerator.Create(keySize, issuer.ToString(), settings);
-				// The generated X509Certificate2 is wrapped by handle, so the wrapper relies on
-				// that handle while cert is not referenced further.
+				X509Certificate2 cert = CertificateGenerator.Create(commonName, organizationName, organizationUnitName,
+					street, locality, state, country, startTime, endTime, keySize);
+				// The generated X509Certificate2 is wrapped as it is (no copy) and not referenced further.
 				return new SSLFTPCertificate(new NativeCertificate(cert));
 			}
 			

@@ -222,7 +222,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 		
 		public void Auth(SSLFTPSSLVersion minSsl, SSLFTPSSLVersion maxSsl, bool secureDataChannels)
 		{
-			// The implicit check runs before CheckConnectionSettings, so misuse is reported
+			// The implicit check runs before CheckConnectionProperties, so misuse is reported
 			// regardless of connection state.
 			if (isImplicitFTPS)
 			{
