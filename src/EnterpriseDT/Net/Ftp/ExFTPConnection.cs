@@ -103,13 +103,13 @@ namespace EnterpriseDT.Net.Ftp {
 			container.Add(this);
 		}
 
+		public ExFTPConnection() : this(new ExFTPClient()) {
+		}
+
 		/// <summary>
 		/// Creates a new connection based on this one
 		/// </summary>
 		/// <param name="ftpClient"></param>
-		public ExFTPConnection() : this(new ExFTPClient()) {
-		}
-
 		protected ExFTPConnection(ExFTPClient ftpClient) : base(ftpClient) { 
 			// logger
 			log =  Logger.GetLogger("ExFTPConnection");
