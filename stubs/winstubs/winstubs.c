@@ -1,7 +1,8 @@
 /*
- * Stand-ins, for Mono on Linux, of the three Windows functions ManageSharesForm calls
- * (uxtheme SetWindowTheme, shell32 SHGetFileInfo, user32 WindowFromPoint). ObroVo.exe.config
- * maps those DLLs to this library; the build compiles it next to ObroVo.exe.
+ * Stand-ins, for Mono on Linux, of the six Windows functions ManageSharesForm, FTPStatusBar and
+ * FTPFileList call (uxtheme SetWindowTheme, shell32 SHGetFileInfo, user32 WindowFromPoint,
+ * GetWindowLong, SetWindowLong, SendMessage). ObroVo.exe.config maps those DLLs to this library;
+ * the build compiles it next to ObroVo.exe.
  */
 #include <dlfcn.h>
 #include <stdint.h>
