@@ -1086,7 +1086,7 @@ namespace EnterpriseDT.Net.Ftp
                 if (f.Path == null)
                     f.Path = dir == null ? f.Name : PathUtil.Combine(dir, f.Name);
                 if (dirListCallback != null)
-                    dirListCallback(this, f);
+                    dirListCallback(f);
             }
             return files;
         }

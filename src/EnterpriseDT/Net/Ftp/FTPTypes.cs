@@ -358,7 +358,7 @@ namespace EnterpriseDT.Net.Ftp
     public delegate void BytesTransferredHandler(object sender, BytesTransferredEventArgs e);
 
     /// <summary>Called for each file as a listing is parsed.</summary>
-    public delegate void FTPFileCallback(object sender, FTPFile file);
+    public delegate void FTPFileCallback(FTPFile file);
 
     /// <summary>Accepts or rejects a file.</summary>
     public delegate bool FileFilter(FTPFile file);

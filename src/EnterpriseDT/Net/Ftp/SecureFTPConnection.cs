@@ -330,7 +330,7 @@ namespace EnterpriseDT.Net.Ftp
                     foreach (string argument in arguments)
                         if (argument != null)
                             line.Append(' ').Append(argument);
-                return sftpClient.InvokeAdminCommand(line.ToString());
+                return sftpClient.GetRealPath(line.ToString());
             }
         }
 

@@ -1265,7 +1265,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 					FTPFile file = BuildFtpFile(h.GetFullPath(), record);
 					fileList.Add(file);
 					if (dirListCallback != null)
-						dirListCallback(this, file);
+						dirListCallback(file);
 				}
 
 				files.Clear();
@@ -1483,15 +1483,15 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		}
 
 		/// <summary>
-		/// Sends an admin command line to the server in the site extended request.
+		/// Returns the real path of the specified path as reported by the server.
 		/// </summary>
-		/// <param name="command">The command line</param>
+		/// <param name="path">The path to look up</param>
 		/// <returns>The result from the SSH server</returns>
-		internal string InvokeAdminCommand(string command)
+		internal string GetRealPath(string path)
 		{
 			CheckConnection(true);			
 
-			return sftpv3subsystem.Site2(command);
+			return sftpv3subsystem.Site2(path);
 		}
 
 		/// <summary>
