@@ -271,79 +271,30 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 	}
 
 	/// <summary>
-	/// Bytes passed from the reader thread (WriteArray) to a reading thread (Read); Read returns
-	/// -1 once closed and drained.
+	/// Bytes passed from the reader thread (WriteArray) to a reading thread (Read) through a
+	/// FastTransferBuffer; Read returns -1 once closed and drained.
 	/// </summary>
 	internal class ChannelBuffer
 	{
 		internal enum Direction { Read, Write }
 
-		private byte[] buffer = new byte[65536];
-		private int start, count;
-		private bool closed;
-		private Exception error;
-		private int timeout;
+		private EnterpriseDT.Util.FastTransferBuffer buffer;
 
 		internal ChannelBuffer(Direction direction, int timeout)
 		{
-			this.timeout = timeout;
+			buffer = new EnterpriseDT.Util.FastTransferBuffer(timeout);
 		}
 
-		internal Exception Exception
-		{
-			set
-			{
-				lock (this)
-				{
-					error = value;
-					Monitor.PulseAll(this);
-				}
-			}
-		}
+		internal Exception Exception { set { buffer.Exception = value; } }
 
-		internal void WriteArray(byte[] data, int offset, int length)
-		{
-			lock (this)
-			{
-				if (count + length > buffer.Length)
-				{
-					byte[] bigger = new byte[Math.Max(buffer.Length * 2, count + length)];
-					Buffer.BlockCopy(buffer, start, bigger, 0, count);
-					buffer = bigger;
-					start = 0;
-				}
-				else if (start + count + length > buffer.Length)
-				{
-					Buffer.BlockCopy(buffer, start, buffer, 0, count);
-					start = 0;
-				}
-				Buffer.BlockCopy(data, offset, buffer, start + count, length);
-				count += length;
-				Monitor.PulseAll(this);
-			}
-		}
+		internal void WriteArray(byte[] data, int offset, int length) { buffer.Write(data, offset, length); }
 
 		internal int Read(byte[] data, int offset, int length)
 		{
-			lock (this)
-			{
-				DateTime begin = DateTime.Now;
-				while (count == 0 && !closed && error == null)
-				{
-					if (timeout > 0 && (DateTime.Now - begin).TotalMilliseconds > timeout)
-						throw new IOException("Timed out reading channel data");
-					Monitor.Wait(this, 500);
-				}
-				if (count == 0 && error != null)
-					throw new IOException(error.Message, error);
-				if (count == 0)
-					return -1;
-				int n = Math.Min(length, count);
-				Buffer.BlockCopy(buffer, start, data, offset, n);
-				start += n;
-				count -= n;
-				return n;
-			}
+			int n = buffer.Read(data, offset, length);
+			if (n == 0 && buffer.Exception != null)
+				throw new IOException(buffer.Exception.Message, buffer.Exception);
+			return n == 0 ? -1 : n;
 		}
 
 		internal int ReadByte()
@@ -352,13 +303,11 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			return Read(one, 0, 1) < 0 ? -1 : one[0];
 		}
 
+		// With an error set, reads already end; FastTransferBuffer.Close would throw it.
 		internal void Close()
 		{
-			lock (this)
-			{
-				closed = true;
-				Monitor.PulseAll(this);
-			}
+			if (buffer.Exception == null)
+				buffer.Close();
 		}
 	}
 }
