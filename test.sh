@@ -133,9 +133,9 @@ SSH_TEST_USER=obrovossh
 id "$SSH_TEST_USER" >/dev/null 2>&1 || useradd -m -d /home/$SSH_TEST_USER -s /bin/sh "$SSH_TEST_USER"
 echo "$SSH_TEST_USER:Sftp-Test-9" | chpasswd
 mkdir -p /run/sshd /home/$SSH_TEST_USER/.ssh
-for t in rsa ecdsa ed25519; do ssh-keygen -q -t $t -N "" -f "$SSH_TEST_DIR/host_$t"; done
+for t in rsa ecdsa; do ssh-keygen -q -t $t -N "" -f "$SSH_TEST_DIR/host_$t"; done
 k="$SSH_TEST_DIR"
-ssh-keygen -q -t ed25519 -N "" -C new-format -f "$k/id_ed25519"
+ssh-keygen -q -t rsa -N "" -C new-format -f "$k/id_rsa_new"
 ssh-keygen -q -t ecdsa -N "new-pass" -f "$k/id_ecdsa_new"
 ssh-keygen -q -t rsa -b 2048 -m PEM -N "pem-pass" -f "$k/id_rsa_pem"
 ssh-keygen -q -t ecdsa -m PEM -N "" -f "$k/id_ecdsa_pem"
@@ -145,7 +145,7 @@ puttygen -q -t rsa -b 2048 --ppk-param version=2 --new-passphrase "$k/ppk-pass" 
 puttygen -q "$k/key.ppk" --old-passphrase "$k/ppk-pass" -L > "$k/key.ppk.pub"
 puttygen -q -t rsa -b 2048 -O private-sshcom --new-passphrase "$k/ppk-pass" -o "$k/key.sshcom"
 puttygen -q "$k/key.sshcom" --old-passphrase "$k/ppk-pass" -L > "$k/key.sshcom.pub"
-cat "$k"/id_ed25519.pub "$k"/id_ecdsa_new.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > "$k/authorized_keys"
+cat "$k"/id_rsa_new.pub "$k"/id_ecdsa_new.pub "$k"/id_rsa_pem.pub "$k"/id_ecdsa_pem.pub "$k"/key.ppk.pub "$k"/key.sshcom.pub > "$k/authorized_keys"
 chown -R $SSH_TEST_USER /home/$SSH_TEST_USER; chmod 755 "$k"
 export SSH_PORT=2222
 while (exec 3<>/dev/tcp/127.0.0.1/$SSH_PORT) 2>/dev/null || (exec 3<>/dev/tcp/127.0.0.1/$((SSH_PORT + 1))) 2>/dev/null; do SSH_PORT=$((SSH_PORT + 2)); done
@@ -157,7 +157,6 @@ StrictModes no
 ListenAddress 127.0.0.1
 HostKey $k/host_ecdsa
 HostKey $k/host_rsa
-HostKey $k/host_ed25519
 PidFile $k/sshd.pid
 AllowUsers $SSH_TEST_USER
 PasswordAuthentication yes

@@ -125,24 +125,4 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
 			return w.ToByteArray();
 		}
 	}
-
-	public class Ed25519KeyPair : KeyPair
-	{
-		private Ed25519PublicKey publicKey;
-		private Ed25519PrivateKeyParameters privateKey;
-
-		/// <param name="seed">The 32-byte private seed.</param>
-		public Ed25519KeyPair(byte[] seed)
-		{
-			privateKey = new Ed25519PrivateKeyParameters(seed, 0);
-			publicKey = new Ed25519PublicKey(privateKey.GeneratePublicKey().GetEncoded());
-		}
-
-		public override PublicKey PublicKey { get { return publicKey; } }
-
-		protected override byte[] RawSign(byte[] data)
-		{
-			return SignWith(new Ed25519Signer(), privateKey, data);
-		}
-	}
 }

@@ -21,8 +21,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
 		RSA,
 		ECDSAsha2Nistp256,
 		ECDSAsha2Nistp384,
-		ECDSAsha2Nistp521,
-		ED25519
+		ECDSAsha2Nistp521
 	}
 
 	/// <summary>Maps key algorithms to and from their SSH names.</summary>
@@ -39,7 +38,6 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
 				case "ecdsa-sha2-nistp256": return PublicKeyAlgorithm.ECDSAsha2Nistp256;
 				case "ecdsa-sha2-nistp384": return PublicKeyAlgorithm.ECDSAsha2Nistp384;
 				case "ecdsa-sha2-nistp521": return PublicKeyAlgorithm.ECDSAsha2Nistp521;
-				case "ssh-ed25519": return PublicKeyAlgorithm.ED25519;
 			}
 			throw new SSHException("Unsupported public key algorithm " + name);
 		}
@@ -52,8 +50,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
 				case PublicKeyAlgorithm.RSA: return "ssh-rsa";
 				case PublicKeyAlgorithm.ECDSAsha2Nistp256: return "ecdsa-sha2-nistp256";
 				case PublicKeyAlgorithm.ECDSAsha2Nistp384: return "ecdsa-sha2-nistp384";
-				case PublicKeyAlgorithm.ECDSAsha2Nistp521: return "ecdsa-sha2-nistp521";
-				default: return "ssh-ed25519";
+				default: return "ecdsa-sha2-nistp521";
 			}
 		}
 
@@ -160,7 +157,6 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
 			this.n = n;
 		}
 
-		public BigInteger GetExponent() { return e; }
 		public BigInteger GetModulus() { return n; }
 
 		public override PublicKeyAlgorithm Algorithm { get { return PublicKeyAlgorithm.RSA; } }
@@ -251,29 +247,6 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
 			s.Init(false, key);
 			byte[] h = DsaPublicKey.DigestUtilities(AlgorithmResolver.EcDigest(algorithm), data);
 			return s.VerifySignature(h, r.ReadMPInt().Value, r.ReadMPInt().Value);
-		}
-	}
-
-	public class Ed25519PublicKey : PublicKey
-	{
-		private byte[] key;
-
-		public Ed25519PublicKey(byte[] key) { this.key = key; }
-
-		public override PublicKeyAlgorithm Algorithm { get { return PublicKeyAlgorithm.ED25519; } }
-
-		internal byte[] KeyBytes { get { return key; } }
-
-		internal override void WriteTo(PacketWriter w)
-		{
-			w.WriteString(key);
-		}
-
-		internal override bool Verify(byte[] data, byte[] signatureBlob)
-		{
-			string name;
-			byte[] sig = SignatureBody(signatureBlob, out name);
-			return VerifyWith(new Ed25519Signer(), new Ed25519PublicKeyParameters(key, 0), data, sig);
 		}
 	}
 }

@@ -354,9 +354,6 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 
 		internal SshCommandHandle(SessionChannel channel) { this.channel = channel; }
 
-		/// <summary>The command's exit status, once the server has sent it.</summary>
-		internal int ExitStatus { get { return channel.GetExitCode(); } }
-
 		internal void Close() { channel.Close(); }
 	}
 }

@@ -30,8 +30,7 @@ namespace EnterpriseDT.Net.Ssh
 		ECDSA_SHA2_NISTP256 = 4,
 		ECDSA_SHA2_NISTP384 = 8,
 		ECDSA_SHA2_NISTP521 = 16,
-		SSH_ED25519 = 32,
-		All = 63
+		All = 31
 	}
 
 	/// <summary>Message authentication codes.</summary>
@@ -114,8 +113,8 @@ namespace EnterpriseDT.Net.Ssh
 	{
 		static FlagNameMap<SSHPublicKeyAlgorithm> map = new FlagNameMap<SSHPublicKeyAlgorithm>(
 			new string[] { "ecdsa-sha2-nistp256", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp521", "rsa-sha2-512",
-				"rsa-sha2-256", "ssh-ed25519", "ssh-rsa", "ssh-dss" },
-			new int[] { 4, 8, 16, 2, 2, 32, 2, 1 });
+				"rsa-sha2-256", "ssh-rsa", "ssh-dss" },
+			new int[] { 4, 8, 16, 2, 2, 2, 1 });
 		public static string ToString(SSHPublicKeyAlgorithm a) { return map.ToNames(a); }
 		public static SSHPublicKeyAlgorithm FromString(string s) { return map.FromNames(s); }
 	}

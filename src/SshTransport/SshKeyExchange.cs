@@ -29,7 +29,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		private static Logger log = Logger.GetLogger("SSHKeyExchange");
 		private static readonly string[] HostKeyAlgorithms = {
 			"ecdsa-sha2-nistp256", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp521", "rsa-sha2-512", "rsa-sha2-256",
-			"ssh-ed25519", "ssh-rsa", "ssh-dss" };
+			"ssh-rsa", "ssh-dss" };
 
 		private SshPacketStream stream;
 		private SshAuthConfig config;

@@ -172,8 +172,6 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHC
 		{
 			return new EnterpriseDT.Util.BigInteger(ReadString());
 		}
-
-		public byte[] ReadAll() { return ReadBytes(Available); }
 	}
 }
 
@@ -218,8 +216,6 @@ namespace EnterpriseDT.Util
 		{
 			return value.SignValue == 0 ? new byte[0] : value.ToByteArray();
 		}
-
-		public int bitCount() { return value.BitLength; }
 
 		public override bool Equals(object o)
 		{

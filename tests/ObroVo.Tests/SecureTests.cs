@@ -93,8 +93,14 @@ namespace ObroVo.Tests
             client.Put(local, "mode.bin");
             client.ChMod(Convert.ToInt32("640", 8), "mode.bin");
             Assert.Equal("-rw-r-----", client.DirDetails(".").Single(f => f.Name == "mode.bin").Permissions);
+            client.ExecuteCommand("ln -s mode.bin link");
+            Assert.Equal("mode.bin", client.GetSymbolicLinkTarget("link"));
+            client.Delete("link");
             client.Delete("mode.bin");
-            client.Quit();
+
+            // The server's session process dies: the next request fails instead of waiting.
+            Assert.Throws<IOException>(() => client.ExecuteCommand("kill -9 $PPID"));
+            Assert.ThrowsAny<Exception>(() => client.Delete("mode.bin"));
         }
 
         [Fact]
@@ -147,9 +153,14 @@ namespace ObroVo.Tests
         {
             KnownHostsManager wrong = new KnownHostsManager();
             wrong.AddKnownHost("127.0.0.1", Path.Combine(Dir, "id_ecdsa_pem.pub"));
+            // A known-hosts file (a comment, a list of hosts) loaded, written and read back.
+            string file = Path.Combine(Dir, "known_hosts");
+            File.WriteAllText(file, "# test hosts\nlocalhost,127.0.0.1 " + File.ReadAllText(Path.Combine(Dir, "host_ecdsa.pub")));
             KnownHostsManager right = new KnownHostsManager();
-            foreach (string t in new[] { "rsa", "ecdsa", "ed25519" })
-                right.AddKnownHost("127.0.0.1", Path.Combine(Dir, "host_" + t + ".pub"));
+            right.LoadKnownHosts(file);
+            right.WriteKnownHosts(file);
+            right.ClearKnownHosts();
+            right.LoadKnownHosts(file);
             using (SecureFTPConnection c = NewConnection(FileTransferProtocol.SFTP))
             {
                 c.ServerValidation = SecureFTPServerValidationType.Automatic;

@@ -153,10 +153,6 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				key = new EcdsaPublicKey(pubKey, algorithm);
 
 			}
-			else if(algorithm == PublicKeyAlgorithm.ED25519)
-			{
-				key = new Ed25519PublicKey(reader.ReadString());
-			}
 
 			return key;
 		}
