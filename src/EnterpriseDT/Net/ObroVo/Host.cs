@@ -973,7 +973,7 @@ namespace EnterpriseDT.Net.ObroVo {
 
         internal void ScheduleRetry(Job job, int delayMs) {
             string retryTime;
-            retryTime = DateTime.Now.AddMilliseconds(delayMs).ToString("hh:mm:ss");
+            retryTime = DateTime.Now.AddMilliseconds(delayMs).ToString("HH:mm:ss");
             log.Debug("Retrying job {0} at {1}", job, retryTime);
             job.JobStatus = "Retrying at " + retryTime;
             // The key is the type name plus the job ID, which lets the scheduler tell jobs apart.

@@ -474,9 +474,7 @@ namespace EnterpriseDT.Net.ObroVo
 				// Encode datetime into the right format.
 				else if (arg is DateTime)
 				{
-					// Formatting uses a 12-hour clock without an AM/PM marker, so 14:30 and 02:30
-					// give the same text.
-					arg = SafeArg(((DateTime) arg).ToString("yyyy-MM-dd hh:mm:ss"));
+					arg = SafeArg(((DateTime) arg).ToString("yyyy-MM-dd HH:mm:ss"));
 				}
 				// Null arguments stay null in the command array rather than becoming empty
 				// strings.
