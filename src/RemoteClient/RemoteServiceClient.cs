@@ -31,7 +31,7 @@ namespace RemoteClient
         public void StoreFile(List<string> files, ShareType? shareType)
         {
             JsonObject request = new JsonObject();
-            request["files"] = files;
+            request["files"] = files.ConvertAll(Path.GetFullPath);
             request["shareType"] = shareType.HasValue ? shareType.Value.ToString() : null;
             NetworkStream stream = client.GetStream();
             StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false));
