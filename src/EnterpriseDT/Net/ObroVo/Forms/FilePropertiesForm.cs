@@ -38,7 +38,7 @@ namespace EnterpriseDT.Net.ObroVo.Forms
         }
 
         /// <summary>
-        /// Raised on OK with a copy of the file's details holding the new expiry date.
+        /// Raised on OK, for a shared file, with a copy of its details holding the new expiry date.
         /// </summary>
         public event EventHandler<FileDetailsEventArgs> ChangesApplied = delegate { };
 
@@ -86,6 +86,7 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 
         private void HandleOkClicked(object sender, EventArgs e)
         {
+            if (file.ShareType == ShareType.NoShare) return;   // an unshared file stays unshared
             ShareFileInfo changed = new ShareFileInfo(file.ShareId, file.FilePath,
                 host.ConvertLocalUtcToServerUtc(expiryPicker.Value.ToUniversalTime()), file.SharePath,
                 file.ShareCreatedDateUTC, file.ShareModifiedDateUTC, file.SyncDateUTC, file.FileModifiedDateUTC,
