@@ -87,13 +87,12 @@ namespace EnterpriseDT.CBO.Shared
         }
 
         /// <summary>
-        /// Drops every waiting callback and holds later ones until Resume.
+        /// Holds every callback, waiting or added later, until Resume.
         /// </summary>
         public void CancelAll()
         {
             lock (sync)
             {
-                entries.Clear();
                 paused = true;
                 Monitor.PulseAll(sync);
             }
