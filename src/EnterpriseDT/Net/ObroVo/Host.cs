@@ -333,6 +333,7 @@ namespace EnterpriseDT.Net.ObroVo {
                 // Scheduled jobs are cancelled before closing, since they would otherwise run
                 // against a closed connection. OnConnect resumes the scheduler.
                 scheduler.CancelAll();
+                IsListingFiles = false; // a listing under way ends with the connection
 
                 try {
                     connection.Close(true);
