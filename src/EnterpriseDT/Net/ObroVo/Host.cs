@@ -178,7 +178,7 @@ namespace EnterpriseDT.Net.ObroVo {
         }
 
         private void OnBytesTransferred(object conn, BytesTransferredEventArgs ev) {
-            SharedFile file = GetSharedFile(ev.RemoteFile);
+            SharedFile file = GetSharedFile(Path.GetFileName(ev.RemoteFile));
             if (file != null) {
                 // Progress is the total position in the file: for example, resuming at 1000 bytes
                 // with 500 more sent gives 1500.
