@@ -103,6 +103,7 @@ namespace EnterpriseDT.Net.ObroVo
                 Settings.Default.FirstRun = false;
                 Settings.Default.Save();
             }
+            if (Settings.Default.StartMinimized) host.SetPollingRateSecs(InactivePollingRateSecs);
             host.Activate();
             return true;
         }
