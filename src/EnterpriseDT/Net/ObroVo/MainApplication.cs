@@ -111,9 +111,6 @@ namespace EnterpriseDT.Net.ObroVo
         private void CreateNotifyIcon()
         {
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Open ObroVo", null, delegate { ShowMainForm(); });
-            menu.Items.Add("Settings...", null, delegate { HandleConfigure(this, EventArgs.Empty); });
-            menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit", null, delegate { Exit(); });
             notifyIcon = new NotifyIcon();
             notifyIcon.Icon = mainForm.Icon;
