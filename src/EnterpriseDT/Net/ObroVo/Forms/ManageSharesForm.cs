@@ -1138,8 +1138,8 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 			this.openFileMenuItem.Text = multiple ? Resources.openFiles : Resources.openFile;
 			this.emailMenuItem.Text = multiple ? Resources.emailLinks : Resources.emailLink;
 			this.propertiesMenuItem.Text = Resources.properties;
-			this.forceDownloadMenuItem.Text = multiple ? Resources.forceDownload : Resources.forceDownloads;
-			this.forceUploadMenuItem.Text = multiple ? Resources.forceUpload : Resources.forceUploads;
+			this.forceDownloadMenuItem.Text = multiple ? Resources.forceDownloads : Resources.forceDownload;
+			this.forceUploadMenuItem.Text = multiple ? Resources.forceUploads : Resources.forceUpload;
 			// The sharing flags come from ShareType; the other flags below come from one pass over
 			// the whole selection.
 			bool selectionHasPasswordFile = GetSelectedFiles(ShareType.SharePassword).Count > 0;
