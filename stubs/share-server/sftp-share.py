@@ -11,7 +11,7 @@ The share index is kept in index.json in the share directory (the first argument
 beside the shared files; sizes and dates come from the files themselves. The requests it answers
 are logged to the file named by the second argument, if given.
 """
-import datetime, fcntl, hashlib, json, os, secrets, struct, subprocess, sys, threading, zlib
+import datetime, fcntl, hashlib, json, os, secrets, struct, subprocess, sys, threading, urllib.parse, zlib
 
 SITE, CRC = 'site@enterprisedt.com', 'crc@enterprisedt.com'
 SHARE_DIR = os.path.join(sys.argv[1] if len(sys.argv) > 1 else os.path.expanduser('~/shares'), '')
@@ -115,7 +115,7 @@ class Index:
         stamp = now().strftime(DATE)
         if entry is None:
             entry = {'id': self.data['nextId'], 'created': stamp,
-                     'sharePath': '/s/' + secrets.token_hex(6) + '/' + name,
+                     'sharePath': '/s/' + secrets.token_hex(6) + '/' + urllib.parse.quote(name),
                      'expiry': (now() + datetime.timedelta(days=30)).strftime(DATE),
                      'enabled': False, 'passwordHash': None}
             self.data['nextId'] += 1
