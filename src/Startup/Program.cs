@@ -90,7 +90,7 @@ namespace Launcher
                     log.Info("Count = " + files.Count);
 
                     // /share maps to true, /store to false, /add to null. The null passes the
-                    // choice on to ShareService or the UI.
+                    // choice on to ShareMenu.StoreFile or the UI.
                     bool? upload;
                     switch (args[commandIndex])
                     {
