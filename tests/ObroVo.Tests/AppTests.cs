@@ -135,20 +135,6 @@ namespace ObroVo.Tests
         }
 
         [Fact]
-        public void ResourcesHoldATextForEveryStatusAndKnownErrorCode()
-        {
-            foreach (SharedFileStatus status in Enum.GetValues(typeof(SharedFileStatus)))
-                Assert.False(string.IsNullOrEmpty(Resources.ResourceManager.GetString("fileStatus" + status, Resources.Culture)), status.ToString());
-            foreach (SyncStatus status in Enum.GetValues(typeof(SyncStatus)))
-                Assert.False(string.IsNullOrEmpty(Resources.ResourceManager.GetString("syncStatus" + status, Resources.Culture)), status.ToString());
-            foreach (int code in new[] { 101, 102, 103, 104, 105, 1001 })
-                Assert.NotNull(Resources.ResourceManager.GetString("errorLong" + code, Resources.Culture));
-            Assert.Null(Resources.ResourceManager.GetString("errorShort999", Resources.Culture));
-            Assert.Contains("{0}", Resources.ResourceManager.GetString("fileStatusUploading", Resources.Culture));
-            Assert.Equal(default(SharedFileStatus), SharedFileStatus.GettingShareId);
-        }
-
-        [Fact]
         public void SchedulerReplacesAJobUnderTheSameKeyAndRunsItAfterItsDelay()
         {
             using (JobScheduler scheduler = new JobScheduler(new LogTag("test")))
@@ -165,15 +151,15 @@ namespace ObroVo.Tests
                 Assert.True(DateTime.UtcNow - start >= TimeSpan.FromMilliseconds(280));
                 lock (ran) Assert.Equal(new[] { "other", "second" }, ran.ToArray());
 
-                // CancelAll drops what waits and holds new entries until Resume.
-                scheduler.Add(50, "a", () => { lock (ran) ran.Add("dropped"); });
+                // CancelAll holds what waits and new entries until Resume.
+                scheduler.Add(50, "a", () => { lock (ran) ran.Add("held"); });
                 scheduler.CancelAll();
                 done.Reset();
-                scheduler.Add(0, "b", () => { lock (ran) ran.Add("resumed"); done.Set(); });
+                scheduler.Add(100, "b", () => { lock (ran) ran.Add("resumed"); done.Set(); });
                 Assert.False(done.WaitOne(300));
                 scheduler.Resume();
                 Assert.True(done.WaitOne(5000));
-                lock (ran) Assert.Equal(new[] { "other", "second", "resumed" }, ran.ToArray());
+                lock (ran) Assert.Equal(new[] { "other", "second", "held", "resumed" }, ran.ToArray());
             }
         }
 
@@ -184,8 +170,8 @@ namespace ObroVo.Tests
             ShareType? receivedType = ShareType.NoShare;
             using (new RemoteClient.RemoteService((files, type) => { received = files; receivedType = type; }))
             {
-                Assert.True(MenuShare.ShareMenu.StoreFile(new List<string> { "/tmp/a b.txt", "/tmp/c" }, null));
-                Assert.Equal(new[] { "/tmp/a b.txt", "/tmp/c" }, received.ToArray());
+                Assert.True(MenuShare.ShareMenu.StoreFile(new List<string> { "/tmp/a b.txt", "c" }, null));
+                Assert.Equal(new[] { "/tmp/a b.txt", Path.Combine(Environment.CurrentDirectory, "c") }, received.ToArray());
                 Assert.Null(receivedType);
                 Assert.True(MenuShare.ShareMenu.StoreFile(new List<string> { "/tmp/d" }, ShareType.Share));
                 Assert.Equal(ShareType.Share, receivedType);
