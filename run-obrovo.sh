@@ -23,5 +23,7 @@ PY
 if [ -n "${DISPLAY:-}" ]; then
     exec mono "$exe" "$@"
 else
-    exec xvfb-run -a -s "-nolisten tcp -screen 0 1280x800x24" mono "$exe" "$@"
+    # The program runs in a session of its own; the display stays until no copy in it (a
+    # /launchnonadmin copy too) runs.
+    exec xvfb-run -a -s "-nolisten tcp -screen 0 1280x800x24" setsid -w bash -c 'mono "$0" "$@"; st=$?; while pgrep -s 0 mono >/dev/null; do sleep 1; done; exit $st' "$exe" "$@"
 fi
