@@ -213,6 +213,13 @@ namespace ObroVo.Tests
             WaitFor(() => Host.HasFile("server-b.txt"), "a share added on the server side");
             Assert.Equal(11, Shared("server-b.txt").FileInfo.ActualFileSize);
             Assert.True(File.Exists(Path.Combine(MainApplication.LocalAppDataRoot, "127.0.0.1.files.json")));
+
+            // Started hidden, it lists at the hidden rate.
+            Stop();
+            Settings.Default.StartMinimized = true;
+            Start();
+            Assert.False(Window.Visible);
+            Assert.Equal(300, (int)Field(Field(Host, "listFilesJob"), "pollingRateSecs"));
         }
 
         [Fact]
@@ -349,15 +356,21 @@ namespace ObroVo.Tests
         public void P10_P11_ExpiryChangedThenSharesRemoved()
         {
             StartWith("p.txt", "q.txt");
-            Click("HandlePropertiesMenuItemClicked", "p.txt");
-            DateTime expiry = DateTime.Now.AddDays(3).Date.AddHours(12);
-            Answer<FilePropertiesForm>(f => {
-                ((DateTimePicker)Field(f, "expiryPicker")).Value = expiry;
-                Call(typeof(FilePropertiesForm), f, "HandleOkClicked", null, EventArgs.Empty);
-                f.DialogResult = DialogResult.OK;
-            });
-            // The client sends a 12-hour clock (noon survives it) in server time.
+            Click("HandleShareMenuItemClicked", "p.txt");
+            WaitFor(() => Shared("p.txt").ShareType == ShareType.Share, "p shared");
+            // The shared p gets an afternoon expiry (in server time); OK on the stored q leaves it unshared.
+            DateTime expiry = DateTime.Now.AddDays(3).Date.AddHours(15.75);
+            foreach (string name in new[] { "q.txt", "p.txt" })
+            {
+                Click("HandlePropertiesMenuItemClicked", name);
+                Answer<FilePropertiesForm>(f => {
+                    ((DateTimePicker)Field(f, "expiryPicker")).Value = expiry;
+                    Call(typeof(FilePropertiesForm), f, "HandleOkClicked", null, EventArgs.Empty);
+                    f.DialogResult = DialogResult.OK;
+                });
+            }
             WaitFor(() => Math.Abs((DateTime.Parse((string)Entry("p.txt")["expiry"]) - expiry.ToUniversalTime()).TotalSeconds) < 60, "new expiry");
+            Assert.False((bool)Entry("q.txt")["enabled"]);
 
             Click("HandleRemove", "p.txt", "q.txt");
             Answer<MsgBox>(box => box.DialogResult = DialogResult.Yes);
@@ -399,6 +412,10 @@ namespace ObroVo.Tests
             // Force upload and force download, whatever changed.
             File.WriteAllText(paths[0], "v3 forced up");
             Click("HandleForceUpload", "s1.txt");
+            OnGui(() => {
+                Call(typeof(ManageSharesForm), Window, "HandleContextMenuOpening", null, new System.ComponentModel.CancelEventArgs());
+                Assert.Equal("Force upload", ((ToolStripItem)Field(Window, "forceUploadMenuItem")).Text);
+            });
             WaitFor(() => ServerText("s1.txt") == "v3 forced up", "forced upload");
             ServerWrite("s2.txt", "v3 forced down");
             Click("HandleForceDownload", "s2.txt");
@@ -448,14 +465,29 @@ namespace ObroVo.Tests
             Assert.True(new FileInfo(serverBig).Length < data.Length);
             Assert.Contains("big.bin", File.ReadAllText(Path.Combine(MainApplication.LocalAppDataRoot, "127.0.0.1.jobs.json")));
 
-            // The next start resumes it; the CRC of the whole file is checked after it.
+            // The next start resumes it, its progress shown; the CRC of the whole file is checked after it.
             Start();
-            WaitFor(() => Shared("big.bin") != null && Shared("big.bin").FileStatus == SharedFileStatus.Stored
-                && new FileInfo(serverBig).Length == data.Length, "resumed upload", 120);
+            bool progressShown = false;
+            WaitFor(() => {
+                SharedFile f = Shared("big.bin");
+                progressShown |= f != null && f.FileStatus == SharedFileStatus.Uploading && f.PercentTransferred > 0 && f.PercentTransferred < 100;
+                return f != null && f.FileStatus == SharedFileStatus.Stored && new FileInfo(serverBig).Length == data.Length;
+            }, "resumed upload", 120);
+            Assert.True(progressShown);
             Assert.Equal(data, File.ReadAllBytes(serverBig));
             string log = File.ReadAllText(requests);
             Assert.Contains("site xcrc " + serverBig + " ->", log);
             WaitFor(() => File.ReadAllText(requests).Contains("crc " + serverBig + " -1 -1"), "CRC check");
+
+            // The server goes away: a file stored meanwhile is retried after the reconnect, and polling goes on.
+            string startSh = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/share-server/start.sh");
+            Process.Start("bash", "\"" + startSh + "\" stop").WaitForExit();
+            WaitFor(() => !Host.Connection.IsConnected, "connection lost");
+            Post(() => App.StoreFiles(new[] { Local("late.txt", "stored while away") }, ShareType.NoShare, null));
+            Thread.Sleep(6000);   // reconnect attempts go on meanwhile
+            Process.Start("bash", "\"" + startSh + "\"").WaitForExit();
+            ServerWrite("after.txt", "listed after the reconnect");
+            WaitFor(() => Stored("late.txt", "stored while away", false) && Host.HasFile("after.txt"), "retried and listed", 90);
         }
 
         [Fact]
