@@ -467,13 +467,13 @@ namespace ObroVo.Tests
 
             // The next start resumes it, its progress shown; the CRC of the whole file is checked after it.
             Start();
-            bool progressShown = false;
+            HashSet<double> progress = new HashSet<double>();
             WaitFor(() => {
                 SharedFile f = Shared("big.bin");
-                progressShown |= f != null && f.FileStatus == SharedFileStatus.Uploading && f.PercentTransferred > 0 && f.PercentTransferred < 100;
+                if (f != null && f.FileStatus == SharedFileStatus.Uploading && f.PercentTransferred > 0 && f.PercentTransferred < 100) progress.Add(f.PercentTransferred);
                 return f != null && f.FileStatus == SharedFileStatus.Stored && new FileInfo(serverBig).Length == data.Length;
             }, "resumed upload", 120);
-            Assert.True(progressShown);
+            Assert.True(progress.Count > 1, "progress moves on from the resume point");
             Assert.Equal(data, File.ReadAllBytes(serverBig));
             string log = File.ReadAllText(requests);
             Assert.Contains("site xcrc " + serverBig + " ->", log);
