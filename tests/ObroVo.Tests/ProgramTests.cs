@@ -358,7 +358,7 @@ namespace ObroVo.Tests
             StartWith("p.txt", "q.txt");
             Click("HandleShareMenuItemClicked", "p.txt");
             WaitFor(() => Shared("p.txt").ShareType == ShareType.Share, "p shared");
-            // The shared p gets an afternoon expiry (in server time); OK on the stored q leaves it unshared.
+            // Shared p gets an afternoon expiry (in server time); OK on the stored q leaves it unshared.
             DateTime expiry = DateTime.Now.AddDays(3).Date.AddHours(15.75);
             foreach (string name in new[] { "q.txt", "p.txt" })
             {
@@ -479,15 +479,15 @@ namespace ObroVo.Tests
             Assert.Contains("site xcrc " + serverBig + " ->", log);
             WaitFor(() => File.ReadAllText(requests).Contains("crc " + serverBig + " -1 -1"), "CRC check");
 
-            // The server goes away: a file stored meanwhile is retried after the reconnect, and polling goes on.
-            string startSh = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/share-server/start.sh");
-            Process.Start("bash", "\"" + startSh + "\" stop").WaitForExit();
+            // The server goes away: a file stored meanwhile is retried after the reconnect; polling goes on.
+            string sh = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/share-server/start.sh") + "\"";
+            Process.Start("bash", sh + " stop").WaitForExit();
             WaitFor(() => !Host.Connection.IsConnected, "connection lost");
-            Post(() => App.StoreFiles(new[] { Local("late.txt", "stored while away") }, ShareType.NoShare, null));
-            Thread.Sleep(6000);   // reconnect attempts go on meanwhile
-            Process.Start("bash", "\"" + startSh + "\"").WaitForExit();
-            ServerWrite("after.txt", "listed after the reconnect");
-            WaitFor(() => Stored("late.txt", "stored while away", false) && Host.HasFile("after.txt"), "retried and listed", 90);
+            Post(() => App.StoreFiles(new[] { Local("late.txt", "late") }, ShareType.NoShare, null));
+            Thread.Sleep(6000);   // reconnect attempts meanwhile
+            Process.Start("bash", sh).WaitForExit();
+            ServerWrite("after.txt", "after");
+            WaitFor(() => Stored("late.txt", "late", false) && Host.HasFile("after.txt"), "retried and listed", 90);
         }
 
         [Fact]
