@@ -198,7 +198,7 @@ namespace ObroVo.Tests
                 c.EndUploadFile(c.BeginUploadFile(local, shares + name, WriteMode.Overwrite, null, null));
                 Assert.Equal(new CRC32().CalculateCRC(local, 10, -1), c.GetRemoteCrc(shares + name, 10, -1));
                 string quoted = "\"" + name + "\"";
-                Assert.Matches("^\\{\"result\": \"/s/[0-9a-f]+/" + name + "\"\\}$", c.InvokeAdminCommand("StoreFile", quoted, null, data.Length.ToString()));
+                Assert.Matches("^\\{\"result\": \"/s/[0-9a-f]+/" + name.Replace(" ", "%20") + "\"\\}$", c.InvokeAdminCommand("StoreFile", quoted, null, data.Length.ToString()));
                 Assert.Contains("\"actualFileSize\": " + data.Length, c.InvokeAdminCommand("ListShares", quoted));
                 Assert.Equal(new CRC32().CalculateCRC(local, 0, 1000).ToString(), c.InvokeAdminCommand("xcrc", "\"" + shares + name + "\"", "0", "1000"));
 
