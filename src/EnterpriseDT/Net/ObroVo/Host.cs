@@ -178,7 +178,7 @@ namespace EnterpriseDT.Net.ObroVo {
         }
 
         private void OnBytesTransferred(object conn, BytesTransferredEventArgs ev) {
-            SharedFile file = GetSharedFile(ev.RemoteFile);
+            SharedFile file = GetSharedFile(Path.GetFileName(ev.RemoteFile));
             if (file != null) {
                 // Progress is the total position in the file: for example, resuming at 1000 bytes
                 // with 500 more sent gives 1500.
@@ -333,6 +333,7 @@ namespace EnterpriseDT.Net.ObroVo {
                 // Scheduled jobs are cancelled before closing, since they would otherwise run
                 // against a closed connection. OnConnect resumes the scheduler.
                 scheduler.CancelAll();
+                IsListingFiles = false; // a listing under way ends with the connection
 
                 try {
                     connection.Close(true);
@@ -973,7 +974,7 @@ namespace EnterpriseDT.Net.ObroVo {
 
         internal void ScheduleRetry(Job job, int delayMs) {
             string retryTime;
-            retryTime = DateTime.Now.AddMilliseconds(delayMs).ToString("hh:mm:ss");
+            retryTime = DateTime.Now.AddMilliseconds(delayMs).ToString("HH:mm:ss");
             log.Debug("Retrying job {0} at {1}", job, retryTime);
             job.JobStatus = "Retrying at " + retryTime;
             // The key is the type name plus the job ID, which lets the scheduler tell jobs apart.

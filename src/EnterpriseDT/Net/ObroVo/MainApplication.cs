@@ -103,6 +103,7 @@ namespace EnterpriseDT.Net.ObroVo
                 Settings.Default.FirstRun = false;
                 Settings.Default.Save();
             }
+            if (Settings.Default.StartMinimized) host.SetPollingRateSecs(InactivePollingRateSecs);
             host.Activate();
             return true;
         }
@@ -110,9 +111,6 @@ namespace EnterpriseDT.Net.ObroVo
         private void CreateNotifyIcon()
         {
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Open ObroVo", null, delegate { ShowMainForm(); });
-            menu.Items.Add("Settings...", null, delegate { HandleConfigure(this, EventArgs.Empty); });
-            menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit", null, delegate { Exit(); });
             notifyIcon = new NotifyIcon();
             notifyIcon.Icon = mainForm.Icon;
