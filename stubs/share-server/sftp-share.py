@@ -63,7 +63,7 @@ def split_command(line):
 def crc_of(path, offset=0, length=-1):
     crc = 0
     with open(path, 'rb') as f:
-        f.seek(max(offset, 0))     # a negative offset is the start, as in the client's CRC32
+        f.seek(offset)
         left = length if length >= 0 else None
         while left is None or left > 0:
             data = f.read(65536 if left is None else min(65536, left))

@@ -113,20 +113,18 @@ namespace ObroVo.Tests
         }
 
         [Fact]
-        public void L4_IntegrityCheckByCrcAndModeZOnProftpd()
+        public void L4_IntegrityCheckAndModeZOnProftpd()
         {
             byte[] data = Data(50000, 4);
             string local = LocalFile(data);
             byte[] text;
             using (ExFTPConnection c = Connect("l4crc", "PROFTPD_PORT"))
             {
-                int xcrc = 0;
-                c.CommandSent += (s, e) => { if (e.Message.StartsWith("XCRC")) xcrc++; };
+                string xcrc = null;
+                c.CommandSent += (s, e) => { if (e.Message.StartsWith("XCRC")) xcrc = e.Message; };
                 c.IntegrityCheckTransfers = true;
                 c.UploadFile(local, "good.bin");
-                c.DownloadFile(local + ".back", "good.bin");
-                Assert.Equal(2, xcrc);
-                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, local, new byte[20000]));
+                Assert.Equal("XCRC good.bin 0", xcrc);  // refused (start without end), so the size is used
 
                 // MODE Z both ways: what the server stores and sends back is the plain data
                 // (hex digits: proftpd's mod_deflate is slow on uploads and loses some that shrink

@@ -440,7 +440,7 @@ namespace ObroVo.Tests
             string requests = Path.Combine(Shares, ".requests.log");
             using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" /store \"" + small + "\" \"" + big + "\"") { UseShellExecute = false }))
             {
-                WaitFor(() => File.Exists(serverBig) && new FileInfo(serverBig).Length > 0 && File.ReadAllText(requests).Contains("crc " + Path.Combine(Shares, "small.txt") + " -1 -1"), "upload under way", 60);
+                WaitFor(() => File.Exists(serverBig) && new FileInfo(serverBig).Length > 0 && File.ReadAllText(requests).Contains("crc " + Path.Combine(Shares, "small.txt") + " 0 -1"), "upload under way", 60);
                 program.Kill();
                 program.WaitForExit();
             }
@@ -455,7 +455,7 @@ namespace ObroVo.Tests
             Assert.Equal(data, File.ReadAllBytes(serverBig));
             string log = File.ReadAllText(requests);
             Assert.Contains("site xcrc " + serverBig + " ->", log);
-            WaitFor(() => File.ReadAllText(requests).Contains("crc " + serverBig + " -1 -1"), "CRC check");
+            WaitFor(() => File.ReadAllText(requests).Contains("crc " + serverBig + " 0 -1"), "CRC check");
         }
 
         [Fact]

@@ -1867,9 +1867,9 @@ namespace EnterpriseDT.Net.Ftp {
 		}
 
 		private void IntegrityCheckTransferCRC(string localPath, string remoteFile) {
-			// Offset and length of -1 check the whole file; XCRC then goes without them, as
-			// servers take either none or both.
-			uint remoteCrc = ((IExFileTransferClient)ActiveClient).GetRemoteCRC(remoteFile, -1, -1);
+			// A length of -1 checks the whole file; the remote CRC starts at offset 0, while the
+			// local CRC is given -1 for its offset.
+			uint remoteCrc = ((IExFileTransferClient)ActiveClient).GetRemoteCRC(remoteFile, 0, -1);
             String path = localPath;
             if (localDir != null) {
                 // A relative local path is resolved against LocalDirectory, so the file that was
