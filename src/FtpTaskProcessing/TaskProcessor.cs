@@ -362,7 +362,8 @@ namespace FtpTaskProcessing
 
 			connection.OnTaskCompleted (new FTPTaskEventArgs (task));
 
-			slaveConnection.CurrentTask = null;
+			if (slaveConnection.CurrentTask == task)
+				slaveConnection.CurrentTask = null;
 		}
 
 

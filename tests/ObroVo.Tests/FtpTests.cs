@@ -171,16 +171,18 @@ namespace ObroVo.Tests
                 c.CommandSent += (s, e) => { if (e.Message == "NOOP") noops++; };
                 IAsyncResult upload = c.BeginUploadByteArray(data, "slow.bin", null, null);
                 IAsyncResult size = c.BeginGetSize("slow.bin", null, null);
-                Assert.True(c.CancelTask(size));
-                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
                 c.EndUploadByteArray(upload);
                 Assert.True(noops > 0);
-                Assert.Equal(data.Length, c.EndGetSize(c.BeginGetSize("slow.bin", null, null)));
-                // a running transfer is stopped
+                Assert.Equal(data.Length, c.EndGetSize(size));
+                // a queued task is cancelled, then the running transfer is stopped
                 upload = c.BeginUploadByteArray(data, "cancelled.bin", null, null);
+                size = c.BeginGetSize("cancelled.bin", null, null);
+                Assert.True(c.CancelTask(size));
+                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
                 System.Threading.Thread.Sleep(300);
                 Assert.True(c.CancelTask(upload));
                 Assert.Throws<FTPTransferCancelledException>(() => c.EndUploadByteArray(upload));
+                Assert.True(c.EndGetSize(c.BeginGetSize("cancelled.bin", null, null)) < data.Length);
                 c.MaxTransferRate = -1;
                 Assert.Equal(data, c.EndDownloadByteArray(c.BeginDownloadByteArray("slow.bin", null, null)));
                 Assert.Contains(c.EndGetFileInfos(c.BeginGetFileInfos(null, null)), f => f.Name == "slow.bin");
