@@ -59,6 +59,29 @@ namespace FtpTaskProcessing
 			}
 		}
 
+		/// <summary>
+		/// Empties the queue as TaskFailed does, but each task ends cancelled, as CancelTask
+		/// leaves it; with a null exception, a FTPTaskCancelledException.
+		/// </summary>
+		internal void CancelQueuedTasks (Exception exception)
+		{
+			logger.Debug ("Cancelling queued tasks");
+
+			ArrayList queue = new ArrayList ();
+			lock (tasks)
+			{
+				queue.AddRange (tasks);
+				tasks.Clear ();
+			}
+
+			foreach (FTPTask task in queue)
+			{
+				connection.OnTaskCancelled (new FTPTaskEventArgs (task));
+				task.Exception = exception ?? new FTPTaskCancelledException ("Task cancelled.");
+				CompleteTask (task, connection);
+			}
+		}
+
 		internal void PrioritizeTask (FTPTask task)
 		{
 			lock (tasks)

@@ -211,6 +211,16 @@ namespace ObroVo.Tests
                 Assert.True(c.EndChangeWorkingDirectoryUp(c.BeginChangeWorkingDirectoryUp(null, null)));
                 Assert.False(c.EndGetWorkingDirectory(c.BeginGetWorkingDirectory(null, null)).EndsWith("/l2"));
                 c.EndClose(c.BeginClose(null, null));
+
+                // closing lets the running transfer end and cancels the task still queued
+                c.Connect();
+                c.MaxTransferRate = 200000;
+                upload = c.BeginUploadByteArray(data, "l2/closed.bin", null, null);
+                size = c.BeginGetSize("l2/closed.bin", null, null);
+                System.Threading.Thread.Sleep(300);
+                c.Close();
+                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
+                c.EndUploadByteArray(upload);
             }
 
             using (ExFTPConnection c = NewConnection("l2"))

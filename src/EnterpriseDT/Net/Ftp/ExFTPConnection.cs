@@ -1271,7 +1271,7 @@ namespace EnterpriseDT.Net.Ftp {
 			}
 
 			// clear the task queue and cancel any current pool transfers
-			taskProcessor.TaskFailed(null);
+			taskProcessor.CancelQueuedTasks(null);
 			pool.CancelTransfers();						
 		}
 
