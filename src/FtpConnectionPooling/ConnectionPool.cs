@@ -275,7 +275,7 @@ namespace FtpConnectionPooling
 					log.Log(Level.ALL, "Got slave connection {0} - {1}", con.ConnectionInfo, GetTotalConnectionCount());
 
 				}
-				else if (GetTotalConnectionCount() < numSlaves)
+				else if (GetTotalConnectionCount() < numSlaves + (HasAvailableConnections() ? 1 : 0))
 				{
 					// Make new slave from master
 					con = (ExFTPConnection)main.Clone();

@@ -227,6 +227,7 @@ namespace ObroVo.Tests
             {
                 c.ConcurrentTransferSettings.Enabled = true;
                 c.ConcurrentTransferSettings.MaxConnections = 3;
+                c.ConcurrentTransferSettings.PoolMode = PoolMode.UseMainConnection;
                 int logins = 0;
                 c.CommandSent += (s, e) => { if (e.Message.StartsWith("USER")) logins++; };
                 c.Connect();
@@ -236,7 +237,7 @@ namespace ObroVo.Tests
                     c.EndUploadFile(t);
                 for (int i = 0; i < locals.Length; i++)
                     Assert.Equal(File.ReadAllBytes(locals[i]), c.DownloadByteArray("pooled" + i + ".bin"));
-                Assert.True(logins >= 2, "transfers ran on pooled connections");
+                Assert.Equal(3, logins);  // the main connection and two pooled ones
                 c.Close();
             }
         }
