@@ -196,6 +196,9 @@ namespace ObroVo.Tests
                 c.EndUploadFile(c.BeginUploadFile(local, "f.bin", WriteMode.Overwrite, null, null));
                 c.EndDownloadFile(c.BeginDownloadFile(local + ".back", "f.bin", null, null));
                 Assert.Equal(data, File.ReadAllBytes(local + ".back"));
+                c.RetryCount = 0;
+                c.EndDownloadFile(c.BeginDownloadFile(local + ".back", "f.bin", WriteMode.Append, null, null));
+                Assert.Equal(data.Concat(data), File.ReadAllBytes(local + ".back"));
                 Assert.Contains("f.bin", c.EndGetFiles(c.BeginGetFiles(null, null)).Select(Path.GetFileName));
                 Assert.True(c.EndExists(c.BeginExists("f.bin", null, null)));
                 Assert.InRange(c.EndGetLastWriteTime(c.BeginGetLastWriteTime("f.bin", null, null)), DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(5));

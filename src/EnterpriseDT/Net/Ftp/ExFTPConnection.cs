@@ -2412,11 +2412,11 @@ namespace EnterpriseDT.Net.Ftp {
 			try {
 				Monitor.Enter(clientLock, ref lockTaken);
 				
-				// With no retries, this path ignores writeMode and transferParams and downloads
-				// straight to the local file.
+				// With no retries, this path ignores transferParams and downloads straight to the
+				// local file.
 				if (retryCount == 0) {
 					// no attempt at recovery
-					base.DownloadFile(localPath, remoteFile);
+					base.DownloadFile(localPath, remoteFile, writeMode);
 				}
 				else {
 					// attempt 1 to 1+retryCount
