@@ -1054,19 +1054,18 @@ namespace FtpSync
 			}
 			else
 			{
-				result = false;
+				result = !rules.IncludeFilesInFilter;
 				IEnumerator enumerator = rules.GetFilterPatterns().GetEnumerator();
 				try
 				{
 					while (enumerator.MoveNext())
 					{
 						Regex regex = (Regex)enumerator.Current;
-						// A file passes when any pattern's match result equals
-						// IncludeFilesInFilter. In exclude mode this means the file passes when at
-						// least one pattern fails to match it, not when all of them fail.
-						if (rules.IncludeFilesInFilter == regex.IsMatch(file.Name))
+						// A file passes when any pattern matches it in include mode, and when
+						// none of them does in exclude mode.
+						if (regex.IsMatch(file.Name))
 						{
-							result = true;
+							result = rules.IncludeFilesInFilter;
 						}
 					}
 				}

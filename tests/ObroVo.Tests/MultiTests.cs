@@ -356,6 +356,16 @@ namespace ObroVo.Tests
                 Assert.Equal(2, r.SuccessCount);
                 Assert.Equal(new[] { "sub/c.txt", "sub/new.txt" }, Files(back));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(back, "sub/new.txt")));
+
+                // excluded by several patterns: what matches any of them stays behind
+                rules.Direction = TransferDirection.UPLOAD;
+                rules.FileNameFilter = "*.txt,*.dat";
+                rules.IncludeFilesInFilter = false;
+                File.WriteAllText(Path.Combine(local, "e.dat"), "e");
+                c.Synchronize(local, "excl", rules);
+                c.ChangeWorkingDirectory("excl");
+                Assert.Equal(new[] { "b.log" }, Names(c));
+                Assert.False(c.Exists("sub/c.txt"));
                 c.Close();
             }
         }
