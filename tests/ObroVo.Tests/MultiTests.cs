@@ -224,7 +224,7 @@ namespace ObroVo.Tests
         [Fact]
         public void L3_PooledTreesGoThroughTheSynchronizer()
         {
-            string[] tree = { "a.txt", "b.log", "sub/c.txt", "sub/deep/d.txt" };
+            string[] tree = { "a.txt", "b.log", "b.log.bak", "sub/c.txt", "sub/deep/d.txt" };
             string local = Tree(tree);
             using (ExFTPConnection c = Connect("l3pool", pooled: 3))
             {
@@ -242,7 +242,7 @@ namespace ObroVo.Tests
                 rules.StopOnError = false;
                 FTPSyncException e = Assert.Throws<FTPSyncException>(() => c.Synchronize(Tree(), "up", rules));
                 Assert.Equal(1, e.Results.FailureCount);
-                Assert.Equal(3, e.Results.SuccessCount);
+                Assert.Equal(4, e.Results.SuccessCount);
                 Assert.False(e.Results.GetActionSucceeded(e.Results.FilePairs.Single(p => p.Name == "c.txt")));
                 c.Close();
             }

@@ -197,8 +197,7 @@ namespace EnterpriseDT.Net.Ftp
 			{
 				string filter = filters[i];
 
-				// The result is not anchored, so it matches anywhere in a name: "a?c" becomes
-				// "a.c" and matches "xabcx".
+				// A wildcard is anchored, so it matches whole names: "a?c" becomes "^a.c$".
 				if (filterType != FTPFilterType.RegularExpression)
 				{
 					// Escape regex characters (other than the wildcards "*" and "?")
@@ -211,7 +210,7 @@ namespace EnterpriseDT.Net.Ftp
 					}
 
 					// Create a legal regex from wildcard characters
-					filter = filter.Replace("*", ".*").Replace("?", ".");
+					filter = "^" + filter.Replace("*", ".*").Replace("?", ".") + "$";
 				}
 
 				regexs[i] = new System.Text.RegularExpressions.Regex(
