@@ -328,6 +328,7 @@ namespace EnterpriseDT.Net.ObroVo {
             log.Debug("Reconnect");
             lock (reconnectLock) {
                 log.Debug("reconnectLock acquired {0}", retryAttempt);
+                if (connection == null) return; // shut down: a failure reported after the close starts no reconnect
 
                 // Scheduled jobs are cancelled before closing, since they would otherwise run
                 // against a closed connection. OnConnect resumes the scheduler.
@@ -348,6 +349,7 @@ namespace EnterpriseDT.Net.ObroVo {
                     // and the callback runs on a thread-pool thread, so UI updates go through
                     // RunOnGuiThread.
                     reconnectTimer = new System.Threading.Timer(delegate(object state) {
+                        if (connection == null) return; // shut down after this tick was queued
                         if (connection.IsConnected) {
                             log.Info("OnReconnect: Already connected");
                             return;
