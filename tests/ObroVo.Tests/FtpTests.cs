@@ -171,16 +171,18 @@ namespace ObroVo.Tests
                 c.CommandSent += (s, e) => { if (e.Message == "NOOP") noops++; };
                 IAsyncResult upload = c.BeginUploadByteArray(data, "slow.bin", null, null);
                 IAsyncResult size = c.BeginGetSize("slow.bin", null, null);
-                Assert.True(c.CancelTask(size));
-                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
                 c.EndUploadByteArray(upload);
                 Assert.True(noops > 0);
-                Assert.Equal(data.Length, c.EndGetSize(c.BeginGetSize("slow.bin", null, null)));
-                // a running transfer is stopped
+                Assert.Equal(data.Length, c.EndGetSize(size));
+                // a queued task is cancelled, then the running transfer is stopped
                 upload = c.BeginUploadByteArray(data, "cancelled.bin", null, null);
+                size = c.BeginGetSize("cancelled.bin", null, null);
+                Assert.True(c.CancelTask(size));
+                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
                 System.Threading.Thread.Sleep(300);
                 Assert.True(c.CancelTask(upload));
                 Assert.Throws<FTPTransferCancelledException>(() => c.EndUploadByteArray(upload));
+                Assert.True(c.EndGetSize(c.BeginGetSize("cancelled.bin", null, null)) < data.Length);
                 c.MaxTransferRate = -1;
                 Assert.Equal(data, c.EndDownloadByteArray(c.BeginDownloadByteArray("slow.bin", null, null)));
                 Assert.Contains(c.EndGetFileInfos(c.BeginGetFileInfos(null, null)), f => f.Name == "slow.bin");
@@ -194,6 +196,9 @@ namespace ObroVo.Tests
                 c.EndUploadFile(c.BeginUploadFile(local, "f.bin", WriteMode.Overwrite, null, null));
                 c.EndDownloadFile(c.BeginDownloadFile(local + ".back", "f.bin", null, null));
                 Assert.Equal(data, File.ReadAllBytes(local + ".back"));
+                c.RetryCount = 0;
+                c.EndDownloadFile(c.BeginDownloadFile(local + ".back", "f.bin", WriteMode.Append, null, null));
+                Assert.Equal(data.Concat(data), File.ReadAllBytes(local + ".back"));
                 Assert.Contains("f.bin", c.EndGetFiles(c.BeginGetFiles(null, null)).Select(Path.GetFileName));
                 Assert.True(c.EndExists(c.BeginExists("f.bin", null, null)));
                 Assert.InRange(c.EndGetLastWriteTime(c.BeginGetLastWriteTime("f.bin", null, null)), DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(5));
@@ -209,12 +214,23 @@ namespace ObroVo.Tests
                 Assert.True(c.EndChangeWorkingDirectoryUp(c.BeginChangeWorkingDirectoryUp(null, null)));
                 Assert.False(c.EndGetWorkingDirectory(c.BeginGetWorkingDirectory(null, null)).EndsWith("/l2"));
                 c.EndClose(c.BeginClose(null, null));
+
+                // closing lets the running transfer end and cancels the task still queued
+                c.Connect();
+                c.MaxTransferRate = 200000;
+                upload = c.BeginUploadByteArray(data, "l2/closed.bin", null, null);
+                size = c.BeginGetSize("l2/closed.bin", null, null);
+                System.Threading.Thread.Sleep(300);
+                c.Close();
+                Assert.Throws<FTPTaskCancelledException>(() => c.EndGetSize(size));
+                c.EndUploadByteArray(upload);
             }
 
             using (ExFTPConnection c = NewConnection("l2"))
             {
                 c.ConcurrentTransferSettings.Enabled = true;
                 c.ConcurrentTransferSettings.MaxConnections = 3;
+                c.ConcurrentTransferSettings.PoolMode = PoolMode.UseMainConnection;
                 int logins = 0;
                 c.CommandSent += (s, e) => { if (e.Message.StartsWith("USER")) logins++; };
                 c.Connect();
@@ -224,7 +240,7 @@ namespace ObroVo.Tests
                     c.EndUploadFile(t);
                 for (int i = 0; i < locals.Length; i++)
                     Assert.Equal(File.ReadAllBytes(locals[i]), c.DownloadByteArray("pooled" + i + ".bin"));
-                Assert.True(logins >= 2, "transfers ran on pooled connections");
+                Assert.Equal(3, logins);  // the main connection and two pooled ones
                 c.Close();
             }
         }

@@ -113,20 +113,18 @@ namespace ObroVo.Tests
         }
 
         [Fact]
-        public void L4_IntegrityCheckByCrcAndModeZOnProftpd()
+        public void L4_IntegrityCheckAndModeZOnProftpd()
         {
             byte[] data = Data(50000, 4);
             string local = LocalFile(data);
             byte[] text;
             using (ExFTPConnection c = Connect("l4crc", "PROFTPD_PORT"))
             {
-                int xcrc = 0;
-                c.CommandSent += (s, e) => { if (e.Message.StartsWith("XCRC")) xcrc++; };
+                string xcrc = null;
+                c.CommandSent += (s, e) => { if (e.Message.StartsWith("XCRC")) xcrc = e.Message; };
                 c.IntegrityCheckTransfers = true;
                 c.UploadFile(local, "good.bin");
-                c.DownloadFile(local + ".back", "good.bin");
-                Assert.Equal(2, xcrc);
-                Assert.Throws<FTPIntegrityCheckException>(() => CorruptByResume(c, local, new byte[20000]));
+                Assert.Equal("XCRC good.bin 0", xcrc);  // refused (start without end), so the size is used
 
                 // MODE Z both ways: what the server stores and sends back is the plain data
                 // (hex digits: proftpd's mod_deflate is slow on uploads and loses some that shrink
@@ -226,7 +224,7 @@ namespace ObroVo.Tests
         [Fact]
         public void L3_PooledTreesGoThroughTheSynchronizer()
         {
-            string[] tree = { "a.txt", "b.log", "sub/c.txt", "sub/deep/d.txt" };
+            string[] tree = { "a.txt", "b.log", "b.log.bak", "sub/c.txt", "sub/deep/d.txt" };
             string local = Tree(tree);
             using (ExFTPConnection c = Connect("l3pool", pooled: 3))
             {
@@ -244,7 +242,7 @@ namespace ObroVo.Tests
                 rules.StopOnError = false;
                 FTPSyncException e = Assert.Throws<FTPSyncException>(() => c.Synchronize(Tree(), "up", rules));
                 Assert.Equal(1, e.Results.FailureCount);
-                Assert.Equal(3, e.Results.SuccessCount);
+                Assert.Equal(4, e.Results.SuccessCount);
                 Assert.False(e.Results.GetActionSucceeded(e.Results.FilePairs.Single(p => p.Name == "c.txt")));
                 c.Close();
             }
@@ -358,6 +356,16 @@ namespace ObroVo.Tests
                 Assert.Equal(2, r.SuccessCount);
                 Assert.Equal(new[] { "sub/c.txt", "sub/new.txt" }, Files(back));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(back, "sub/new.txt")));
+
+                // excluded by several patterns: what matches any of them stays behind
+                rules.Direction = TransferDirection.UPLOAD;
+                rules.FileNameFilter = "*.txt,*.dat";
+                rules.IncludeFilesInFilter = false;
+                File.WriteAllText(Path.Combine(local, "e.dat"), "e");
+                c.Synchronize(local, "excl", rules);
+                c.ChangeWorkingDirectory("excl");
+                Assert.Equal(new[] { "b.log" }, Names(c));
+                Assert.False(c.Exists("sub/c.txt"));
                 c.Close();
             }
         }

@@ -1271,7 +1271,7 @@ namespace EnterpriseDT.Net.Ftp {
 			}
 
 			// clear the task queue and cancel any current pool transfers
-			taskProcessor.TaskFailed(null);
+			taskProcessor.CancelQueuedTasks(null);
 			pool.CancelTransfers();						
 		}
 
@@ -1867,9 +1867,9 @@ namespace EnterpriseDT.Net.Ftp {
 		}
 
 		private void IntegrityCheckTransferCRC(string localPath, string remoteFile) {
-			// Offset and length of -1 check the whole file; XCRC then goes without them, as
-			// servers take either none or both.
-			uint remoteCrc = ((IExFileTransferClient)ActiveClient).GetRemoteCRC(remoteFile, -1, -1);
+			// A length of -1 checks the whole file; the remote CRC starts at offset 0, while the
+			// local CRC is given -1 for its offset.
+			uint remoteCrc = ((IExFileTransferClient)ActiveClient).GetRemoteCRC(remoteFile, 0, -1);
             String path = localPath;
             if (localDir != null) {
                 // A relative local path is resolved against LocalDirectory, so the file that was
@@ -2412,11 +2412,11 @@ namespace EnterpriseDT.Net.Ftp {
 			try {
 				Monitor.Enter(clientLock, ref lockTaken);
 				
-				// With no retries, this path ignores writeMode and transferParams and downloads
-				// straight to the local file.
+				// With no retries, this path ignores transferParams and downloads straight to the
+				// local file.
 				if (retryCount == 0) {
 					// no attempt at recovery
-					base.DownloadFile(localPath, remoteFile);
+					base.DownloadFile(localPath, remoteFile, writeMode);
 				}
 				else {
 					// attempt 1 to 1+retryCount

@@ -328,7 +328,7 @@ namespace EnterpriseDT.Net.ObroVo {
             log.Debug("Reconnect");
             lock (reconnectLock) {
                 log.Debug("reconnectLock acquired {0}", retryAttempt);
-                if (connection == null) return; // shut down: jobs failing as they are cancelled start no reconnect
+                if (connection == null) return; // shut down: a failure reported after the close starts no reconnect
 
                 // Scheduled jobs are cancelled before closing, since they would otherwise run
                 // against a closed connection. OnConnect resumes the scheduler.
