@@ -57,10 +57,18 @@ namespace ObroVo.Tests
                 Assert.False(files.Single(f => f.Name == "a.txt").Dir);
                 Assert.Contains("a.txt=a.txt", texts);
 
+                // in each mode two new files (201 Created) and one replaced (204 No Content); two responses left open
+                // would stall every later request
                 File.WriteAllText(local, "uploaded by L13");
-                c.UploadFile(local, "upload/u.txt");
+                foreach (FTPTransferType type in new[] { FTPTransferType.ASCII, FTPTransferType.BINARY })
+                {
+                    c.TransferType = type;
+                    foreach (string name in new[] { "u", "v", "u" })
+                        c.UploadFile(local, "upload/" + name + type + ".txt");
+                }
+                Assert.Equal("uploaded by L13\r\n", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("NET_TEST_DIR"), "www/upload/uASCII.txt")));
                 ms = new MemoryStream();
-                c.DownloadStream(ms, "upload/u.txt");
+                c.DownloadStream(ms, "upload/uBINARY.txt");
                 Assert.Equal("uploaded by L13", Encoding.ASCII.GetString(ms.ToArray()));
 
                 TransferParameters p = new TransferParameters();

@@ -1517,8 +1517,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 				response = httpRequest.GetResponse();
 				LogResponse(response);
 				
-				// Expect 201 Created response for PUT
-				if (response.GetStatusCode() != System.Net.HttpStatusCode.Created) // 201
+				// Expect 201 Created for a new file, 204 No Content or 200 OK for a replaced one
+				if (response.GetStatusCode() != System.Net.HttpStatusCode.Created && response.GetStatusCode() != System.Net.HttpStatusCode.NoContent
+					&& response.GetStatusCode() != System.Net.HttpStatusCode.OK)
 					throw new FTPException("Failed to upload file '" + remoteFile + "': " + response.GetStatusDescription());
 			}
 			catch (WebException we)
@@ -1533,6 +1534,11 @@ namespace EnterpriseDT.Net.Ftp.Http
 			{
 				log.Error(ex.Message, ex);
 				throw new FTPException(ex.Message, ex);
+			}
+			finally
+			{
+				if (response != null)
+					response.Close();
 			}
 			
 			// successful request
@@ -1669,8 +1675,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				LogResponse(response);
 
-				// Expect 201 Created response for PUT
-				if (response.GetStatusCode() != System.Net.HttpStatusCode.Created) // 201
+				// Expect 201 Created for a new file, 204 No Content or 200 OK for a replaced one
+				if (response.GetStatusCode() != System.Net.HttpStatusCode.Created && response.GetStatusCode() != System.Net.HttpStatusCode.NoContent
+					&& response.GetStatusCode() != System.Net.HttpStatusCode.OK)
 					throw new FTPException("Failed to upload file '" + remoteFile + "': " + response.GetStatusDescription());
 			}
 			catch (WebException we)
@@ -1685,6 +1692,11 @@ namespace EnterpriseDT.Net.Ftp.Http
 			{
 				log.Error(ex.Message, ex);
 				throw new FTPException(ex.Message, ex);
+			}
+			finally
+			{
+				if (response != null)
+					response.Close();
 			}
 
 			// successful request
