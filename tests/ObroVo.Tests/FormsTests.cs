@@ -88,6 +88,8 @@ namespace ObroVo.Tests
                 Until(() => File.Exists(Path.Combine(local, "up.txt")) && Listed(form.LocalList, "up.txt"), "the download");
                 Assert.Equal("to upload", File.ReadAllText(Path.Combine(local, "up.txt")));
                 Until(() => Labels(form.StatusBar).Contains("Download complete"), "the status bar");
+                // the download's size is known (Downloading gave it): "0 KB" for its 9 bytes, not "?"
+                Assert.EndsWith("|0 KB|", Labels(form.StatusBar));
 
                 // new folder and delete on the server
                 form.RemoteList.CreateDirectory();

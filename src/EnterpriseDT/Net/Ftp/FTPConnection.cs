@@ -1230,7 +1230,20 @@ namespace EnterpriseDT.Net.Ftp
         {
             if (!areEventsEnabled || handler == null)
                 return true;
-            FTPFileTransferEventArgs e = new FTPFileTransferEventArgs(true, localPath, stream, bytes, remoteFile, remoteDir, -1, DateTime.MinValue, append, false, null);
+            // a download announces the remote file's size where the server tells it (-1 where not)
+            long size = -1;
+            if (handler == Downloading)
+            {
+                try
+                {
+                    size = activeClient.Size(remoteFile);
+                }
+                catch (Exception ex)
+                {
+                    log.Debug("No size of " + remoteFile + ": " + ex.Message);
+                }
+            }
+            FTPFileTransferEventArgs e = new FTPFileTransferEventArgs(true, localPath, stream, bytes, remoteFile, remoteDir, size, DateTime.MinValue, append, false, null);
             InvokeEventHandler(handler, this, e);
             return !e.Cancel;
         }
