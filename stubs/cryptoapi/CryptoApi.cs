@@ -239,28 +239,29 @@ namespace zFMq2cYMjhHVKHINKTa3
 
         /// <summary>
         /// Makes a self-signed X.509 v3 certificate: subject and issuer the encoded name, the
-        /// public key and signature from the RSA key in the container <paramref name="keyProvInfo"/>
-        /// names (the one <paramref name="hProv"/> has open, where given), validity between the two
-        /// times (UTC), the given CERT_EXTENSIONS, signed with <paramref name="signAlgorithm"/>.
+        /// public key and signature from the RSA key <paramref name="hProv"/> is (standing in for an
+        /// NCrypt key handle), else from the one in the container <paramref name="keyProvInfo"/>
+        /// names, validity between the two times (UTC), the given CERT_EXTENSIONS, signed with
+        /// <paramref name="signAlgorithm"/>.
         /// Returns a handle for <see cref="TakeCertificate"/>, or zero on failure.
         /// </summary>
-        internal static IntPtr CertCreateSelfSignCertificate(IntPtr hProv, ref X509CertificateGenerator.DataBlob name, uint flags,
+        internal static IntPtr CertCreateSelfSignCertificate(object hProv, ref X509CertificateGenerator.DataBlob name, uint flags,
             ref X509CertificateGenerator.CryptKeyProviderInfo keyProvInfo, X509CertificateGenerator.CRYPT_ALGORITHM_IDENTIFIER signAlgorithm,
             ref X509CertificateGenerator.SystemTime startTime, ref X509CertificateGenerator.SystemTime endTime, IntPtr extensions)
         {
-            return CreateSelfSigned(name, flags, keyProvInfo, signAlgorithm.pszObjId, startTime, endTime, extensions);
+            return CreateSelfSigned(hProv as RSACryptoServiceProvider, name, flags, keyProvInfo, signAlgorithm.pszObjId, startTime, endTime, extensions);
         }
 
         /// <summary>As above; a null <paramref name="signAlgorithm"/> means SHA1 with RSA, CryptoAPI's default.</summary>
-        internal static IntPtr CertCreateSelfSignCertificate(IntPtr hProv, ref X509CertificateGenerator.DataBlob name, uint flags,
+        internal static IntPtr CertCreateSelfSignCertificate(object hProv, ref X509CertificateGenerator.DataBlob name, uint flags,
             ref X509CertificateGenerator.CryptKeyProviderInfo keyProvInfo, IntPtr signAlgorithm,
             ref X509CertificateGenerator.SystemTime startTime, ref X509CertificateGenerator.SystemTime endTime, IntPtr extensions)
         {
             string oid = signAlgorithm == IntPtr.Zero ? szOID_RSA_SHA1RSA : Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(signAlgorithm));
-            return CreateSelfSigned(name, flags, keyProvInfo, oid, startTime, endTime, extensions);
+            return CreateSelfSigned(hProv as RSACryptoServiceProvider, name, flags, keyProvInfo, oid, startTime, endTime, extensions);
         }
 
-        private static IntPtr CreateSelfSigned(X509CertificateGenerator.DataBlob name, uint flags, X509CertificateGenerator.CryptKeyProviderInfo keyProvInfo,
+        private static IntPtr CreateSelfSigned(RSACryptoServiceProvider key, X509CertificateGenerator.DataBlob name, uint flags, X509CertificateGenerator.CryptKeyProviderInfo keyProvInfo,
             string algorithm, X509CertificateGenerator.SystemTime startTime, X509CertificateGenerator.SystemTime endTime, IntPtr extensions)
         {
             try
@@ -271,8 +272,11 @@ namespace zFMq2cYMjhHVKHINKTa3
                 if ((keyProvInfo.Flags & CRYPT_MACHINE_KEYSET) != 0)
                     csp.Flags |= CspProviderFlags.UseMachineKeyStore;
                 AsymmetricCipherKeyPair pair;
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
-                    pair = DotNetUtilities.GetRsaKeyPair(rsa);
+                if (key != null)
+                    pair = DotNetUtilities.GetRsaKeyPair(key);
+                else
+                    using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
+                        pair = DotNetUtilities.GetRsaKeyPair(rsa);
 
                 byte[] nameData = new byte[name.Size];
                 Marshal.Copy(name.Data, nameData, 0, name.Size);

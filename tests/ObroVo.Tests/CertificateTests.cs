@@ -90,6 +90,11 @@ namespace ObroVo.Tests
             Assert.True(((X509BasicConstraintsExtension)ca.Extensions["2.5.29.19"]).CertificateAuthority);
             Assert.True(ca.HasPrivateKey);
             Assert.Contains("issuer name", Assert.Throws<CryptographicException>(() => X509CertificateGenerator.Create(1024, "CN=\"open", settings)).Message);
+
+            // for a caller's key, here one not used yet (ephemeral): the certificate carries that key
+            RSACryptoServiceProvider key = new RSACryptoServiceProvider(1024);
+            X509Certificate2 own = X509CertificateGenerator.Create(key, "CN=own", settings);
+            Assert.Equal(key.ExportParameters(false).Modulus, own.GetRSAPublicKey().ExportParameters(false).Modulus);
         }
     }
 }

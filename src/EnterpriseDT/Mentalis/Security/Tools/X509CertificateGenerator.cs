@@ -254,13 +254,13 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 				algID.Parameters.cbData = 0;
 				algID.Parameters.pbData = IntPtr.Zero;
 
-				// hProv is zero here, so the provider is found only through kpinfoex, built from
-				// the key's own container.
-				certPtr = CertCreateSelfSignCertificate(IntPtr.Zero, ref blob, (uint)settings.GetFlags(), ref kpinfoex, algID, ref time1, ref time2, handlesToDispose[0]);
+				// The key itself goes where hProv would, so it is used whether or not its
+				// container holds it yet (a fresh or an ephemeral key).
+				certPtr = CertCreateSelfSignCertificate(key, ref blob, (uint)settings.GetFlags(), ref kpinfoex, algID, ref time1, ref time2, handlesToDispose[0]);
 
 				if (certPtr == IntPtr.Zero) {
 					// Try with SHA1 if the other value didn't work...
-					certPtr = CertCreateSelfSignCertificate(IntPtr.Zero, ref blob, (uint)settings.GetFlags(), ref kpinfoex, IntPtr.Zero, ref time1, ref time2, handlesToDispose[0]);
+					certPtr = CertCreateSelfSignCertificate(key, ref blob, (uint)settings.GetFlags(), ref kpinfoex, IntPtr.Zero, ref time1, ref time2, handlesToDispose[0]);
 
 					if(certPtr == IntPtr.Zero)
 						throw new CryptographicException("Couldn't create self-signed certificate");
