@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -254,6 +255,21 @@ namespace ObroVo.Tests
             PublicKey oneLine = pkf.GeneratePublicKey(Path.Combine(Dir, "id_ecdsa_pem.pub"));
             Assert.Equal(oneLine, pkf.GeneratePublicKey(Path.Combine(Dir, "id_ecdsa_rfc4716.pub")));
             Assert.Equal(oneLine, new PrivateKeyFactory().GetKeyPair(Path.Combine(Dir, "id_ecdsa_pem"), null).PublicKey);
+
+            // written again with a passphrase, the PEM key is read by openssl (Proc-Type before DEK-Info)
+            PemKeyWriting.PemPrivateKeyWriter pem = new PemKeyWriting.PemPrivateKeyWriter();
+            pem.Read(File.ReadAllBytes(Path.Combine(Dir, "id_ecdsa_pem")));
+            pem.EncryptAndWrite(pem.GetKeyData(), "w-pass");
+            string written = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            using (StreamWriter w = new StreamWriter(written))
+                pem.WritePem(w);
+            Func<string, string> publicKey = args =>
+            {
+                using (Process p = Process.Start(new ProcessStartInfo("openssl", "pkey -pubout " + args) { UseShellExecute = false, RedirectStandardOutput = true }))
+                    return p.StandardOutput.ReadToEnd();
+            };
+            Assert.Equal(publicKey("-in " + Path.Combine(Dir, "id_ecdsa_pem")), publicKey("-passin pass:w-pass -in " + written));
+            File.Delete(written);
         }
 
         [Fact]
