@@ -4,9 +4,10 @@
 # settings pointing at 127.0.0.1 and the stand-in's user. Arguments go to the program
 # (/share FILES, /store FILES, /add FILES, /register, ...).
 set -euo pipefail
+start=$PWD
 cd "$(dirname "$0")"
 export SHARE_USER=${SHARE_USER:-obrovo} SHARE_PASSWORD=${SHARE_PASSWORD:-obrovo-share}
-exe=bin/Debug/net48/ObroVo.exe
+exe=$PWD/bin/Debug/net48/ObroVo.exe
 [ -f "$exe" ] || dotnet build ObroVo.csproj -nologo -v q -clp:NoSummary
 # (left running when it already runs: a restart would drop the sessions of a running program)
 state=${SHARE_STATE:-/tmp/obrovo-share-server}
@@ -20,6 +21,7 @@ settings = json.load(open(path)) if os.path.exists(path) else {}
 settings.update(ServerAddress='127.0.0.1', UserName=os.environ['SHARE_USER'], Password=os.environ['SHARE_PASSWORD'])
 json.dump(settings, open(path, 'w'), indent=2)
 PY
+cd "$start"   # file names given relative to the caller's directory
 if [ -n "${DISPLAY:-}" ]; then
     exec mono "$exe" "$@"
 else
