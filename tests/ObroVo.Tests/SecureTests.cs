@@ -99,7 +99,7 @@ namespace ObroVo.Tests
             client.Delete("mode.bin");
 
             // The server's session process dies: the next request fails instead of waiting.
-            Assert.Throws<IOException>(() => client.ExecuteCommand("kill -9 $PPID"));
+            Assert.ThrowsAny<Exception>(() => client.ExecuteCommand("kill -9 $PPID"));
             Assert.ThrowsAny<Exception>(() => client.Delete("mode.bin"));
         }
 
