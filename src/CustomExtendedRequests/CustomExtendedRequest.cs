@@ -24,7 +24,7 @@ namespace CustomExtendedRequests
         /// <param name="ID">The ID.</param>
         /// <param name="extension">The extension.</param>
         public CustomExtendedRequest(int ID, string extension)
-            : base(SSH2_FXP.SSH_FXP_EXTENDED_REPLY)
+            : base(SSH2_FXP.SSH_FXP_EXTENDED)
         {
             addRequestId(ID);
             this.extension = extension;
