@@ -191,8 +191,10 @@ namespace EnterpriseDT.Net.Ftp
                         }       
                     } 
                 }
+            } catch (FTPTransferCancelledException) {
+                throw;
             } catch (Exception e) {
-                // Any failure while listing or recursing drops the whole level's results,
+                // Any other failure while listing or recursing drops the whole level's results,
                 // including subdirectories already collected, and keeps only the error.
                 errorDirs[origDir] = e; 
                 files = new FTPFile[]{}; 
