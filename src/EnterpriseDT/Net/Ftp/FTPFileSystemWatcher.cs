@@ -47,9 +47,9 @@ namespace EnterpriseDT.Net.Ftp
 			}
 			else
 			{
-				// TotalMinutes is fractional, so this is true only for an exactly equal time;
-				// times 20 seconds apart give 0.333 and count as different.
-				return (two-one).TotalMinutes == 0;
+				// TotalMinutes is fractional, so it is cut to whole minutes before comparing;
+				// times 20 seconds apart give 0 and count as equal.
+				return (int)(two-one).TotalMinutes == 0;
 			}
 		}
 
@@ -147,6 +147,11 @@ namespace EnterpriseDT.Net.Ftp
 					else
 					{
 						enabled = value;
+						// resynchronise with the server so polling starts again
+						if (connection != null && connection.IsConnected)
+						{
+							connection.BeginGetFileInfos(null, null);
+						}
 					}
 				}
 				else
@@ -334,6 +339,16 @@ namespace EnterpriseDT.Net.Ftp
 				return;
 			
 			refreshTimer.Stop();
+			
+			if (e.FileInfos == null)
+			{
+				if (dirPolling)
+				{
+					refreshTimer.Interval = pollingPeriod * 1000;
+					refreshTimer.Start();
+				}
+				return;
+			}
 			
 			// Events fire only when the listing is of the same folder as last time; a listing of
 			// another folder just replaces the stored state.
