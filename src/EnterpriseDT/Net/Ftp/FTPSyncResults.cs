@@ -82,6 +82,7 @@ namespace EnterpriseDT.Net.Ftp
 			this.pairList.Clear();
 			this.actions.Clear();
 			this.succeeded.Clear();
+			this.remoteDirectories.Clear();
 		}
 
 		public string[] RemoteDirectories
