@@ -142,9 +142,9 @@ namespace EnterpriseDT.Net.Ftp.Forms
 						if (dirsPrecedeFiles)
 						{
 							if (file1.FileInfo.Dir)
-								res = (ascending?- 1:1);
+								res = - 1;
 							else
-								res = (ascending?1:- 1);
+								res = 1;
 						}
 						else
 							if (file1.FileInfo.Dir)
