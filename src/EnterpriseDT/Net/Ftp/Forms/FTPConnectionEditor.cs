@@ -192,9 +192,12 @@ namespace EnterpriseDT.Net.Ftp.Forms
 				base.Connection = value;
 				if (Connection != null)
 				{
-					// Each new connection gets a fresh default property set, replacing any
-					// Properties value assigned earlier.
-					properties = new FTPConnectionProperties();
+					// A default property set is created only if no Properties value was
+					// assigned earlier.
+					if (properties == null)
+					{
+						properties = new FTPConnectionProperties();
+					}
 					proxy.Initialize(Connection, properties);
 					propGrid.SelectedObject = proxy;
 					Refresh();
