@@ -910,9 +910,10 @@ namespace EnterpriseDT.Net.Ftp.Forms
 				saveDialog.FileName = (initialDirectory != null) ? Path.Combine( initialDirectory, defaultFileName ) : defaultFileName;
 			}
 
-			// Use same file as last transfer has transferred to/from.
+			// Otherwise use same file as last transfer has transferred to/from.
 			//
-			saveDialog.FileName = this.MostRecentFile;	
+			if (defaultFileName == null)
+				saveDialog.FileName = this.MostRecentFile;	
 
 			// Ask the user which file they want to save to and save to
 			// that file.
