@@ -1453,13 +1453,16 @@ namespace EnterpriseDT.Net.Ftp.Forms
 				if (AfterLabelEdit != null)
 				{
 					// Subscribers get a fresh args object, and only its CancelEdit is read.
-					// Cancelling there returns without setting e.CancelEdit, so the list view
-					// keeps the edited text.
+					// Cancelling there sets e.CancelEdit, so the list view restores the original
+					// text.
 					LabelEditEventArgs args = new LabelEditEventArgs(e.Item, e.Label);
 					AfterLabelEdit(this, args);
 
 					if (args.CancelEdit)
+					{
+						e.CancelEdit = true;
 						return;
+					}
 				}
 
 				bool fileExists = false;
