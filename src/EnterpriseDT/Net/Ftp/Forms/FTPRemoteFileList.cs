@@ -323,6 +323,10 @@ namespace EnterpriseDT.Net.Ftp.Forms
 			catch (Exception ex)
 			{
 				logger.Error(ex);
+				RunGUI(delegate 
+				{
+					EnableControl(true, true);
+				});
 			}
 		}
 
