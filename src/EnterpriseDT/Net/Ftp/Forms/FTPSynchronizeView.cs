@@ -1328,7 +1328,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 			else
 			{
 				// At run time, the list starts enabled only if the connection is already open.
-				syncList.Enabled = Connection.IsConnected;
+				syncList.Enabled = Connection != null && Connection.IsConnected;
 			}
 		}
 		
@@ -1470,7 +1470,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 				{
 					// Only uploads into the displayed directory fetch the new server time. The
 					// callback then updates the matching remote entry.
-					Connection.BeginGetLastWriteTime(e.RemotePath, new AsyncCallback(UploadGetFileInfoCallback), e.RemotePath);
+					Connection.BeginGetLastWriteTime(e.RemotePath, new AsyncCallback(UploadGetFileInfoCallback), e.RemoteFileName);
 				}
 			}
 		}
@@ -1708,6 +1708,14 @@ namespace EnterpriseDT.Net.Ftp.Forms
 						dirtyPair = p;
 						break;
 				}
+			}
+
+			// With no asynchronous operation started, no callback will re-enable the controls.
+			if(dirtyPair == null)
+			{
+				syncList.Enabled = true;
+				synchronizeButton.Enabled = true;
+				UpdateView();
 			}
 		}
 
@@ -2090,12 +2098,12 @@ namespace EnterpriseDT.Net.Ftp.Forms
 					// Regex metacharacters are escaped before '*' and '?' are translated. Doing it
 					// the other way would escape the ".*" just produced. The backslash comes first
 					// in this list so the backslashes added for the later characters are not
-					// doubled. For example, "*.txt" becomes ".*\.txt".
+					// doubled. The result is anchored to the whole name, so "*.txt" becomes "^.*\.txt$".
 					foreach(char ch in "\\+.{}[]^$()")
 					{
 						pat = pat.Replace(ch.ToString(), "\\" + ch);
 					}
-					pat = pat.Replace("*", ".*").Replace("?", ".");
+					pat = "^" + pat.Replace("*", ".*").Replace("?", ".") + "$";
 				}
 				// The case option is fixed when the Regex is built. This is why the IgnoreCase and
 				// FilterType setters rebuild the patterns instead of only storing the flag.
@@ -2105,9 +2113,8 @@ namespace EnterpriseDT.Net.Ftp.Forms
 		}
 
 		/// <summary>
-		/// A name passes when any one pattern's match result differs from excludeFilesInFilter. In
-		/// inclusion mode, one matching pattern keeps the name. In exclusion mode, one pattern that
-		/// does not match keeps it.
+		/// In inclusion mode, one matching pattern keeps the name. In exclusion mode, one matching
+		/// pattern drops it.
 		/// </summary>
 		private bool TestFilter(string name)
 		{
@@ -2119,12 +2126,12 @@ namespace EnterpriseDT.Net.Ftp.Forms
 
 			foreach(Regex p in filterPatterns)
 			{
-				if(excludeFilesInFilter != p.IsMatch(name))
+				if(p.IsMatch(name))
 				{
-					return true;
+					return !excludeFilesInFilter;
 				}
 			}
-			return false;
+			return excludeFilesInFilter;
 		}
 
 		private int Compare(System.DateTime d1, System.DateTime d2)
