@@ -938,9 +938,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 				LogResponse(response);
 
 				// Accept OK(200 GET), PartialContent(206 RESUME/RANGE) repsonses.
-				if (response.GetStatusCode() != System.Net.HttpStatusCode.OK
-					&& response.GetStatusCode() != System.Net.HttpStatusCode.PartialContent
-					&& isResuming)
+				if ((response.GetStatusCode() != System.Net.HttpStatusCode.OK
+					&& response.GetStatusCode() != System.Net.HttpStatusCode.PartialContent)
+					|| (isResuming && resumeMarker > 0 && response.GetStatusCode() != System.Net.HttpStatusCode.PartialContent))
 					throw new FTPException("Failed to retrieve file '" + remoteFile + "': " + response.GetStatusDescription());
 			}
 			catch (WebException we)
@@ -1097,9 +1097,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 				LogResponse(response);
 
 				// Accept OK(200 GET), PartialContent(206 RESUME/RANGE) repsonses.
-				if (response.GetStatusCode() != System.Net.HttpStatusCode.OK
-					&& response.GetStatusCode() != System.Net.HttpStatusCode.PartialContent
-					&& isResuming)
+				if ((response.GetStatusCode() != System.Net.HttpStatusCode.OK
+					&& response.GetStatusCode() != System.Net.HttpStatusCode.PartialContent)
+					|| (isResuming && resumeMarker > 0 && response.GetStatusCode() != System.Net.HttpStatusCode.PartialContent))
 					throw new FTPException("Failed to retrieve file '" + remoteFile + "': " + response.GetStatusDescription());
 
 			}
@@ -1719,6 +1719,8 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				if (pos > 0)
 					currentDirectory = currentDirectory.Substring(0, pos);
+				else if (pos == 0)
+					currentDirectory = "/";
 			}
 		}
 		/// <summary>
