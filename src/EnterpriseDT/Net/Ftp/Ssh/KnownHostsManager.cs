@@ -138,9 +138,9 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				while ((line = reader.ReadLine()) != null)
 				{
 					line = line.Trim();
-					// Blank lines are not skipped, so they reach the parser, which throws when a
+					// Blank lines and comment lines are skipped; the parser throws when a
 					// line splits into fewer than three items.
-					if(!line.StartsWith("#"))
+					if(line.Length > 0 && !line.StartsWith("#"))
 						ParseKnownHostLine(line);
 				}
 			}
