@@ -409,7 +409,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 					lineTerminatorString="\n";
 					break;
 				case LineTerminatorType.Windows:
-					lineTerminatorString="\n\r";
+					lineTerminatorString="\r\n";
 					break;
 			}
 		}
@@ -1138,11 +1138,11 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 				// wildcard found, strip
 				int wildcardLocation = -1;
-				// The folder part ends at the last '/'. A wildcard whose only '/' is the leading
-				// one (i = 0), or that has no '/', is matched against the working directory.
+				// The folder part ends at the last '/'. A wildcard that has no '/' is matched
+				// against the working directory.
 				int i = path.LastIndexOf('/');
 				wildcardLocation=i;
-				if (i > 0 && wildcardLocation < path.Length) 
+				if (i >= 0 && wildcardLocation < path.Length) 
 				{
 					dirnameActual = path.Substring(wildcardLocation+1);
 					wildcardPath = path.Substring(0, path.Length 
