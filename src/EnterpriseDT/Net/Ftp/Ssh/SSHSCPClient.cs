@@ -1052,7 +1052,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 			// Check for write permission to local
 			if(Directory.Exists(local)) {
-				local = Path.Combine(local, remote);
+				local = Path.Combine(local, PathUtil.GetFileName(remote));
 				log.Debug("Setting local path to " + local);
 			}
 			FileInfo localFile = new FileInfo(local);
@@ -1410,6 +1410,8 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				int index = cwd.LastIndexOf('/');
 				if(index > 0) {
 					cwd = cwd.Substring(0, index);
+				} else if(index == 0) {
+					cwd = "/";
 				}
 			}
 		}
@@ -1431,7 +1433,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				return;
 			}
 			// normal relative path change
-			if(cwd.EndsWith("/")) {
+			if(cwd.Length == 0 || cwd.EndsWith("/")) {
 				cwd = cwd + dir;
 			} else {
 				cwd = cwd + "/" + dir;
