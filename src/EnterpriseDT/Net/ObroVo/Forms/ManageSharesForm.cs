@@ -712,7 +712,7 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 		{
 			if (!this.Visible) return;
 			if (!Settings.Default.ManageFilesFormSize.IsEmpty) Size = Settings.Default.ManageFilesFormSize;
-			if (Settings.Default.ManageFilesFormLocation != Point.Empty) Location = Settings.Default.ManageFilesFormLocation;
+			if (Settings.Default.ManageFilesFormLocation != Point.Empty && IsOnScreen(Settings.Default.ManageFilesFormLocation)) Location = Settings.Default.ManageFilesFormLocation;
 			SetShareLinkVisibility();
 		}
 		private bool IsOnScreen(Point location)
@@ -794,11 +794,10 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 			case Keys.A:
 				if(e.Control)
 				{
-					// Starts at 1 so that Ctrl+A skips the first item, which in tile view is the
-					// NewShareItem.
-					for(int i = 1; i < sharedFilesView.Items.Count; i++)
+					// Ctrl+A skips the NewShareItem, which is present only in tile view.
+					for(int i = 0; i < sharedFilesView.Items.Count; i++)
 					{
-						sharedFilesView.Items[i].Selected = true;
+						if (!(sharedFilesView.Items[i] is NewShareItem)) sharedFilesView.Items[i].Selected = true;
 					}
 					e.Handled = true;
 				}
@@ -885,6 +884,8 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 		private void SetDetailsViewConfiguration(string jsonText)
 		{
 			if (string.IsNullOrWhiteSpace(jsonText)) return;
+			ColumnHeader[] originalColumns = new ColumnHeader[sharedFilesView.Columns.Count];
+			((ICollection)sharedFilesView.Columns).CopyTo(originalColumns, 0);
 			try
 			{
 				JsonObject config = (JsonObject)JsonSerializer.DeserializeObject(jsonText);
@@ -926,6 +927,11 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 			catch(Exception ex)
 			{
 				logger.Error(ex);
+				if (sharedFilesView.Columns.Count != originalColumns.Length)
+				{
+					sharedFilesView.Columns.Clear();
+					sharedFilesView.Columns.AddRange(originalColumns);
+				}
 			}
 		}
 		/// <summary>
@@ -1162,7 +1168,7 @@ namespace EnterpriseDT.Net.ObroVo.Forms
 				{
 					selectionHasNotRemoteIncompleteFile = true;
 				}
-				if (file.SyncStatus == SyncStatus.NotSynced || file.SyncStatus == SyncStatus.Downloading)
+				if (file.FileStatus == SharedFileStatus.Uploading || file.FileStatus == SharedFileStatus.Downloading)
 				{
 					selectionHasDownloadingUploadingFile = true;
 				}
