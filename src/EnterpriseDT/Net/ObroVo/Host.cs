@@ -658,9 +658,9 @@ namespace EnterpriseDT.Net.ObroVo {
             log.Debug("GetSharedFiles");
             lock (sharedFiles) {
                 log.Debug("sharedFiles lock acquired");
-                // This returns the live values collection, so reading it after the lock is
-                // released can see concurrent changes.
-                return sharedFiles.Values;
+                // This returns a snapshot of the values, so reading it after the lock is
+                // released does not see concurrent changes.
+                return new List<SharedFile>(sharedFiles.Values);
             }
         }
 
