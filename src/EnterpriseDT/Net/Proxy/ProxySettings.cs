@@ -249,12 +249,12 @@ namespace EnterpriseDT.Net.Proxy
 			return true;
 		}
 		/// <summary>
-		/// The hash comes from ToString, which includes the user name, so equal objects with
-		/// different user names can hash differently.
+		/// The hash comes from the same values that Equals compares, so the user name and
+		/// password do not affect it.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return ToString().GetHashCode();
+			return string.Format("{0} {1} {2}:{3} {4} {5}", _proxyType, _proxyAddress, _publicProxyAddress, _proxyPort, _nullAuthEnabled, _passwordAuthEnabled).GetHashCode();
 		}
 		public override string ToString()
 		{
