@@ -389,10 +389,10 @@ namespace EnterpriseDT.Util
                     start += prefix.Length;
                 }
                 int elementLength = end - start;
-                // The suffix search starts at start rather than end, and only its first occurrence
-                // from start is compared with the element's tail. An element that also contains
-                // the suffix earlier therefore keeps its trailing suffix.
-                if (suffix != null && listString.IndexOf(suffix, start) == end - suffix.Length)
+                // The suffix is removed only when it sits exactly at the element's tail, after
+                // any prefix. Otherwise the element keeps its end.
+                if (suffix != null && end - suffix.Length >= start
+                    && listString.IndexOf(suffix, end - suffix.Length) == end - suffix.Length)
                 {
                     elementLength -= suffix.Length;
                 }
