@@ -125,11 +125,14 @@ namespace EnterpriseDT.Util
 				}
 				
 				// Signal any waiting readers the data is there
-				if ( IsReset(dataAvailable) )
+				if ( length > 0 )
 				{
-					log.Log(Level.ALL, "Data added: " + length);
+					if ( IsReset(dataAvailable) )
+					{
+						log.Log(Level.ALL, "Data added: " + length);
+					}
+					dataAvailable.Set();
 				}
-				dataAvailable.Set();
 				
 				// If buffer now has more then 10 MB, block further writes
 				if ( this.length > 10485760 )
