@@ -230,8 +230,7 @@ namespace FtpTaskProcessing
 									// block exits the monitor.
 									Monitor.Enter (connection);
 
-									if (task.UsePool)
-										manager = new AsyncTaskContext (connection);
+									manager = task.UsePool ? new AsyncTaskContext (connection) : null;
 								}
 
 								// Connect tasks run without the saved context, because the context
@@ -294,7 +293,10 @@ namespace FtpTaskProcessing
 							BeginTask (task, true);
 						}
 						else
+						{
 							ReportError (task, e);
+							CompleteTask (task, slaveConnection);
+						}
 
 						// When the main connection is lost, or every pool connection has faulted
 						// with no fallback, all queued tasks fail.
