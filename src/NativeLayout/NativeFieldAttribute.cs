@@ -38,7 +38,7 @@ namespace NativeLayout
 			get
 			{
 				// This width picks the read in ReadValue: 4 gives ReadInt32, 8 gives ReadInt64. It
-				// does not depend on the process bitness.
+				// depends on the process bitness only for pointer types.
 				switch (dataType)
 				{
 					case WinAPIDataType.DWORD:
@@ -46,11 +46,11 @@ namespace NativeLayout
 					case WinAPIDataType.FILETIME:
 						return 8;
 					case WinAPIDataType.LPBYTE:
-						return 4;
+						return IntPtr.Size;
 					case WinAPIDataType.LPSTR:
-						return 4;
+						return IntPtr.Size;
 					case WinAPIDataType.LPVOID:
-						return 4;
+						return IntPtr.Size;
 					default:
 						throw new ApplicationException("Unknown WinAPIDataType: "
 							+ dataType);
@@ -90,12 +90,12 @@ namespace NativeLayout
 				case WinAPIDataType.FILETIME:
 					return value;
 				case WinAPIDataType.LPBYTE:
-					// The cast keeps only the low 32 bits of the value that was read.
-					return new IntPtr((int)value);
+					// The full 64-bit value that was read is kept.
+					return new IntPtr(value);
 				case WinAPIDataType.LPSTR:
-					return new IntPtr((int)value);
+					return new IntPtr(value);
 				case WinAPIDataType.LPVOID:
-					return new IntPtr((int)value);
+					return new IntPtr(value);
 
 				default:
 					throw new ApplicationException("Unknown WinAPIDataType: "
@@ -104,8 +104,8 @@ namespace NativeLayout
 		}
 		public object ReadValue(IntPtr pointer, int offset)
 		{
-			// Size is used here, not PointerAwareSize, so pointer types are always read as 4
-			// bytes.
+			// Size is used here, not PointerAwareSize, so pointer types are read at the native
+			// pointer width.
 			switch (Size)
 			{
 				case 4:
