@@ -257,7 +257,7 @@ namespace ScpChannels
                 // Reads at most one buffer or the remaining count. The cast is safe because the
                 // value is never above 16384.
                 int len = transferBuffer.Read(byteBuf, 0, (int)((length - n) < byteBuf.Length ? (length - n) : byteBuf.Length));
-                if (len == -1)
+                if (len <= 0)
                     throw new IOException("SCP received an unexpected EOF");
 
                 n += len;
@@ -271,7 +271,7 @@ namespace ScpChannels
             while (n < length)
             {
                 int len = s.Read(byteBuf, 0, (int)((length - n) < byteBuf.Length ? (length - n) : byteBuf.Length));
-                if (len == -1)
+                if (len <= 0)
                     throw new IOException("SCP received an unexpected EOF");
 
                 n += len;
