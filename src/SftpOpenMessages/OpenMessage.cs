@@ -41,8 +41,8 @@ namespace SftpOpenMessages
 		{
 			PacketWriter tw=new PacketWriter();
 			byte[] filename = encoding.GetBytes(pathName);
-			byte[] atts = new byte[0];
-			// With no attributes, an empty block is sent and contributes zero bytes to the length.
+			byte[] atts = new byte[4];
+			// With no attributes, a block holding only a zero flags word (4 bytes) is sent.
 			if (attributes != null)
 				atts = attributes.ToByteArray();
 
