@@ -53,12 +53,11 @@ namespace Synchronization.Countdown
 				{
 					Monitor.Enter(syncRoot, ref lockTaken);
 					count = value;
-					// Only reaching exactly zero signals, and Monitor.Pulse wakes just one waiting
-					// thread, so with several waiters the others stay blocked until their own
-					// timeout.
+					// Only reaching exactly zero signals, and Monitor.PulseAll wakes every waiting
+					// thread.
 					if (count == 0)
 					{
-						Monitor.Pulse(syncRoot);
+						Monitor.PulseAll(syncRoot);
 					}
 				}
 				finally
@@ -96,7 +95,10 @@ namespace Synchronization.Countdown
 		{
 			// Decrementing from zero throws ArgumentOutOfRangeException, and the count stays at
 			// zero.
-			a.Count--;
+			lock(a.syncRoot)
+			{
+				a.Count--;
+			}
 			return a;
 		}
 
@@ -138,7 +140,10 @@ namespace Synchronization.Countdown
 		{
 			// Subtracting more than the current count throws and leaves the count unchanged, so a
 			// count of 2 minus 3 fails instead of stopping at zero.
-			a.Count -= b;
+			lock(a.syncRoot)
+			{
+				a.Count -= b;
+			}
 			return a;
 		}
 
