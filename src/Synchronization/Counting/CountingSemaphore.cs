@@ -112,12 +112,21 @@ namespace Synchronization.Counting
                         { 
                             // A zero or negative timeout blocks until a pulse arrives, so this
                             // branch always ends by taking a unit.
-                            Monitor.Wait(syncRoot);
+                            while (count <= 0)
+                            {
+                                Monitor.Wait(syncRoot);
+                            }
                             result = true;
                         } 
-                        else if (Monitor.Wait(syncRoot, millisecondsTimeout)) 
+                        else
                         {
-                            result = true;
+                            int start = Environment.TickCount;
+                            int remaining = millisecondsTimeout;
+                            while (count <= 0 && remaining > 0 && Monitor.Wait(syncRoot, remaining))
+                            {
+                                remaining = millisecondsTimeout - (Environment.TickCount - start);
+                            }
+                            result = count > 0;
                         }
                     }
                     finally 
