@@ -33,7 +33,7 @@ namespace tDWoGXS2BG3HxHcoTx
                 {
                     // GetEncoding throws for a name it does not recognise, so an unknown entry
                     // reaches the caller as an exception.
-                    return System.Text.Encoding.GetEncoding((string)value);
+                    return ResolveEncoding((string)value);
                 }
             }
             else
@@ -68,7 +68,7 @@ namespace tDWoGXS2BG3HxHcoTx
                 }
                 else
                 {
-                    return System.Text.Encoding.GetEncoding((string)value);
+                    return ResolveEncoding((string)value);
                 }
             }
             else
@@ -86,6 +86,18 @@ namespace tDWoGXS2BG3HxHcoTx
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public EncodingConverter()
         {
+        }
+        private static System.Text.Encoding ResolveEncoding(string name)
+        {
+            foreach (EncodingInfo info in System.Text.Encoding.GetEncodings())
+            {
+                System.Text.Encoding candidate = info.GetEncoding();
+                if (candidate.EncodingName == name)
+                {
+                    return candidate;
+                }
+            }
+            return System.Text.Encoding.GetEncoding(name);
         }
     }
 }
