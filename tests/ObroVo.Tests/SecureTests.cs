@@ -93,6 +93,8 @@ namespace ObroVo.Tests
             client.Put(local, "mode.bin");
             client.ChMod(Convert.ToInt32("640", 8), "mode.bin");
             Assert.Equal("-rw-r-----", client.DirDetails(".").Single(f => f.Name == "mode.bin").Permissions);
+            // A wildcard for names directly under the root folder lists the root folder.
+            Assert.Contains("home", client.DirDetails("/ho*").Select(f => f.Name));
             client.ExecuteCommand("ln -s mode.bin link");
             Assert.Equal("mode.bin", client.GetSymbolicLinkTarget("link"));
             client.Delete("link");
@@ -143,6 +145,17 @@ namespace ObroVo.Tests
             }
             SSHSCPClient scp = new SSHSCPClient { RemoteHost = "127.0.0.1", ControlPort = int.Parse(Environment.GetEnvironmentVariable("SSH_PORT")), UserName = "obrovossh", Password = "Sftp-Test-9" };
             scp.Connect();
+            // A download into a local folder by a relative path lands in that folder, and a
+            // relative ChDir right after connecting is taken from the home folder.
+            string sub = name + "-d", into = Directory.CreateDirectory(local + ".dir").FullName;
+            scp.ExecuteCommand("mkdir " + sub);
+            scp.Put(local, sub + "/f");
+            scp.Get(into, sub + "/f");
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(into, "f")));
+            scp.ChDir(sub);
+            scp.Get(local + ".sub", "f");
+            Assert.Equal(data, File.ReadAllBytes(local + ".sub"));
+            scp.ExecuteCommand("rm -r " + sub);
             Assert.Equal(data.Length + "\n", scp.ExecuteCommand("stat -c %s " + name + " && rm " + name));
             Assert.Throws<SFTPException>(() => scp.ExecuteCommand("ls " + name));
             scp.Quit();
@@ -153,9 +166,9 @@ namespace ObroVo.Tests
         {
             KnownHostsManager wrong = new KnownHostsManager();
             wrong.AddKnownHost("127.0.0.1", Path.Combine(Dir, "id_ecdsa_pem.pub"));
-            // A known-hosts file (a comment, a list of hosts) loaded, written and read back.
+            // A known-hosts file (a comment, a blank line, a list of hosts) loaded, written and read back.
             string file = Path.Combine(Dir, "known_hosts");
-            File.WriteAllText(file, "# test hosts\nlocalhost,127.0.0.1 " + File.ReadAllText(Path.Combine(Dir, "host_ecdsa.pub")));
+            File.WriteAllText(file, "# test hosts\n\nlocalhost,127.0.0.1 " + File.ReadAllText(Path.Combine(Dir, "host_ecdsa.pub")));
             KnownHostsManager right = new KnownHostsManager();
             right.LoadKnownHosts(file);
             right.WriteKnownHosts(file);

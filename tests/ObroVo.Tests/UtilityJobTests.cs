@@ -116,8 +116,14 @@ namespace ObroVo.Tests
         {
             CountdownLatch latch = new CountdownLatch(2);
             Assert.False(latch.Wait(10));
-            new Thread(() => { latch--; latch--; }).Start();
+            // Every waiter is released, not just one.
+            bool other = false;
+            Thread waiter = new Thread(() => other = latch.Wait(5000));
+            waiter.Start();
+            new Thread(() => { Thread.Sleep(200); latch--; latch--; }).Start();
             Assert.True(latch.Wait(5000));
+            waiter.Join();
+            Assert.True(other);
             Assert.Throws<ArgumentOutOfRangeException>(() => latch--);
         }
     }
