@@ -14,7 +14,7 @@ namespace ScpReceiving
         private static Logger log = Logger.GetLogger("SCPChannelReceiver");
 
         ChannelBuffer transferBuffer;
-        bool closed;
+        bool started;
         SshConnectionReceiver connection;
 
         public ScpChannelReceiver(SshConnectionReceiver conn)
@@ -49,15 +49,15 @@ namespace ScpReceiving
                 log.Warn("Null buffer!");
         }
 
-        internal bool GetEofReceived()
+        internal bool IsChannelStarted()
         {
-            // Locks on this to pair with MarkEof; a closed connection is reported as an error
-            // rather than as EOF.
+            // Locks on this to pair with MarkStarted; a closed connection is reported as an error
+            // rather than as a channel not yet started.
             lock (this)
             {
                 if (connection.IsConnectionClosed())
                     throw new EnterpriseDT.Net.Ftp.Ssh.SFTPException("Connection closed unexpectedly");
-                return closed;
+                return started;
             }
         }
 
@@ -86,10 +86,10 @@ namespace ScpReceiving
         }
 
 
-        public void MarkClosed()
+        public void MarkStarted()
         {
             lock (this)
-                closed = true;
+                started = true;
         }
 
 

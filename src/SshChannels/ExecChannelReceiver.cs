@@ -101,12 +101,12 @@ namespace SshChannels
 		/// It is safe to call Read() on the stream and assume the server will respond with 
 		/// either success or failure if and only if this property is true.
 		/// </summary>
-		internal bool IsEndOfData()
+		internal bool IsChannelStarted()
 		{
 			lock (this)
 			{
-				// isStarted is set only by OnExitReceived, so this returns true once the exit
-				// message has arrived, even if the channel is still open.
+				// isStarted is set by MarkStarted once the server has accepted the request, and
+				// stays set while the channel is open.
 				if (isStarted)
 				{
 					return true;
@@ -266,7 +266,7 @@ namespace SshChannels
 		/// <summary>
 		/// Marks the channel as started.
 		/// </summary>
-		public void MarkClosed()
+		public void MarkStarted()
 		{
 			lock (this)
 			{

@@ -103,7 +103,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 					listener.OnChannelClosed();
 					break;
 				case PacketType.SSH_MSG_CHANNEL_SUCCESS:
-					listener.MarkClosed();
+					listener.MarkStarted();
 					break;
 				case PacketType.SSH_MSG_CHANNEL_FAILURE:
 					listener.OnChannelError(new SSHException("Server refused " + request + " " + argument), "Server refused " + request);

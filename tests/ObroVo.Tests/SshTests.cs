@@ -55,7 +55,7 @@ namespace ObroVo.Tests
         {
             ExecChannelReceiver r = new ExecChannelReceiver();
             SshCommandHandle h = conn.ExecCommand(r, command);
-            WaitFor(r.IsEndOfData);
+            WaitFor(r.IsChannelStarted);
             WaitFor(r.IsFinished);
             h.Close();
             stderr = !r.IsCollectingOutput();

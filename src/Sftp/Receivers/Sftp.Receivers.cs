@@ -18,7 +18,7 @@ namespace Sftp.Receivers {
 		/// Tracks the SFTP channel separately from the base class's connection flag; both are read
 		/// under lock(this).
 		/// </summary>
-		private bool closed;
+		private bool started;
 		private SftpSubsystem2 fileChannel;
 		private SftpPacketReader incommingFragmentBuffer;
 		private ISshChannelListener connection;
@@ -35,13 +35,13 @@ namespace Sftp.Receivers {
 		/// A closed connection counts as an error rather than a normal close, so callers get an
 		/// SFTPException before the channel flag is looked at.
 		/// </summary>
-		internal bool IsChannelClosed() {
+		internal bool IsChannelStarted() {
 			lock (this) {
 				if (IsConnectionClosed()) {
 					throw new SFTPException("Channel closed unexpectedly");
 				}
 
-				return closed;
+				return started;
 			}
 		}
 
@@ -121,10 +121,10 @@ namespace Sftp.Receivers {
 			log.Debug("Extended data received");
 		}
 
-		public void MarkClosed() {
+		public void MarkStarted() {
 
 			lock (this) {
-				closed = true;
+				started = true;
 			}
 		}
 

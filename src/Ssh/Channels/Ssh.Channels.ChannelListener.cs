@@ -13,7 +13,7 @@ namespace Ssh.Channels
 		void OnChannelEof();
 		void OnChannelClosed();
 		void OnChannelError(Exception p0, string p1);
-		void MarkClosed();
+		void MarkStarted();
 		void OnUnknownMessage(byte p0, byte[] p1, int p2, int p3);
 	}
 }

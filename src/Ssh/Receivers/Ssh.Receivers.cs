@@ -78,7 +78,7 @@ namespace Ssh.Receivers {
 
 		public virtual void OnDisconnected(int reasonCode, string reason) {
 
-			// Set before logging so that IsChannelClosed on the SFTP receiver throws from here on.
+			// Set before logging so that IsChannelStarted on the SFTP receiver throws from here on.
 			closed = true;
 
 			log.Debug("Connection closed: " + reason + " (code=" + reasonCode + ")");

@@ -339,7 +339,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				DateTime started = DateTime.Now;
 				// This loop waits for a state change on the receiver, polling every 10 ms. It
 				// stops with an error once the timeout is reached.
-				while (!channelReceiver.IsChannelClosed())
+				while (!channelReceiver.IsChannelStarted())
 				{
 					logger.Debug("Waiting for SSH channel to be opened");
 					System.Threading.Thread.Sleep(10);

@@ -890,7 +890,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			SshCommandHandle commandHandle = Connection.ExecCommand(channel, command);
 
 			DateTime start = DateTime.Now;
-			while(!channel.IsEndOfData()) {
+			while(!channel.IsChannelStarted()) {
 				log.Debug("Waiting for SSH exec channel to be opened");
 				Thread.Sleep(10);
 				CheckTimeout(start, "Timed out waiting for SSH exec channel to be opened");
@@ -1115,7 +1115,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			scp.TransferBuffer = channel.GetTransferBuffer();
 
 			DateTime start = DateTime.Now;
-			while(!channel.GetEofReceived()) {
+			while(!channel.IsChannelStarted()) {
 				log.Info("Waiting for SCP channel to be opened");
 				Thread.Sleep(10);
 				CheckTimeout(start, "Timed out waiting for SSH exec channel to be opened");
@@ -1321,7 +1321,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			scp.TransferBuffer = channel.GetTransferBuffer();
 
 			DateTime start = DateTime.Now;
-			while(!channel.GetEofReceived()) {
+			while(!channel.IsChannelStarted()) {
 				log.Info("Waiting for SCP channel to be opened");
 				Thread.Sleep(10);
 				CheckTimeout(start, "Timed out waiting for SSH exec channel to be opened");
