@@ -5,7 +5,6 @@ using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp.Ssh;
 using Ssh.Channels;
 using Ssh.Results;
-using SshChannels3;
 
 namespace SshChannels
 {

@@ -12,7 +12,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 	/// A session channel (RFC 4254 section 6): opens, asks for its subsystem or command, keeps
 	/// both windows and passes what arrives to its listener.
 	/// </summary>
-	internal class SessionChannel : SshChannels3.ChannelContext
+	internal class SessionChannel : SshChannels.ChannelContext
 	{
 		private static Logger log = Logger.GetLogger("SSHSessionChannel");
 		private ChannelOpenArgs connection;
@@ -228,7 +228,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 	internal class SshChannel
 	{
 		protected ChannelOpenArgs connection;
-		internal SshChannels3.ChannelContext channel;
+		internal SshChannels.ChannelContext channel;
 		internal int localChannelNo;
 		private ChannelType type;
 
@@ -247,7 +247,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 
 		internal bool IsClosed { get { return channel == null || channel.IsClosed; } }
 
-		internal SshChannels3.ChannelContext GetChannel() { return channel; }
+		internal SshChannels.ChannelContext GetChannel() { return channel; }
 
 		internal void SendData(byte[] data) { SendData(data, 0, data.Length); }
 

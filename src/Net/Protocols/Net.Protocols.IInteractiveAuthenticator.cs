@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.Design;
 using Ssh.Channels;
 using Ssh.Results;
-using SshChannels3;
+using SshChannels;
 
 namespace Net.Protocols
 {

@@ -7,7 +7,7 @@ using EnterpriseDT.Net.Ftp.Ssh;
 using Net.Protocols;
 using Ssh.Channels;
 using Ssh.Results;
-using SshChannels3;
+using SshChannels;
 
 namespace Ssh.Receivers {
 	/// <summary>

@@ -4,7 +4,7 @@ using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Util.Debug;
 using System.Threading;
 
-namespace SshChannels2 {
+namespace SshChannels {
 	/// <summary>
 	/// Represents a window
 	/// </summary>

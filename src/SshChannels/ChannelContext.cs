@@ -1,6 +1,6 @@
 using System;
 
-namespace SshChannels3
+namespace SshChannels
 {
 	internal abstract class ChannelContext
 	{
@@ -8,7 +8,7 @@ namespace SshChannels3
 		protected int LocalNumber;
 		protected int RemoteNumber;
 		protected uint RemoteWindow;
-		protected SshChannels2.ChannelDataWindow DataPipe;
+		protected SshChannels.ChannelDataWindow DataPipe;
 		protected uint LocalWindowSize;
 		protected uint MaxPacketSize;
 		protected int ExitCode;
@@ -172,7 +172,7 @@ namespace SshChannels3
 		protected ChannelContext(int localNumber, eMR56HYXUJR4ScGIhAV2.SshAuthConfig options)
 		{
 			this.logger = EnterpriseDT.Util.Debug.Logger.GetLogger("SSHChannel");
-			this.DataPipe = new SshChannels2.ChannelDataWindow();
+			this.DataPipe = new SshChannels.ChannelDataWindow();
 			// 131072 bytes, 128 KiB, is the largest packet size.
 			this.MaxPacketSize = 131072u;
 			this.LocalNumber = localNumber;
