@@ -589,7 +589,7 @@ namespace EnterpriseDT.Net.Ftp {
 		/// The character-encoding to use for FTP control commands (defaults to platform default)
 		/// </summary>
 		[DefaultValue(null), Category("FTP/FTPS"), 
-		TypeConverter(typeof(tDWoGXS2BG3HxHcoTx.EncodingConverter)),
+		TypeConverter(typeof(EncodingEditing.EncodingConverter)),
 		Description("The character-encoding to use for FTP control commands."),
 		Editor(typeof(EncodingEditing.EncodingPickerEditor), typeof(System.Drawing.Design.UITypeEditor))]
 		public override System.Text.Encoding CommandEncoding {

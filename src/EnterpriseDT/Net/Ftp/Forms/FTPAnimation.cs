@@ -7,7 +7,7 @@ using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Forms;
 using EnterpriseDT.Util.Debug;
 
-namespace V7s3Ht4f9wNMGBsfpNm
+namespace EnterpriseDT.Net.Ftp.Forms
 {
 	/// <summary>
 	/// Summary description for FTPAnimation. An non-interactive control providing visual feedback of FTP operations.
@@ -513,4 +513,4 @@ namespace V7s3Ht4f9wNMGBsfpNm
 		} //LinkComponent
 	} // class FTPAnimation
 
-} // namespace V7s3Ht4f9wNMGBsfpNm
+} // namespace EnterpriseDT.Net.Ftp.Forms

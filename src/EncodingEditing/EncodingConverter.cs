@@ -1,11 +1,10 @@
-using tDWoGXS2BG3HxHcoTx;
 using System;
 using System.ComponentModel;
 using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 
-namespace tDWoGXS2BG3HxHcoTx
+namespace EncodingEditing
 {
     /// <summary>
     /// Converts both ways: a string becomes an Encoding, and any other value is treated as an
