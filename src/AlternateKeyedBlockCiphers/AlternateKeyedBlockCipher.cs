@@ -2,10 +2,10 @@ namespace AlternateKeyedBlockCiphers
 {
 	internal class AlternateKeyedBlockCipher : Crypto.Ciphers.BlockCipher
 	{
-        VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine recvChaCha;
+        KeyedBlockEngines.KeyedBlockEngine recvChaCha;
 		public AlternateKeyedBlockCipher(byte[] key,byte[] iv)
 		{
-            recvChaCha = new VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine();
+            recvChaCha = new KeyedBlockEngines.KeyedBlockEngine();
             recvChaCha.KeyWithIV( iv );
             recvChaCha.Key1( key );
 		}

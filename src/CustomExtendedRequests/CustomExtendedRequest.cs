@@ -1,7 +1,7 @@
 using System.Text;
 using ExtendedMessages;
-using F693NRY1eHMUKTtLrJhH;
-using OzxMISoOEqMR7sYFwMKw;
+using SshWire;
+using SftpPlumbing;
 
 namespace CustomExtendedRequests
 {

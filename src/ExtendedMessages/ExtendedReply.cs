@@ -1,5 +1,5 @@
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using OzxMISoOEqMR7sYFwMKw;
+using SftpPlumbing;
 
 namespace ExtendedMessages
 {

@@ -1,6 +1,6 @@
 using ExtendedMessages;
-using F693NRY1eHMUKTtLrJhH;
-using OzxMISoOEqMR7sYFwMKw;
+using SshWire;
+using SftpPlumbing;
 
 namespace ExtendedUintRequests
 {

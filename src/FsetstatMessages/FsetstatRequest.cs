@@ -1,10 +1,9 @@
 using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using HexConversion;
-using dN3naoYZTktU7Fr7clIw;
-using OzxMISoOEqMR7sYFwMKw;
+using SftpPlumbing;
 
 namespace FsetstatMessages
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using HexConversion;
-using OzxMISoOEqMR7sYFwMKw;
+using SftpPlumbing;
 using SFTPMessage = EnterpriseDT.Net.Ftp.Ssh.SFTPMessage;
 
 namespace HandleMessages

@@ -4,7 +4,7 @@ using Sftp.Extended;
 namespace IdentityRequests
 {
     /// <summary>
-    /// Sends the software identity, placing IdentityName style prefix text from E01YiZ44OwR ahead
+    /// Sends the software identity, placing IdentityName style prefix text from GetRequestName ahead
     /// of the identity fields.
     /// </summary>
     class IdentityRequest : OutgoingPacket

@@ -1,8 +1,8 @@
 using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using F693NRY1eHMUKTtLrJhH;
-using OzxMISoOEqMR7sYFwMKw;
+using SshWire;
+using SftpPlumbing;
 using SFTPMessage = EnterpriseDT.Net.Ftp.Ssh.SFTPMessage;
 
 namespace InitMessages

@@ -2,10 +2,10 @@ namespace KeyedBlockCiphers
 {
 	internal class KeyedBlockCipher : Crypto.Ciphers.BlockCipher
 	{
-        VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine recvARCFOUR;
+        KeyedBlockEngines.KeyedBlockEngine recvARCFOUR;
 		public KeyedBlockCipher(byte[] key,byte[] iv)
 		{
-  			recvARCFOUR	= new VIby3sY1aAEuqCDxHkpZ.KeyedBlockEngine();
+  			recvARCFOUR	= new KeyedBlockEngines.KeyedBlockEngine();
             recvARCFOUR.KeyWithIV( iv );
             recvARCFOUR.Key1(key);
 		}

@@ -1,9 +1,8 @@
 using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using F693NRY1eHMUKTtLrJhH;
-using dN3naoYZTktU7Fr7clIw;
-using OzxMISoOEqMR7sYFwMKw;
+using SshWire;
+using SftpPlumbing;
 
 namespace MkdirMessages
 {

@@ -51,7 +51,7 @@ namespace PemKeyWriting
 				writer.WriteLine();
 			}
 
-			String encoded = Encoding.ASCII.GetString(PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.Encode(keyData));
+			String encoded = Encoding.ASCII.GetString(SshKeys.Base64Codec.Encode(keyData));
 			int position = 0;
 			int remaining;
 			// Base64 body is cut into 64-character lines. A body of exactly 64 characters leaves

@@ -13,8 +13,8 @@ namespace PuttyKeyFormat
     using EnterpriseDT.Util.Debug;
     using Crypto.Ciphers;
     using Crypto.KeyPairs;
-    using F693NRY1eHMUKTtLrJhH;
-    using PiL7ZJYH8ZUHCuIHaZeK;
+    using SshWire;
+    using SshKeys;
 
     /// <summary>
     /// Reads a PuTTY version 2 private key file, checks its Private-MAC and, for an aes256-cbc

@@ -2,7 +2,7 @@ namespace SecshKeyFormat
 {
     using System.IO;
     using Crypto.Hashing;
-    using PiL7ZJYH8ZUHCuIHaZeK;
+    using SshKeys;
     using System.Text;
     using EnterpriseDT.Util.Debug;
 

@@ -4,8 +4,8 @@ namespace SftpNameMessages
 	using System.Text;
 	using Ftp.Files;
 	using SftpSubsystem;
-	using F693NRY1eHMUKTtLrJhH;
-	using dN3naoYZTktU7Fr7clIw;
+	using SshWire;
+	using SftpPlumbing;
 
 	/// <summary>
 	/// Reply carrying one or more path entries, each written as full path, listing line, then the

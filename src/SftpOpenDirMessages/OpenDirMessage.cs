@@ -2,7 +2,7 @@ namespace SftpOpenDirMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 
 	/// <summary>
 	/// Request to open a remote directory for listing. Type byte 11; the body is a single path

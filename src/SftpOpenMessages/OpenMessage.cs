@@ -2,8 +2,8 @@ namespace SftpOpenMessages
 {
 	using System;
 	using System.Text;
-	using dN3naoYZTktU7Fr7clIw;
-	using F693NRY1eHMUKTtLrJhH;
+	using SftpPlumbing;
+	using SshWire;
 
 	/// <summary>
 	/// Request to open a remote file. Type byte 3; carries the path, the open flags and an optional

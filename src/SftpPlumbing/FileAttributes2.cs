@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 
-namespace dN3naoYZTktU7Fr7clIw
+namespace SftpPlumbing
 {
 	/// <summary>
 	/// SFTP version 3 file attributes: size, uid/gid, permissions and access/modification times.
@@ -147,7 +147,7 @@ namespace dN3naoYZTktU7Fr7clIw
 
 		internal byte[] ToByteArray()
 		{
-			F693NRY1eHMUKTtLrJhH.PacketWriter w = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter w = new SshWire.PacketWriter();
 			w.WriteUInt32(flags & ~EXTENDED);
 			if ((flags & SIZE) != 0)
 				w.WriteUInt64(size);

@@ -100,7 +100,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 	}
 }
 
-namespace OzxMISoOEqMR7sYFwMKw
+namespace SftpPlumbing
 {
 	/// <summary>SFTP packet type codes.</summary>
 	internal static class SSH2_FXP

@@ -35,7 +35,7 @@ namespace Sftp.Receivers
 			int count = (int)pending.Length, pos = 0;
 			while (count - pos >= 4)
 			{
-				int len = riMxDoY0hBbin2BnvbOb.BigEndianWriter.GetInt(buf, pos);
+				int len = SshWire.BigEndianWriter.GetInt(buf, pos);
 				if (len < 1 || len > 1 << 26)
 					throw new IOException("Invalid SFTP packet length " + len);
 				if (count - pos - 4 < len)

@@ -2,7 +2,7 @@ namespace SftpReadDirMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 	using HexConversion;
 
 	/// <summary>

@@ -2,7 +2,7 @@ namespace SftpReadLinkMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 
 	/// <summary>
 	/// Request for the target of a symbolic link. Type byte 19; the body is only the link path.

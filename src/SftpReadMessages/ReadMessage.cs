@@ -2,7 +2,7 @@ namespace SftpReadMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 	using HexConversion;
 
 	/// <summary>

@@ -2,7 +2,7 @@ namespace SftpRealPathMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 
 	/// <summary>
 	/// Request for the server's canonical form of a path. Type byte 16.

@@ -2,7 +2,7 @@ namespace SftpRemoveMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 
 	/// <summary>
 	/// Request to delete a remote file. Type byte 13.

@@ -2,7 +2,7 @@ namespace SftpRenameMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 
 	/// <summary>
 	/// Request to move or rename a remote path. Type byte 18. The old path is written before the

@@ -2,7 +2,7 @@ namespace SftpRmDirMessages
 {
 	using System;
 	using System.Text;
-	using F693NRY1eHMUKTtLrJhH;
+	using SshWire;
 
 	/// <summary>
 	/// Request to remove a remote directory. Type byte 15.

@@ -2,8 +2,8 @@ namespace SftpSetStatMessages
 {
 	using System;
 	using System.Text;
-	using dN3naoYZTktU7Fr7clIw;
-	using F693NRY1eHMUKTtLrJhH;
+	using SftpPlumbing;
+	using SshWire;
 
 	/// <summary>
 	/// Request to change attributes of a remote path. Type byte 9. Attributes are required here;

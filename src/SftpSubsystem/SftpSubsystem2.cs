@@ -16,7 +16,7 @@ using SymlinkRequests;
 using Sftp.Attributes;
 using Sftp.Data;
 using Sftp.Close;
-using dN3naoYZTktU7Fr7clIw;
+using SftpPlumbing;
 using Sftp.Checksum;
 using Sftp.ExtendedAdmin;
 

@@ -2,17 +2,17 @@ namespace SingleKeyCiphers
 {
 	internal class SingleKeyCipher : Crypto.Ciphers.BlockCipher
 	{
-		private DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine cbc;
+		private SingleKeyBlockEngines.SingleKeyBlockEngine cbc;
 
 		public SingleKeyCipher(byte[] key)
 		{
-			cbc = new DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine();
+			cbc = new SingleKeyBlockEngines.SingleKeyBlockEngine();
 			cbc.setKey(key);
 		}
 
 		public SingleKeyCipher(byte[] key,byte[] iv)
 		{
-			cbc = new DG3tj8YaMOR5KXV7AqMu.SingleKeyBlockEngine();
+			cbc = new SingleKeyBlockEngines.SingleKeyBlockEngine();
 			cbc.setIV(iv);
 			cbc.setKey(key);
 		}

@@ -1,5 +1,5 @@
 using ExtendedMessages;
-using OzxMISoOEqMR7sYFwMKw;
+using SftpPlumbing;
 using EnterpriseDT.Net.Ftp.Ssh;
 
 namespace SoftwareIdentityRequests

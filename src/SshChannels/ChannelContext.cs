@@ -13,7 +13,7 @@ namespace SshChannels
 		protected uint MaxPacketSize;
 		protected int ExitCode;
 		protected bool EofReceived;
-		protected eMR56HYXUJR4ScGIhAV2.SshAuthConfig Options;
+		protected SshTransport.SshAuthConfig Options;
 		protected bool CloseSent;
 		protected bool CloseReceived;
 		internal int GetLocalNumber()
@@ -52,7 +52,7 @@ namespace SshChannels
 		internal abstract void HandleData(byte[] data);
 		internal void SendData(byte[] data, int offset, int length)
 		{
-			using (F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter(length))
+			using (SshWire.PacketWriter writer = new SshWire.PacketWriter(length))
 			{
 				writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_DATA);
 				writer.WriteInt32(this.RemoteNumber);
@@ -70,7 +70,7 @@ namespace SshChannels
 			{
 				return;
 			}
-			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_EOF);
 			writer.WriteInt32(this.RemoteNumber);
 			this.SendPacket(writer.ToByteArray());
@@ -120,7 +120,7 @@ namespace SshChannels
 		internal void SendClose()
 		{
 			this.logger.Debug("Closing channel " + this.LocalNumber);
-			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_CLOSE);
 			writer.WriteInt32(this.RemoteNumber);
 			this.SendPacket(writer.ToByteArray());
@@ -128,7 +128,7 @@ namespace SshChannels
 		}
 		internal void SendRequestFailure()
 		{
-			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			// Global reply: unlike the other messages here, no channel number is written.
 			writer.WriteByte(82);
 			this.SendPacket(writer.ToByteArray());
@@ -136,7 +136,7 @@ namespace SshChannels
 		}
 		internal void SendWindowAdjust(int bytesToAdd)
 		{
-			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST);
 			writer.WriteInt32(this.RemoteNumber);
 			writer.WriteInt32(bytesToAdd);
@@ -145,7 +145,7 @@ namespace SshChannels
 		}
 		internal void SendEnvironmentVariable(string name, string value)
 		{
-			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_REQUEST);
 			writer.WriteInt32(this.RemoteNumber);
 			writer.WriteString("env");
@@ -158,7 +158,7 @@ namespace SshChannels
 		}
 		internal void SendBreak(int breakLength)
 		{
-			F693NRY1eHMUKTtLrJhH.PacketWriter writer = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_CHANNEL_REQUEST);
 			writer.WriteInt32(this.RemoteNumber);
 			writer.WriteString("break");
@@ -169,7 +169,7 @@ namespace SshChannels
 			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_CHANNEL_REQUEST (break)");
 		}
 		internal abstract void HandleData(byte[] data, int offset, int length);
-		protected ChannelContext(int localNumber, eMR56HYXUJR4ScGIhAV2.SshAuthConfig options)
+		protected ChannelContext(int localNumber, SshTransport.SshAuthConfig options)
 		{
 			this.logger = EnterpriseDT.Util.Debug.Logger.GetLogger("SSHChannel");
 			this.DataPipe = new SshChannels.ChannelDataWindow();

@@ -7,7 +7,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math.EC;
 using Org.BouncyCastle.Math.EC.Multiplier;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
 using BigInteger = EnterpriseDT.Util.BigInteger;
 

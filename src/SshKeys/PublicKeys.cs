@@ -7,7 +7,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
 using BigInteger = EnterpriseDT.Util.BigInteger;

@@ -5,7 +5,7 @@ using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using EnterpriseDT.BouncyCastle.Crypto.Engines;
 
-namespace VIby3sY1aAEuqCDxHkpZ
+namespace KeyedBlockEngines
 {
 	/// <summary>
 	/// AES on the .NET engine, chained as CBC (EncryptBlock/DecryptBlock) or as CTR (the
@@ -78,7 +78,7 @@ namespace VIby3sY1aAEuqCDxHkpZ
 	}
 }
 
-namespace DG3tj8YaMOR5KXV7AqMu
+namespace SingleKeyBlockEngines
 {
 	/// <summary>Blowfish in CBC mode (blowfish-cbc).</summary>
 	internal class SingleKeyBlockEngine
@@ -110,7 +110,7 @@ namespace DG3tj8YaMOR5KXV7AqMu
 	}
 }
 
-namespace IoTOZ1YwreW8BHecYPhW
+namespace DesEngines
 {
 	/// <summary>
 	/// Single DES on one 8-byte block, XORed with the IV the caller sets: encipher gives

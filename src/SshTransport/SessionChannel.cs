@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using EnterpriseDT.Util.Debug;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using Ssh.Channels;
 
 namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2

@@ -2,7 +2,7 @@ using System;
 using EnterpriseDT.Net.Ssh;
 using Net.Callbacks.Filters;
 
-namespace eMR56HYXUJR4ScGIhAV2
+namespace SshTransport
 {
 	/// <summary>
 	/// Settings of an SSH connection: user, credentials, algorithm preferences (comma-separated

@@ -12,9 +12,9 @@ using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh.Routrek.PKI;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using EnterpriseDT.Util.Debug;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using Net.Callbacks.Filters;
-using eMR56HYXUJR4ScGIhAV2;
+using SshTransport;
 using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
 using BlockCipher = Crypto.Ciphers.BlockCipher;
 

@@ -140,7 +140,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 					padding += sendBlock;
 				int packetLength = 1 + payload.Length + padding;
 				byte[] packet = new byte[4 + packetLength];
-				riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(packet, 0, packetLength);
+				SshWire.BigEndianWriter.SetInt(packet, 0, packetLength);
 				packet[4] = (byte)padding;
 				Buffer.BlockCopy(payload, 0, packet, 5, payload.Length);
 				byte[] pad = new byte[padding];
@@ -172,7 +172,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 				clearFirst = new byte[recvBlock];
 				recvCipher.Decrypt(first, 0, recvBlock, clearFirst, 0);
 			}
-			int packetLength = riMxDoY0hBbin2BnvbOb.BigEndianWriter.GetInt(clearFirst, 0);
+			int packetLength = SshWire.BigEndianWriter.GetInt(clearFirst, 0);
 			if (packetLength < 5 || packetLength > MaxPacket || (packetLength + 4) % recvBlock != 0)
 				throw new SshTransportException("Invalid packet length " + packetLength, "PROTOCOL");
 			byte[] packet = new byte[4 + packetLength];
@@ -206,7 +206,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		private static byte[] ComputeMac(HMAC mac, uint seq, byte[] packet, int length)
 		{
 			byte[] seqBytes = new byte[4];
-			riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(seqBytes, 0, (int)seq);
+			SshWire.BigEndianWriter.SetInt(seqBytes, 0, (int)seq);
 			mac.Initialize();
 			mac.TransformBlock(seqBytes, 0, 4, null, 0);
 			mac.TransformFinalBlock(packet, 0, length);

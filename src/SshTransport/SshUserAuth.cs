@@ -4,9 +4,9 @@ using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh.Routrek.PKI;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using EnterpriseDT.Util.Debug;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 using Net.Protocols;
-using eMR56HYXUJR4ScGIhAV2;
+using SshTransport;
 
 namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 {

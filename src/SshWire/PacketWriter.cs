@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace F693NRY1eHMUKTtLrJhH
+namespace SshWire
 {
 	/// <summary>
 	/// Builds SSH wire data (RFC 4251 section 5): big-endian integers, length-prefixed strings and
@@ -76,7 +76,7 @@ namespace F693NRY1eHMUKTtLrJhH
 	}
 }
 
-namespace riMxDoY0hBbin2BnvbOb
+namespace SshWire
 {
 	/// <summary>Big-endian integer stores into a byte array.</summary>
 	internal static class BigEndianWriter

@@ -51,7 +51,7 @@ namespace StatRequests
 
 		internal override byte[] BuildPayload() 
 		{
-			using(F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter())
+			using(SshWire.PacketWriter io = new SshWire.PacketWriter())
 			{
 				byte[] pathBytes = _encoding.GetBytes(path);
 				io.WriteUInt32( 9 + pathBytes.Length );

@@ -54,7 +54,7 @@ namespace SymlinkRequests
 
 		internal override byte[] BuildPayload()
 		{			
-			F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter io = new SshWire.PacketWriter();
 			byte[] linkBytes = _encoding.GetBytes(linkpath);
 			byte[] targetBytes = _encoding.GetBytes(targetpath);
 			io.WriteUInt32( 9 + linkBytes.Length + NumBytes4Int + targetBytes.Length );

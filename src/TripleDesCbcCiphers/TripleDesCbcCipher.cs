@@ -2,12 +2,12 @@ namespace TripleDesCbcCiphers
 {
 	internal class TripleDesCbcCipher : Crypto.Ciphers.BlockCipher
 	{
-		private IoTOZ1YwreW8BHecYPhW.DesEngine des1, des2, des3;
+		private DesEngines.DesEngine des1, des2, des3;
 		public TripleDesCbcCipher(byte[] key)
 		{
-			des1 = new IoTOZ1YwreW8BHecYPhW.DesEngine();
-			des2 = new IoTOZ1YwreW8BHecYPhW.DesEngine();
-			des3 = new IoTOZ1YwreW8BHecYPhW.DesEngine();
+			des1 = new DesEngines.DesEngine();
+			des2 = new DesEngines.DesEngine();
+			des3 = new DesEngines.DesEngine();
 
 			des1.setKey(key,0);
 			des2.setKey(key,8);
@@ -15,11 +15,11 @@ namespace TripleDesCbcCiphers
 		}
         public TripleDesCbcCipher(byte[] key,byte[] iv)
 		{
-			des1 = new IoTOZ1YwreW8BHecYPhW.DesEngine();
+			des1 = new DesEngines.DesEngine();
             des1.setIV(iv);
-			des2 = new IoTOZ1YwreW8BHecYPhW.DesEngine();
+			des2 = new DesEngines.DesEngine();
             des2.setIV(iv);
-			des3 = new IoTOZ1YwreW8BHecYPhW.DesEngine();
+			des3 = new DesEngines.DesEngine();
             des3.setIV(iv);
 
 			des1.setKey(key,0);

@@ -2,12 +2,12 @@ namespace TripleDesCiphers
 {
 	internal class TripleDesCipher : Crypto.Ciphers.BlockCipher
 	{
-		private IoTOZ1YwreW8BHecYPhW.DesEngine cbc, bstoSender, bstoRecver;
+		private DesEngines.DesEngine cbc, bstoSender, bstoRecver;
 		public TripleDesCipher(byte[] key)
 		{
-			cbc = new IoTOZ1YwreW8BHecYPhW.DesEngine();
-			bstoSender = new IoTOZ1YwreW8BHecYPhW.DesEngine();
-			bstoRecver = new IoTOZ1YwreW8BHecYPhW.DesEngine();
+			cbc = new DesEngines.DesEngine();
+			bstoSender = new DesEngines.DesEngine();
+			bstoRecver = new DesEngines.DesEngine();
 
 			cbc.setKey(key,0);
 			bstoSender.setKey(key,8);

@@ -65,7 +65,7 @@ namespace VersionMessages
 
 		internal override byte[] BuildPayload()
 		{	
-			F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter io = new SshWire.PacketWriter();
 			io.WriteUInt32(5); // no version extensions present
 			io.WriteByte(SSH_FXP_VERSION);
 			io.WriteUInt32(version);

@@ -62,7 +62,7 @@ namespace WriteRequests
 
 		internal override byte[] BuildPayload()
 		{							
-			using(F693NRY1eHMUKTtLrJhH.PacketWriter io = new F693NRY1eHMUKTtLrJhH.PacketWriter(data.Length + 100))
+			using(SshWire.PacketWriter io = new SshWire.PacketWriter(data.Length + 100))
 			{
 				io.WriteUInt32(9 + handle.Length + 8 + NumBytes4Int + data.Length);
 				io.WriteByte(Code);

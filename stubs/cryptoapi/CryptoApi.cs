@@ -21,7 +21,7 @@ using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 
-namespace zFMq2cYMjhHVKHINKTa3
+namespace CryptoApiInterop
 {
     internal static class CryptoApi
     {

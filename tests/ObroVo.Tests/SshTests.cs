@@ -9,7 +9,7 @@ using EnterpriseDT.Net.Ssh.Routrek.PKI;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
 using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 using EnterpriseDT.Util.Debug;
-using eMR56HYXUJR4ScGIhAV2;
+using SshTransport;
 using SshChannels;
 using Ssh.Receivers;
 using Xunit;

@@ -5,7 +5,7 @@ using System;
 using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp.Ssh;
 using SftpSubsystem;
-using dN3naoYZTktU7Fr7clIw;
+using SftpPlumbing;
 
 namespace Ftp.Files
 {

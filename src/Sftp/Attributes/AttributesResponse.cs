@@ -8,7 +8,7 @@ namespace Sftp.Attributes
 	/// </summary>
 	internal class AttributesResponse : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage
 	{
-		private dN3naoYZTktU7Fr7clIw.FileAttributes2 attributes; // attributes
+		private SftpPlumbing.FileAttributes2 attributes; // attributes
 		internal override string Name
 		{
 			get
@@ -18,7 +18,7 @@ namespace Sftp.Attributes
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-        internal dN3naoYZTktU7Fr7clIw.FileAttributes2 GetAttributes()
+        internal SftpPlumbing.FileAttributes2 GetAttributes()
 		{
 			return attributes;
 		}
@@ -27,11 +27,11 @@ namespace Sftp.Attributes
 		{
 			// The request id comes first in the body, ahead of the attribute block.
 			addRequestId(reader.ReadInt32());
-			attributes = new dN3naoYZTktU7Fr7clIw.FileAttributes2(reader);
+			attributes = new SftpPlumbing.FileAttributes2(reader);
 		}
 
 
-		public AttributesResponse(int id, dN3naoYZTktU7Fr7clIw.FileAttributes2 attrib) : base(SSH_FXP_ATTRS)
+		public AttributesResponse(int id, SftpPlumbing.FileAttributes2 attrib) : base(SSH_FXP_ATTRS)
 		{
 			addRequestId(id);
 			attributes = attrib;
@@ -42,7 +42,7 @@ namespace Sftp.Attributes
 		{
 			byte[] attr = attributes.ToByteArray();
             
-			F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter wtr = new SshWire.PacketWriter();
 
 			// This counts the type byte, the 4-byte id and the attribute bytes. The SFTP length
 			// field does not count its own 4 bytes.

@@ -42,7 +42,7 @@ namespace Sftp.Checksum
 
 		internal override byte[] Encode()
 		{
-            F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+            SshWire.PacketWriter wtr = new SshWire.PacketWriter();
             byte[] temp = System.Text.Encoding.UTF8.GetBytes(GetRequestName());
             byte[] temp2 = System.Text.Encoding.UTF8.GetBytes(Path);
 

@@ -39,7 +39,7 @@ namespace Sftp.Close
 
 		internal override byte[] Encode()
 		{			
-			F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+			SshWire.PacketWriter wtr = new SshWire.PacketWriter();
 
 			// 9 covers the type byte, the 4-byte id and the 4-byte length prefix of the handle
 			// string. The length field does not count itself.

@@ -60,12 +60,12 @@ namespace Sftp.Data
 
             // This leaves out the 4-byte length field itself: 13 + dataLength - 4. With 100 data
             // bytes the message is 113 bytes and this field holds 109.
-            riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(msg, msgOff, 9 + dataLength);
+            SshWire.BigEndianWriter.SetInt(msg, msgOff, 9 + dataLength);
 			msgOff += 4;	// length
 			msg[msgOff++] = Type;	// type
-            riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(msg, msgOff, getRequestId());	// msg id
+            SshWire.BigEndianWriter.SetInt(msg, msgOff, getRequestId());	// msg id
 			msgOff += 4;
-            riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(msg, msgOff, dataLength);
+            SshWire.BigEndianWriter.SetInt(msg, msgOff, dataLength);
 			msgOff += 4;
 			// BlockCopy throws if dataLength is larger than data.Length.
 			System.Buffer.BlockCopy(data, 0, msg, msgOff, dataLength);

@@ -19,7 +19,7 @@ namespace Sftp.ExtendedAdmin
 
 		internal override byte[] Encode()
 		{
-            F693NRY1eHMUKTtLrJhH.PacketWriter wtr = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+            SshWire.PacketWriter wtr = new SshWire.PacketWriter();
             // Sizes come from the UTF-8 byte counts, not the string lengths, so non-ASCII names
             // and arguments are sized correctly.
             byte[] temp = Encoding.UTF8.GetBytes(GetRequestName());

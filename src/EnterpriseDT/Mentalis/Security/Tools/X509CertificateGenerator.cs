@@ -4,8 +4,8 @@ namespace EnterpriseDT.Mentalis.Security.Tools {
 	using System.Runtime.InteropServices;
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;
-	using zFMq2cYMjhHVKHINKTa3;
-	using static zFMq2cYMjhHVKHINKTa3.CryptoApi;
+	using CryptoApiInterop;
+	using static CryptoApiInterop.CryptoApi;
 
 
 	/// <summary>

@@ -72,13 +72,13 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 								
 								if (key != null)
 								{
-									F693NRY1eHMUKTtLrJhH.PacketWriter buf = new F693NRY1eHMUKTtLrJhH.PacketWriter();
+									SshWire.PacketWriter buf = new SshWire.PacketWriter();
 									// The type name is written into the blob ahead of the key
 									// itself, so the Base64 text starts with the encoded type
 									// name.
 									buf.WriteString(type);
 									key.WriteTo(buf); 
-									string hostKey = Encoding.ASCII.GetString(PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.Encode(buf.ToByteArray()));
+									string hostKey = Encoding.ASCII.GetString(SshKeys.Base64Codec.Encode(buf.ToByteArray()));
 							
 									sw.Write(aHost);
 									sw.Write(" ");
@@ -159,7 +159,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		[
 			NotifyParentProperty(true),
 			Description("File containing the list of known hosts and their public keys."),
-			Editor(typeof(HcUPykb4bOhCF9qOneZ.KnownHostsFileEditor), typeof(System.Drawing.Design.UITypeEditor)),
+			Editor(typeof(SshKeys.KnownHostsFileEditor), typeof(System.Drawing.Design.UITypeEditor)),
 			DefaultValue((string)null)
 		]
 		public string KnownHostsFile 
@@ -270,7 +270,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// <exception cref="SFTPException">if the line is not of the correct format</exception>
 		private void ParseKnownHostLine (string line)
 		{		
-			string[] items = kJG5mMYPiHBHutG6XaiU.KnownHostsParser.Split(line);
+			string[] items = SshKeys.KnownHostsParser.Split(line);
 			
 			// Any fields after the key, such as a trailing comment, are ignored.
 			if (items.Length < 3)
@@ -278,7 +278,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 			string hosts = items[0];
 			string type = items[1];
-			byte[] keyBits = PiL7ZJYH8ZUHCuIHaZeK.Base64Codec.Decode(Encoding.ASCII.GetBytes(items[2])); 
+			byte[] keyBits = SshKeys.Base64Codec.Decode(Encoding.ASCII.GetBytes(items[2])); 
 			
 			// The type comes from the file line, but the key is stored under the name
 			// AlgorithmResolver derives from the parsed key, so the two can differ.

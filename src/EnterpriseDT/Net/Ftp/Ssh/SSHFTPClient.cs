@@ -4,7 +4,7 @@ using Sftp.Receivers;
 using Ftp.Files;
 using ClientAdapters;
 using Net.Protocols;
-using dN3naoYZTktU7Fr7clIw;
+using SftpPlumbing;
 using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 
 namespace EnterpriseDT.Net.Ftp.Ssh

@@ -18,7 +18,7 @@ using SshChannels;
 using ScpChannels;
 using ScpReceiving;
 using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
-using eMR56HYXUJR4ScGIhAV2;
+using SshTransport;
 using Net.Callbacks.Filters;
 using Net.Protocols;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using EnterpriseDT.Net.Ssh.Routrek.SSHC;
-using F693NRY1eHMUKTtLrJhH;
+using SshWire;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {

@@ -118,26 +118,26 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				msgLength = hdrSize - NumBytes4Int;
 			}
 
-			riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(data, idx, msgLength);
+			SshWire.BigEndianWriter.SetInt(data, idx, msgLength);
 			idx += NumBytes4Int;
 
 			data[idx++] = SSH_FXP_STATUS;
 
-			riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(data, idx, RequestId);
+			SshWire.BigEndianWriter.SetInt(data, idx, RequestId);
 			idx += NumBytes4Int;
 
-			riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(data, idx, errorCode);
+			SshWire.BigEndianWriter.SetInt(data, idx, errorCode);
 			idx += NumBytes4Int;
 
 			if (3 <= sftpVersion)
 			{
-				riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(data, idx, errorMsg.Length);
+				SshWire.BigEndianWriter.SetInt(data, idx, errorMsg.Length);
 				idx += NumBytes4Int;
 
 				Buffer.BlockCopy(errorMsg, 0, data, idx, errorMsg.Length);
 				idx += errorMsg.Length;
 
-				riMxDoY0hBbin2BnvbOb.BigEndianWriter.SetInt(data, idx, lang.Length);
+				SshWire.BigEndianWriter.SetInt(data, idx, lang.Length);
 				idx += NumBytes4Int;
 
 				Buffer.BlockCopy(lang, 0, data, idx, lang.Length);
