@@ -10,17 +10,17 @@ namespace FtpTypeDescriptors {
     /// Exposes the properties of an FTP connection to a property grid.
     /// </summary>
     internal class FtpConnectionDescriptor : ICustomTypeDescriptor {
-        private ExFTPConnection f;
-        private FTPConnectionProperties p;
+        private ExFTPConnection connection;
+        private FTPConnectionProperties properties;
         private PropertyDescriptorCollection pdc;
-        private PropertyDescriptor pd;
+        private PropertyDescriptor defaultProperty;
 
         /// <summary>
         /// Starts with an empty property set and no descriptors, so the grid shows nothing until
         /// Initialize is called.
         /// </summary>
         public FtpConnectionDescriptor() {
-            this.p = new FTPConnectionProperties();
+            this.properties = new FTPConnectionProperties();
             this.pdc = new PropertyDescriptorCollection(new PropertyDescriptor[0]);
         }
 
@@ -28,14 +28,14 @@ namespace FtpTypeDescriptors {
         /// Order matters: properties must be loaded before descriptors are built, and descriptors
         /// must exist before the default property can be looked up among them.
         /// </summary>
-        public void Initialize(ExFTPConnection f, FTPConnectionProperties p) {
-            this.f = f;
-            this.p = p;
+        public void Initialize(ExFTPConnection connection, FTPConnectionProperties properties) {
+            this.connection = connection;
+            this.properties = properties;
             // An empty property set loads dynamically, creating a category and item for every
             // browsable property; a pre-filled set only refreshes the entries it already holds.
-            p.LoadProperties(f, p.IsEmpty());
-            this.pdc = p.CreateDescriptors();
-            this.pd = GetDefaultProperty();
+            properties.LoadProperties(connection, properties.IsEmpty());
+            this.pdc = properties.CreateDescriptors();
+            this.defaultProperty = GetDefaultProperty();
         }
 
         /// <summary>
@@ -45,13 +45,13 @@ namespace FtpTypeDescriptors {
         private PropertyDescriptor GetDefaultProperty() {
             // Find the property object corresponding to the user's default
             // property.
-            object[] attrs = f.GetType().GetCustomAttributes(typeof(DefaultPropertyAttribute), true);
+            object[] attrs = connection.GetType().GetCustomAttributes(typeof(DefaultPropertyAttribute), true);
             DefaultPropertyAttribute dpa = (attrs.Length > 0)? (DefaultPropertyAttribute)attrs[0] : null;
             if (dpa != null) {
                 string name = dpa.Name;
-                foreach(PropertyDescriptor p in pdc) {
-                    if (p.Name == name) {
-                        return p;                        
+                foreach(PropertyDescriptor descriptor in pdc) {
+                    if (descriptor.Name == name) {
+                        return descriptor;                        
                     }
                 }
                 return null;
@@ -66,18 +66,18 @@ namespace FtpTypeDescriptors {
         /// the property set stay in step.
         /// </summary>
         public void ClearProperties() {
-            p.ClearCategories();
+            properties.ClearCategories();
             pdc.Clear();
         }
 
         public FTPConnectionProperties Properties {
             get {
-                return this.p;
+                return this.properties;
             }
         }
 
         public FTPConnection GetConnection() {
-            return f;
+            return connection;
         }
 
         /******************************************
@@ -85,39 +85,39 @@ namespace FtpTypeDescriptors {
          ******************************************/
 
         AttributeCollection ICustomTypeDescriptor.GetAttributes() {
-            return TypeDescriptor.GetAttributes(f, true);
+            return TypeDescriptor.GetAttributes(connection, true);
         }
 
         String ICustomTypeDescriptor.GetClassName() {
-            return TypeDescriptor.GetClassName(f, true);
+            return TypeDescriptor.GetClassName(connection, true);
         }
 
         String ICustomTypeDescriptor.GetComponentName() {
-            return TypeDescriptor.GetComponentName(f, true);
+            return TypeDescriptor.GetComponentName(connection, true);
         }
 
         TypeConverter ICustomTypeDescriptor.GetConverter() {
-            return TypeDescriptor.GetConverter(f, true);
+            return TypeDescriptor.GetConverter(connection, true);
         }
 
         EventDescriptor ICustomTypeDescriptor.GetDefaultEvent() {
-            return TypeDescriptor.GetDefaultEvent(f, true);
+            return TypeDescriptor.GetDefaultEvent(connection, true);
         }
 
         PropertyDescriptor ICustomTypeDescriptor.GetDefaultProperty() {
-            return pd;
+            return defaultProperty;
         }
 
         object ICustomTypeDescriptor.GetEditor(Type editorBaseType) {
-            return TypeDescriptor.GetEditor(f, editorBaseType, true);
+            return TypeDescriptor.GetEditor(connection, editorBaseType, true);
         }
 
         EventDescriptorCollection ICustomTypeDescriptor.GetEvents(Attribute[] attributes) {
-            return TypeDescriptor.GetEvents(f, attributes, true);
+            return TypeDescriptor.GetEvents(connection, attributes, true);
         }
 
         EventDescriptorCollection ICustomTypeDescriptor.GetEvents() {
-            return TypeDescriptor.GetEvents(f, true);
+            return TypeDescriptor.GetEvents(connection, true);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace FtpTypeDescriptors {
         /// this wrapper.
         /// </summary>
         object ICustomTypeDescriptor.GetPropertyOwner(PropertyDescriptor pd) {
-            return f;
+            return connection;
         }
     }
 }

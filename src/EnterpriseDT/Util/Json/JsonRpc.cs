@@ -42,15 +42,15 @@ namespace EnterpriseDT.Util.Json
 			}
 			if (jsonObject.ContainsKey("error"))
 			{
-				JsonObject jsonObject2 = (JsonObject)jsonObject["error"];
-				if (!jsonObject2.ContainsKey("message") || !(jsonObject2["message"] is string))
+				JsonObject error = (JsonObject)jsonObject["error"];
+				if (!error.ContainsKey("message") || !(error["message"] is string))
 				{
 					throw new JsonRpcProtocolException("Invalid JSON-RPC response - no error-message", json);
 				}
-				object obj2 = jsonObject2.ContainsKey("code") ? jsonObject2["code"] : null;
+				object rawCode = error.ContainsKey("code") ? error["code"] : null;
 				// Only a long code is used, cast to int. A missing or non-integer code becomes -1.
-				int code = obj2 is long ? ((int)(long)obj2) : (-1);
-				throw new JsonRpcRemoteException((string)jsonObject2["message"], code);
+				int code = rawCode is long ? ((int)(long)rawCode) : (-1);
+				throw new JsonRpcRemoteException((string)error["message"], code);
 			}
 			throw new JsonRpcProtocolException("Invalid JSON-RPC response - no result or error", json);
 		}

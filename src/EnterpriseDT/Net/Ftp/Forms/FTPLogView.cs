@@ -106,21 +106,21 @@ namespace EnterpriseDT.Net.Ftp.Forms
                     return text;
                 }
                 StringBuilder builder = new StringBuilder();
-                int num = 0;
+                int column = 0;
                 foreach (char ch in text)
                 {
                     // Newlines are always kept even past the limit, so each line is cut on its own
                     // and the line breaks survive. With a limit of 3, "abcdef\ngh" becomes
                     // "abc\ngh".
-                    if ((num < this.logView.MaxLineLength) || (ch == '\n'))
+                    if ((column < this.logView.MaxLineLength) || (ch == '\n'))
                     {
                         builder.Append(ch);
-                        num++;
+                        column++;
                     }
                     // The count resets after a newline, so the next line starts from zero.
                     if (ch == '\n')
                     {
-                        num = 0;
+                        column = 0;
                     }
                 }
                 return builder.ToString();

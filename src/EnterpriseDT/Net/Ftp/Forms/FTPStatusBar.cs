@@ -594,28 +594,28 @@ namespace EnterpriseDT.Net.Ftp.Forms
 			{
 				// The lock-free add retries until the delegate swap succeeds without a concurrent
 				// change.
-				FTPErrorEventHandler fTPErrorEventHandler = this.FTPError;
-				FTPErrorEventHandler fTPErrorEventHandler2;
+				FTPErrorEventHandler current = this.FTPError;
+				FTPErrorEventHandler previous;
 				do
 				{
-					fTPErrorEventHandler2 = fTPErrorEventHandler;
-					FTPErrorEventHandler value2 = (FTPErrorEventHandler)Delegate.Combine(fTPErrorEventHandler2, value);
-					fTPErrorEventHandler = Interlocked.CompareExchange<FTPErrorEventHandler>(ref this.FTPError, value2, fTPErrorEventHandler2);
+					previous = current;
+					FTPErrorEventHandler combined = (FTPErrorEventHandler)Delegate.Combine(previous, value);
+					current = Interlocked.CompareExchange<FTPErrorEventHandler>(ref this.FTPError, combined, previous);
 				}
-				while ((object)fTPErrorEventHandler != (object)fTPErrorEventHandler2);
+				while ((object)current != (object)previous);
 			}
 			remove
 			{
 				// The remove uses the same compare-and-swap retry loop as the add.
-				FTPErrorEventHandler fTPErrorEventHandler = this.FTPError;
-				FTPErrorEventHandler fTPErrorEventHandler2;
+				FTPErrorEventHandler current = this.FTPError;
+				FTPErrorEventHandler previous;
 				do
 				{
-					fTPErrorEventHandler2 = fTPErrorEventHandler;
-					FTPErrorEventHandler value2 = (FTPErrorEventHandler)Delegate.Remove(fTPErrorEventHandler2, value);
-					fTPErrorEventHandler = Interlocked.CompareExchange<FTPErrorEventHandler>(ref this.FTPError, value2, fTPErrorEventHandler2);
+					previous = current;
+					FTPErrorEventHandler reduced = (FTPErrorEventHandler)Delegate.Remove(previous, value);
+					current = Interlocked.CompareExchange<FTPErrorEventHandler>(ref this.FTPError, reduced, previous);
 				}
-				while ((object)fTPErrorEventHandler != (object)fTPErrorEventHandler2);
+				while ((object)current != (object)previous);
 			}
 		}
 
@@ -1068,16 +1068,16 @@ namespace EnterpriseDT.Net.Ftp.Forms
 		{
 			if (indeterminate)
 			{
-				int windowLongAPI = FTPStatusBar.GetWindowLongAPI(this.progressBar.Handle, -16);
-				FTPStatusBar.SetWindowLongAPI(this.progressBar.Handle, -16, windowLongAPI | 8);
+				int style = FTPStatusBar.GetWindowLongAPI(this.progressBar.Handle, -16);
+				FTPStatusBar.SetWindowLongAPI(this.progressBar.Handle, -16, style | 8);
 				FTPStatusBar.SendMessage(this.progressBar.Handle, 1034, 1, 100);
 				return;
 			}
 			// The indeterminate animation is switched off before the style bit is cleared, which
 			// is the reverse of the order used to turn it on.
 			FTPStatusBar.SendMessage(this.progressBar.Handle, 1034, 0, 100);
-			int windowLongAPI2 = FTPStatusBar.GetWindowLongAPI(this.progressBar.Handle, -16);
-			FTPStatusBar.SetWindowLongAPI(this.progressBar.Handle, -16, windowLongAPI2 & -9);
+			int currentStyle = FTPStatusBar.GetWindowLongAPI(this.progressBar.Handle, -16);
+			FTPStatusBar.SetWindowLongAPI(this.progressBar.Handle, -16, currentStyle & -9);
 		}
 
 		private void SetState(FTPStatusBar.State state, string fileName, long byteCount)
@@ -1137,52 +1137,52 @@ namespace EnterpriseDT.Net.Ftp.Forms
 					if (this.m_queue.Count > 5)
 					{
 						TransferSample queueItem = (TransferSample)this.m_queue.Dequeue();
-						TimeSpan timeSpan = DateTime.Now - queueItem.Time;
+						TimeSpan sampleSpan = DateTime.Now - queueItem.Time;
 						// This guards against dividing by zero when the oldest sample has the same
 						// timestamp as now.
-						if (timeSpan.TotalSeconds > 0.0)
+						if (sampleSpan.TotalSeconds > 0.0)
 						{
 							// Speed is bytes gained since the sample dequeued, which was five
 							// samples back, divided by the seconds between them. For example,
 							// 600000 bytes over 2 seconds gives 300000 bytes/s.
-							double num = (double)(byteCount - queueItem.GetByteCount()) / timeSpan.TotalSeconds;
+							double windowSpeed = (double)(byteCount - queueItem.GetByteCount()) / sampleSpan.TotalSeconds;
 							// A speed of zero means no window has been measured since Beginning
 							// reset it, so the first rate is taken as it is.
 							if (this.m_speed == 0.0)
 							{
-								this.m_speed = num;
+								this.m_speed = windowSpeed;
 							}
 							else
 							{
 								// Exponential smoothing keeps 80% of the previous speed and adds
 								// 20% of the new window's rate. For example, 100000 * 0.8 + 200000
 								// * 0.2 = 120000.
-								this.m_speed = this.m_speed * 0.8 + num * 0.2;
+								this.m_speed = this.m_speed * 0.8 + windowSpeed * 0.2;
 							}
 						}
-						TimeSpan timeSpan2 = DateTime.Now - this.m_lastStatusUpdate;
+						TimeSpan sinceLastUpdate = DateTime.Now - this.m_lastStatusUpdate;
 						// Labels refresh at most once a second, but speed is still folded in on
 						// every call after the queue fills.
-						if (timeSpan2.TotalSeconds > 1.0)
+						if (sinceLastUpdate.TotalSeconds > 1.0)
 						{
 							this.m_lastStatusUpdate = DateTime.Now;
 							this.sizeLabel.Text = ByteSizeFormatter.Format(byteCount);
 							this.speedLabel.Text = ByteSizeFormatter.Format((long)this.m_speed) + "/s";
 							if (this.m_transferSize >= 0L)
 							{
-								long num2 = this.m_transferSize - byteCount;
+								long bytesLeft = this.m_transferSize - byteCount;
 								// If m_speed is still zero here, this division gives infinity or
 								// NaN before the cast to int.
-								double num3 = (double)num2 / this.m_speed;
-								TimeSpan timeSpan3 = new TimeSpan(0, 0, (int)num3);
+								double secondsLeft = (double)bytesLeft / this.m_speed;
+								TimeSpan timeLeft = new TimeSpan(0, 0, (int)secondsLeft);
 								// Integer percentage with truncation. For example, 512 of 2048
 								// bytes gives 25%.
 								this.percentageLabel.Text = byteCount * 100L / this.m_transferSize + "%";
 								// A zero or negative estimate leaves the previous time-left text
 								// in place.
-								if (timeSpan3.Ticks > 0L)
+								if (timeLeft.Ticks > 0L)
 								{
-									this.timeLeftLabel.Text = timeSpan3.ToString();
+									this.timeLeftLabel.Text = timeLeft.ToString();
 								}
 							}
 						}
@@ -1203,8 +1203,8 @@ namespace EnterpriseDT.Net.Ftp.Forms
 					this.m_stopButtonState = ButtonState.Inactive;
 					this.stopButton.Invalidate();
 					this.transferPanel.Visible = (this.m_transferVisible && this.m_transferVisibleWhenIdle);
-					TimeSpan timeSpan4 = DateTime.Now - this.m_speedLastUpdate;
-					string text = timeSpan4.ToString();
+					TimeSpan elapsed = DateTime.Now - this.m_speedLastUpdate;
+					string text = elapsed.ToString();
 					// The fractional seconds are cut from the elapsed-time text. For example,
 					// "00:01:05.1234567" becomes "00:01:05".
 					if (text.IndexOf(".") >= 0)
@@ -1212,12 +1212,12 @@ namespace EnterpriseDT.Net.Ftp.Forms
 						text = text.Substring(0, text.IndexOf("."));
 					}
 					this.timeLeftLabel.Text = text;
-					if (timeSpan4.TotalSeconds > 0.0)
+					if (elapsed.TotalSeconds > 0.0)
 					{
 						// The average speed is the full announced size divided by the elapsed
 						// seconds.
-						long num4 = (long)((double)this.m_transferSize / timeSpan4.TotalSeconds);
-						this.speedLabel.Text = ByteSizeFormatter.Format(num4) + "/s";
+						long averageSpeed = (long)((double)this.m_transferSize / elapsed.TotalSeconds);
+						this.speedLabel.Text = ByteSizeFormatter.Format(averageSpeed) + "/s";
 					}
 				}
 				break;
