@@ -12,22 +12,22 @@ internal class SecureFtpEventSubscriber : ConnectionEventBinderBase
     }
 
 
-    internal override void SubscribeSecureEvents(EnterpriseDT.Net.Ftp.ExFTPConnection conn1)
+    internal override void SubscribeSecureEvents(EnterpriseDT.Net.Ftp.ExFTPConnection connection)
     {
-        // Base subscriptions come first; the casts below throw unless conn1 is a
+        // Base subscriptions come first; the casts below throw unless connection is a
         // SecureFTPConnection.
-        base.SubscribeSecureEvents(conn1);
-        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)conn1).SecuredConnection += new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(CientSecured);
-        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)conn1).SecuringConnection += new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(CientSecuring);
-        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)conn1).ValidatingServer += new EnterpriseDT.Net.Ftp.ServerValidationHandler(ServerValidating);
+        base.SubscribeSecureEvents(connection);
+        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)connection).SecuredConnection += new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(ClientSecured);
+        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)connection).SecuringConnection += new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(ClientSecuring);
+        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)connection).ValidatingServer += new EnterpriseDT.Net.Ftp.ServerValidationHandler(ServerValidating);
     }
 
-    internal override void UnsubscribeSecureEvents(EnterpriseDT.Net.Ftp.ExFTPConnection conn1)
+    internal override void UnsubscribeSecureEvents(EnterpriseDT.Net.Ftp.ExFTPConnection connection)
     {
-        base.UnsubscribeSecureEvents(conn1);
-        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)conn1).SecuredConnection -= new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(CientSecured);
-        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)conn1).SecuringConnection -= new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(CientSecuring);
-        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)conn1).ValidatingServer -= new EnterpriseDT.Net.Ftp.ServerValidationHandler(ServerValidating);
+        base.UnsubscribeSecureEvents(connection);
+        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)connection).SecuredConnection -= new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(ClientSecured);
+        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)connection).SecuringConnection -= new EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventHandler(ClientSecuring);
+        ((EnterpriseDT.Net.Ftp.SecureFTPConnection)connection).ValidatingServer -= new EnterpriseDT.Net.Ftp.ServerValidationHandler(ServerValidating);
     }
 
     private void ServerValidating(object sender, EnterpriseDT.Net.Ftp.ServerValidationEventArgs e)
@@ -38,13 +38,13 @@ internal class SecureFtpEventSubscriber : ConnectionEventBinderBase
         m_SFTPConn.RaiseValidatingServer(e);
     }
 
-    private void CientSecuring(object sender, EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventArgs e)
+    private void ClientSecuring(object sender, EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventArgs e)
     {
         RedirectEvent(sender, e);
         m_SFTPConn.RaiseSecuringConnection(e);
     }
 
-    private void CientSecured(object sender, EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventArgs e)
+    private void ClientSecured(object sender, EnterpriseDT.Net.Ftp.Ssl.SSLFTPSecureEventArgs e)
     {
         RedirectEvent(sender, e);
         m_SFTPConn.RaiseSecuredConnection(e);
