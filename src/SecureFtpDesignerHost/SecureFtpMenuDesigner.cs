@@ -17,7 +17,6 @@ internal class SecureFtpMenuDesigner : MenuCommandDesignerBase
     protected override System.ComponentModel.Design.IMenuCommandService CreateMenuCommandService(System.ComponentModel.IComponent component)
     {
         // Each call builds a new verb designer for the given component; nothing is cached.
-        SecureFtpVerbDesigner retset = new SecureFtpVerbDesigner(component);
-        return retset;
+        return new SecureFtpVerbDesigner(component);
     }
 }

@@ -51,7 +51,7 @@ namespace SslFtpPassive
 		
 		private SslCertificateSource SecureSocket {
 			get {
-				return ((SslBaseSocket)(object)this.socket).SecureSocket;
+				return ((SslBaseSocket)this.socket).SecureSocket;
 			}
 		}
 	

@@ -1963,7 +1963,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 			{
 				// Items are matched by reference, so an FTPFile with the same name from a fresh
 				// listing will not be found.
-				if ((object)item.FileInfo == (object)file)
+				if (item.FileInfo == file)
 					return item;
 			}
 			return null;

@@ -1145,7 +1145,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 							// Speed is bytes gained since the sample dequeued, which was five
 							// samples back, divided by the seconds between them. For example,
 							// 600000 bytes over 2 seconds gives 300000 bytes/s.
-							double windowSpeed = (double)(byteCount - queueItem.GetByteCount()) / sampleSpan.TotalSeconds;
+							double windowSpeed = (byteCount - queueItem.GetByteCount()) / sampleSpan.TotalSeconds;
 							// A speed of zero means no window has been measured since Beginning
 							// reset it, so the first rate is taken as it is.
 							if (this.m_speed == 0.0)
@@ -1173,7 +1173,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 								long bytesLeft = this.m_transferSize - byteCount;
 								// If m_speed is still zero here, this division gives infinity or
 								// NaN before the cast to int.
-								double secondsLeft = (double)bytesLeft / this.m_speed;
+								double secondsLeft = bytesLeft / this.m_speed;
 								TimeSpan timeLeft = new TimeSpan(0, 0, (int)secondsLeft);
 								// Integer percentage with truncation. For example, 512 of 2048
 								// bytes gives 25%.
@@ -1216,7 +1216,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 					{
 						// The average speed is the full announced size divided by the elapsed
 						// seconds.
-						long averageSpeed = (long)((double)this.m_transferSize / elapsed.TotalSeconds);
+						long averageSpeed = (long)(this.m_transferSize / elapsed.TotalSeconds);
 						this.speedLabel.Text = ByteSizeFormatter.Format(averageSpeed) + "/s";
 					}
 				}

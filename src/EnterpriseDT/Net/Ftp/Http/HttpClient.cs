@@ -2081,8 +2081,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 					throw new FTPException ("File not found '" + remoteFile + "': " + response.GetStatusDescription());
 
 
-				DateTime lm = response.GetLastModified();
-				return lm;
+				return response.GetLastModified();
 			}
 			catch (WebException we)
 			{ 
