@@ -72,7 +72,7 @@ namespace EnterpriseDT.Net.Ftp
             // A negative port means none was chosen, so the standard FTP control port 21 is used.
             if (controlPort < 0)
             {
-                controlPort = 21;
+                controlPort = FTPClient.CONTROL_PORT;
             }
 
             if (log.DebugEnabled)

@@ -287,7 +287,7 @@ namespace EnterpriseDT.Net.Ftp {
 						}
 						// change port if the default is used
                         if(valueIsDifferent && ftpType.Equals(FileTransferProtocol.FTP) &&
-                            ServerPort == 21) {
+                            ServerPort == FTPClient.CONTROL_PORT) {
 							// The port is moved only when it is still at the old protocol's
 							// default; for example 21 becomes 80 when switching to HTTP, but a
 							// custom 2121 is kept.
@@ -295,7 +295,7 @@ namespace EnterpriseDT.Net.Ftp {
 						}
                         else if(valueIsDifferent && ftpType.Equals(FileTransferProtocol.HTTP) &&
                             ServerPort == 80) {
-							ServerPort = 21;
+							ServerPort = FTPClient.CONTROL_PORT;
 						}
 
 						// ftpType is assigned after the port checks, because those checks read the
@@ -508,7 +508,7 @@ namespace EnterpriseDT.Net.Ftp {
 		/// <summary>
 		/// Port on the server to which to connect.
 		/// </summary>
-		[DefaultValue(21), Category("Connection"),
+		[DefaultValue(FTPClient.CONTROL_PORT), Category("Connection"),
 		Description("Port on the server to which to connect.")]
 		public override int ServerPort {
 			get { return base.ServerPort; }

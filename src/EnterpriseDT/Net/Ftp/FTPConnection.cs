@@ -148,7 +148,7 @@ namespace EnterpriseDT.Net.Ftp
             set { CheckConnection(false); ftpClient.RemoteHost = value; }
         }
 
-        [DefaultValue(21)]
+        [DefaultValue(FTPClient.CONTROL_PORT)]
         public virtual int ServerPort
         {
             get { return activeClient.ControlPort; }

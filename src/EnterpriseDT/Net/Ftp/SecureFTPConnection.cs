@@ -102,7 +102,7 @@ namespace EnterpriseDT.Net.Ftp
                 case FileTransferProtocol.SFTP:
                 case FileTransferProtocol.SCP: return SSH_PORT;
                 case FileTransferProtocol.FTPSImplicit: return 990;
-                default: return 21;
+                default: return FTPClient.CONTROL_PORT;
             }
         }
 
@@ -129,7 +129,7 @@ namespace EnterpriseDT.Net.Ftp
         }
 
         /// <summary>Port on the server to which to connect (given to every client).</summary>
-        [DefaultValue(21), Category("Connection"), Description("Port on the server to which to connect.")]
+        [DefaultValue(FTPClient.CONTROL_PORT), Category("Connection"), Description("Port on the server to which to connect.")]
         public override int ServerPort
         {
             get { return base.ServerPort; }

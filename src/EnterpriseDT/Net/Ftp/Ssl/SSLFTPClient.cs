@@ -148,7 +148,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			{
 				// A negative port means none was chosen. Implicit FTPS then uses 990 and explicit
 				// uses 21.
-				controlPort = isImplicitFTPS ? 990 : 21;
+				controlPort = isImplicitFTPS ? 990 : FTPClient.CONTROL_PORT;
 			}
 			
 			if (this.logger.DebugEnabled)
