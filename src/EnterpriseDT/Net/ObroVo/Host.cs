@@ -377,10 +377,10 @@ namespace EnterpriseDT.Net.ObroVo {
                     });
                 }
 
-                // The timer ticks every 1000 ms, reusing this constant as a millisecond value.
+                // The timer ticks every 1000 ms.
                 // Each tick takes one second off retryPeriodSecs until it reaches zero and a
                 // connect is started.
-                reconnectTimer.Change(ERROR_NON_FATAL /* 1s */, ERROR_NON_FATAL);
+                reconnectTimer.Change(1000 /* 1s */, 1000);
             }
             log.Debug("Reconnect - exit");
         }
@@ -1032,7 +1032,7 @@ namespace EnterpriseDT.Net.ObroVo {
                 listFilesJob.PollingRateSecs = pollingRateSecs;
                 // Seconds are converted to milliseconds by multiplying by 1000; for example, 30 s
                 // gives a 30000 ms delay before the next listing.
-                ScheduleRetry(listFilesJob, pollingRateSecs * ERROR_NON_FATAL);
+                ScheduleRetry(listFilesJob, pollingRateSecs * 1000);
             }
         }
 
