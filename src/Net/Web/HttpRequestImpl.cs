@@ -51,15 +51,15 @@ namespace Net.Web.Requests
 
         public string GetRequestPath() { return request.RequestUri.AbsolutePath; }
 
-        public void SetAddress(string p0) { throw new NotSupportedException("The address of a request can't be changed"); }
+        public void SetAddress(string address) { throw new NotSupportedException("The address of a request can't be changed"); }
 
-        public void SetFileSize(long p0) { request.ContentLength = p0; }
+        public void SetFileSize(long size) { request.ContentLength = size; }
 
-        public void SetTimeout(int p0) { request.Timeout = p0; }
+        public void SetTimeout(int timeout) { request.Timeout = timeout; }
 
-        public void AddRange(int p0) { request.AddRange(p0); }
+        public void AddRange(int offset) { request.AddRange(offset); }
 
-        public void SetHttpMethod(string p0) { request.Method = p0; }
+        public void SetHttpMethod(string method) { request.Method = method; }
 
         public HttpResponseBase GetResponse() { return new HttpResponseAdapter((HttpWebResponse)request.GetResponse()); }
 

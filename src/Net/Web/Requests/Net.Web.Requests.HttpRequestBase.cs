@@ -11,12 +11,12 @@ namespace Net.Web.Requests
 	internal interface HttpRequestBase
 	{
 		string GetRequestPath();
-		void SetAddress(string p0);
-		void SetFileSize(long p0);
-		void SetTimeout(int p0);
+		void SetAddress(string address);
+		void SetFileSize(long size);
+		void SetTimeout(int timeout);
 		HttpResponseBase GetResponse();
 		Stream GetStream();
-		void AddRange(int p0);
-		void SetHttpMethod(string p0);
+		void AddRange(int offset);
+		void SetHttpMethod(string method);
 	}
 }
