@@ -110,7 +110,7 @@ namespace SftpSubsystem
 		{
 			// Below protocol version 4 the configured encoding is used for names and paths. From
 			// version 4 up, this method always returns UTF-8 and ignores SetTextEncoding. Because
-			// serverVersion stays 0 until Initialize2 succeeds, the configured encoding applies
+			// serverVersion stays 0 until Initialize succeeds, the configured encoding applies
 			// before negotiation.
 			if (this.serverVersion < 4)
 			{
@@ -159,7 +159,7 @@ namespace SftpSubsystem
 		/// Called once the SSH channel has been opened. Negotiates the
 		/// SFTP protocol version with the server.
 		/// </summary>
-		internal void Initialize2()
+		internal void Initialize()
 		{
 			log.Debug("Initialize(): client version: {0}", new object[]
 			{
@@ -718,7 +718,7 @@ namespace SftpSubsystem
 		/// <exception cref="IOException">
 		/// if the call failed.
 		/// </exception>
-		public void ChangeOwner2(string file, int uid)
+		public void ChangeOwner(string file, int uid)
 		{
 			log.Debug(string.Concat(new object[]
 			{
@@ -731,7 +731,7 @@ namespace SftpSubsystem
 			// Owner and group changes read the current attributes and write them back with one
 			// field changed, which takes two round trips. The id is sent as its decimal string,
 			// for example uid 1001 becomes "1001".
-			FileAttributes2 attributes = this.GetAttributes2(file);
+			FileAttributes2 attributes = this.GetAttributes(file);
 			attributes.SetOwner(uid.ToString());
 			this.SetPathAttributes(file, attributes);
 		}
@@ -743,7 +743,7 @@ namespace SftpSubsystem
 		/// <exception cref="IOException">
 		/// if the call failed.
 		/// </exception>
-		public void ChangeGroup2(string file, int gid)
+		public void ChangeGroup(string file, int gid)
 		{
 			log.Debug(string.Concat(new object[]
 			{
@@ -753,7 +753,7 @@ namespace SftpSubsystem
 				gid,
 				")"
 			}));
-			FileAttributes2 attributes = this.GetAttributes2(file);
+			FileAttributes2 attributes = this.GetAttributes(file);
 			attributes.SetGroup(gid.ToString());
 			this.SetPathAttributes(file, attributes);
 		}
@@ -765,7 +765,7 @@ namespace SftpSubsystem
 		/// <exception cref="IOException">
 		/// if the call failed.
 		/// </exception>
-		public void ChangePermissions2(string file, int permissions)
+		public void ChangePermissions(string file, int permissions)
 		{
 			log.Debug(string.Concat(new object[]
 			{
@@ -851,7 +851,7 @@ namespace SftpSubsystem
 		/// <param name="startpos">Offset to start calculation from.</param>
 		/// <param name="bytes">Number of bytes of data to use to calculate th checksum (or -1)</param>
 		/// <returns>Checksum</returns>
-		internal uint GetCrc2(string filename, long startpos, int bytes)
+		internal uint GetCrc(string filename, long startpos, int bytes)
 		{
 			log.Debug(string.Concat(new object[]
 			{
@@ -920,7 +920,7 @@ namespace SftpSubsystem
 		/// <summary>
 		/// Send site specific command.
 		/// </summary>
-		internal string Site2(string command)
+		internal string Site(string command)
 		{
 			log.Debug("Site(" + command + ")");
 			int requestId = this.NextRequestId();
@@ -954,7 +954,7 @@ namespace SftpSubsystem
 		/// <summary>
 		/// Get the attributes of a file.
 		/// </summary>
-		internal FileAttributes2 GetAttributes2(string file)
+		internal FileAttributes2 GetAttributes(string file)
 		{
 			log.Debug("GetAttributes(" + file + ")");
 			int requestId = this.NextRequestId();

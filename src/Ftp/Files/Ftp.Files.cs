@@ -34,7 +34,7 @@ namespace Ftp.Files
 
 				try {
 					if (sftp != null) {
-						attr = sftp.GetAttributes2(path);
+						attr = sftp.GetAttributes(path);
 					}
 					else {
 						attr = new FileAttributes2();

@@ -351,7 +351,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 				OnCommandSent(new FTPMessageEventArgs("INIT"));
 
-				sftpv3subsystem.Initialize2();
+				sftpv3subsystem.Initialize();
 
 				OnReplyReceived(new FTPMessageEventArgs("OK"));
 				logger.Debug("Connect() succeeded");
@@ -1202,7 +1202,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		{
 			string npath = ResolveRemotePath(path);
 			string canonicalPath = sftpv3subsystem.GetAbsolutePath(npath);
-			FileAttributes2 attributes = sftpv3subsystem.GetAttributes2(canonicalPath);
+			FileAttributes2 attributes = sftpv3subsystem.GetAttributes(canonicalPath);
 			return new SftpFileEntry(canonicalPath, attributes, sftpv3subsystem);
 		}
 
@@ -1215,7 +1215,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		{
 			CheckConnection(true);
 			string npath = ResolveRemotePath(path);
-			FileAttributes2 attributes = sftpv3subsystem.GetAttributes2(npath);
+			FileAttributes2 attributes = sftpv3subsystem.GetAttributes(npath);
 			logger.Debug("Stat: path={0}; attributes={1}", path, attributes);
 			return attributes;
 		}
@@ -1346,7 +1346,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 			string npath = ResolveRemotePath(path);
 			OnCommandSent(new FTPMessageEventArgs("RMD " + npath));
-			FileAttributes2 attrs = sftpv3subsystem.GetAttributes2(npath);
+			FileAttributes2 attrs = sftpv3subsystem.GetAttributes(npath);
 			if (attrs.IsDirectory())
 			{
 				sftpv3subsystem.RemoveDirectory(npath);
@@ -1373,7 +1373,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			OnCommandSent(new FTPMessageEventArgs("CHMOD " 
 				+ System.Convert.ToString(permissions, 8) + " " + npath));			
 			logger.Debug("Chmod(actual=" + npath + ")");
-			sftpv3subsystem.ChangePermissions2(npath, permissions);
+			sftpv3subsystem.ChangePermissions(npath, permissions);
 			OnReplyReceived(new FTPMessageEventArgs("OK"));
 		}
 
@@ -1390,7 +1390,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			string npath = ResolveRemotePath(path);
 			OnCommandSent(new FTPMessageEventArgs("CHOWN " + ownerID + " " + npath));			
 			logger.Debug("ChangeOwner(actual=" + npath + ")");
-			sftpv3subsystem.ChangeOwner2(npath, ownerID);
+			sftpv3subsystem.ChangeOwner(npath, ownerID);
 			OnReplyReceived(new FTPMessageEventArgs("OK"));
 		}
 
@@ -1407,7 +1407,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			string npath = ResolveRemotePath(path);
 			OnCommandSent(new FTPMessageEventArgs("CHGRP " + groupID + " " + npath));			
 			logger.Debug("ChangeGroup(actual=" + npath + ")");
-			sftpv3subsystem.ChangeGroup2(npath, groupID);
+			sftpv3subsystem.ChangeGroup(npath, groupID);
 			OnReplyReceived(new FTPMessageEventArgs("OK"));
 		}
 
@@ -1441,7 +1441,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		{
 			logger.Debug("Size('" + path + "')");
 			string npath = ResolveRemotePath(path);
-			return sftpv3subsystem.GetCrc2(npath, offset, length);			
+			return sftpv3subsystem.GetCrc(npath, offset, length);			
 		}
 
 
@@ -1472,7 +1472,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 			string npath = ResolveRemotePath(path);
 			OnCommandSent(new FTPMessageEventArgs("DELE " + npath));
-			FileAttributes2 attrs = sftpv3subsystem.GetAttributes2(npath);
+			FileAttributes2 attrs = sftpv3subsystem.GetAttributes(npath);
 			if (attrs.IsDirectory())
 			{
 				throw new SFTPException("Can't delete a directory using Delete()");
@@ -1491,7 +1491,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		{
 			CheckConnection(true);			
 
-			return sftpv3subsystem.Site2(path);
+			return sftpv3subsystem.Site(path);
 		}
 
 		/// <summary>
@@ -1505,7 +1505,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			logger.Debug("ModTime('" + path + "')");			
 			string npath = ResolveRemotePath(path);
 			OnCommandSent(new FTPMessageEventArgs("MDTM " + npath));
-			FileAttributes2 attrs = sftpv3subsystem.GetAttributes2(npath);
+			FileAttributes2 attrs = sftpv3subsystem.GetAttributes(npath);
 			OnReplyReceived(new FTPMessageEventArgs("OK"));
 			// The server time is seconds since FileAttributes2.Epoch, converted to local time.
 			DateTime d = FileAttributes2.Epoch.AddSeconds((double)attrs.GetModifiedTime());
@@ -1523,7 +1523,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			CheckConnection(true);						
 			logger.Debug("SetModTime('" + path + "')");
 			string npath = ResolveRemotePath(path);
-			FileAttributes2 existingAttrs = sftpv3subsystem.GetAttributes2(npath);
+			FileAttributes2 existingAttrs = sftpv3subsystem.GetAttributes(npath);
 			OnCommandSent(new FTPMessageEventArgs("MDTM " + npath));
 			DateTime updatedTime = TimeZone.CurrentTimeZone.ToUniversalTime(modTime);
 			FileAttributes2 attrs = new FileAttributes2();
@@ -1568,7 +1568,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				logger.Debug("Exists('" + path + "')");						
 				string npath = ResolveRemotePath(path);
 				OnCommandSent(new FTPMessageEventArgs("ATTR " + npath));
-				sftpv3subsystem.GetAttributes2(npath);
+				sftpv3subsystem.GetAttributes(npath);
 				OnReplyReceived(new FTPMessageEventArgs("OK"));			
 				return true;
 			}
@@ -1602,7 +1602,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			OnCommandSent(new FTPMessageEventArgs("ATTR " + npath));
 			try 
 			{
-				FileAttributes2 attr = sftpv3subsystem.GetAttributes2(npath);
+				FileAttributes2 attr = sftpv3subsystem.GetAttributes(npath);
 				OnReplyReceived(new FTPMessageEventArgs("OK"));			
 				return attr.Size;
 			} 
