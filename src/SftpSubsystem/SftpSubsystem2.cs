@@ -61,7 +61,7 @@ namespace SftpSubsystem
 		private FTPMessageHandler messageHandler;
 
 		/// <summary>Adds a message handler</summary>
-		public void AddMessage(FTPMessageHandler handler)
+		public void AddMessageHandler(FTPMessageHandler handler)
 		{
 			// Lock-free add: Delegate.Combine builds a new delegate, and CompareExchange installs
 			// it only if no other thread changed the field in between. Otherwise the loop retries
@@ -77,9 +77,9 @@ namespace SftpSubsystem
 		}
 
 		/// <summary>Removes a message handler</summary>
-		public void RemoveMessage(FTPMessageHandler handler)
+		public void RemoveMessageHandler(FTPMessageHandler handler)
 		{
-			// Lock-free removal, the mirror of AddMessage. The loop retries until no other thread
+			// Lock-free removal, the mirror of AddMessageHandler. The loop retries until no other thread
 			// has swapped the handler between the read and the exchange.
 			FTPMessageHandler current = this.messageHandler;
 			FTPMessageHandler previous;
@@ -130,9 +130,9 @@ namespace SftpSubsystem
 		/// <summary>
 		/// SFTP message queues
 		/// </summary>
-		internal void SetConnection(ISshChannelListener queues)
+		internal void SetMessageQueue(ISshChannelListener queue)
 		{
-			this.messageQueue = queues;
+			this.messageQueue = queue;
 		}
 
 		/// <summary>

@@ -329,8 +329,8 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				OnCommandSent(new FTPMessageEventArgs("OPEN SFTP"));
 
 				this.sftpv3subsystem = Connection.OpenSftpChannel(channelReceiver);
-				sftpv3subsystem.AddMessage(new FTPMessageHandler(RaiseReplyReceived));
-				sftpv3subsystem.SetConnection(channelListener);
+				sftpv3subsystem.AddMessageHandler(new FTPMessageHandler(RaiseReplyReceived));
+				sftpv3subsystem.SetMessageQueue(channelListener);
 				sftpv3subsystem.SetTextEncoding(encoding);
 
 				channelReceiver.SftpSession = sftpv3subsystem;
