@@ -70,8 +70,7 @@ namespace HandleMessages
             PacketWriter m = new PacketWriter();
             // Length is type (1) + id (4) + handle (4 + n). A 4-byte handle gives 13.
             m.WriteUInt32(1 + 4 + 4 + this.handle.Length);
-            // The type byte is the literal 102 rather than taken from the message.
-            m.WriteByte(102);
+            m.WriteByte(SSH2_FXP.SSH_FXP_HANDLE);
             m.WriteUInt32(getRequestId());
             m.WriteString(this.handle);
 

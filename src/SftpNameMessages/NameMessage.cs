@@ -20,7 +20,7 @@ namespace SftpNameMessages
 		public NameMessage(int requestId, 
 			SftpFileEntry[] files,
 			System.Text.Encoding encoding):
-			base((byte)104)
+			base(SSH_FXP_NAME)
 		{
 			addRequestId(requestId);
 			this.files=files;
@@ -30,7 +30,7 @@ namespace SftpNameMessages
 		public NameMessage(int requestId, 
 			String name,
 			System.Text.Encoding encoding):
-			base((byte)104)
+			base(SSH_FXP_NAME)
 		{
 			addRequestId(requestId);
 			this.files=new SftpFileEntry[1];
@@ -48,7 +48,7 @@ namespace SftpNameMessages
 			// holds its own count and string prefixes, so nothing else is added; a 20-byte body
 			// gives 25.
 			tw.WriteUInt32(5+tmp.Length); 
-			tw.WriteByte((byte)104);
+			tw.WriteByte(SSH_FXP_NAME);
 			tw.WriteUInt32(getRequestId()); 	    
 			tw.WriteBytes(tmp);
 			return tw.ToByteArray();
@@ -92,7 +92,7 @@ namespace SftpNameMessages
 		}
 
 		internal NameMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length, System.Text.Encoding encoding):
-			base((byte)104,length)
+			base(SSH_FXP_NAME,length)
 		{
 			this.encoding=encoding;
 			addRequestId(dr.ReadInt32());

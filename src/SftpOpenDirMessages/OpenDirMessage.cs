@@ -15,7 +15,7 @@ namespace SftpOpenDirMessages
 
 
 		public OpenDirMessage(int requestId, String pathname, System.Text.Encoding encoding):
-			base((byte)11)
+			base(SSH_FXP_OPENDIR)
 		{
 			addRequestId(requestId);
 			this.pathname=pathname;
@@ -24,7 +24,7 @@ namespace SftpOpenDirMessages
 
 		internal OpenDirMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr,
 							 int length, System.Text.Encoding encoding):
-			base((byte)11, length)
+			base(SSH_FXP_OPENDIR, length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

@@ -17,7 +17,7 @@ namespace SftpOpenMessages
 		private System.Text.Encoding encoding;
 
 		public OpenMessage(int requestId, String path, int flags, FileAttributes2 attributes, System.Text.Encoding encoding):
-			base((byte)3)
+			base(SSH_FXP_OPEN)
 		{
 			addRequestId(requestId);
 			pathName=path;
@@ -28,7 +28,7 @@ namespace SftpOpenMessages
 
 		public OpenMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, 
 				int length, System.Text.Encoding encoding):
-			base((byte)3,length)
+			base(SSH_FXP_OPEN,length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

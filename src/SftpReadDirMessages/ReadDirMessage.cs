@@ -23,14 +23,14 @@ namespace SftpReadDirMessages
 		}
 
 		public ReadDirMessage(int requestId, byte[] handle)
-			:base((byte)12)
+			:base(SSH_FXP_READDIR)
 		{
 			addRequestId(requestId);
 			this.handle=handle;
 		}
 
 		public ReadDirMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length):
-			base((byte)12, length)
+			base(SSH_FXP_READDIR, length)
 		{
 			addRequestId(dr.ReadInt32());
 			handle=dr.ReadString();

@@ -13,7 +13,7 @@ namespace SftpReadLinkMessages
 		private System.Text.Encoding encoding;
 
 		public ReadLinkMessage(int requestId, String path, System.Text.Encoding encoding):
-			base((byte)19)
+			base(SSH_FXP_READLINK)
 		{
 			addRequestId(requestId);
 			this.path=path;

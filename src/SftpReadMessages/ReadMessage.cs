@@ -40,7 +40,7 @@ namespace SftpReadMessages
 		}
 
 		public ReadMessage(int requestId, byte[] handle, long offset, int length):
-			base((byte)5)
+			base(SSH_FXP_READ)
 		{
 			addRequestId(requestId);
 			this.handle=handle;
@@ -49,7 +49,7 @@ namespace SftpReadMessages
 		}
 
 		internal ReadMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length):
-			base((byte)5, length)
+			base(SSH_FXP_READ, length)
 		{
 			addRequestId(dr.ReadInt32());
 			handle=dr.ReadString();

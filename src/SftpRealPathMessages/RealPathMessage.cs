@@ -13,7 +13,7 @@ namespace SftpRealPathMessages
 		private System.Text.Encoding encoding;
 
 		public RealPathMessage(int requestId, String originalPath, System.Text.Encoding encoding):
-			base((byte)16)
+			base(SSH_FXP_REALPATH)
 		{
 			addRequestId(requestId);
 			this.originalPath=originalPath;
@@ -22,7 +22,7 @@ namespace SftpRealPathMessages
 
 		internal RealPathMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, 
 			int length, System.Text.Encoding encoding):
-			base((byte)16, length)
+			base(SSH_FXP_REALPATH, length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

@@ -22,7 +22,7 @@ namespace SftpRemoveMessages
 	 * @param filename<CODE>String</CODE> the filename
 	 */
 		public RemoveMessage(int requestId, String filename, System.Text.Encoding encoding):
-			base((byte)13)
+			base(SSH_FXP_REMOVE)
 		{
 			addRequestId(requestId);
 			this.filename=filename;
@@ -30,7 +30,7 @@ namespace SftpRemoveMessages
 		}
 
 		internal RemoveMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length, System.Text.Encoding encoding):
-			base((byte)13,length)
+			base(SSH_FXP_REMOVE,length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

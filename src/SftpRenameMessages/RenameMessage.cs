@@ -30,7 +30,7 @@ namespace SftpRenameMessages
 		}
 
 		public RenameMessage(int requestId, String oldpath, String newpath, System.Text.Encoding encoding):
-			base((byte)18)
+			base(SSH_FXP_RENAME)
 		{
 			addRequestId(requestId);
 			this.oldpath=oldpath;
@@ -39,7 +39,7 @@ namespace SftpRenameMessages
 		}
 	
 		internal RenameMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length, System.Text.Encoding encoding):
-			base((byte)18, length)
+			base(SSH_FXP_RENAME, length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

@@ -23,7 +23,7 @@ namespace SftpRmDirMessages
 		}
 
 		public RmDirMessage(int requestId, String path, System.Text.Encoding encoding):
-			base((byte)15)
+			base(SSH_FXP_RMDIR)
 		{
 			addRequestId(requestId);
 			this.path=path;
@@ -31,7 +31,7 @@ namespace SftpRmDirMessages
 		}
 
 		internal RmDirMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length, System.Text.Encoding encoding):
-			base((byte)15,length)
+			base(SSH_FXP_RMDIR,length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

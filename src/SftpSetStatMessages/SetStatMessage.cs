@@ -31,7 +31,7 @@ namespace SftpSetStatMessages
 		}
 
 		public SetStatMessage(int requestId, String path, FileAttributes2 attributes, System.Text.Encoding encoding):
-			base((byte)9)
+			base(SSH_FXP_SETSTAT)
 		{
 			addRequestId(requestId);
 			this.path=path;
@@ -40,7 +40,7 @@ namespace SftpSetStatMessages
 		}
 
 		internal SetStatMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length, System.Text.Encoding encoding):
-			base((byte)9, length)
+			base(SSH_FXP_SETSTAT, length)
 		{
 			addRequestId(dr.ReadInt32());
 			this.encoding=encoding;

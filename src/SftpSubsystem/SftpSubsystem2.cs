@@ -269,7 +269,7 @@ namespace SftpSubsystem
 					// Status code 1 is treated as end of listing and returned as -1. Any other
 					// status throws. The handle stays open either way, and closing it is up to the
 					// caller through CloseDirectory.
-					if (status.GetErrorCode() != 1)
+					if (status.GetErrorCode() != SshFxpStatus.SSH_FX_EOF)
 					{
 						log.Error("ListChildren: " + status.GetErrorMessage());
 						throw new IOException(status.GetErrorMessage());
@@ -620,7 +620,7 @@ namespace SftpSubsystem
 					SshFxpStatus status = (SshFxpStatus)reply;
 					// Status 1 is end of file and leaves the result at -1. Any other status
 					// becomes an IOException.
-					if (status.GetErrorCode() != 1)
+					if (status.GetErrorCode() != SshFxpStatus.SSH_FX_EOF)
 					{
 						log.Error("ReadFile: " + status.GetErrorMessage());
 						throw new IOException(status.GetErrorMessage());
@@ -1173,7 +1173,7 @@ namespace SftpSubsystem
 			}
 			SshFxpStatus status = (SshFxpStatus)reply;
 			// Only status 0 counts as success. Any other code, including 1 (end of file), throws.
-			if (status.GetErrorCode() != 0)
+			if (status.GetErrorCode() != SshFxpStatus.SSH_FX_OK)
 			{
 				log.Error("VerifyRequestOK: " + status.GetErrorMessage());
 				if (this.messageHandler != null)
@@ -1211,7 +1211,7 @@ namespace SftpSubsystem
 				throw new SFTPException(text);
 			}
 			SshFxpStatus status = (SshFxpStatus)reply;
-			if (status.GetErrorCode() != 0)
+			if (status.GetErrorCode() != SshFxpStatus.SSH_FX_OK)
 			{
 				log.Error("VerifyRequestOK: " + status.GetErrorMessage());
 				if (this.messageHandler != null)

@@ -130,7 +130,7 @@ namespace SshChannels
 		{
 			SshWire.PacketWriter writer = new SshWire.PacketWriter();
 			// Global reply: unlike the other messages here, no channel number is written.
-			writer.WriteByte(82);
+			writer.WritePacketType(EnterpriseDT.Net.Ssh.Routrek.SSHCV2.PacketType.SSH_MSG_REQUEST_FAILURE);
 			this.SendPacket(writer.ToByteArray());
 			this.logger.Debug("Channel " + this.LocalNumber + ": sent SSH_MSG_REQUEST_FAILURE");
 		}

@@ -27,13 +27,13 @@ namespace UnknownMessages
 			return _type;
 		}
 		
-		public UnknownMessage(byte type, SSHDataReader reader, int length) : base(255, length)
+		public UnknownMessage(byte type, SSHDataReader reader, int length) : base(SSH_FXP_UNKNOWN, length)
 		{
 			_type = type;
 			RequestId = (int)reader.ReadInt32();
 		}
 
-		public UnknownMessage(byte type, int id, int length) : base(255, length)
+		public UnknownMessage(byte type, int id, int length) : base(SSH_FXP_UNKNOWN, length)
 		{
 			_type = type;
 			RequestId = id;

@@ -47,8 +47,7 @@ namespace Sftp.Attributes
 			// This counts the type byte, the 4-byte id and the attribute bytes. The SFTP length
 			// field does not count its own 4 bytes.
 			wtr.WriteUInt32(5 + attr.Length);	// length
-			// 105 is the SSH_FXP_ATTRS code in the SFTP protocol.
-			wtr.WriteByte(105);				// type
+			wtr.WriteByte(SSH_FXP_ATTRS);				// type
 			wtr.WriteUInt32(getRequestId());				// msg id
 			wtr.WriteBytes(attr);					// attributes
 
