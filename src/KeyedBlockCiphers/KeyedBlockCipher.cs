@@ -2,26 +2,26 @@ namespace KeyedBlockCiphers
 {
 	internal class KeyedBlockCipher : Crypto.Ciphers.BlockCipher
 	{
-        KeyedBlockEngines.KeyedBlockEngine recvARCFOUR;
+        KeyedBlockEngines.KeyedBlockEngine aesCbc;
 		public KeyedBlockCipher(byte[] key,byte[] iv)
 		{
-  			recvARCFOUR	= new KeyedBlockEngines.KeyedBlockEngine();
-            recvARCFOUR.KeyWithIV( iv );
-            recvARCFOUR.Key1(key);
+  			aesCbc	= new KeyedBlockEngines.KeyedBlockEngine();
+            aesCbc.SetIV( iv );
+            aesCbc.SetKey(key);
 		}
 
 		public void Encrypt(byte[] inbuf,int inoff,int inLen,byte[] outbuf,int outoff)
 		{
-			recvARCFOUR.EncryptBlock( inbuf, inoff, inLen, outbuf, outoff );
+			aesCbc.EncryptBlock( inbuf, inoff, inLen, outbuf, outoff );
 		}
 		public void Decrypt(byte[] inbuf,int inoff,int inLen,byte[] outbuf,int outoff)
 		{
-			recvARCFOUR.DecryptBlock( inbuf, inoff, inLen, outbuf, outoff );
+			aesCbc.DecryptBlock( inbuf, inoff, inLen, outbuf, outoff );
 		}
 
 		public int BlockSize
 		{
-			get{ return recvARCFOUR.GetBlockSize();}
+			get{ return aesCbc.GetBlockSize();}
 		}
 	}
 }

@@ -16,14 +16,14 @@ namespace KeyedBlockEngines
 		private IBlockCipher encryptor, decryptor;
 		private byte[] iv, decryptIv, counter, stream;
 
-		public void KeyWithIV(byte[] iv)
+		public void SetIV(byte[] iv)
 		{
 			this.iv = (byte[])iv.Clone();
 			decryptIv = (byte[])iv.Clone();
 			counter = (byte[])iv.Clone();
 		}
 
-		public void Key1(byte[] key)
+		public void SetKey(byte[] key)
 		{
 			encryptor = new AesDotNETEngine();
 			encryptor.Init(true, new KeyParameter(key));
