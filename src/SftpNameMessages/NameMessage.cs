@@ -13,7 +13,7 @@ namespace SftpNameMessages
 	/// </summary>
 	internal class NameMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage
 	{
-		private SftpSubsystem2 flags;
+		private SftpSubsystem2 subsystem;
 		private SftpFileEntry[] files;
 		private System.Text.Encoding encoding;
 
@@ -34,7 +34,7 @@ namespace SftpNameMessages
 		{
 			addRequestId(requestId);
 			this.files=new SftpFileEntry[1];
-			// Single-entry form: one entry with an empty attribute set and no extended info, so
+			// Single-entry form: one entry with an empty attribute set and no subsystem, so
 			// the reply still has the count-plus-entries layout.
 			files[0] = new SftpFileEntry(name, new FileAttributes2(), (SftpSubsystem2)null);
 			this.encoding=encoding;
@@ -81,14 +81,14 @@ namespace SftpNameMessages
 			return files;
 		}
 
-		internal SftpSubsystem2 GetExtendedInfo()
+		internal SftpSubsystem2 GetSubsystem()
 		{
-			return flags;
+			return subsystem;
 		}
 
-		internal void SetExtendedInfo(SftpSubsystem2 flags)
+		internal void SetSubsystem(SftpSubsystem2 subsystem)
 		{
-			this.flags = flags;
+			this.subsystem = subsystem;
 		}
 
 		internal NameMessage(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHDataReader dr, int length, System.Text.Encoding encoding):
@@ -110,7 +110,7 @@ namespace SftpNameMessages
 				log.Log(EnterpriseDT.Util.Debug.Level.ALL, "count={0},short={1}", new object[] { i, s });
 				string l = encoding.GetString(dr.ReadString());
 				log.Log(EnterpriseDT.Util.Debug.Level.ALL, "count={0},long={1}", new object[] { i, l });
-				files[i] = new SftpFileEntry(s, l, new FileAttributes2(dr), flags);
+				files[i] = new SftpFileEntry(s, l, new FileAttributes2(dr), subsystem);
 			}
 		}
 
