@@ -8,7 +8,7 @@ namespace SshChannels
 		protected int LocalNumber;
 		protected int RemoteNumber;
 		protected uint RemoteWindow;
-		protected SshChannels.ChannelDataWindow DataPipe;
+		protected SshChannels.ChannelDataWindow DataWindow;
 		protected uint LocalWindowSize;
 		protected uint MaxPacketSize;
 		protected int ExitCode;
@@ -28,9 +28,9 @@ namespace SshChannels
 		{
 			return this.RemoteWindow;
 		}
-		internal uint GetPipeLength()
+		internal uint GetRemoteWindowSize()
 		{
-			return this.DataPipe.GetRemoteWindowSize();
+			return this.DataWindow.GetRemoteWindowSize();
 		}
 		internal abstract bool IsClosed
 		{
@@ -40,13 +40,13 @@ namespace SshChannels
 		{
 			return this.ExitCode;
 		}
-		internal void AcknowledgeData(int length)
+		internal void WaitForWindowSpace(int length)
 		{
-			this.DataPipe.WaitForWindowSpace(length);
+			this.DataWindow.WaitForWindowSpace(length);
 		}
-		internal void SetPipeError(Exception error = null)
+		internal void StopWindow(Exception error = null)
 		{
-			this.DataPipe.Stop(error);
+			this.DataWindow.Stop(error);
 		}
 		internal abstract void SendPacket(byte[] packet);
 		internal abstract void HandleData(byte[] data);
@@ -172,7 +172,7 @@ namespace SshChannels
 		protected ChannelContext(int localNumber, SshTransport.SshAuthConfig options)
 		{
 			this.logger = EnterpriseDT.Util.Debug.Logger.GetLogger("SSHChannel");
-			this.DataPipe = new SshChannels.ChannelDataWindow();
+			this.DataWindow = new SshChannels.ChannelDataWindow();
 			// 131072 bytes, 128 KiB, is the largest packet size.
 			this.MaxPacketSize = 131072u;
 			this.LocalNumber = localNumber;

@@ -32,7 +32,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			this.argument = argument;
 			LocalWindowSize = (uint)connection.Config.GetWindowSize();
 			MaxPacketSize = (uint)connection.Config.GetMaxPacketSize();
-			DataPipe.Timeout = connection.Config.Timeout;
+			DataWindow.Timeout = connection.Config.Timeout;
 		}
 
 		internal override bool IsClosed { get { return closed; } }
@@ -65,7 +65,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 				// 0) holds the data back until then.
 				uint max = remoteMaxPacket == 0 ? 32768u : Math.Min(remoteMaxPacket, 32768u);
 				int n = (int)Math.Min((uint)length, max);
-				DataPipe.ConsumeWindowSpace(n);
+				DataWindow.ConsumeWindowSpace(n);
 				SendData(data, offset, n);
 				offset += n;
 				length -= n;
@@ -81,7 +81,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 					RemoteNumber = r.ReadInt32();
 					RemoteWindow = r.ReadUInt32();
 					remoteMaxPacket = r.ReadUInt32();
-					DataPipe.SetRemoteWindowSize(RemoteWindow);
+					DataWindow.SetRemoteWindowSize(RemoteWindow);
 					if (Options.SendInitialWindowAdjust)
 					{
 						SendWindowAdjust((int)LocalWindowSize);
@@ -110,7 +110,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 					SendCloseOnce();
 					break;
 				case PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST:
-					DataPipe.IncreaseWindowSpace(r.ReadInt32());
+					DataWindow.IncreaseWindowSpace(r.ReadInt32());
 					break;
 				case PacketType.SSH_MSG_CHANNEL_DATA:
 					int len = r.ReadInt32();
@@ -207,7 +207,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		private void Release()
 		{
 			closed = true;
-			DataPipe.Stop(null);
+			DataWindow.Stop(null);
 			connection.RemoveChannel(LocalNumber);
 		}
 
@@ -217,7 +217,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 			if (closed)
 				return;
 			closed = true;
-			DataPipe.Stop(error);
+			DataWindow.Stop(error);
 			if (error != null)
 				listener.OnChannelError(error, error.Message);
 			listener.OnChannelClosed();
@@ -232,11 +232,11 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		internal int localChannelNo;
 		private ChannelType type;
 
-		internal SshChannel(ChannelOpenArgs connection, ChannelType type, int value)
+		internal SshChannel(ChannelOpenArgs connection, ChannelType type, int localChannelNo)
 		{
 			this.connection = connection;
 			this.type = type;
-			localChannelNo = value;
+			this.localChannelNo = localChannelNo;
 		}
 
 		internal void Attach(SessionChannel ctx)
@@ -264,9 +264,9 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		internal virtual void Close() { channel.Close(); }
 
 		/// <summary>An error (or null at the end) from the receiver: wakes blocked senders.</summary>
-		internal void incomingChannelData(Exception error)
+		internal void StopSending(Exception error)
 		{
-			channel.SetPipeError(error);
+			channel.StopWindow(error);
 		}
 	}
 

@@ -79,7 +79,7 @@ namespace Sftp.Receivers {
 			// Notify listener
 
 			connection.FireEvent(ex);
-			fileChannel.incomingChannelData(ex);
+			fileChannel.StopSending(ex);
 		}
 
 		public void OnChannelClosed() {
@@ -88,7 +88,7 @@ namespace Sftp.Receivers {
 
 			// A null payload signals end of data to the session before the channel is
 			// disconnected.
-			fileChannel.incomingChannelData(null);
+			fileChannel.StopSending(null);
 			fileChannel.GetChannel().Disconnect("");
 		}
 
