@@ -142,7 +142,7 @@ namespace SshChannels
 		/// <summary>
 		/// True if the STDERR messages received gave rise to no messages
 		/// </summary>
-		internal bool IsCollectingOutput()
+		internal bool HasNoErrorOutput()
 		{
 			lock (this)
 			{
@@ -203,7 +203,7 @@ namespace SshChannels
 			lock (this)
 			{
 				isClosed = true;
-				// Closing the stream makes any later AppendData or OnExtendedData call throw
+				// Closing the stream makes any later OnData or OnExtendedData call throw
 				// ObjectDisposedException, so data arriving after a close is not silently kept.
 				output.Close();
 			}
@@ -232,7 +232,7 @@ namespace SshChannels
 			// Extended data of every type is written into the same buffer as standard output, not
 			// only type 1.
 			output.Write(data, 0, data.Length);
-			// Any extended data at all, even an empty packet, makes IsCollectingOutput return
+			// Any extended data at all, even an empty packet, makes HasNoErrorOutput return
 			// false.
 			noErrorOutput = false;
 		}

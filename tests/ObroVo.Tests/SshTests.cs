@@ -58,7 +58,7 @@ namespace ObroVo.Tests
             WaitFor(r.IsChannelStarted);
             WaitFor(r.IsFinished);
             h.Close();
-            stderr = !r.IsCollectingOutput();
+            stderr = !r.HasNoErrorOutput();
             return r.GetOutputText();
         }
 

@@ -3,7 +3,7 @@ using System;
 namespace Ssh.Channels
 {
 	/// <summary>
-	/// Shares WriteChunk's signature with IChunkSink without deriving from it.
+	/// Receives the data and events (EOF, close, errors, start, unknown messages) of one SSH session channel.
 	/// </summary>
 	internal interface ChannelListener
 	{

@@ -909,7 +909,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			
 			commandHandle.Close();
 
-			if(channel.IsCollectingOutput()) {
+			if(channel.HasNoErrorOutput()) {
 				return channel.GetOutputText();
 			} else {
 				throw new SFTPException(channel.GetOutputText());
