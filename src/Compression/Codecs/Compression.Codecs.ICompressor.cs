@@ -5,8 +5,8 @@ namespace Compression.Codecs
 	/// </summary>
 	internal interface ICompressor
 	{
-		void Init(EnterpriseDT.Net.Ftp.Ssh.CompressionType p0, int p1);
-		byte[] Compress(byte[] p0);
-		byte[] Decompress(byte[] p0);
+		void Init(EnterpriseDT.Net.Ftp.Ssh.CompressionType type, int level);
+		byte[] Compress(byte[] data);
+		byte[] Decompress(byte[] data);
 	}
 }

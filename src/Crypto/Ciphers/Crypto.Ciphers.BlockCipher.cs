@@ -5,8 +5,8 @@ namespace Crypto.Ciphers
 	/// </summary>
 	internal interface BlockCipher
 	{
-		void Encrypt(byte[] p0, int p1, int p2, byte[] p3, int p4);
-		void Decrypt(byte[] p0, int p1, int p2, byte[] p3, int p4);
+		void Encrypt(byte[] inbuf, int inoff, int inLen, byte[] outbuf, int outoff);
+		void Decrypt(byte[] inbuf, int inoff, int inLen, byte[] outbuf, int outoff);
 		int BlockSize { get; }
 	}
 }

@@ -5,7 +5,7 @@ namespace Crypto.Hashing
 		/// <summary>
 		/// Lets a caller test input before passing it to Process.
 		/// </summary>
-		bool IsFormatted(byte[] p0);
-		byte[] DecodeKey(byte[] p0);
+		bool IsFormatted(byte[] key);
+		byte[] DecodeKey(byte[] key);
 	}
 }

@@ -7,6 +7,6 @@ namespace Crypto.KeyPairs
 	/// </summary>
 	internal interface IPrivateKeyFormat
 	{
-		KeyPair GetKeyPair(byte[] p0, string p1);
+		KeyPair GetKeyPair(byte[] formattedKey, string passphrase);
 	}
 }

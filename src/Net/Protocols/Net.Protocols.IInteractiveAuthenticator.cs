@@ -12,17 +12,17 @@ namespace Net.Protocols
 {
 	internal interface IInteractiveAuthenticator
 	{
-		void OnDebugMessage(bool p0, byte[] p1);
-		void OnIgnoreMessage(byte[] p0);
-		void OnUnknownMessage(byte p0, byte[] p1);
-		void OnError(Exception p0, string p1);
-		void OnDisconnected(int p0, string p1);
-		string[] GetResponses(string[] p0);
+		void OnDebugMessage(bool alwaysDisplay, byte[] message);
+		void OnIgnoreMessage(byte[] message);
+		void OnUnknownMessage(byte type, byte[] data);
+		void OnError(Exception ex, string msg);
+		void OnDisconnected(int reasonCode, string reason);
+		string[] GetResponses(string[] prompts);
 		/// <summary>
 		/// Returns a ChannelRequestInfo struct, so the caller gets a copy holding the success flag,
 		/// channel, code and message.
 		/// </summary>
-		ChannelRequestInfo CreateAttributes(string p0, int p1, string p2, int p3);
-		void HandleRequest(ChannelListener p0, ChannelContext p1);
+		ChannelRequestInfo CreateAttributes(string hostname, int port, string originatorHost, int originatorPort);
+		void HandleRequest(ChannelListener listener, ChannelContext context);
 	}
 }

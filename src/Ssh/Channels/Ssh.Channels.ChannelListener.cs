@@ -8,12 +8,12 @@ namespace Ssh.Channels
 	internal interface ChannelListener
 	{
 		string GetChannelName();
-		void OnData(byte[] p0, int p1, int p2);
-		void OnExtendedData(int p0, byte[] p1);
+		void OnData(byte[] data, int offset, int length);
+		void OnExtendedData(int type, byte[] data);
 		void OnChannelEof();
 		void OnChannelClosed();
-		void OnChannelError(Exception p0, string p1);
+		void OnChannelError(Exception ex, string msg);
 		void MarkStarted();
-		void OnUnknownMessage(byte p0, byte[] p1, int p2, int p3);
+		void OnUnknownMessage(byte type, byte[] data, int offset, int length);
 	}
 }
