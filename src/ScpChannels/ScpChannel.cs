@@ -147,8 +147,7 @@ namespace ScpChannels
                 case 'C':
                     ParseCommandLine(result, list);
                     SendNullByte();
-                    long l = Int64.Parse(list[1]);
-                    return l;
+                    return Int64.Parse(list[1]);
                 default:
                     SendErrorMessage("Unexpected cmd: " + result);
                     throw new IOException("SCP unexpected cmd: " + result);

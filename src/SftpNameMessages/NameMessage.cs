@@ -36,7 +36,7 @@ namespace SftpNameMessages
 			this.files=new SftpFileEntry[1];
 			// Single-entry form: one entry with an empty attribute set and no subsystem, so
 			// the reply still has the count-plus-entries layout.
-			files[0] = new SftpFileEntry(name, new FileAttributes2(), (SftpSubsystem2)null);
+			files[0] = new SftpFileEntry(name, new FileAttributes2(), null);
 			this.encoding=encoding;
 		}
 

@@ -586,8 +586,7 @@ namespace SftpSubsystem
 			// The id is taken when the message is built, not when it is sent. Messages batched for
 			// SendRequests therefore carry ids in the order they were created.
 			int requestId = this.NextRequestId();
-			SftpReadMessages.ReadMessage result = new SftpReadMessages.ReadMessage(requestId, handle, offset, len);
-			return result;
+			return new SftpReadMessages.ReadMessage(requestId, handle, offset, len);
 		}
 
 		/// <summary>

@@ -59,7 +59,6 @@ namespace SshChannels
 				writer.WriteAsString(data, offset, length);
 				byte[] buffer = writer.ToByteArray();
 				this.SendPacket(buffer);
-				buffer = null;
 			}
 		}
 		internal abstract void Disconnect(string msg);

@@ -178,7 +178,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHCV2
 		/// <summary>Counts received bytes against our window and reopens it at half.</summary>
 		private void Consume(int length)
 		{
-			localWindowLeft -= (uint)Math.Min((uint)length, localWindowLeft);
+			localWindowLeft -= Math.Min((uint)length, localWindowLeft);
 			if (localWindowLeft < LocalWindowSize / 2 && !closed)
 			{
 				uint add = LocalWindowSize - localWindowLeft;

@@ -34,7 +34,7 @@ namespace EnterpriseDT.BouncyCastle.Crypto.Engines {
         }
         public virtual void Init(bool forEncryption, ICipherParameters parameters) {
             // If parameters is not a KeyParameter, k is null and the next line throws.
-            KeyParameter k = (object)parameters as KeyParameter;
+            KeyParameter k = parameters as KeyParameter;
             aes.Key = k.GetKey();
             aes.Padding = PaddingMode.None;
             aes.BlockSize = 128;

@@ -3,7 +3,6 @@ using SshChannels;
 using Sftp.Receivers;
 using Ftp.Files;
 using ClientAdapters;
-using Net.Protocols;
 using SftpPlumbing;
 using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 
@@ -305,7 +304,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				{
 					// Library errors from the SSH connect are turned into this client's exception
 					// types. Connection errors keep their error code.
-					Connection = ChannelOpenArgs.Connect(AuthConfig, (IInteractiveAuthenticator)PromptSet, socket.Socket, logTag);
+					Connection = ChannelOpenArgs.Connect(AuthConfig, PromptSet, socket.Socket, logTag);
 				}
 				catch (EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHAuthenticationException x)
 				{
@@ -1231,7 +1230,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		{
 			string npath = ResolveRemotePath(path);							
 			string canonicalPath = sftpv3subsystem.GetAbsolutePath(npath);
-			SftpFileEntry dir = new SftpFileEntry(canonicalPath, (FileAttributes2)null, sftpv3subsystem);
+			SftpFileEntry dir = new SftpFileEntry(canonicalPath, null, sftpv3subsystem);
 			return ListFilesFromHandle(dir, dirListCallback);
 		}
 

@@ -20,7 +20,6 @@ using ScpReceiving;
 using EnterpriseDT.Net.Ssh.Routrek.SSHCV2;
 using SshTransport;
 using Net.Callbacks.Filters;
-using Net.Protocols;
 
 namespace EnterpriseDT.Net.Ftp.Ssh 
 {
@@ -856,7 +855,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			try {
 				try {
 					// Create the channel
-					Connection = ChannelOpenArgs.Connect(AuthConfig, (IInteractiveAuthenticator)PromptSet, 
+					Connection = ChannelOpenArgs.Connect(AuthConfig, PromptSet, 
 						socket.Socket, logTag);
 					Connection.EnableDebugging(false);
 				} catch(EnterpriseDT.Net.Ssh.Routrek.SSHC.SSHAuthenticationException e) {
