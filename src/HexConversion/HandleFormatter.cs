@@ -35,15 +35,15 @@ namespace HexConversion
 			int length = hex.Length;
 			// Odd length is read as if it had a leading zero, so "ABC" gives {0x0A, 0xBC}.
 			byte[] array = new byte[(length + 1) / 2];
-			int num = 0;
-			int num2 = 0;
+			int hexPos = 0;
+			int bytePos = 0;
 			if (length % 2 == 1)
 			{
-				array[num2++] = (byte)HexDigitValue(hex[num++]);
+				array[bytePos++] = (byte)HexDigitValue(hex[hexPos++]);
 			}
-			while (num < length)
+			while (hexPos < length)
 			{
-				array[num2++] = (byte)((HexDigitValue(hex[num++]) << 4) | HexDigitValue(hex[num++]));
+				array[bytePos++] = (byte)((HexDigitValue(hex[hexPos++]) << 4) | HexDigitValue(hex[hexPos++]));
 			}
 			return array;
 		}

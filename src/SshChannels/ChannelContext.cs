@@ -95,19 +95,19 @@ namespace SshChannels
 			// Set before sending so a second call returns early instead of sending another close.
 			this.CloseSent = true;
 			this.SendClose();
-			DateTime now = DateTime.Now;
-			long num = 0L;
-			int num2 = 0;
+			DateTime started = DateTime.Now;
+			long elapsed = 0L;
+			int polls = 0;
 			while (!this.IsClosed)
 			{
 				// Logs on the first poll and every tenth after it, about every 500 ms.
-				if (num2++ % 10 == 0)
+				if (polls++ % 10 == 0)
 				{
 					this.logger.Debug("Waiting for connection to close ...");
 				}
 				System.Threading.Thread.Sleep(50);
-				num = (long)(DateTime.Now - now).TotalMilliseconds;
-				if (num > (long)this.Options.Timeout)
+				elapsed = (long)(DateTime.Now - started).TotalMilliseconds;
+				if (elapsed > (long)this.Options.Timeout)
 				{
 					this.logger.Info("Timed out waiting for close reply");
 					this.Disconnect("Timed out");

@@ -43,17 +43,17 @@ namespace Sftp.Checksum
 		internal override byte[] Encode()
 		{
             SshWire.PacketWriter wtr = new SshWire.PacketWriter();
-            byte[] temp = System.Text.Encoding.UTF8.GetBytes(GetRequestName());
-            byte[] temp2 = System.Text.Encoding.UTF8.GetBytes(Path);
+            byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(GetRequestName());
+            byte[] pathBytes = System.Text.Encoding.UTF8.GetBytes(Path);
 
 			// After the name and path with their 4-byte prefixes, this adds 8 for the 64-bit
 			// offset and 4 for the length. A 3-byte name and a 10-byte path give 9+3+4+10+8+4 =
 			// 38.
-			wtr.WriteUInt32(9 + temp.Length + 4 + temp2.Length + 8 + 4);	// length
+			wtr.WriteUInt32(9 + nameBytes.Length + 4 + pathBytes.Length + 8 + 4);	// length
 			wtr.WriteByte(Type);				// type
 			wtr.WriteUInt32(getRequestId());				// msg id
-			wtr.WriteString(temp); // request
-			wtr.WriteString(temp2); // args
+			wtr.WriteString(nameBytes); // request
+			wtr.WriteString(pathBytes); // args
 			// The offset is written before the length, matching the 8 + 4 counted above.
 			wtr.WriteUInt64(offset);
 			wtr.WriteUInt32(length);

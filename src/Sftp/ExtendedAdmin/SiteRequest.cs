@@ -22,16 +22,16 @@ namespace Sftp.ExtendedAdmin
             SshWire.PacketWriter wtr = new SshWire.PacketWriter();
             // Sizes come from the UTF-8 byte counts, not the string lengths, so non-ASCII names
             // and arguments are sized correctly.
-            byte[] temp = Encoding.UTF8.GetBytes(GetRequestName());
-            byte[] temp2 = Encoding.UTF8.GetBytes(arguments);
+            byte[] nameBytes = Encoding.UTF8.GetBytes(GetRequestName());
+            byte[] argBytes = Encoding.UTF8.GetBytes(arguments);
 
 			// The name and the arguments each carry a 4-byte length prefix. The 9 covers the type
 			// byte, the id and the name prefix, and the extra 4 is the arguments prefix.
-			wtr.WriteUInt32(9 + temp.Length + 4 + temp2.Length);	// length
+			wtr.WriteUInt32(9 + nameBytes.Length + 4 + argBytes.Length);	// length
 			wtr.WriteByte(Type);				// type
 			wtr.WriteUInt32(getRequestId());				// msg id
-			wtr.WriteString(temp); // request
-			wtr.WriteString(temp2); // args
+			wtr.WriteString(nameBytes); // request
+			wtr.WriteString(argBytes); // args
 			
 			return wtr.ToByteArray();
 		}

@@ -20,12 +20,12 @@ namespace Sftp.Receivers {
 		/// </summary>
 		private bool started;
 		private SftpSubsystem2 fileChannel;
-		private SftpPacketReader incommingFragmentBuffer;
+		private SftpPacketReader packetReader;
 		private ISshChannelListener connection;
 
 		internal SftpChannelReceiver(ISshChannelListener connection) : base() {
 
-			this.incommingFragmentBuffer = new SftpPacketReader(this);
+			this.packetReader = new SftpPacketReader(this);
 			this.connection = connection;
 		}
 
@@ -111,7 +111,7 @@ namespace Sftp.Receivers {
 
 			// Incoming data may hold partial or several SFTP packets; the reader buffers the
 			// fragments and rebuilds whole messages.
-			incommingFragmentBuffer.Write(data, offset, length);
+			packetReader.Write(data, offset, length);
 		}
 
 		public void OnExtendedData(int data_type_code, byte[] data) {

@@ -129,9 +129,9 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			}
 			else if(algorithm == PublicKeyAlgorithm.RSA)
 			{
-				BigInteger parameter1 = reader.ReadMPInt();
-				BigInteger parameter2 = reader.ReadMPInt();
-				key = new RsaPublicKey(parameter1,parameter2);
+				BigInteger e = reader.ReadMPInt();
+				BigInteger n = reader.ReadMPInt();
+				key = new RsaPublicKey(e,n);
 			}
 			else if(algorithm == PublicKeyAlgorithm.ECDSAsha2Nistp256 || algorithm == PublicKeyAlgorithm.ECDSAsha2Nistp384 
 				|| algorithm == PublicKeyAlgorithm.ECDSAsha2Nistp521)
