@@ -107,7 +107,7 @@ namespace SshChannels
 				}
 				System.Threading.Thread.Sleep(50);
 				elapsed = (long)(DateTime.Now - started).TotalMilliseconds;
-				if (elapsed > (long)this.Options.Timeout)
+				if (elapsed > this.Options.Timeout)
 				{
 					this.logger.Info("Timed out waiting for close reply");
 					this.Disconnect("Timed out");
