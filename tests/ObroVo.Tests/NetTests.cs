@@ -45,6 +45,9 @@ namespace ObroVo.Tests
                 Assert.True(c.IsConnected);
                 c.DownloadFile(local, "hello.txt");
                 Assert.Equal("hello over http\n", File.ReadAllText(local));
+                // no validation is this client's choice, not the whole process's
+                c.Http.ServerValidation = SecureFTPServerValidationType.None;
+                Assert.Null(System.Net.ServicePointManager.ServerCertificateValidationCallback);
                 MemoryStream ms = new MemoryStream();
                 c.DownloadStream(ms, "dir/b.bin");
                 Assert.Equal("two2", Encoding.ASCII.GetString(ms.ToArray()));

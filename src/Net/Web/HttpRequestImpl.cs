@@ -15,9 +15,11 @@ namespace Net.Web.Requests
         private HttpWebRequest request;
 
         internal HttpRequestImpl(string url, HttpMethod httpMethod, FTPTransferType transferType, NameValueCollection parameters,
-            int timeout, string userAgent, string userName, string password, CookieCollection cookies, ProxySettings proxySettings)
+            int timeout, string userAgent, string userName, string password, CookieCollection cookies, ProxySettings proxySettings,
+            System.Net.Security.RemoteCertificateValidationCallback serverCertificateCallback)
         {
             request = (HttpWebRequest)WebRequest.Create(url);
+            request.ServerCertificateValidationCallback = serverCertificateCallback;
             request.Method = httpMethod.ToString();
             if (timeout > 0)
             {

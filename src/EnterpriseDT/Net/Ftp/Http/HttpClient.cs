@@ -176,14 +176,14 @@ namespace EnterpriseDT.Net.Ftp.Http
 					case SecureFTPServerValidationType.Callback:
 						if (certHandler == null)
 							certHandler = new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificateCB);
-						System.Net.ServicePointManager.ServerCertificateValidationCallback = certHandler;
+						serverCertificateCallback = certHandler;
 						break;
 					case SecureFTPServerValidationType.Automatic:
 					case SecureFTPServerValidationType.AutomaticNoNameCheck:
-						System.Net.ServicePointManager.ServerCertificateValidationCallback = null;
+						serverCertificateCallback = null;
 						break;
 					default:
-						System.Net.ServicePointManager.ServerCertificateValidationCallback = null;
+						serverCertificateCallback = null;
 						break;
 				}
 			}
@@ -545,7 +545,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 			// Create the request object.
 			HttpRequestBase httpRequest = new HttpRequestImpl(url, httpMethod, transferType, 
 				httpParameters, timeout, 
-				userAgent, userName, passwd, cookies, proxySettings);
+				userAgent, userName, passwd, cookies, proxySettings, serverCertificateCallback);
 
 			return httpRequest;
 		}
@@ -2376,6 +2376,8 @@ namespace EnterpriseDT.Net.Ftp.Http
 		}
 
 		private static System.Net.Security.RemoteCertificateValidationCallback certHandler;
+		/// <summary>Set on this client's requests only, never for the whole process.</summary>
+		private System.Net.Security.RemoteCertificateValidationCallback serverCertificateCallback;
 		private static bool ValidateServerCertificateCB
 			(object sender,
 			System.Security.Cryptography.X509Certificates.X509Certificate certificate,
