@@ -316,7 +316,12 @@ namespace ObroVo.Tests
             c.Save(path);
             ExFTPConnection loaded = new ExFTPConnection();
             loaded.Load(path);
-            foreach (ExFTPConnection copy in new[] { loaded, (ExFTPConnection)c.Clone() })
+            // binary serialization carries the same XML
+            MemoryStream binary = new MemoryStream();
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(binary, c);
+            binary.Position = 0;
+            ExFTPConnection deserialized = (ExFTPConnection)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(binary);
+            foreach (ExFTPConnection copy in new[] { loaded, (ExFTPConnection)c.Clone(), deserialized })
             {
                 Assert.Equal(c.ServerAddress, copy.ServerAddress);
                 Assert.Equal(c.ServerPort, copy.ServerPort);
@@ -334,6 +339,7 @@ namespace ObroVo.Tests
                 Assert.Equal(5, copy.ConcurrentTransferSettings.MaxConnections);
                 Assert.Equal("utf-8", copy.CommandEncoding.WebName);
                 Assert.False(copy.UseGuiThreadIfAvailable);
+                Assert.False(copy.IsTransferring);
             }
         }
     }

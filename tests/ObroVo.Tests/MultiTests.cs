@@ -102,6 +102,9 @@ namespace ObroVo.Tests
                 c.UploadFile(local, "good.bin");
                 c.DownloadFile(local + ".back", "good.bin");
                 Assert.Equal(data, File.ReadAllBytes(local + ".back"));
+                // appended to what was there, it isn't compared with the server's file
+                c.EndDownloadFile(c.BeginDownloadFile(local + ".back", "good.bin", WriteMode.Append, null, null));
+                Assert.Equal(data.Concat(data), File.ReadAllBytes(local + ".back"));
                 Assert.Equal(1, xcrc);  // tried once, then the size is used
 
                 // a different start of the same size passes the size check; a longer one fails

@@ -174,9 +174,8 @@ namespace EnterpriseDT.Net.Ftp {
 			// logger
 			this.log =  Logger.GetLogger("ExFTPConnection");
 
-			// The deserialization constructor does not create the pool, task processor,
-			// recursive-operations helper or synchronizer, and it does not hook up the HTTP byte
-			// counter, so the ReadXml call below runs with those fields still null.
+			// The same defaults and helpers as the other constructor, so that the ReadXml call
+			// below can fill the pool settings.
 			currentTaskLock = new object();
 			httpClient = new HttpClient();
 
@@ -191,6 +190,15 @@ namespace EnterpriseDT.Net.Ftp {
 			retryCount = 3;
 			retryDelay = 5000;
 			crcSupported = true;
+
+			pool = new ConnectionPool(this);
+			poolSettings = new ConcurrentTransferSettings(pool);
+			poolSettings.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(poolSettings_PropertyChanged);
+			taskProcessor = new TaskProcessor(this, pool);
+			rops = new ConnRecursiveOperations(this);
+			synchronizer = new FtpSynchronizer(this, logTag);
+			ExActiveClient.ProxySettings.SetPropertyChangedHandler(new System.ComponentModel.PropertyChangedEventHandler(OnProxySettingsChanged));
+			httpClient.BytesTransferred += new BytesTransferredHandler(ftpClient_BytesTransferred);
 
 			// The "XML" entry is the string that GetObjectData stores, so both sides must agree on
 			// the key.
@@ -2462,7 +2470,7 @@ namespace EnterpriseDT.Net.Ftp {
 				}
 
 				// if we reach here, transfer was successful, so check it
-				IntegrityCheckTransfer(localPath, remoteFile, false);
+				IntegrityCheckTransfer(localPath, remoteFile, writeMode == WriteMode.Append);
 			} // outer try
 			finally {
 				if (lockTaken) Monitor.Exit(clientLock);
