@@ -372,11 +372,21 @@ namespace ObroVo.Tests
             WaitFor(() => Math.Abs((DateTime.Parse((string)Entry("p.txt")["expiry"]) - expiry.ToUniversalTime()).TotalSeconds) < 60, "new expiry");
             Assert.False((bool)Entry("q.txt")["enabled"]);
 
+            SharedFile p = Shared("p.txt");
+            // On the server side q became a folder: its delete fails with an SFTP code outside the
+            // reported set (EISDIR), and the job still ends.
+            File.Delete(Path.Combine(Shares, "q.txt"));
+            string folder = Directory.CreateDirectory(Path.Combine(Shares, "q.txt")).FullName;
             Click("HandleRemove", "p.txt", "q.txt");
             Answer<MsgBox>(box => box.DialogResult = DialogResult.Yes);
             WaitFor(() => Entry("p.txt") == null && Entry("q.txt") == null, "index entries removed");
-            WaitFor(() => ServerText("p.txt") == null && ServerText("q.txt") == null, "files deleted");
-            WaitFor(() => !Host.HasFile("p.txt") && !Host.HasFile("q.txt"), "gone from the window");
+            WaitFor(() => ServerText("p.txt") == null && !Host.HasFile("p.txt"), "p deleted");
+            WaitFor(() => !Host.Jobs.Cast<Job>().ToList().Any(j => j is RemoveFileJob), "the remove jobs ended");
+            Directory.Delete(folder);
+
+            // Synchronizing a file that is gone from the list tells the user to share it again.
+            Post(() => Host.BeginSynchronize(p));
+            Answer<MsgBox>(box => { Assert.Contains("p.txt.  Please share it again", box.Text); box.DialogResult = DialogResult.OK; });
         }
 
         [Fact]

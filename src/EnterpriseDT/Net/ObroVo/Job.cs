@@ -377,8 +377,12 @@ namespace EnterpriseDT.Net.ObroVo
 					else if (IsValidReplyCode(e))
 					{
 						// Codes from the listed set are reported and finish the job; other SFTP
-						// codes neither finish nor retry it.
+						// codes finish it without a report, as other errors do.
 						Launcher.Program.MainApplication.ReportError(e.Message, false);
+						host.FinishJob(this);
+					}
+					else
+					{
 						host.FinishJob(this);
 					}
 				}

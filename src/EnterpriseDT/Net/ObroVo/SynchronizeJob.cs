@@ -33,6 +33,11 @@ namespace EnterpriseDT.Net.ObroVo
         public override IEnumerable<bool> Run()
         {
             SharedFile file = host.GetSharedFile(RemoteFile);
+            if (file == null)
+            {
+                throw new ReportableException("An error occurred while " +
+                    "uploading {0}.  Please share it again.", RemoteFile);
+            }
             // The status is captured before it is overwritten so that the "no change" branch can
             // put it back as it was.
             SharedFileStatus priorFileStatus = file.FileStatus;
@@ -45,13 +50,6 @@ namespace EnterpriseDT.Net.ObroVo
             host.SetFileStatus(RemoteFile, SharedFileStatus.Synchronizing);
 
             JobStatus = "Checking sharing";
-            // The null check comes after file.FileStatus has already been read above, so a null
-            // file will fail there before it reaches this message.
-            if (file == null)
-            {
-                throw new ReportableException("An error occurred while " +
-                    "uploading {0}.  Please share it again.", RemoteFile);
-            }
 
             // IsListingFiles is set to true here, and nothing in this method sets it back to
             // false.
