@@ -251,12 +251,11 @@ namespace PuttyKeyFormat
                 string algo = Encoding.ASCII.GetString(publicBuf.ReadString());
                 BigInteger m = publicBuf.ReadMPInt();
                 BigInteger e = publicBuf.ReadMPInt();
-                // Private RSA fields follow PuTTY's order: d, then the CRT coefficient, then p and
-                // q.
+                // Private RSA fields follow PuTTY's order: d, p, q, then the CRT coefficient.
                 BigInteger d = privateBuf.ReadMPInt();
-                BigInteger inverseQ = privateBuf.ReadMPInt();
                 BigInteger p = privateBuf.ReadMPInt();
                 BigInteger q = privateBuf.ReadMPInt();
+                BigInteger inverseQ = privateBuf.ReadMPInt();
                 return new RSAKeyPair(m, d, e, q, p, inverseQ);
             }
 
