@@ -235,19 +235,27 @@ namespace FtpConnectionPooling
 		internal bool AllConnectionsFaulted() { return deadConnections.Count == numSlaves; }
 
 		/// <summary>
-		/// This reads busyConnections without taking poolLock.
+		/// True if a busy slave connection is transferring.
 		/// </summary>
 		internal bool IsTransferring()
 		{
-			foreach (ExFTPConnection con in busyConnections)
+			try
 			{
-				if (!IsMainConnection(con))
+				Monitor.Enter(poolLock);
+				foreach (ExFTPConnection con in busyConnections)
 				{
-					if (con.IsTransferring)
-						return true;
+					if (!IsMainConnection(con))
+					{
+						if (con.IsTransferring)
+							return true;
+					}
 				}
+				return false;
 			}
-			return false;
+			finally
+			{
+				Monitor.Exit(poolLock);
+			}
 		}
 
 		/// <summary>
