@@ -87,11 +87,11 @@ namespace ScpChannels
 
                 try
                 {
-                    // An IOException here, including an error reply or EOF, ends the loop
-                    // silently.
+                    // The end of the stream before the next command ends the loop: the remote
+                    // side has sent its last file. An error reply is passed on.
                     line = ReadResponseLine();
                 }
-                catch (IOException)
+                catch (IOException e) when (e.Message == "SCP returned unexpected EOF")
                 {
                     return;
                 }

@@ -72,6 +72,23 @@ namespace ObroVo.Tests
             ChannelOpenArgs conn = Connect(Config(AuthenticationType.KeyboardInteractive, null), prompts);
             bool stderr;
             Assert.Equal(User + "\n", Exec(conn, "whoami", out stderr));
+            // SCP receiving: files come until the stream ends; a missing file is an error, not an end
+            foreach (string files in new[] { "/etc/passwd /etc/passwd", "/etc/passwd /missing" })
+            {
+                ScpReceiving.ScpChannelReceiver r = new ScpReceiving.ScpChannelReceiver(prompts);
+                r.SetTransferBuffer(new ChannelBuffer(ChannelBuffer.Direction.Write, 30000));
+                ScpChannels.ScpChannel scp = conn.OpenScpChannel(r, "scp -f " + files);
+                scp.TransferBuffer = r.GetTransferBuffer();
+                WaitFor(r.IsChannelStarted);
+                MemoryStream got = new MemoryStream();
+                if (files.EndsWith("missing"))
+                    Assert.Throws<IOException>(() => scp.ReceiveFiles(got));
+                else
+                {
+                    scp.ReceiveFiles(got);
+                    Assert.Equal(2 * new FileInfo("/etc/passwd").Length, got.Length);
+                }
+            }
             conn.Close();
 
             // The second port wants a key and then the password: the key alone is a partial success.
