@@ -40,7 +40,10 @@ namespace FtpSync
 				}
 				catch (Exception error)
 				{
+					// The task fails and completes, which releases the semaphore for the next sync.
 					synchronizer.log.Error(error);
+					synchronizer.connection.TaskProcessor.ReportError(Task, error);
+					synchronizer.FinishTask(Task, synchronizer.connection);
 				}
 				finally
 				{
