@@ -52,16 +52,20 @@ namespace ObroVo.Tests
             File.WriteAllText(Path.Combine(local, "up.txt"), "to upload");
             File.WriteAllText(Path.Combine(local, "sync.txt"), "to synchronize");
             string remoteDir = "forms-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            using (ExFTPConnection setup = new ExFTPConnection())
-            {
-                setup.ServerAddress = "127.0.0.1";
-                setup.ServerPort = int.Parse(Env("FTP_PORT", "2121"));
-                setup.UserName = "obrovoftp";
-                setup.Password = "ftp-Test-99";
-                setup.Connect();
-                setup.CreateDirectory(remoteDir);
-                setup.Close();
-            }
+            // the server directory is made, and its permissions changed, on a connection of its own
+            Action<string> setup = command => {
+                using (ExFTPConnection c = new ExFTPConnection())
+                {
+                    c.ServerAddress = "127.0.0.1";
+                    c.ServerPort = int.Parse(Env("FTP_PORT", "2121"));
+                    c.UserName = "obrovoftp";
+                    c.Password = "ftp-Test-99";
+                    c.Connect();
+                    c.InvokeFTPCommand(command, "200", "257");
+                    c.Close();
+                }
+            };
+            setup("MKD " + remoteDir);
             using (FormsExample form = new FormsExample("127.0.0.1", int.Parse(Env("FTP_PORT", "2121")), "obrovoftp", "ftp-Test-99", local))
             {
                 SecureFTPConnection conn = form.Connection;
@@ -105,6 +109,19 @@ namespace ObroVo.Tests
                 Until(() => form.SyncView.CheckedItems.Cast<ListViewItem>().Any(i => i.Text == "sync.txt"), "the comparison");
                 form.SyncButton.PerformClick();
                 Until(() => synchronized && Listed(form.RemoteList, "sync.txt"), "the synchronization");
+
+                // an upload the server refuses: the view ends the run without announcing it synchronized
+                setup("SITE CHMOD 555 " + remoteDir);
+                form.Controller.ShowErrors = false;
+                File.WriteAllText(Path.Combine(local, "refused.txt"), "refused");
+                synchronized = false;
+                form.SyncView.RefreshList();
+                Until(() => form.SyncView.CheckedItems.Cast<ListViewItem>().Any(i => i.Text == "refused.txt"), "the second comparison");
+                form.SyncButton.PerformClick();
+                ListView syncList = form.SyncView.Controls.OfType<ListView>().Single();
+                Until(() => syncList.Enabled, "the refused synchronization to end");
+                Assert.False(synchronized);
+                setup("SITE CHMOD 755 " + remoteDir);
 
                 // the views saw the protocol and the log
                 Assert.Contains(form.CommandView.Messages.Cast<string>(), m => m.StartsWith("Command: STOR"));

@@ -372,6 +372,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 		private string syncFilter;
 		private Regex[] filterPatterns;
 		private FTPFileSyncPair dirtyPair;
+		private bool syncFailed;
 		private Hashtable syncPairActions;
 		private Messages messages;
 
@@ -1667,6 +1668,7 @@ namespace EnterpriseDT.Net.Ftp.Forms
 			// dirtyPair ends up holding the last pair whose asynchronous operation was started.
 			// SyncCallback re-enables the controls only when that pair's callback arrives.
 			dirtyPair = null;
+			syncFailed = false;
 
 			FTPSyncAction action;
 			FTPFile l;
@@ -1947,17 +1949,37 @@ namespace EnterpriseDT.Net.Ftp.Forms
 		#region Synchronization Handling
 
 		/// <summary>
-		/// Callbacks for pairs other than the last one started are ignored. Only the pair recorded
-		/// in dirtyPair raises Synchronized and re-enables the controls.
+		/// Each operation is ended here, and a failure is logged. Only the pair recorded in
+		/// dirtyPair re-enables the controls, and raises Synchronized if no operation failed.
 		/// </summary>
 		private void SyncCallback(IAsyncResult ar)
 		{
+			try
+			{
+				switch(((FTPTask)ar).MethodIdentifier)
+				{
+					case MethodIdentifier.DeleteFile:
+						Connection.EndDeleteFile(ar);
+						break;
+					case MethodIdentifier.DownloadFile:
+						Connection.EndDownloadFile(ar);
+						break;
+					default:
+						Connection.EndUploadFile(ar);
+						break;
+				}
+			}
+			catch(Exception x)
+			{
+				log.Error(x);
+				syncFailed = true;
+			}
 			if(ar.AsyncState == dirtyPair)
 			{
 				dirtyPair = null;
 
 				// announce synchronization is complete to developers..
-				if(Synchronized != null)
+				if(Synchronized != null && !syncFailed)
 				{
 					Synchronized(this, new EventArgs());
 				}
