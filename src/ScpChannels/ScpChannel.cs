@@ -65,6 +65,8 @@ namespace ScpChannels
         }
 
         private const int BUFSIZE = 16384;
+        /// <summary>The end of the stream where a command line or status byte was due.</summary>
+        private const string UnexpectedEof = "SCP returned unexpected EOF";
         private byte[] byteBuf;
 
         internal void SendFile(Stream s, string fileName, long length)
@@ -91,7 +93,7 @@ namespace ScpChannels
                     // side has sent its last file. An error reply is passed on.
                     line = ReadResponseLine();
                 }
-                catch (IOException e) when (e.Message == "SCP returned unexpected EOF")
+                catch (IOException e) when (e.Message == UnexpectedEof)
                 {
                     return;
                 }
@@ -223,7 +225,7 @@ namespace ScpChannels
 
             if (readByte == -1)
             {
-                throw new IOException("SCP returned unexpected EOF");
+                throw new IOException(UnexpectedEof);
             }
 
             // byteBuf is reused, so with an empty line this tests data left from an earlier read.
@@ -289,7 +291,7 @@ namespace ScpChannels
                 return;
 
             if (ch == -1)
-                throw new IOException("SCP returned unexpected EOF");
+                throw new IOException(UnexpectedEof);
 
             String result = ReadResponseLine();
             if (ch == 0x2)

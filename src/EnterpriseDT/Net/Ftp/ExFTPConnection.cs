@@ -114,8 +114,7 @@ namespace EnterpriseDT.Net.Ftp {
 			// logger
 			log =  Logger.GetLogger("ExFTPConnection");
 
-			// The statements from here to crcSupported are repeated in the deserialization
-			// constructor, so a new default added here must be added there as well.
+			// The deserialization constructor runs this one first, so its defaults hold there too.
 			currentTaskLock = new object();
 			httpClient = new HttpClient();
 
@@ -170,36 +169,9 @@ namespace EnterpriseDT.Net.Ftp {
 		/// </summary>
 		/// <param name="information">Serialisation info</param>
 		/// <param name="context">Serialization context</param>
-		public ExFTPConnection(SerializationInfo information, StreamingContext context) {
-			// logger
-			this.log =  Logger.GetLogger("ExFTPConnection");
-
-			// The same defaults and helpers as the other constructor, so that the ReadXml call
-			// below can fill the pool settings.
-			currentTaskLock = new object();
-			httpClient = new HttpClient();
-
-			// set default protocol fields
-			detectTransferMode = true;
-			keepAliveTime = 30;
-			lastReplyTime = DateTime.MinValue;
-
-			defaultSyncRules = new FTPSyncRules();
-
-			// defaults for retry on transfer
-			retryCount = 3;
-			retryDelay = 5000;
-			crcSupported = true;
-
-			pool = new ConnectionPool(this);
-			poolSettings = new ConcurrentTransferSettings(pool);
-			poolSettings.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(poolSettings_PropertyChanged);
-			taskProcessor = new TaskProcessor(this, pool);
-			rops = new ConnRecursiveOperations(this);
-			synchronizer = new FtpSynchronizer(this, logTag);
-			ExActiveClient.ProxySettings.SetPropertyChangedHandler(new System.ComponentModel.PropertyChangedEventHandler(OnProxySettingsChanged));
-			httpClient.BytesTransferred += new BytesTransferredHandler(ftpClient_BytesTransferred);
-
+		public ExFTPConnection(SerializationInfo information, StreamingContext context) : this(new ExFTPClient()) {
+			// The other constructor sets the defaults and builds the pool, its settings and the
+			// helpers, so that the ReadXml call below can fill them.
 			// The "XML" entry is the string that GetObjectData stores, so both sides must agree on
 			// the key.
 			ReadXml((string)information.GetString("XML"));

@@ -1956,18 +1956,8 @@ namespace EnterpriseDT.Net.Ftp.Forms
 		{
 			try
 			{
-				switch(((FTPTask)ar).MethodIdentifier)
-				{
-					case MethodIdentifier.DeleteFile:
-						Connection.EndDeleteFile(ar);
-						break;
-					case MethodIdentifier.DownloadFile:
-						Connection.EndDownloadFile(ar);
-						break;
-					default:
-						Connection.EndUploadFile(ar);
-						break;
-				}
+				// As the End methods do: rethrows the error the task ended with.
+				((FTPTask)ar).WaitForCompletion();
 			}
 			catch(Exception x)
 			{
